@@ -1,0 +1,12 @@
+/*
+ * Browser engine families that the suite tells apart.
+ */
+namespace Services.Browsers
+{
+	public enum BrowserEngine
+	{
+		Chromium,
+		Gecko,
+		IE
+	}
+}

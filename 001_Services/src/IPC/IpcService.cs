@@ -1,0 +1,141 @@
+using Newtonsoft.Json;
+using Services.Interfaces.IPC;
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Services.IPC
+{
+    /// <summary>
+    /// Manages Inter-Process communication
+    /// </summary>
+    public class IpcService : IIpcService
+    {
+        private CancellationTokenSource _ctsIcpServer;
+
+        /// <summary>
+        /// Name of the IPC named pipe
+        /// </summary>
+        private readonly string PIPE_NAME = "brivenor-pipe-97b02356-9684-4389-b38b-51ad165604f1";
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="IpcService"/> class
+        /// </summary>
+        public IpcService()
+        {
+            // Created once; after StopIpcServer cancels it, a restarted server would stop again at
+            // its first read.
+            _ctsIcpServer = new CancellationTokenSource();
+        }
+
+        /// <summary>
+        /// Starts the IPC server
+        /// </summary>
+        public void StartIpcServer()
+        {
+            //Start a new IPC server
+            Task.Factory.StartNew(() =>
+            {
+               //Keep on listening for other clients to come in with more messages
+               while (true)
+               {
+                   // Each pass serves one client and one message; the server stream is disposed
+                   // afterwards and a fresh one is created for the next sender.
+                   using (var ipcNamedPipeServerStream = new NamedPipeServerStream(PIPE_NAME))
+                   {
+                       ipcNamedPipeServerStream.WaitForConnection();
+
+                       using (var sr = new StreamReader(ipcNamedPipeServerStream))
+                       {
+                           string msg;
+                           var token = _ctsIcpServer.Token;
+                           while (true)
+                           {
+                               // Cancellation is checked only here, between reads, so stopping
+                               // takes effect once a client has connected.
+                               token.ThrowIfCancellationRequested();
+
+                               if (!ipcNamedPipeServerStream.IsConnected) continue;
+
+                               // ReadLine returns null at end of stream; null and empty lines are
+                               // skipped and reading goes on until a non-empty line arrives.
+                               msg = sr.ReadLine();
+                               if (!string.IsNullOrEmpty(msg))
+                               {
+                                   break;
+                               }
+                           }
+
+                           // Only the first non-empty line is used, so each message must be a
+                           // single line of JSON.
+                           var recievedMessage = JsonConvert.DeserializeObject<IpcMessageData>(msg);
+
+                           // Handlers run on the background listener thread, not on the thread
+                           // that called StartIpcServer.
+                           RaiseMessageRecieved(recievedMessage);
+                       }
+                   }
+               }
+            });
+        }
+
+        /// <summary>
+        /// Stops the IPC server
+        /// </summary>
+        public void StopIpcServer()
+        {
+            _ctsIcpServer.Cancel();
+        }
+
+        /// <summary>
+        /// Sends an IPC event
+        /// </summary>
+        /// <param name="ipcMessageData">IPC message data</param>
+        public void SendIpcEvent(IpcMessageData ipcMessageData)
+        {
+            try
+            {
+                // Default formatting produces no line breaks, which the server's line-based read
+                // relies on.
+                var serializedMessage = JsonConvert.SerializeObject(ipcMessageData);
+                // The name must match the server's; with no server name given, the pipe is on the
+                // local machine.
+                using (var ipcNamedPipeClientStream = new NamedPipeClientStream(PIPE_NAME))
+                {
+                    // Waits with no timeout until a server pipe instance exists.
+                    ipcNamedPipeClientStream.Connect();
+
+                    using (var sw = new StreamWriter(ipcNamedPipeClientStream))
+                    {
+                        sw.WriteLine(serializedMessage);
+                        // Flushes so the line reaches the pipe before the streams are closed.
+                        sw.Flush();
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                //Nothing we can do
+            }
+        }
+
+        /// <summary>
+        /// Raised when there is a message recieved
+        /// </summary>
+        public event EventHandler<IpcMessageRecievedEventArgs> MessageRecieved;
+
+        /// <summary>
+        /// Raises the <see cref="MessageRecieved"/> event
+        /// </summary>
+        /// <param name="ipcMessageData">IPC message data</param>
+        private void RaiseMessageRecieved(IpcMessageData ipcMessageData)
+        {
+            if (MessageRecieved != null)
+            {
+                MessageRecieved(this, new IpcMessageRecievedEventArgs(ipcMessageData));
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Services.Models.FileShred
+{
+    /// <summary>
+    /// Outcome of shredding one file.
+    /// </summary>
+    public enum FileShredStatus
+    {
+        Success,
+        FileNotFound,
+        FileInUse,
+        Error,
+    }
+}

@@ -1,0 +1,13 @@
+namespace Services.Models.RegistryBackup
+{
+    /// <summary>
+    /// Stage of a registry backup operation.
+    /// </summary>
+    public enum RegistryBackupProgressCode
+    {
+        Idle,
+        InProgress,
+        CompletedSuccessfully,
+        Failed,
+    }
+}

@@ -1,0 +1,7 @@
+/*
+ * Trust verdict for an item, with Checking as the default first value.
+ */
+namespace Services.TrustRating
+{
+    public enum TrustLevel { Checking, System, Safe, Unknown, Suspicious, Setting }
+}

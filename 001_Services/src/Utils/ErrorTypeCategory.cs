@@ -1,0 +1,13 @@
+namespace Services.Utils
+{
+    /// <summary>
+    /// Groups of file cleanup categories.
+    /// </summary>
+    public enum ErrorTypeCategory
+    {
+        WindowsFiles,
+        WindowsExplorerFiles,
+        BrowserFiles,
+        ApplicationFiles
+    }
+}

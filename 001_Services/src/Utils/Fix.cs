@@ -1,0 +1,27 @@
+/*
+ * Cleaning enums: reasons an item was skipped, from not selected to not confirmed, and the file
+ * error categories that group items for cleaning.
+ */
+using System.Collections.Concurrent;
+using Microsoft.Win32;
+using Services.Rescue;
+
+namespace Services.Utils
+{
+    public enum CleanSkipReason
+    {
+        NotSelected,
+        BrowserOpen,
+        InUse,
+        NeedsAdmin,
+        NeedsYou,
+        Failed,
+        AlreadyGone,
+        NotConfirmed
+    }
+
+    public enum ErrorTypeCategory
+    {
+        WindowsFiles, WindowsExplorerFiles, BrowserFiles, ApplicationFiles
+    }
+}
