@@ -6,7 +6,7 @@ using Services.Infrastructure;
 using Services.Interfaces;
 using Services.Models;
 using Services.Models.AdvancedTools.HardwareMonitor;
-using Services.Model.Uninstaller;
+using Services.Models.Uninstaller;
 using Services.Uninstaller;
 using Services.Utils;
 using SharpRaven.Data;

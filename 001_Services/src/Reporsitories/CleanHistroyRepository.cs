@@ -15,7 +15,7 @@ using System.IO;
 using System.Linq;
 using Services.Startup;
 using Services.Utils;
-using Utils;
+
 
 namespace Services.Reporsitories
 {
