@@ -206,7 +206,7 @@ namespace Services
                 // exception is logged and turned into a count of 0.
                 var genericFileScanUtils = new GenericFileScanUtils(this._logger);
                 // Delete here, keeping files newer than the minimum age for this error.
-                return genericFileScanUtils.DeleteAllFilesFromFolder(_item.FolderName, _item.FileName, _item.IncludeSubFolders, isScanOnly: false, isRecursive: true, cancellationToken, Utils.JunkSafety.MinAgeFor(_item.ErrorId));
+                return genericFileScanUtils.DeleteAllFilesFromFolder(_item.FolderName, _item.FileName, _item.IncludeSubFolders, false, true, cancellationToken, Utils.JunkSafety.MinAgeFor(_item.ErrorId));
             }
             catch (Exception ex)
             {

@@ -3,6 +3,13 @@
  * per service interface that a class implements, each a single instance.
  */
 using Autofac;
+using Services.AppUpdate;
+using Services.Interfaces;
+using Services.Interfaces.Utils;
+using Services.Reporsitories;
+using Services.Reporsitories.Interfaces;
+using Services.Settings;
+using Services.Utils;
 
 namespace Services
 {
@@ -10,6 +17,15 @@ namespace Services
     {
         public static void ConfigureContainerBuilder(ContainerBuilder builder)
         {
+            builder.RegisterType<AppDataFolderUtils>().As<IAppDataFolderUtils>().SingleInstance();
+            builder.RegisterType<AppCleanerRepository>().As<IAppCleanerRepository>().SingleInstance();
+            builder.RegisterType<CleanHistroyRepository>().As<ICleanHistroyRepository>().SingleInstance();
+            builder.RegisterType<CookieExclusionListService>().As<ICookieExclusionListService>().SingleInstance();
+            builder.RegisterType<FileSpywareDefinitionRepository>().As<IFileSpywareDefinitionRepository>().As<IFileHashLookupSessionSource>().SingleInstance();
+            builder.RegisterType<StartupOptimizerFilesRepository>().As<IStartupOptimizerFilesRepository>().SingleInstance();
+            builder.RegisterType<TrackingCookieRepository>().As<ITrackingCookieRepository>().SingleInstance();
+            builder.RegisterType<DatabaseUpdateService>().As<IDatabaseUpdateService>().SingleInstance();
+            builder.RegisterType<ScannerSettings>().As<IScannerSettings>().SingleInstance();
         }
     }
 }

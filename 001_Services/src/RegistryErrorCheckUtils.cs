@@ -17,7 +17,6 @@ using System.Text;
 using System.IO;
 using Serilog;
 using Services.Models;
-using Services.ViewModels;
 using System.Diagnostics;
 using Services.Definitions;
 using Services.Interfaces;

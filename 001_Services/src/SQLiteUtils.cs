@@ -393,7 +393,7 @@ namespace Services
             var source = new FileInfo(dbPath);
             // The limits are read from the watchdog on every call, so a changed setting applies to
             // the next copy.
-            Services.Utils.Limits limits = Services.Utils.ScanWatchdog.Limits;
+            Services.Utils.ScanLimits limits = Services.Utils.ScanWatchdog.Limits;
             // The setting is in megabytes and the L suffixes keep the product in long arithmetic.
             // For example 50 gives 52,428,800 bytes; a file of exactly that size is still copied,
             // since only a larger one is refused.

@@ -119,7 +119,7 @@ namespace SydeFen
 
             worker = new Thread(() =>
             {
-                FileErrorRepairUtils fileErrorRepairUtils = new FileErrorRepairUtils(new LoggerNLog(), null);
+                FileErrorRepairUtils fileErrorRepairUtils = new FileErrorRepairUtils(new LoggerNLog(), null, null);
                 SubscriptionUtils subscriptionUtils = new SubscriptionUtils();
 
                 while (true)
@@ -202,7 +202,7 @@ namespace SydeFen
                                     // Leftovers are deleted without a prompt only when the user is
                                     // registered and MonitoringAction is exactly "1". Otherwise
                                     // they go to the updater prompt.
-                                    var isRegistered = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.Registered;
+                                    var isRegistered = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.VALID_CODE;
                                     var monitoringAction = GetFennoLinSetting("MonitoringAction");
                                     if (isRegistered && monitoringAction == "1") 
                                     {
@@ -212,10 +212,10 @@ namespace SydeFen
                                             try
                                             {
                                                 // This setting is read per file, so a change applies
-                                                // mid-run. A missing setting keeps Recycle. A value
+                                                // mid-run. A missing setting keeps RecycleBin. A value
                                                 // that does not parse leaves foValue at 0 and yields
                                                 // (ShredType)0.
-                                                ShredType fileDeleteType = ShredType.Recycle;
+                                                ShredType fileDeleteType = ShredType.RecycleBin;
                                                 var fileDeleteOption = GetFennoLinSetting("FileDeleteOption");
                                                 if (fileDeleteOption != null)
                                                 {
@@ -261,10 +261,10 @@ namespace SydeFen
                                         // with the app's name, size and version for the prompt.
                                         string leftoverModelJson = JsonConvert.SerializeObject(new
                                         {
-                                            appName = appUninstalled.Name,
-                                            appSize = appUninstalled.Size,
-                                            appVersion = appUninstalled.Version,
-                                            fileFixes = leftovers.Select(fileFix=> new FileErrorItem
+                                            Name = appUninstalled.Name,
+                                            Size = appUninstalled.Size,
+                                            Version = appUninstalled.Version,
+                                            FilesLeft = leftovers.Select(fileFix=> new FileErrorItem
                                                 {
                                                     ErrorId = (int)fileFix.ErrorType,
                                                     Issue = "Application Files",
@@ -440,7 +440,7 @@ namespace SydeFen
                     {
                         if (zkwcSettings != null)
                         {
-                            zkwcRegistryPath = zkwcSettings.Name;
+                            zkwcRegistryPath = zkwcSettings.Name.Substring(11);
                         }
                     }
                 }

@@ -56,7 +56,8 @@ namespace SydeFen
             // 
             // serviceInstaller2
             // 
-            this.serviceInstaller2.ServiceName = "FennoLin Uninstaller Service";
+            this.serviceInstaller2.ServiceName = "FennoLinUninstaller";
+            this.serviceInstaller2.DisplayName = "FennoLin Uninstaller Service";
             // 
             // ProjectInstaller
             // 

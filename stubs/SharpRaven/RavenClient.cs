@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
@@ -39,6 +40,20 @@ namespace SharpRaven
         public Dsn CurrentDsn { get; }
 
         public int Timeout { get; set; } = 5000;
+        public string Release { get; set; }
+        public string Environment { get; set; }
+
+        private readonly List<Breadcrumb> _trail = new List<Breadcrumb>();
+
+        /// <summary>Keeps a breadcrumb; the next events carry the trail (the last 100).</summary>
+        public void AddTrail(Breadcrumb breadcrumb)
+        {
+            lock (_trail)
+            {
+                _trail.Add(breadcrumb);
+                if (_trail.Count > 100) _trail.RemoveAt(0);
+            }
+        }
 
         /// <summary>Sends the event; returns its id, or null when the server did not take it.</summary>
         public string Capture(SentryEvent @event)
@@ -50,9 +65,20 @@ namespace SharpRaven
                 ["timestamp"] = DateTime.UtcNow.ToString("s"),
                 ["level"] = @event.Level.ToString().ToLowerInvariant(),
                 ["platform"] = "csharp",
-                ["message"] = @event.Message ?? @event.Exception?.Message,
+                ["message"] = @event.Message?.Message ?? @event.Exception?.Message,
+                ["release"] = Release,
+                ["environment"] = Environment,
                 ["extra"] = @event.Extra,
+                ["tags"] = @event.Tags,
             };
+            if (@event.Fingerprint.Count > 0) body["fingerprint"] = @event.Fingerprint;
+            lock (_trail)
+            {
+                if (_trail.Count > 0)
+                {
+                    body["breadcrumbs"] = new { values = _trail.Select(b => new { timestamp = b.Timestamp.ToString("s"), category = b.Category, message = b.Message, level = b.Level.ToString().ToLowerInvariant(), data = b.Data }).ToList() };
+                }
+            }
             if (@event.Exception != null)
             {
                 body["exception"] = new[]

@@ -18,7 +18,6 @@ using System.Security.Principal;
 using System.IO.Pipes;
 using System.ServiceProcess;
 
-using Services.Scan;
 using Services.Utils;
 namespace Services.Admin
 {
@@ -35,7 +34,7 @@ namespace Services.Admin
         /// </summary>
         public TaskDefinitionStore Store { get; set; } = new TaskDefinitionStore();
         public Func<string, string, string> SetHklmValue { get; set; } = MachineSettings.SetValue;
-        public Func<string> EnsureServiceAutomatic { get; set; } = () => Services.Utils.ServiceSelfConfig.EnsureAutomatic(null);
+        public Func<string> EnsureServiceAutomatic { get; set; } = () => Services.Admin.ServiceSelfConfig.EnsureAutomatic(null);
         /// <summary>
         /// The default always returns null, which the FixAcl case reports as success.
         /// </summary>
@@ -115,12 +114,12 @@ namespace Services.Admin
             // image is checked here against InstallFolder, and a null caller counts as WrongFile.
             // The out why replaces VerdictWhy only when that check runs.
             var why = caller?.VerdictWhy;
-            var verdict = caller?.Verdict ?? (caller == null ? Services.Blocker.CallerCheck.Result.WrongFile :
-                Services.Blocker.CallerCheck.Check(caller.ImagePath, InstallFolder, caller.SessionId, out why));
+            var verdict = caller?.Verdict ?? (caller == null ? Services.Admin.CallerCheck.Result.WrongFile :
+                Services.Admin.CallerCheck.Check(caller.ImagePath, InstallFolder, caller.SessionId, out why));
             // An allowed image is still refused when no SID was read from its token, because task
             // registration and the stored copies are keyed by caller.Sid.
             if (caller == null || string.IsNullOrEmpty(caller.Sid) ||
-                !Services.Blocker.CallerCheck.IsAllowed(verdict))
+                !Services.Admin.CallerCheck.IsAllowed(verdict))
             {
                 // Missing caller details are logged as "?" so that the refusal line is always
                 // complete.
@@ -129,7 +128,7 @@ namespace Services.Admin
                 return AdminResponse.Denied("caller not allowed");
             }
             // A path-only verdict still lets the command run. Only the note about it is logged.
-            if (verdict == Services.Blocker.CallerCheck.Result.AllowedPathOnly) LogPathOnlyOnce(why);
+            if (verdict == Services.Admin.CallerCheck.Result.AllowedPathOnly) LogPathOnlyOnce(why);
 
             switch (r.Command)
             {
@@ -339,7 +338,7 @@ namespace Services.Admin
                             // Only a healthy task with a matching action skips registration. Any
                             // other probe result re-registers the identical definition.
                             var probe = Tasks.Probe(r.Name);
-                            if (probe.Health == TaskHealth.Healthy && TaskRepair.SameAction(probe, stored))
+                            if (probe.Health == TaskHealth.Ok && TaskRepair.SameAction(probe, stored))
                                 return AdminResponse.Success("unchanged");
                         }
 

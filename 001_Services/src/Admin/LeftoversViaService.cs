@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
 using Services.Infrastructure;
-using Services.Model.Uninstaller;
+using Services.Models.Uninstaller;
 using Services.Uninstaller;
 
 namespace Services.Admin

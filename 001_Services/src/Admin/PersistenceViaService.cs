@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Services.NetworkSettings;
 using Services.Persistence;
 using Services.Rescue;
 using Services.Utils;

@@ -44,7 +44,7 @@ namespace Services.Admin
             var req = new AdminRequest { Command = "SecurityFix", Name = item.Id ?? item.Name };
             // The branches are exclusive and the firewall repair is tested first, so a critical
             // TCP item sends its level, not "critical", and the service then treats it as
-            // Recommended.
+            // Warning.
             if (item.Repair == SecurityRepair.EnableFirewallProfile)
             {
                 req.Name = FirewallId;
@@ -101,7 +101,7 @@ namespace Services.Admin
                 Id = id,
                 Name = id,
                 Category = SecurityFixService.IsSecurityHole(id) ? "Security Holes" : "Optimizations",
-                Severity = option == "critical" ? SecuritySeverity.Critical : SecuritySeverity.Recommended,
+                Severity = option == "critical" ? SecuritySeverity.Critical : SecuritySeverity.Warning,
                 CurrentStatus = id == TcpAutoTuningId && TcpLevels.Contains(option ?? "") ? option : "normal",
             };
             SecurityFixService svc;

@@ -23,6 +23,7 @@ using System.Data.SQLite;
 using System.Net;
 using Services.Admin;
 using System.Security.Cryptography;
+using Services.Utils;
 
 namespace Services.AppUpdate
 {
@@ -261,7 +262,7 @@ namespace Services.AppUpdate
 			// A failure reading the id or the activation code leaves that value empty, and
 			// DefaultGet leaves out headers with empty values.
 			try { id = Utils.PopupTracker.InstallId() ?? ""; } catch (Exception) { }
-			try { code = Utils.ServerComputerList.CleanCode(new SubscriptionUtils().getActivationCode() ?? ""); } catch (Exception) { }
+			try { code = Utils.ServerComputerList.CleanCode(new Utils.SubscriptionUtils().getActivationCode() ?? ""); } catch (Exception) { }
 			return BuildFullDownloadHeaders(id, code);
 		}
 

@@ -836,23 +836,4 @@ namespace Services.BackgroundApps
 			return any;
 		}
 	}
-
-	/// <summary>
-	/// One process this mode put to sleep — enough to refuse a pid the system
-	/// handed to something else before its wake.
-	/// </summary>
-	public class SleptProcess
-	{
-		public int Pid;
-		public string ExePath;
-		/// <summary>
-		/// Null when the start time could not be read; SameProcess then matches only a process that
-		/// is still at idle priority.
-		/// </summary>
-		public DateTime? StartedUtc;
-		/// <summary>
-		/// The class found before sleeping; it is never 0, because zero results are not recorded.
-		/// </summary>
-		public uint Priority;
-	}
 }

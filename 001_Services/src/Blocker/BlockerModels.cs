@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using Services.TrustRating;
+using Services.Utils;
 
 namespace Services.Blocker
 {

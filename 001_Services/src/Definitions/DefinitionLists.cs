@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Services.Resources;
 using Services.SoftwareUpdater;
 using Services.Utils;
 using Newtonsoft.Json.Linq;

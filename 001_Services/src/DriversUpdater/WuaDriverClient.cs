@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Management.Automation;
 
 namespace Services.DriversUpdater
 {
@@ -284,15 +283,15 @@ namespace Services.DriversUpdater
         catch (Exception)
         {
         }
-        // For example, code 2 gives Success, 3 gives Failure and 5 gives Aborted, while the
-        // default 4 or any other value gives NotAttempted.
+        // For example, code 2 gives Succeeded, 3 gives Failed and 5 gives Aborted, while the
+        // default 4 or any other value gives NotStarted.
         result[availableDrivers[i]] = resultCode == 5
           ? DriverInstallOutcome.Aborted
           : resultCode == 3
-            ? DriverInstallOutcome.Failure
+            ? DriverInstallOutcome.Failed
             : resultCode != 2
-              ? DriverInstallOutcome.NotAttempted
-              : DriverInstallOutcome.Success;
+              ? DriverInstallOutcome.NotStarted
+              : DriverInstallOutcome.Succeeded;
       }
 
       return result;

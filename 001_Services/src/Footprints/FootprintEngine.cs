@@ -16,12 +16,12 @@ using System.IO;
 using System.Linq;
 using Services.BrowserExtensions;
 using Services.Definitions;
-using Services.Features;
 using Services.Localization;
 using Services.NetworkSettings;
 using Services.Persistence;
 using Services.Restore;
 using Services.TrustRating;
+using Services.Utils;
 
 namespace Services.Footprints
 {

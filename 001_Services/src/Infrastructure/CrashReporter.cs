@@ -1,8 +1,9 @@
 /*
  * Sends exceptions to the error-tracking server named by the DSN given to Init. Report sends only
  * when the user allowed silent bug reports (IsSilentBugReportingEnabled = "1" under
- * HKCU\Software\SpyZooka); ReportIgnoreSettings always sends. Before Init nothing is sent, and a
- * failed send is never passed on to the caller.
+ * HKCU\Software\SpyZooka); ReportIgnoreSettings always sends. SetClient swaps in the client that
+ * telemetry builds (with release and environment), SendUnhandled reports a crash through it. Before
+ * Init or SetClient nothing is sent, and a failed send is never passed on to the caller.
  */
 using System;
 using Microsoft.Win32;
@@ -14,6 +15,7 @@ namespace Services.Infrastructure
     public static class CrashReporter
     {
         private static RavenClient _client;
+        private static CrashReporterClient _reporter;
 
         public static void Init(string dsn)
         {
@@ -25,6 +27,20 @@ namespace Services.Infrastructure
             {
                 _client = null;
             }
+        }
+
+        public static void SetClient(CrashReporterClient client)
+        {
+            _reporter = client;
+            _client = client?.Raven;
+        }
+
+        /// <summary>A crash that nobody caught, sent when silent reports are allowed.</summary>
+        public static void SendUnhandled(Exception exception, string source)
+        {
+            var reporter = _reporter;
+            if (exception == null || reporter == null || !SilentReportingEnabled()) return;
+            reporter.Report(exception, ErrorLevel.Fatal, source);
         }
 
         public static bool SilentReportingEnabled()

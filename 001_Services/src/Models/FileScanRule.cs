@@ -20,5 +20,11 @@ namespace Services.Models
         /// </summary>
         public string DetectQuery { get; set; }
         public ErrorTypes Category { get; set; }
+        /// <summary>The name shown for the rule where the category alone does not tell browsers apart.</summary>
+        public string Label { get; set; }
+        /// <summary>Catalog id of the browser the rule belongs to, if any.</summary>
+        public string BrowserId { get; set; }
+        /// <summary>A process name: while it runs, the rule's files are skipped.</summary>
+        public string SkipIfRunning { get; set; }
     }
 }

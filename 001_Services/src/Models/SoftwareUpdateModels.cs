@@ -37,7 +37,7 @@ namespace Services.Models
         /// Zero when no Windows scan is attached or it did not reach Found, so Waiting is only read
         /// on a found scan.
         /// </summary>
-        public int WindowsWaiting => Windows != null && Windows.State == SoftwareScanState.Found
+        public int WindowsWaiting => Windows != null && Windows.State == WindowsUpdateState.Found
             ? Windows.Waiting.Count : 0;
 
         public bool HasOtherFindings => WindowsWaiting > 0 || SelfUpdatingCurrent.Count > 0;
@@ -77,7 +77,7 @@ namespace Services.Models
         public int? InstallerCode { get; set; }
         public string DownloadUrl { get; set; }
 
-        public bool Succeeded => Status == SoftwareUpdateStatus.Done || Status == SoftwareUpdateStatus.RestartRequired;
+        public bool Succeeded => Status == SoftwareUpdateStatus.Completed || Status == SoftwareUpdateStatus.RestartRequired;
 
         public UpdateVerification Verification { get; set; }
 

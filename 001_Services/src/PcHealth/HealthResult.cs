@@ -4,7 +4,6 @@
  */
 using System.ServiceProcess;
 using Microsoft.Win32;
-using Services.Controls;
 using Services.Localization;
 using Services.Models;
 

@@ -62,7 +62,7 @@ namespace Services.Reporsitories
         protected override string GetDbPath()
         {
             var dbPath = Path.Combine(LocalDataFolder(), GetDatabaseFileName());
-            SqliteRecovery.Prepare(dbPath, CREATE_CLEANHISTORY_TABLE);
+            SqliteRecovery.Prepare(dbPath, new[] { CREATE_CLEANHISTORY_TABLE });
             List<string> columnNames = GetColumnNames(dbPath);
             if (columnNames.Count > 0)
             {

@@ -31,7 +31,7 @@ namespace Services.Reporsitories
 
         protected string DatabaseFileName { get; private set; }
 
-        protected string DbPath { get; private set; }
+        protected string DbPath { get; set; }
 
         protected void ExecuteReaderQuery(string sqlQuery, Action<SQLiteDataReader> resultHandler, Dictionary<string, object> parameters = null)
         {
@@ -128,6 +128,17 @@ namespace Services.Reporsitories
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// %LOCALAPPDATA%\DraleRel, where the databases that belong to one user (such as the clean
+        /// history) are kept; made when missing.
+        /// </summary>
+        protected static string LocalDataFolder()
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraleRel");
+            Directory.CreateDirectory(folder);
+            return folder;
         }
 
         protected virtual string GetDbPath()

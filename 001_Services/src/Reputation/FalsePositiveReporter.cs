@@ -21,6 +21,7 @@ using Newtonsoft.Json;
 using Services.Antispyware;
 using Services.Definitions;
 using Services.Localization;
+using Services.Utils;
 
 namespace Services.Reputation
 {

@@ -19,6 +19,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Services.Persistence;
 using Services.Rescue;
+using Services.Utils;
 
 namespace Services.Restore {
     // The settings in every browser and the shortcuts to them, the hosts file, the proxy, and DNS, kept as dated snapshots. The newest five survive, and the last trusted one is what a hijacked setting is put back to.

@@ -4,23 +4,6 @@
  */
 namespace Services.SecurityChecks
 {
-    /// <summary>Guvenlik seviyesi - kart rengini belirler.</summary>
-    public enum SecuritySeverity
-    {
-        Ok = 0,
-        Info = 1,
-        Warning = 2,
-        Critical = 3
-    }
-
-    /// <summary>Otomatik duzeltme turu.</summary>
-    public enum SecurityRepair
-    {
-        None = 0,
-        Low = 1,
-        High = 2
-    }
-
     public class SecurityCheckItem
     {
         public string Category { get; set; }

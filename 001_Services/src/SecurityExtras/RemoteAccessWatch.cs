@@ -16,6 +16,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using Services.Rescue;
+using Services.Utils;
 
 namespace Services.SecurityExtras {
 	/// <summary>

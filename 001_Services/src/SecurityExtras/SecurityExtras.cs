@@ -20,6 +20,7 @@ using Newtonsoft.Json.Linq;
 using Services.Rescue;
 using Services.BrowserExtensions;
 using Services.TrustRating;
+using Services.Utils;
 
 namespace Services.SecurityExtras
 {

@@ -12,7 +12,6 @@ using Microsoft.Win32.TaskScheduler;
 using Services.Admin;
 using Services.Definitions;
 using Services.Interfaces;
-using Services.Scheduler;
 using Services.Startup;
 using Services.Utils;
 using System;
@@ -21,6 +20,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace Services.Settings
 {

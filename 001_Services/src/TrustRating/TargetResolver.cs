@@ -15,6 +15,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;
+using Services.SoftwareUpdater;
 
 namespace Services.TrustRating
 {
@@ -47,7 +48,7 @@ namespace Services.TrustRating
         /// Returns null for anything that is not an execution alias, and Resolve then keeps the
         /// located path.
         /// </summary>
-        public Func<string, string> AliasTarget { get; set; } = AppExecLink.TargetOf;
+        public Func<string, string> AliasTarget { get; set; } = AppExecLink.ReadTarget;
         /// <summary>
         /// Shared by every call that passes no env, so assigning one of its properties changes
         /// resolution for all of those callers.

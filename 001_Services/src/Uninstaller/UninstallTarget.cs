@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Services.Model.Uninstaller;
+using Services.Models.Uninstaller;
 
 namespace Services.Uninstaller
 {

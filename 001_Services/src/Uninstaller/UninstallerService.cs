@@ -201,5 +201,39 @@ namespace Services.Uninstaller
             }
             return leftovers;
         }
+    
+        /// <summary>
+        /// The service's clean of a program removed for everyone: the leftovers outside the user
+        /// profiles are deleted. Answers "files|bytes" of what went.
+        /// </summary>
+        public string CleanMachineLeftovers(InstalledAppModel app, ILog logger)
+        {
+            var repair = new FileErrorRepairUtils(logger, null, null);
+            uint files = 0;
+            ulong bytes = 0;
+            foreach (var leftover in ScanUninstalledApp(app).Where(f => Admin.LeftoversViaService.IsMachineFile(f.FileName)))
+            {
+                var item = new FileErrorItem
+                {
+                    ErrorId = (int)leftover.ErrorType,
+                    Issue = "Application Files",
+                    FileName = leftover.FileName,
+                    FolderName = leftover.FolderName,
+                    Description = leftover.ErrDescription,
+                    Files = leftover.nFilesNumber.ToString(),
+                    TotalSize = leftover.nFileSize,
+                    FileCount = (int)leftover.nFilesNumber,
+                    UninstallLeftover = true,
+                    ShouldFix = true
+                };
+                if (repair.genericDeleteFile(item, false, ShredType.Simple) == 1 && !File.Exists(leftover.FileName))
+                {
+                    files++;
+                    bytes += leftover.nFileSize;
+                }
+            }
+            logger?.Info($"[CleanMachineLeftovers] {app?.Name}: {files} files, {bytes} bytes");
+            return files + "|" + bytes;
+        }
     }
 }

@@ -2,7 +2,6 @@
  * Billing provider identifier, with Unknown as the default first value.
  */
 using System.Security.Cryptography;
-using Services.License;
 
 namespace Services.Utils
 {

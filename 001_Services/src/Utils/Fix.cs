@@ -17,7 +17,9 @@ namespace Services.Utils
         NeedsYou,
         Failed,
         AlreadyGone,
-        NotConfirmed
+        NotConfirmed,
+        StillInProgress,
+        NotVerified
     }
 
     public enum ErrorTypeCategory

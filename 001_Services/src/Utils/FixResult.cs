@@ -3,22 +3,6 @@
  * built only through the Ok, Not and From factories. Note is the one property a caller may set
  * afterwards.
  */
-using System.Management;
-using System.Management.Automation;
-using System.Windows;
-using Microsoft.Win32;
-using Services.Cleaner;
-using Services.Lsp;
-using Services.Toolkit;
-using Services.Dns;
-using Services.ProcessKill;
-using Services.Settings;
-using Services.Threats;
-using Services.Visibility;
-using Services.Wmi;
-using DraleRel;
-using DraleRel.ExtraRepairsImp;
-using Services.Localization;
 
 namespace Services.Utils
 {

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Services.Logging;
 
 namespace Services.Utils
 {

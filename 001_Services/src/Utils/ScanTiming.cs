@@ -137,7 +137,7 @@ namespace Services.Utils
         /// hive -- and is for the person reading the log, so it's kept as given.
         /// Only the slowest <see cref="TopSteps"/> are ever written out.
         /// </summary>
-        public static void Step(string category, string name, TimeSpan took, long items)
+        public static void Step(string category, string name, TimeSpan took, long items = 0)
         {
             if (string.IsNullOrEmpty(category)) return;
             // The bag is created on first use, and parallel workers can add to it without a lock.

@@ -5,7 +5,6 @@
  * both the seat and the local license in place. Every failure is written through the optional log.
  */
 using System;
-using SubscriptionUtils;
 
 namespace Services.Utils
 {

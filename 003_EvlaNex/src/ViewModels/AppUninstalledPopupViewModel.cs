@@ -64,9 +64,9 @@ namespace EvlaNex.ViewModels
                 Application.Current.Shutdown();
             }
 
-            var subscriptionUtils = new Services.SubscriptionUtils();
+            var subscriptionUtils = new Services.Utils.SubscriptionUtils();
             var status = subscriptionUtils.getRegistrationStatus("",false);
-            IsActive = status == RegistrationResponseTypes.Active;
+            IsActive = status == RegistrationResponseTypes.VALID_CODE;
 
             CompleteCommand = new DelegateCommand(Complete);
             ToggleShowDetails = new DelegateCommand(ShowHideDetails);

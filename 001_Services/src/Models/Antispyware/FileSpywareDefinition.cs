@@ -6,6 +6,12 @@ namespace Services.Models.Antispyware
     public class FileSpywareDefinition
     {
         public string Name { get; set; }
+        public string Category { get; set; }
+        /// <summary>How the file was matched (by hash or by name).</summary>
+        public string MatchedBy { get; set; }
+        public string Md5 { get; set; }
+        public string Sha256 { get; set; }
+        public System.DateTime? SuspiciousSince { get; set; }
 
         public FileSpywareDefinition(string name)
         {

@@ -1,0 +1,10 @@
+/*
+ * A single switch for the software updates check.
+ */
+namespace Services.Interfaces
+{
+	public interface ISoftwareUpdatesScanOptions
+	{
+		bool IsSoftwareUpdatesScanEnabled { get; set; }
+	}
+}
