@@ -51,16 +51,23 @@ namespace Services.Reporsitories
         }
 
         /// <summary>
-        /// All known files in insertion order; null when the database cannot be read.
+        /// All known files in insertion order; null when the database is missing or cannot be
+        /// read. A missing file is not opened, since opening would create it.
         /// </summary>
         public List<OptimizerFile> GetDbOptimizerFiles()
         {
             List<OptimizerFile> result = null;
 
+            if (!File.Exists(DbPath))
+            {
+                return result;
+            }
+
             ExecuteReaderQuery(GET_OPTIMIZER_FILES_QUERY, (reader) =>
             {
                 if (reader == null)
                 {
+                    result = null;
                     return;
                 }
 
@@ -84,7 +91,8 @@ namespace Services.Reporsitories
         /// <summary>
         /// Unwanted when the spyware definitions know the item's hash or file (only with
         /// compareWithSpywareDatabase and an installed definitions database); otherwise the status
-        /// stored for the item's hash; otherwise Unknown, as for an item without a valid hash.
+        /// stored for the item's hash; otherwise Unknown, as for an item without a valid hash or
+        /// when the database is missing.
         /// </summary>
         public StartupItemStatus GetItemStatus(StartupItem item, bool compareWithSpywareDatabase)
         {
@@ -100,7 +108,7 @@ namespace Services.Reporsitories
                 return StartupItemStatus.Unwanted;
             }
 
-            if (hash == null)
+            if (hash == null || !File.Exists(DbPath))
             {
                 return StartupItemStatus.Unknown;
             }
@@ -111,6 +119,7 @@ namespace Services.Reporsitories
             {
                 if (reader == null)
                 {
+                    status = null;
                     return;
                 }
 

@@ -57,12 +57,13 @@ namespace Services.Reporsitories
         /// <summary>
         /// The definition for a cookie host as browsers store it (".ads.example.com" and
         /// "ads.example.com" are the same host), or null when the host is unknown, protected or
-        /// excluded by the user, or the database cannot be read.
+        /// excluded by the user, or the database is missing or cannot be read. A missing file is
+        /// not opened, since opening would create it and make the repository look available.
         /// </summary>
         public TrackingCookieDefinition GetByHost(string host)
         {
             string normalizedHost = NormalizeHost(host);
-            if (normalizedHost == "" || TrackingCookiePolicy.IsProtected(normalizedHost) || IsExcluded(normalizedHost))
+            if (normalizedHost == "" || !IsRepositoryAvailable || TrackingCookiePolicy.IsProtected(normalizedHost) || IsExcluded(normalizedHost))
             {
                 return null;
             }
