@@ -71,6 +71,13 @@ namespace FennoLin.Tests
                 app.SetValue("InstallLocation", Path.GetFullPath(appDir));
             }
 
+            var blacklistedKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\FLServiceTestBlacklisted";
+            using (var app = _registry.Create(RegistryHive.LocalMachine, blacklistedKey))
+            {
+                app.SetValue("DisplayName", "Microsoft Test Runtime");
+                app.SetValue("InstallLocation", Path.GetFullPath(appDir));
+            }
+
             var exe = typeof(FennoLinUninstaller).Assembly.Location;
             var lockFile = Path.Combine(_install, "service.lock");
             var service = Process.Start(new ProcessStartInfo("mono-service", $"--debug -l:{lockFile} {exe}") { UseShellExecute = false });
@@ -78,6 +85,7 @@ namespace FennoLin.Tests
             {
                 // OnStart takes the baseline; the program is uninstalled after that.
                 Thread.Sleep(4000);
+                _registry.Delete(RegistryHive.LocalMachine, blacklistedKey);
                 _registry.Delete(RegistryHive.LocalMachine, uninstallKey);
 
                 var leftovers = Path.Combine(_install, "leftovers");
@@ -90,7 +98,10 @@ namespace FennoLin.Tests
                 Assert.Equal("Leftover Test Program", (string)json["Name"]);
                 Assert.Equal("4.5", (string)json["Version"]);
                 Assert.EndsWith("settings.ini", (string)json["FilesLeft"].Single()["FileName"]);
-                Assert.Contains("[Uninstall Monitor] > Opening Popup", File.ReadAllText(Log));
+                var log = File.ReadAllText(Log);
+                Assert.Contains("[Uninstall Monitor] > Opening Popup", log);
+                // A blacklisted name is never taken as uninstalled.
+                Assert.DoesNotContain("Uninstalled > Microsoft Test Runtime", log);
             }
             finally
             {
