@@ -8,9 +8,6 @@
 using System;
 using System.IO;
 using Newtonsoft.Json.Linq;
-using Services.Models.Antispyware.BrowserHelperObject;
-using Services.Models.Antispyware.StartupItem;
-using Services.Resources;
 using Services.Settings;
 using Services.Utils;
 

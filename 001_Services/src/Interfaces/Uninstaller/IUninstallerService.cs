@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using Services.Model.Uninstaller;
+using Services.Models.Uninstaller;
 using Services.Models;
 using Services.Models.AdvancedTools.HardwareMonitor;
 using Services.Uninstaller;

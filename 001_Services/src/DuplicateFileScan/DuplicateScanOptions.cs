@@ -1,0 +1,9 @@
+/*
+ * Options for a duplicate-file scan.
+ */
+namespace Services.DuplicateFileScan
+{
+	public class DuplicateScanOptions
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Services.Models.AdvancedTools.HardwareMonitor
+{
+    /// <summary>
+    /// One physical drive.
+    /// </summary>
+    public class HardDrive
+    {
+    }
+}

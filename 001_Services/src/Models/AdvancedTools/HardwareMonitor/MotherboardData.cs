@@ -1,0 +1,9 @@
+namespace Services.Models.AdvancedTools.HardwareMonitor
+{
+    /// <summary>
+    /// Motherboard details.
+    /// </summary>
+    public class MotherboardData
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Services.Models.AdvancedTools.HardwareMonitor
+{
+    /// <summary>
+    /// One optical drive.
+    /// </summary>
+    public class OpticalDrive
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Services.Models.AdvancedTools.HardwareMonitor
+{
+    /// <summary>
+    /// One video card.
+    /// </summary>
+    public class VideoCard
+    {
+    }
+}
