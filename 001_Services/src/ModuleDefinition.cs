@@ -6,6 +6,7 @@ using Autofac;
 using Services.AppUpdate;
 using Services.Interfaces;
 using Services.Interfaces.Utils;
+using Services.Localization;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
 using Services.Settings;
@@ -26,6 +27,9 @@ namespace Services
             builder.RegisterType<TrackingCookieRepository>().As<ITrackingCookieRepository>().SingleInstance();
             builder.RegisterType<DatabaseUpdateService>().As<IDatabaseUpdateService>().SingleInstance();
             builder.RegisterType<ScannerSettings>().As<IScannerSettings>().SingleInstance();
+            builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
+            builder.RegisterType<ScanningService>().As<IScanningService>().SingleInstance();
+            builder.RegisterType<RegistryLanguageSetting>().As<ILanguageSetting>().SingleInstance();
         }
     }
 }

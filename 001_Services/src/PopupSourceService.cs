@@ -13,7 +13,9 @@ namespace Services
         public string SourcePopup {get;set;}
         public bool IsFreeScan {get;set;}
         public bool IsIronSource { get; set; }
+        public bool IsLorvoDor { get; set; }
         public bool IsTelranix {get;set;}
+        public bool IsSecondUpdateAvailablePopup { get; set; }
         /// <summary>
         /// This is a string rather than a number, so readers must parse it themselves.
         /// </summary>

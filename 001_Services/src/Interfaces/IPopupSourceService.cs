@@ -3,7 +3,7 @@
  */
 namespace Services.Interfaces
 {
-	public interface IPopupSourceService
+	public partial interface IPopupSourceService
 	{
 		string SourcePopup { get; set; }
 		bool IsFreeScan { get; set; }

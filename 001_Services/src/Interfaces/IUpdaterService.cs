@@ -5,7 +5,7 @@ using Services.Definitions;
 
 namespace Services.Interfaces
 {
-    public interface IUpdaterService
+    public partial interface IUpdaterService
     {
         bool NewAppVersionAvailable();
 
