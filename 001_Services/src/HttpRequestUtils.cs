@@ -1,10 +1,20 @@
+/*
+ * Plain HTTP requests of the library: the advanced tools report upload, and the update check.
+ * CheckForUpdates fetches updates.ini from the update hosts that UpdateSecurity lists (built on
+ * the bases of Constants, so DevOverrides.ServerBase points them at this machine), primary first,
+ * into the update folder of FileUtils, where the engine downloads the package and UpdateNotice
+ * reads the what's-new points. The offer is read from its [File01] section: Version, Filename,
+ * Source (the folder of the package), Released, Force_Update and MD5. When no host sends a file the
+ * copy left by an earlier check is read, and hasFreshUpdateAnswer tells the two apart.
+ */
 using System;
 using System.Data;
-using System.Windows.Forms;
 using System.IO;
 using System.Net;
 using System.Xml.Serialization;
 using System.Text;
+using Services.AppUpdate;
+using Services.Utils;
 
 namespace Services
 {
@@ -14,6 +24,9 @@ namespace Services
         private string _remoteFileName = "";
         private string _remoteDownloadLink = "";
         private string _remoteVersionDate = "";
+        private string _remoteForceUpdate = "";
+        private string _remoteMd5 = "";
+        private bool _freshAnswer = false;
 
         public HttpRequestUtils()
         {
@@ -88,52 +101,89 @@ namespace Services
                 _remoteVersion = "";
                 _remoteFileName = "";
                 _remoteDownloadLink = "";
+                _remoteForceUpdate = "";
+                _remoteMd5 = "";
+                _freshAnswer = false;
 
-                WebRequest request = WebRequest.Create("http://registration.fennolin.com/fennolin/updates.ini");
-                request.Method = "HEAD";
-                response = request.GetResponse();
-
-                if (!Directory.Exists  (System.IO.Path.GetDirectoryName(Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar + "Update"))
+                if (!Directory.Exists(FileUtils.GetUpdateFolder()))
                 {
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar +    "Update");
+                    Directory.CreateDirectory(FileUtils.GetUpdateFolder());
                 }
+                String iniFile = FileUtils.GetUpdateFolder() + System.IO.Path.DirectorySeparatorChar + "updates.ini";
 
-                if (Int32.TryParse(response.Headers.Get("Content-Length"), out iSize))
+                // The next host is asked only when the one before fails; when the last one fails
+                // too, the check fails.
+                UpdateSecurity.EnableModernTls();
+                string[] urls = UpdateSecurity.UpdateIniUrlsForThisInstall();
+                bool fresh = false;
+                for (int i = 0; i < urls.Length; i++)
                 {
-                    SIZE = iSize.ToString();
-                    Console.Out.WriteLine("Length: " + SIZE);
-                    response.Close();
-
-                    response = null;
-                    if (iSize > 0)
+                    try
                     {
-                        request = WebRequest.Create("http://registration.fennolin.com/fennolin/updates.ini");
-
+                        WebRequest request = WebRequest.Create(urls[i]);
+                        request.Method = "HEAD";
                         response = request.GetResponse();
 
-                        Stream stream = response.GetResponseStream();
-
-                        System.IO.File.Delete(System.IO.Path.GetDirectoryName(Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar + "Update" + System.IO.Path.DirectorySeparatorChar + "updates.ini");
-                        FileStream fs = new FileStream(System.IO.Path.GetDirectoryName(Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar + "Update" + System.IO.Path.DirectorySeparatorChar + "updates.ini", FileMode.Create);
-                        byte[] read = new byte[256];
-
-                        int total = 0;
-
-                        int count = stream.Read(read, 0, read.Length);
-                        total += count;
-                        while (count > 0)
+                        if (Int32.TryParse(response.Headers.Get("Content-Length"), out iSize))
                         {
-                            fs.Write(read, 0, count);
-                            count = stream.Read(read, 0, read.Length);
-                            total += count;
-                        }
-                        fs.Close();
+                            SIZE = iSize.ToString();
+                            Console.Out.WriteLine("Length: " + SIZE);
+                            response.Close();
 
-                        response.Close();
+                            response = null;
+                            if (iSize > 0)
+                            {
+                                request = WebRequest.Create(urls[i]);
+
+                                response = request.GetResponse();
+                                // Redirects are followed; the file is taken only from https or
+                                // from the developer server.
+                                if (!UpdateSecurity.EndedOnAllowedUpdateHost(response))
+                                    throw new System.Security.SecurityException("updates.ini was redirected off the update host");
+
+                                Stream stream = response.GetResponseStream();
+
+                                // Written beside the old copy and moved over it when complete, so
+                                // a broken transfer leaves the old copy as it was.
+                                String partFile = iniFile + ".part";
+                                System.IO.File.Delete(partFile);
+                                using (FileStream fs = new FileStream(partFile, FileMode.Create))
+                                {
+                                    byte[] read = new byte[256];
+
+                                    int total = 0;
+
+                                    int count = stream.Read(read, 0, read.Length);
+                                    total += count;
+                                    while (count > 0)
+                                    {
+                                        fs.Write(read, 0, count);
+                                        count = stream.Read(read, 0, read.Length);
+                                        total += count;
+                                    }
+                                }
+                                System.IO.File.Delete(iniFile);
+                                System.IO.File.Move(partFile, iniFile);
+                                fresh = true;
+                            }
+                        }
+                        break;
+                    }
+                    catch (Exception)
+                    {
+                        if (i == urls.Length - 1)
+                            throw;
+                    }
+                    finally
+                    {
+                        if (response != null)
+                        {
+                            response.Close();
+                            response = null;
+                        }
                     }
                 }
 
-                String iniFile = System.IO.Path.GetDirectoryName(Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar + "Update" + System.IO.Path.DirectorySeparatorChar + "updates.ini";
                 if (!System.IO.File.Exists(iniFile)) return result;
 
                 IniFile ini = new IniFile(iniFile);
@@ -142,6 +192,9 @@ namespace Services
                 this._remoteVersion = ini.Read("Version", "File01");
                 this._remoteFileName = ini.Read("Filename", "File01");
                 this._remoteDownloadLink = ini.Read("Source", "File01") + "/" + this._remoteFileName;
+                this._remoteForceUpdate = ini.Read("Force_Update", "File01");
+                this._remoteMd5 = ini.Read("MD5", "File01");
+                this._freshAnswer = fresh;
 
                 result = true;
             }
@@ -154,7 +207,7 @@ namespace Services
 
         public void LoadLocalIniFile()
         {
-             String iniFile = System.IO.Path.GetDirectoryName(Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar + "Update" + System.IO.Path.DirectorySeparatorChar + "updates.ini";
+             String iniFile = FileUtils.GetUpdateFolder() + System.IO.Path.DirectorySeparatorChar + "updates.ini";
              if (System.IO.File.Exists(iniFile))
              {
                     IniFile ini = new IniFile(iniFile);
@@ -184,6 +237,31 @@ namespace Services
         public string getUpdatePackageRemoteVersionDate()
         {
             return _remoteVersionDate;
+        }
+
+        /// <summary>
+        /// Whether the last check marked the offer as forced (Force_Update=1).
+        /// </summary>
+        public bool getUpdatePackageForceUpdate()
+        {
+            return UpdateDecision.ParseForceUpdate(this._remoteForceUpdate);
+        }
+
+        /// <summary>
+        /// The md5 of the package that the last check read, "" when updates.ini gave none.
+        /// </summary>
+        public string getUpdatePackageMd5()
+        {
+            return this._remoteMd5;
+        }
+
+        /// <summary>
+        /// True when the last check read an updates.ini that a server sent in that check, false
+        /// when it read the copy of an earlier check or failed.
+        /// </summary>
+        public bool hasFreshUpdateAnswer()
+        {
+            return this._freshAnswer;
         }
 
     }

@@ -26,6 +26,8 @@ namespace Services
             builder.RegisterType<StartupOptimizerFilesRepository>().As<IStartupOptimizerFilesRepository>().SingleInstance();
             builder.RegisterType<TrackingCookieRepository>().As<ITrackingCookieRepository>().SingleInstance();
             builder.RegisterType<DatabaseUpdateService>().As<IDatabaseUpdateService>().SingleInstance();
+            builder.RegisterType<AppUpdateEngine>().As<IAppUpdateEngine>().SingleInstance();
+            builder.RegisterType<AppUpdateService>().As<IAppUpdateService>().As<IAppUpdateStateService>().SingleInstance();
             builder.RegisterType<ScannerSettings>().As<IScannerSettings>().SingleInstance();
             builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
             builder.RegisterType<ScanningService>().As<IScanningService>().SingleInstance();

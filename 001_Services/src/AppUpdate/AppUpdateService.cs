@@ -14,7 +14,7 @@ namespace Services.AppUpdate
   /// <summary>
   /// App update service; notifies subscribers of the current update state.
   /// </summary>
-  public class AppUpdateService : ObservableBase<AppUpdateState>, IAppUpdateService
+  public class AppUpdateService : ObservableBase<AppUpdateState>, IAppUpdateService, IAppUpdateStateService
   {
     #region Properties
 

@@ -24,16 +24,14 @@ namespace Services.AppUpdate
   /// </summary>
   public static class UpdateSecurity
   {
-    // The updates definition is fetched over https only.
-    public const string UpdateIniUrl = "https://registration.dralerel.example/fennolin/updates.ini";
-
-    // Failover host, tried after the primary.
-    public const string UpdateIniUrlBackup = "https://registration2.dralerel.example/fennolin/updates.ini";
+    // Path of the updates definition on each update host.
+    private const string UpdateIniPath = "fennolin/updates.ini";
 
     /// <summary>
     /// The updates.ini URLs this install fetches, primary first, with install id,
-    /// version, channel, license hash and (when known) the OS as query. An override
-    /// base replaces both hosts.
+    /// version, channel, license hash and (when known) the OS as query. The hosts are the
+    /// licence bases of the new server (Constants.NewServerOnlyBases, https, the failover host
+    /// after the primary); an override base replaces them all.
     /// </summary>
     public static string[] UpdateIniUrls(string iid, string version, bool pro, string overrideBase = null,
       string licenseHash = "", string windowsVersion = null)
@@ -45,8 +43,8 @@ namespace Services.AppUpdate
       // An override base drops the backup host; its trailing slashes are trimmed so the path joins
       // with exactly one slash.
       if (!string.IsNullOrEmpty(overrideBase))
-        return new[] { overrideBase.TrimEnd('/') + "/fennolin/updates.ini" + query };
-      return new[] { UpdateIniUrl + query, UpdateIniUrlBackup + query };
+        return new[] { overrideBase.TrimEnd('/') + "/" + UpdateIniPath + query };
+      return Definitions.Constants.NewServerOnlyBases().Select((b) => b + UpdateIniPath + query).ToArray();
     }
     public static string[] UpdateIniUrlsForThisInstall()
     {
