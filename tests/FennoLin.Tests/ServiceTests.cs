@@ -102,6 +102,10 @@ namespace FennoLin.Tests
                 Assert.Contains("[Uninstall Monitor] > Opening Popup", log);
                 // A blacklisted name is never taken as uninstalled.
                 Assert.DoesNotContain("Uninstalled > Microsoft Test Runtime", log);
+
+                // kill, as the README says, stops the service (OnStop) and its process.
+                Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+                Assert.True(service.WaitForExit(10000), "the service did not stop");
             }
             finally
             {
