@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Services.Utils;
 
 namespace Services.BackgroundApps
 {

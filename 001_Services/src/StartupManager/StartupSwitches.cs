@@ -7,7 +7,6 @@
 using System;
 using System.Windows;
 using Microsoft.Win32;
-using Services.Controls;
 using Services.Definitions;
 using Services.Localization;
 using Services.Models;
@@ -46,7 +45,7 @@ namespace Services.StartupManager
         /// </summary>
         static StartupCandidate Candidate(StartupItem i)
         {
-            return new StartupCandidate { Name = i.Name, RunKey = i.Type == StartupItemTypes.RegistryItem ? i.Path : null, IsStartupFolder = i.Type == StartupItemTypes.StartupFileItem };
+            return new StartupCandidate { Name = i.Name, RunKey = i.Type == StartupItemTypes.StartupRegistryItem ? i.Path : null, IsStartupFolder = i.Type == StartupItemTypes.StartupFileItem };
         }
 
         public static void Toggle(RescueCenter rc, StartupItem item, bool on, System.Action change)
@@ -86,7 +85,7 @@ namespace Services.StartupManager
             // Back up the Run value or the startup file, and also the approval value, so that a restore brings back both.
             var t = rc.Begin("Startup", Services.Rescue.RescueTitle.Of("Engine.Rescue.Startup.Removed.Windows", item.Name));
             t.How(Services.Rescue.RescueTitle.Of("Engine.Rescue.How.WindowsRemoved"));
-            if (item.Type == StartupItemTypes.RegistryItem)
+            if (item.Type == StartupItemTypes.StartupRegistryItem)
             {
                 var loc = SplitKey(item.Path);
                 if (loc != null) t.BackupRegistryValue(loc.Item1, loc.Item2, item.Name);
