@@ -103,6 +103,7 @@ namespace SydeFen
             bootstrapper.Run();
 
             CrashReporter.Init("https://YOUR_SENTRY_KEY@sentry.io/YOUR_PROJECT_ID");
+            Services.PcHealth.PerfSampler.Start();
             //Init uninstaller service
             try
             {
@@ -131,6 +132,9 @@ namespace SydeFen
                     try
                     {
                         Logger.Debug($"[SERVICE LOOP]");
+                        // The usage log that the "last used" figures read; a failed write skips one pass of it only.
+                        try { if (FeatureFlags.IsOn(Services.Usage.UsageLog.Feature)) Services.Usage.UsageLog.Record(Services.Usage.LastUsedSources.RunningPaths(), DateTime.UtcNow, null); }
+                        catch (Exception ex) { Logger.Error("[UsageLog] " + ex.Message); }
                         //--------------- HANDLE NEW SERVICES
                         if (HandleNewServices())
                         {

@@ -49,7 +49,7 @@ namespace Services.Usage
             return s;
         }
 
-        private static HashSet<string> RunningPaths()
+        public static HashSet<string> RunningPaths()
         {
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Each Process is disposed after use, and a process whose path cannot be read is left
