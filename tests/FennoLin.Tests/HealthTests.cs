@@ -150,6 +150,19 @@ namespace FennoLin.Tests
             Assert.StartsWith("Skipped,Failed,", seen[5]);
         }
 
+        [Fact]
+        public void RecentCrashesAreToldInPlainWords()
+        {
+            var when = new DateTime(2026, 2, 1);
+            var crash = WindowsRepairService.Describe(1000, "Application Error", new[] { "editor.exe", "", "", "", "", "", "", "", "", "", @"C:\App\gfx.dll" }, when);
+            Assert.Equal("App crash", crash.Kind);
+            Assert.Contains("editor", crash.PlainEnglish);
+            var stop = WindowsRepairService.Describe(1001, "BugCheck", new[] { "x", "code 0x000000EA here" }, when);
+            Assert.Equal("Blue screen", stop.Kind);
+            Assert.Equal("THREAD_STUCK_IN_DEVICE_DRIVER", stop.What);
+            Assert.Equal("Explorer restarted", WindowsRepairService.Describe(1002, "Application Hang", new[] { "Explorer.EXE" }, when).Kind);
+        }
+
         [Theory]
         [InlineData("Windows Resource Protection did not find any\r\n integrity violations.", 0, RepairStepState.NothingToFix)]
         [InlineData("found corrupt files and successfully repaired them", 0, RepairStepState.Fixed)]
