@@ -15,6 +15,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Services.Admin;
 using Services.Localization;
+using Services.Utils;
 
 namespace Services.SecurityExtras
 {
