@@ -816,13 +816,13 @@ namespace Services
                 if (File.Exists(winIniFile))
                 {
                     IniFile winIniFileUtils = new IniFile(winIniFile);
-                    if (winIniFileUtils.KeyExists("windows", "run"))
+                    if (winIniFileUtils.KeyExists("run", "windows"))
                     {
-                        winIniItemRun = winIniFileUtils.Read("windows", "run");
+                        winIniItemRun = winIniFileUtils.Read("run", "windows");
                     }
-                    if (winIniFileUtils.KeyExists("windows", "load"))
+                    if (winIniFileUtils.KeyExists("load", "windows"))
                     {
-                        winIniItemLoad = winIniFileUtils.Read("windows", "load");
+                        winIniItemLoad = winIniFileUtils.Read("load", "windows");
                     }
 
                     if (winIniItemRun != "")
@@ -967,9 +967,9 @@ namespace Services
                 if (File.Exists(controlINIFile))
                 {
                     IniFile controlIniFile = new IniFile(controlINIFile);
-                    if (controlIniFile.KeyExists("don''t load", null))
+                    if (controlIniFile.KeyExists("inetcpl.cpl", "don't load"))
                     {
-                        controlItem = controlIniFile.Read("inetcpl.cpl", "don''t load");
+                        controlItem = controlIniFile.Read("inetcpl.cpl", "don't load");
                     }
                     if (controlItem != "no")
                     {
@@ -1164,9 +1164,9 @@ namespace Services
                 if (File.Exists(ieSettingFile))
                 {
                     IniFile ieSettingFileUtils = new IniFile(ieSettingFile);
-                    if (ieSettingFileUtils.KeyExists("START_PAGE_URL", null))
+                    if (ieSettingFileUtils.KeyExists("START_PAGE_URL", "strings"))
                     {
-                        iesettingItem = ieSettingFileUtils.Read("START_PAGE_URL", null);
+                        iesettingItem = ieSettingFileUtils.Read("START_PAGE_URL", "strings");
                     }
                     // For the first entry, a key missing from the file leaves the text empty,
                     // which differs from the expected string, so it is reported with an empty
@@ -1175,25 +1175,25 @@ namespace Services
                     {
                         systemItems.Add(new SystemItem("IERESET.INF,START_PAGE_URL = " + iesettingItem, ieSettingFile, "strings", "START_PAGE_URL", SystemItemType.IEWebSetting));
                     }
-                    if (ieSettingFileUtils.KeyExists("SEARCH_PAGE_URL", null))
+                    if (ieSettingFileUtils.KeyExists("SEARCH_PAGE_URL", "strings"))
                     {
-                        iesettingItem = ieSettingFileUtils.Read("SEARCH_PAGE_URL", null);
+                        iesettingItem = ieSettingFileUtils.Read("SEARCH_PAGE_URL", "strings");
                     }
                     if (iesettingItem != "http://www.microsoft.com/isapi/redir.dll?prd=ie&ar=iesearch")
                     {
                         systemItems.Add(new SystemItem("IERESET.INF,SEARCH_PAGE_URL = " + iesettingItem, ieSettingFile, "strings", "SEARCH_PAGE_URL", SystemItemType.IEWebSetting));
                     }
-                    if (ieSettingFileUtils.KeyExists("SAFESITE_VALUE", null))
+                    if (ieSettingFileUtils.KeyExists("SAFESITE_VALUE", "strings"))
                     {
-                        iesettingItem = ieSettingFileUtils.Read("SAFESITE_VALUE", null);
+                        iesettingItem = ieSettingFileUtils.Read("SAFESITE_VALUE", "strings");
                     }
                     if (iesettingItem != "ie.search.msn.com")
                     {
                         systemItems.Add(new SystemItem("IERESET.INF,SAFESITE_VALUE = " + iesettingItem, ieSettingFile, "strings", "SAFESITE_VALUE", SystemItemType.IEWebSetting));
                     }
-                    if (ieSettingFileUtils.KeyExists("MS_START_PAGE_URL", null))
+                    if (ieSettingFileUtils.KeyExists("MS_START_PAGE_URL", "strings"))
                     {
-                        iesettingItem = ieSettingFileUtils.Read("MS_START_PAGE_URL", null);
+                        iesettingItem = ieSettingFileUtils.Read("MS_START_PAGE_URL", "strings");
                     }
                     if (iesettingItem != "http://www.microsoft.com/isapi/redir.dll?prd=ie&pver=6&ar=msnhome")
                     {

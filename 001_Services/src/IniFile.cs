@@ -1,7 +1,7 @@
 /*
- * Reads values from a Windows INI file through the profile API (GetPrivateProfileString). A key is
- * looked up in a section; without a section the section named after the running program is used.
- * A missing file, section or key reads as an empty string.
+ * Reads and writes values of a Windows INI file through the profile API (GetPrivateProfileString,
+ * WritePrivateProfileString). A key is looked up in a section; without a section the section named
+ * after the running program is used. A missing file, section or key reads as an empty string.
  */
 using System;
 using System.IO;
@@ -16,6 +16,9 @@ namespace Services
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int GetPrivateProfileString(string section, string key, string defaultValue,
             StringBuilder returnedString, int size, string filePath);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool WritePrivateProfileString(string section, string key, string value, string filePath);
 
         /// <summary>
         /// The longest value read; a longer one comes back cut to this length.
@@ -53,6 +56,15 @@ namespace Services
         public bool KeyExists(string key, string section = null)
         {
             return Read(key, section).Length > 0;
+        }
+
+        /// <summary>
+        /// Sets key in section (the program's own section when null) to value, creating the file,
+        /// section or key as needed. False when Windows refuses the write.
+        /// </summary>
+        public bool Write(string key, string value, string section = null)
+        {
+            return WritePrivateProfileString(section ?? _defaultSection, key, value, _path);
         }
     }
 }

@@ -457,7 +457,7 @@ namespace Services
                 // opened.
                 if ((mkey == null) && (item.Type == StartupItemTypes.IEExtensionItem))
                 {
-                    mkey = registryUtils.OpenSubKeyByString(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Internet Explorer\Extension", true);
+                    mkey = registryUtils.OpenSubKeyByString(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Internet Explorer\Extensions", true);
                 }
 
                 switch (item.Type)
