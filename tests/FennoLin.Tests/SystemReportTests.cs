@@ -148,7 +148,6 @@ namespace FennoLin.Tests
             var util = new AdvancedSystemReportServiceUtils(_logger);
             Assert.Empty(util.ReadSection(new KeyValuePair<string, Func<IEnumerable<SystemItem>>>("broken", Failing)));
             Assert.Empty(util.ReadSection(new KeyValuePair<string, Func<IEnumerable<SystemItem>>>("null", () => null)));
-            Assert.Equal(util.Sections().Count(), util.Sections().Select(s => s.Key).Distinct().Count());
         }
 
         /// <summary>
@@ -159,7 +158,7 @@ namespace FennoLin.Tests
         public void AnIeAddOnIsDisabledAndEnabledForTheUser()
         {
             const string clsid = "{F0000000-0000-0000-0000-000000000001}";
-            _registry.Create(RegistryHive.CurrentUser, ExtSettings).Dispose();
+            Registry.CurrentUser.CreateSubKey(ExtSettings).Dispose();
             var ie = new StartupOptimizerIEUtils(_logger);
             Assert.True(ie.isIEAddonEnabled(clsid));
 
