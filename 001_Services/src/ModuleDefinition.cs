@@ -3,8 +3,10 @@
  * per service interface that a class implements, each a single instance.
  */
 using Autofac;
+using Services.Antispyware;
 using Services.AppUpdate;
 using Services.Interfaces;
+using Services.Interfaces.Antispyware;
 using Services.Interfaces.Utils;
 using Services.Localization;
 using Services.Reporsitories;
@@ -23,6 +25,8 @@ namespace Services
             builder.RegisterType<CleanHistroyRepository>().As<ICleanHistroyRepository>().SingleInstance();
             builder.RegisterType<CookieExclusionListService>().As<ICookieExclusionListService>().SingleInstance();
             builder.RegisterType<FileSpywareDefinitionRepository>().As<IFileSpywareDefinitionRepository>().As<IFileHashLookupSessionSource>().SingleInstance();
+            builder.RegisterType<FileSpywareScannerFactory>().As<IFileSpywareScannerFactory>().SingleInstance();
+            builder.RegisterType<FileSpywareFixer>().As<IFileSpywareFixer>().SingleInstance();
             builder.RegisterType<StartupOptimizerFilesRepository>().As<IStartupOptimizerFilesRepository>().SingleInstance();
             builder.RegisterType<TrackingCookieRepository>().As<ITrackingCookieRepository>().SingleInstance();
             builder.RegisterType<DatabaseUpdateService>().As<IDatabaseUpdateService>().SingleInstance();

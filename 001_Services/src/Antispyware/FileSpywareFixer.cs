@@ -12,14 +12,11 @@ using System.Linq;
 using Services.Interfaces;
 using Services.Interfaces.Antispyware;
 using Services.Models;
-using Services.Models.StartupManager;
-using Services.Models.ErrorRepair;
 using Services.Reporsitories.Interfaces;
 using System.Threading.Tasks;
 using Services.Reporsitories;
 using System.IO;
-using static Services.Definitions;
-using Services.Models.StartupCleaner;
+using Services.Definitions;
 using Services.Utils;
 
 namespace Services.Antispyware

@@ -131,7 +131,7 @@ namespace Services.Antispyware
                     // that is both inside a scanned folder and in the startup list appears once.
                     // Paths compare without regard to case.
                     var seen = new HashSet<string>(spywareList.Select(s => s.Path), StringComparer.OrdinalIgnoreCase);
-                    var targets = AutostartTargets.Get(gui: true);
+                    var targets = AutostartTargets.Get(includeRunning: true);
                     // PersistenceFiles is added on a best-effort basis. If it throws, only the
                     // entries from Get are scanned.
                     try { targets = targets.Concat(AutostartTargets.PersistenceFiles()).Distinct(StringComparer.OrdinalIgnoreCase).ToList(); }
@@ -256,7 +256,7 @@ namespace Services.Antispyware
             // Returns true only when the file exists and no hash could be computed. A file deleted
             // during the scan, or any exception, gives false, so such a file isn't reported as
             // unreadable.
-            try { return File.Exists(path) && Definitions.FileHashes.Get(path, trusted: false) == null; }
+            try { return File.Exists(path) && Definitions.FileHashes.Get(path, withSha256: false) == null; }
             catch (Exception) { return false; }
         }
 

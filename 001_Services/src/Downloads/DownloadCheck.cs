@@ -15,6 +15,7 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Services.Definitions;
 using Services.TrustRating;
+using Services.Utils;
 
 namespace Services.Downloads
 {

@@ -48,7 +48,7 @@ namespace Services.TrustRating
         /// Returns null for anything that is not an execution alias, and Resolve then keeps the
         /// located path.
         /// </summary>
-        public Func<string, string> AliasTarget { get; set; } = AppExecLink.ReadTarget;
+        public Func<string, string> AliasTarget { get; set; } = AppExecLink.TargetOf;
         /// <summary>
         /// Shared by every call that passes no env, so assigning one of its properties changes
         /// resolution for all of those callers.

@@ -12,6 +12,8 @@ namespace Services.Models.Antispyware
         public string Md5 { get; set; }
         public string Sha256 { get; set; }
         public System.DateTime? SuspiciousSince { get; set; }
+        /// <summary>A definition listed with a suspicious-since date is a new detection, not confirmed yet.</summary>
+        public bool IsSuspiciousNew { get { return SuspiciousSince.HasValue; } }
 
         public FileSpywareDefinition(string name)
         {
