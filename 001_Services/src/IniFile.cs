@@ -1,22 +1,19 @@
 /*
- * Reads and writes values of a Windows INI file through the profile API (GetPrivateProfileString,
- * WritePrivateProfileString). A key is looked up in a section; without a section the section named
- * after the running program is used. A missing file, section or key reads as an empty string.
+ * Reads values of a Windows INI file as the profile API (GetPrivateProfileString) does: section
+ * and key names match in any case, the first match counts, the value is trimmed and one pair of
+ * surrounding quotes is dropped. Writes go through WritePrivateProfileString. A key is looked up in
+ * a section; without a section the section named after the running program is used. A missing
+ * file, section or key reads as an empty string.
  */
 using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace Services
 {
     public class IniFile
     {
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern int GetPrivateProfileString(string section, string key, string defaultValue,
-            StringBuilder returnedString, int size, string filePath);
-
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool WritePrivateProfileString(string section, string key, string value, string filePath);
 
@@ -44,9 +41,24 @@ namespace Services
         /// </summary>
         public string Read(string key, string section = null)
         {
-            var value = new StringBuilder(MaxValueLength);
-            GetPrivateProfileString(section ?? _defaultSection, key, "", value, MaxValueLength, _path);
-            return value.ToString();
+            if (!File.Exists(_path)) return "";
+            string current = null;
+            foreach (string raw in File.ReadAllLines(_path))
+            {
+                string line = raw.Trim();
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                    current = line.Substring(1, line.Length - 2).Trim();
+                else if (string.Equals(current, section ?? _defaultSection, StringComparison.OrdinalIgnoreCase)
+                    && line.Contains("=") && !line.StartsWith(";")
+                    && string.Equals(line.Substring(0, line.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase))
+                {
+                    string value = line.Substring(line.IndexOf('=') + 1).Trim();
+                    if (value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0])
+                        value = value.Substring(1, value.Length - 2);
+                    return value.Length > MaxValueLength - 1 ? value.Substring(0, MaxValueLength - 1) : value;
+                }
+            }
+            return "";
         }
 
         /// <summary>

@@ -7,11 +7,13 @@ using Services.Antispyware;
 using Services.AppUpdate;
 using Services.Interfaces;
 using Services.Interfaces.Antispyware;
+using Services.Interfaces.SoftwareUpdater;
 using Services.Interfaces.Utils;
 using Services.Localization;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
 using Services.Settings;
+using Services.SoftwareUpdater;
 using Services.Utils;
 
 namespace Services
@@ -32,6 +34,7 @@ namespace Services
             builder.RegisterType<DatabaseUpdateService>().As<IDatabaseUpdateService>().SingleInstance();
             builder.RegisterType<AppUpdateEngine>().As<IAppUpdateEngine>().SingleInstance();
             builder.RegisterType<AppUpdateService>().As<IAppUpdateService>().As<IAppUpdateStateService>().SingleInstance();
+            builder.RegisterType<SoftwareUpdaterService>().As<ISoftwareUpdaterService>().SingleInstance();
             builder.RegisterType<ScannerSettings>().As<IScannerSettings>().SingleInstance();
             builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
             builder.RegisterType<ScanningService>().As<IScanningService>().SingleInstance();

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
+using System.Security.Cryptography;
 using Autofac;
 using Microsoft.Win32;
 using Services.AppUpdate;
@@ -18,97 +14,54 @@ using Xunit;
 namespace FennoLin.Tests
 {
     /// <summary>
-    /// The app update check as the program's container wires it, against an updates.ini stand-in on
-    /// 127.0.0.1 that DevOverrides.ServerBase points the update hosts at.
+    /// The program update as the program's container wires it, against the stand-in server that
+    /// DevOverrides.ServerBase points the update hosts at; updates.ini and the package are files
+    /// in its data folder.
     /// </summary>
     [Collection("registry")]
     public class AppUpdateTests : IDisposable
     {
-        private const string OverridesKey = @"Software\DraleRel\DevOverrides";
-        private const string Ini = "[File01]\r\nVersion=99.0.0.0\r\nFilename=TestSetup.exe\r\nSource={0}/files\r\nForce_Update=0\r\n";
+        private const string Ini = "[File01]\r\nVersion=99.0.0.0\r\nFilename=TestSetup.exe\r\nSource={0}/files\r\nForce_Update=0\r\nMD5={1}\r\n";
 
-        private readonly HttpListener _listener = new HttpListener();
-        private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
-        private readonly string _base;
+        private readonly StandInServer.Server _server = new StandInServer.Server();
+        private readonly TestRegistry _registry = new TestRegistry();
         private readonly string _body;
-        private readonly object _oldServerBase;
-        private readonly bool _hadUpdateFolder;
-        private readonly byte[] _oldIni;
-        private readonly bool _hadInstallId;
+        private readonly bool _hadUpdateFolder = Directory.Exists(FileUtils.GetUpdateFolder());
+        private readonly string _oldIni;
 
         public AppUpdateTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _base = "http://127.0.0.1:" + port;
-            _body = string.Format(Ini, _base);
-            _listener.Prefixes.Add(_base + "/");
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            byte[] package = new byte[3 * 1048576 + 17];
+            new Random(15).NextBytes(package);
+            package[0] = (byte)'M'; package[1] = (byte)'Z';
+            Directory.CreateDirectory(Path.Combine(_server.DataFolder, "files"));
+            File.WriteAllBytes(Path.Combine(_server.DataFolder, "files", "TestSetup.exe"), package);
+            string md5 = BitConverter.ToString(MD5.Create().ComputeHash(package)).Replace("-", "");
+            _body = string.Format(Ini, _server.Base, md5);
+            Directory.CreateDirectory(Path.Combine(_server.DataFolder, "fennolin"));
+            File.WriteAllText(Path.Combine(_server.DataFolder, "fennolin", "updates.ini"), _body);
 
-            using (var key = Registry.CurrentUser.CreateSubKey(OverridesKey))
-            {
-                _oldServerBase = key.GetValue("ServerBase");
-                key.SetValue("ServerBase", _base);
-            }
-            _hadUpdateFolder = Directory.Exists(FileUtils.GetUpdateFolder());
+            _registry.Preserve(RegistryHive.CurrentUser, @"Software\DraleRel\DevOverrides");
+            _registry.Preserve(RegistryHive.LocalMachine, @"SOFTWARE\SpyZooka");
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\DraleRel\DevOverrides"))
+                key.SetValue("ServerBase", _server.Base);
             string ini = Path.Combine(FileUtils.GetUpdateFolder(), "updates.ini");
-            _oldIni = File.Exists(ini) ? File.ReadAllBytes(ini) : null;
-            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var key = hklm.OpenSubKey(@"SOFTWARE\SpyZooka"))
-            {
-                _hadInstallId = key?.GetValue("InstallId") != null;
-            }
+            _oldIni = File.Exists(ini) ? File.ReadAllText(ini) : null;
         }
 
         public void Dispose()
         {
-            _listener.Close();
-            using (var key = Registry.CurrentUser.CreateSubKey(OverridesKey))
-            {
-                if (_oldServerBase != null) key.SetValue("ServerBase", _oldServerBase); else key.DeleteValue("ServerBase", false);
-            }
+            _server.Dispose();
+            _registry.Dispose();
+            try { Directory.Delete(_server.DataFolder, true); } catch (Exception) { }
             string ini = Path.Combine(FileUtils.GetUpdateFolder(), "updates.ini");
             if (!_hadUpdateFolder)
             {
                 try { Directory.Delete(FileUtils.GetUpdateFolder(), true); } catch (Exception) { }
                 try { Directory.Delete(Path.GetDirectoryName(FileUtils.GetUpdateFolder()), false); } catch (Exception) { }
             }
-            else if (_oldIni != null) File.WriteAllBytes(ini, _oldIni);
+            else if (_oldIni != null) File.WriteAllText(ini, _oldIni);
             else File.Delete(ini);
-            if (!_hadInstallId)
-            {
-                using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (var key = hklm.OpenSubKey(@"SOFTWARE\SpyZooka", true))
-                {
-                    key?.DeleteValue("InstallId", false);
-                }
-            }
-        }
-
-        /// <summary>Sends updates.ini at its path and 404 for everything else (the licence scripts included).</summary>
-        private void Serve()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = _listener.GetContext(); } catch (Exception) { return; }
-                _requests.Enqueue(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery);
-                try
-                {
-                    if (context.Request.Url.AbsolutePath == "/fennolin/updates.ini")
-                    {
-                        byte[] data = Encoding.ASCII.GetBytes(_body);
-                        context.Response.ContentLength64 = data.Length;
-                        if (context.Request.HttpMethod != "HEAD") context.Response.OutputStream.Write(data, 0, data.Length);
-                    }
-                    else context.Response.StatusCode = 404;
-                    context.Response.Close();
-                }
-                catch (Exception) { }
-            }
         }
 
         private sealed class Observer : IObserver<AppUpdateState>
@@ -127,7 +80,7 @@ namespace FennoLin.Tests
         }
 
         [Fact]
-        public void ACheckFetchesUpdatesIniFromTheOverriddenServerIntoTheUpdateFolder()
+        public void AnUpdateIsFoundDownloadedWithProgressAndRefusedUnsigned()
         {
             var bootstrapper = new Bootstrapper();
             bootstrapper.Run();
@@ -142,23 +95,30 @@ namespace FennoLin.Tests
 
                 start.CheckForNewVersion();
                 Assert.Equal(AppUpdateStateCode.CheckingForNewVersion, Next(observer).Code);
-                var after = Next(observer);
+                var available = Assert.IsType<AppUpdateAvailableState>(Next(observer));
+                Assert.Equal(new Version(99, 0, 0, 0), available.NewVersion);
 
                 // The free channel asks with this install's id, its version and no licence hash.
-                var iniRequests = _requests.Where(r => r.Contains("/fennolin/updates.ini?")).ToList();
-                Assert.Equal(new[] { "HEAD", "GET" }, iniRequests.Select(r => r.Split(' ')[0]).ToArray());
-                string query = iniRequests[1].Substring(iniRequests[1].IndexOf('?'));
-                Assert.Contains("&ch=Free&lh=&", query);
-                Assert.Contains("&v=" + Uri.EscapeDataString(Services.Definitions.Constants.AppVersion) + "&", query);
-                Assert.Matches("^\\?iid=[A-Za-z0-9-]{8,64}&", query);
+                var iniRequests = _server.Received.Where(r => r.Path == "/fennolin/updates.ini").ToList();
+                Assert.Equal(new[] { "HEAD", "GET" }, iniRequests.Select(r => r.Method).ToArray());
+                Assert.Contains("&ch=Free&lh=&", iniRequests[1].Query);
+                Assert.Contains("&v=" + Uri.EscapeDataString(Services.Definitions.Constants.AppVersion) + "&", iniRequests[1].Query);
+                Assert.Matches("^\\?iid=[A-Za-z0-9-]{8,64}&", iniRequests[1].Query);
                 Assert.Equal(_body, File.ReadAllText(Path.Combine(FileUtils.GetUpdateFolder(), "updates.ini")));
-                Assert.False(File.Exists(Path.Combine(FileUtils.GetUpdateFolder(), "updates.ini.part")));
 
-                // updates.ini is read through GetPrivateProfileString (kernel32), which Mono lacks: the
-                // check counts as failed there, no version is offered and the service is back at the
-                // start. Nothing is downloaded either way (the package link is not https).
-                Assert.IsType<AppUpdateStartState>(after);
-                Assert.DoesNotContain(_requests, r => r.Contains("/files/"));
+                available.Download();
+                var progress = new System.Collections.Generic.List<double>();
+                AppUpdateState state;
+                while ((state = Next(observer)) is AppUpdateDownloadProgressChangedState p)
+                    progress.Add(p.Progress);
+                Assert.True(progress.Count >= 4 && progress.Last() == 1, string.Join(" ", progress));
+                Assert.Contains(progress, v => v > 0 && v < 1);
+
+                // The whole package came, and the signature check refused it (no valid Authenticode
+                // signature, which this machine can't check anyway): deleted, nothing started.
+                Assert.Contains(_server.Received, r => r.Method == "GET" && r.Path == "/files/TestSetup.exe");
+                Assert.Equal(AppUpdateErrorStateCode.DownloadFailed, Assert.IsType<AppUpdateErrorState>(state).ErrorCode);
+                Assert.False(File.Exists(Path.Combine(FileUtils.GetUpdateFolder(), "TestSetup.exe")));
             }
         }
     }

@@ -38,6 +38,11 @@ namespace Services.AppUpdate
                 current.Minor, current.Build, current.Revision);
         }
 
+        public System.Version GetLatestVersion()
+        {
+            return GetLatestVersionAsync().GetAwaiter().GetResult();
+        }
+
         public async Task<bool> DownloadUpdateAsync(Action<double> onProgress)
         {
             for(int i = 0; i < 10; ++i)

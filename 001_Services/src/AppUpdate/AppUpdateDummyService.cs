@@ -16,7 +16,7 @@ namespace Services.AppUpdate
   /// <summary>
   /// Dummy AppUpdate service.
   /// </summary>
-  internal class AppUpdateDummyService : ObservableBase<AppUpdateState>, IAppUpdateService
+  internal class AppUpdateDummyService : ObservableBase<AppUpdateState>, IAppUpdateService, IAppUpdateStateService
   {
     #region Properties
 

@@ -77,8 +77,11 @@ namespace Services.AppUpdate
         this.updateURL = httpUtils.getUpdatePackageDownloadLink();
         this.updateFileName = httpUtils.getUpdatePackageFileName();
         this.updateMd5 = httpUtils.getUpdatePackageMd5();
-        // A package link must be https; refuse to offer it otherwise.
-        if (!UpdateSecurity.IsHttps(this.updateURL))
+        // A package link must be https, or stay under the developer override base that
+        // EndedOnAllowedUpdateHost allows; refuse to offer it otherwise.
+        string overrideBase = DevOverrides.ServerBase;
+        if (!UpdateSecurity.IsHttps(this.updateURL)
+          && !(overrideBase != null && this.updateURL.StartsWith(overrideBase + "/", StringComparison.OrdinalIgnoreCase)))
         {
           this._logger?.Error("[AppUpdateEngine] update link is not https, ignored: " + this.updateURL);
           // Clearing both fields stops the later steps: DownloadUpdateAsync needs both to be
@@ -174,8 +177,8 @@ namespace Services.AppUpdate
               resp = req.GetResponse();
               // The redirect check comes before any byte is read or any file is touched, so a
               // download that ended off https throws into the catch and returns false.
-              if (!UpdateSecurity.EndedOnHttps(resp))
-                throw new System.Security.SecurityException("the update download was redirected away from https");
+              if (!UpdateSecurity.EndedOnAllowedUpdateHost(resp))
+                throw new System.Security.SecurityException("the update download was redirected off the update host");
               Stream s = resp.GetResponseStream();
 
               File.Delete(FileUtils.GetUpdateFolder() + Path.DirectorySeparatorChar + updateFile);

@@ -175,7 +175,7 @@ namespace Services.SoftwareUpdater
                                 used = t;
                                 // OpensUpdatePage decides whether a successful launch is reported
                                 // as an opened page or as a run with arguments.
-                                return t.OpensUpdatePage ? SelfUpdateOutcome.OpenedPage : SelfUpdateOutcome.ArgRan;
+                                return t.OpensUpdatePage ? SelfUpdateOutcome.OpenedPage : SelfUpdateOutcome.OpenedProgram;
                             }
                             break;
                         case SelfUpdateKind.Task:

@@ -184,7 +184,7 @@ namespace Services.SoftwareUpdater
 
             // user-maintained Ignore List filter over the upgrade (round 1) list;
             // the round-2 additions below are not filtered
-            if (result.State == SoftwareUpdateScanState.Found)
+            if (result.State == SoftwareScanState.Found)
             {
                 try
                 {
@@ -241,7 +241,7 @@ namespace Services.SoftwareUpdater
             var system = IsSystemAccount();
             // The full list is read only after a Found upgrade scan. Otherwise listed stays null
             // and Classify runs only its self-updating passes, with UpToDateChecked left false.
-            var winget = !system && r.State == SoftwareUpdateScanState.Found && IsOn("swupdlist") && !cancel.IsCancellationRequested;
+            var winget = !system && r.State == SoftwareScanState.Found && IsOn("swupdlist") && !cancel.IsCancellationRequested;
             List<SoftwareUpdate> listed = null;
             var sw = Stopwatch.StartNew();
             if (winget)
@@ -319,7 +319,7 @@ namespace Services.SoftwareUpdater
             {
                 // Show winget's results now; don't make the user wait for the
                 // slower Windows Update check. Windows updates arrive after.
-                if (!windowsSearch.IsCompleted && r.State == SoftwareUpdateScanState.Found && !cancel.IsCancellationRequested)
+                if (!windowsSearch.IsCompleted && r.State == SoftwareScanState.Found && !cancel.IsCancellationRequested)
                 {
                     // Placeholder state that early handlers see. It is overwritten by the awaited
                     // result two lines later.
@@ -385,7 +385,7 @@ namespace Services.SoftwareUpdater
             foreach (var u in r.Updates.Where(u => VersionCompare.OnlyBuildNumberAdded(u.Version, u.AvailableVersion)).ToList())
             {
                 r.Updates.Remove(u);
-                if (u.State == SoftwareUpdateState.Normal && !string.IsNullOrEmpty(u.Source)) r.UpToDate.Add(u);
+                if (u.State == SoftwareUpdateState.Updatable && !string.IsNullOrEmpty(u.Source)) r.UpToDate.Add(u);
             }
 
             // First installed entry whose DisplayName matches by SameName, or null.
@@ -441,7 +441,7 @@ namespace Services.SoftwareUpdater
                         r.SelfUpdatingCurrent.Add(u);
                         seenInUpdates.Add(u);
                     }
-                    else if (!string.IsNullOrEmpty(u.Source) && u.State == SoftwareUpdateState.Normal)
+                    else if (!string.IsNullOrEmpty(u.Source) && u.State == SoftwareUpdateState.Updatable)
                     {
                         r.UpToDate.Add(u);
                         seenInUpdates.Add(u);
@@ -622,7 +622,7 @@ namespace Services.SoftwareUpdater
         {
             var lines = new List<string>();
             // Updates are listed only for a Found result.
-            if (r.State == SoftwareUpdateScanState.Found)
+            if (r.State == SoftwareScanState.Found)
                 foreach (var u in r.Updates) lines.Add("[SoftwareUpdater] found id=" + Q(u.Id) + " name=" + Q(u.Name)
                     + " installed=" + Q(u.Version) + " available=" + Q(u.AvailableVersion) + " source=" + Q(u.Source) + " state=" + u.StateKey
                     + (u.RequiresExplicitTarget ? " explicit=1" : ""));
@@ -632,7 +632,7 @@ namespace Services.SoftwareUpdater
                 lines.Add("[SoftwareUpdater] selfupdating-outdated id=" + Q(u.Id) + " key=" + Q(u.SelfUpdate?.Key) + " trigger=" + Q(u.Trigger?.ToString()));
             foreach (var u in r.Ignored) lines.Add("[SoftwareUpdater] ignored id=" + Q(u.Id) + " name=" + Q(u.Name));
             // The count is 0 for any state other than Found.
-            lines.Add("[SoftwareUpdater] result=" + r.State + " count=" + (r.State == SoftwareUpdateScanState.Found ? r.Updates.Count : 0)
+            lines.Add("[SoftwareUpdater] result=" + r.State + " count=" + (r.State == SoftwareScanState.Found ? r.Updates.Count : 0)
                 + " via=" + r.Via + " reason=" + r.Reason);
             // The list-counts line is written only when there is something to report.
             if (r.UpToDateChecked || r.SelfUpdatingCurrent.Count > 0 || r.Ignored.Count > 0)
