@@ -1,7 +1,5 @@
 /*
- * Uninstaller enums: the requested operation, per-app status from not started through
- * uninstalling, scanning and cleaning to an end state, and the uninstall flow type. The
- * UninstallerService lists the installed programs (the Uninstall keys of HKLM and HKCU, both
+ * The UninstallerService lists the installed programs (the Uninstall keys of HKLM and HKCU, both
  * registry views) and the machine's services, and finds the files a removed program left behind:
  * its install folder and folders named after it in the shared data folders, each kept only when
  * LeftoverSafety allows it.
@@ -20,26 +18,6 @@ using Services.Models.AdvancedTools.HardwareMonitor;
 
 namespace Services.Uninstaller
 {
-    public enum Operation
-    {
-        Uninstall,
-        Repair,
-        Modify
-    }
-
-    public enum UninstallAppStatus
-    {
-        Uninstalling,
-        Uninstalled,
-        Failed,
-        UninstallTimeout,
-        NotStarted,
-        Scanning,
-        Cleaning
-    }
-
-    public enum UninstallOperationType { FullUninstall, ProgramsUninstaller }
-
     public class UninstallerService
     {
         private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";

@@ -18,6 +18,7 @@ namespace Services.Models.Uninstaller
         public UninstallInfo UninstallInfo { get; set; }
         public RegistryHive RegistryHive { get; set; }
         public string RegistryKeyName { get; set; }
+        public bool IsMetroApp { get; set; }
 
         public override bool Equals(object obj)
         {
