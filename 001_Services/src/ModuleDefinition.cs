@@ -8,12 +8,16 @@ using Services.AppUpdate;
 using Services.Interfaces;
 using Services.Interfaces.Antispyware;
 using Services.Interfaces.SoftwareUpdater;
+using Services.Interfaces.IPC;
+using Services.Interfaces.Uninstaller;
+using Services.IPC;
 using Services.Interfaces.Utils;
 using Services.Localization;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
 using Services.Settings;
 using Services.SoftwareUpdater;
+using Services.Uninstaller;
 using Services.Utils;
 
 namespace Services
@@ -40,6 +44,9 @@ namespace Services
             builder.RegisterType<ScanningService>().As<IScanningService>().SingleInstance();
             builder.RegisterType<StatisticsEngine>().As<IStatisticsEngine>().SingleInstance();
             builder.RegisterType<RegistryLanguageSetting>().As<ILanguageSetting>().SingleInstance();
+            builder.RegisterType<UninstallerService>().As<IUninstallerService>().SingleInstance();
+            builder.RegisterType<UninstallerReportService>().As<IUninstallerReportService>().SingleInstance();
+            builder.RegisterType<IpcService>().As<IIpcService>().SingleInstance();
         }
     }
 }

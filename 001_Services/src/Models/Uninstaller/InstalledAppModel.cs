@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Microsoft.Win32;
 
 namespace Services.Models.Uninstaller
@@ -19,6 +20,10 @@ namespace Services.Models.Uninstaller
         public RegistryHive RegistryHive { get; set; }
         public string RegistryKeyName { get; set; }
         public bool IsMetroApp { get; set; }
+        /// <summary>The DisplayIcon value: an icon, image or program file, with ",index" or not.</summary>
+        public string IconPath { get; set; }
+        /// <summary>The program files (.exe) of the install folder, once SetAppExiles has run.</summary>
+        public List<string> Exiles { get; set; }
 
         public override bool Equals(object obj)
         {
