@@ -5,6 +5,7 @@
 using Autofac;
 using Services.Antispyware;
 using Services.AppUpdate;
+using Services.BackgroundApps;
 using Services.Interfaces;
 using Services.Interfaces.Antispyware;
 using Services.Interfaces.SoftwareUpdater;
@@ -13,6 +14,7 @@ using Services.Interfaces.Uninstaller;
 using Services.IPC;
 using Services.Interfaces.Utils;
 using Services.Localization;
+using Services.Modes;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
 using Services.Settings;
@@ -47,6 +49,9 @@ namespace Services
             builder.RegisterType<UninstallerService>().As<IUninstallerService>().SingleInstance();
             builder.RegisterType<UninstallerReportService>().As<IUninstallerReportService>().SingleInstance();
             builder.RegisterType<IpcService>().As<IIpcService>().SingleInstance();
+            builder.RegisterType<BackgroundAppsService>().AsSelf().SingleInstance();
+            builder.RegisterType<AutoSleep>().AsSelf().SingleInstance();
+            builder.RegisterType<ModesService>().AsSelf().SingleInstance();
         }
     }
 }

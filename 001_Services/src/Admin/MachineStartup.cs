@@ -102,7 +102,7 @@ namespace Services.Admin
         /// The StartupApproved value: the first four bytes 02 (on) or 03 (off), then the time it
         /// was turned off as a FILETIME, zero for on.
         /// </summary>
-        private static byte[] Flag(bool on, DateTime utcNow)
+        internal static byte[] Flag(bool on, DateTime utcNow)
         {
             var value = new byte[12];
             value[0] = on ? (byte)0x02 : (byte)0x03;

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
+using Services.Admin;
 using Services.BackgroundApps;
 using Services.Rescue;
 
@@ -21,10 +22,32 @@ namespace Services.ScanCategories
     /// times over.
     ///
     /// The actions are delegates so the logic is testable without enumerating processes or
-    /// touching the registry. The engine wires each one to production services; a null
+    /// touching the registry. The constructor wires each one to production services; a null
     /// delegate or provider makes that part simply not run.</summary>
     public class ProgramIssueCleaner
     {
+        /// <summary>
+        /// Wires the actions to the real startup flags and the running programs.
+        /// </summary>
+        public ProgramIssueCleaner()
+        {
+            var apps = new BackgroundAppsService();
+            DisableAtStartup = TurnOffApproved;
+            ListApps = apps.List;
+            CloseExtras = apps.CloseExtras;
+        }
+
+        /// <summary>
+        /// Writes the entry's StartupApproved value as off, as Task Manager does; a machine-wide
+        /// entry goes through the service when this process may not write it.
+        /// </summary>
+        static void TurnOffApproved(StartupCandidate c)
+        {
+            var loc = UnusedStartupRules.ApprovedLocation(c);
+            if (loc.Item1 == "HKLM" && JunkViaService.Active()) JunkViaService.SetStartupApproved(c.RunKey, c.Name, false);
+            else new RealRegistry().Set(loc.Item1, loc.Item2, loc.Item3, MachineStartup.Flag(false, DateTime.UtcNow), RegistryValueKind.Binary);
+        }
+
         /// <summary>Snapshot, backup and journal services for reversible startup changes.</summary>
         public RescueCenter Rescue { get; set; }
 
