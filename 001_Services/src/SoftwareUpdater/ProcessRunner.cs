@@ -120,8 +120,10 @@ namespace Services.SoftwareUpdater {
 
                 if (!result.TimedOut && !result.Cancelled) {
                     // This is a further bounded wait before ExitCode is read from the exited
-                    // process.
-                    p.WaitForExit(5000);
+                    // process; the overload without a timeout also waits for the asynchronous
+                    // output reads to end, which the timed one does not.
+                    var exited = p;
+                    Task.Run(() => exited.WaitForExit()).Wait(5000);
                     result.ExitCode = p.ExitCode;
                 }
             } catch (Exception ex) {
