@@ -290,6 +290,29 @@ namespace FennoLin.Tests
             }
             finally { UninstallTarget.ShortcutTarget = old; }
         }
+
+        [Fact]
+        public void TheInstalledProgramsAreReportedOnceToTheApiServer()
+        {
+            AddApp(RegistryHive.CurrentUser, "FLTestReported", "Reported Test App").Dispose();
+            _registry.Preserve(RegistryHive.CurrentUser, @"Software\SpyZooka");
+            _registry.Preserve(RegistryHive.CurrentUser, @"Software\DraleRel\DevOverrides");
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\SpyZooka")) key.DeleteValue("AppsReportSent", false);
+            using (var server = new StandInServer.Server())
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(@"Software\DraleRel\DevOverrides")) key.SetValue("ServerBase", server.Base);
+                var report = Container().Resolve<IUninstallerReportService>();
+
+                Assert.True(report.ShoudSendUninstallerReport());
+                Assert.True(report.SendUninstallerReport().Wait(60000));
+
+                var post = server.Received.Single(r => r.Path == "/api/uninstaller/installed-apps");
+                Assert.Equal("POST", post.Method);
+                Assert.Contains(JsonConvert.DeserializeObject<List<InstalledAppModel>>(post.Text), a => a.Name == "Reported Test App");
+                Assert.Single(Directory.GetFiles(Path.Combine(server.DataFolder, "installed-apps")));
+                Assert.False(report.ShoudSendUninstallerReport());
+            }
+        }
     }
 
     [CollectionDefinition("registry", DisableParallelization = true)]

@@ -81,7 +81,7 @@ namespace Services.Uninstaller
                 var subkey = regUtils.OpenSubKeyByString(@"HKEY_CURRENT_USER\Software\SpyZooka", true);
 
                 if (subkey != null)
-                    subkey.SetValue(keyName, val ? 1 : 0, RegistryValueKind.String);
+                    subkey.SetValue(keyName, val ? "1" : "0", RegistryValueKind.String);
             }
             catch (Exception)
             {
