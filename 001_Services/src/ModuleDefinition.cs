@@ -4,14 +4,16 @@
  */
 using Autofac;
 using Services.Antispyware;
+using Services.AppScanner;
 using Services.AppUpdate;
 using Services.BackgroundApps;
 using Services.Interfaces;
 using Services.Interfaces.Antispyware;
-using Services.Interfaces.SoftwareUpdater;
-using Services.Interfaces.IPC;
-using Services.Interfaces.Uninstaller;
 using Services.IPC;
+using Services.Interfaces.AppScanner;
+using Services.Interfaces.IPC;
+using Services.Interfaces.SoftwareUpdater;
+using Services.Interfaces.Uninstaller;
 using Services.Interfaces.Utils;
 using Services.Localization;
 using Services.Modes;
@@ -52,6 +54,8 @@ namespace Services
             builder.RegisterType<BackgroundAppsService>().AsSelf().SingleInstance();
             builder.RegisterType<AutoSleep>().AsSelf().SingleInstance();
             builder.RegisterType<ModesService>().AsSelf().SingleInstance();
+            builder.RegisterType<RulesEngine>().As<IRulesEngine>().SingleInstance();
+            builder.RegisterType<AppScannerService>().As<IAppScannerService>().SingleInstance();
         }
     }
 }

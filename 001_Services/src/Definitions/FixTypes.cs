@@ -1,12 +1,13 @@
 /*
- * Kinds of fix a scan result can carry, read through IFix.FixType to tell registry repairs from
- * spyware removals.
+ * Kinds of fix a scan result can carry, read through IFix.FixType to tell registry repairs,
+ * spyware removals and file removals apart.
  */
 namespace Services.Definitions
 {
     public enum FixTypes
     {
         Registry,
-        Spyware
+        Spyware,
+        File
     }
 }

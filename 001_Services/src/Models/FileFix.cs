@@ -1,4 +1,5 @@
 using Services.Definitions;
+using Services.Interfaces;
 
 namespace Services.Models
 {
@@ -6,8 +7,10 @@ namespace Services.Models
     /// Fix that removes files: one file, or the files of a folder that match FileName as a
     /// pattern, with their number and total size as found by the scan.
     /// </summary>
-    public class FileFix
+    public class FileFix : IFix
     {
+        public FixTypes FixType => FixTypes.File;
+
         public readonly ErrorTypes ErrorType;
         public readonly string FileName;
         public readonly string FolderName;

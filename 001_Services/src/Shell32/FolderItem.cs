@@ -30,7 +30,7 @@ namespace Shell32
     }
 
     /// <summary>
-    /// COM import of the Shell folder item: only the members the recycle bin count reads.
+    /// COM import of the Shell folder item: only the members the recycle bin count and the shortcut check read.
     /// </summary>
     [ComImport]
     [Guid("FAC32C80-CBE4-11CE-8350-444553540000")]
@@ -45,6 +45,15 @@ namespace Shell32
             [MethodImpl(MethodImplOptions.InternalCall)]
             [return: MarshalAs(UnmanagedType.BStr)]
             [DispId(0)]
+            get;
+        }
+
+        [DispId(1610743813)]
+        object GetLink
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.IDispatch)]
+            [DispId(1610743813)]
             get;
         }
 
