@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Services.AntiTracking;
 using Services.BrowserExtensions;
+using Services.Footprints;
+using Services.SecurityChecks;
+using Services.SecurityExtras;
+using Services.NetworkSettings;
+using Services.Restore;
 using Services.Browsers;
 using Services.Rescue;
 using Services.TrustRating;
@@ -18,6 +24,8 @@ namespace FennoLin.Tests
     public class BrowsersTests : IDisposable
     {
         private const string AdIdKey = @"Software\Microsoft\Windows\CurrentVersion\AdvertisingInfo";
+        private const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+        private const string UacKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
         private const string Hijacker = "http://search.myway.com/?q=";
         private readonly string _root = Path.Combine(Path.GetTempPath(), "fennolin-browsers-" + Guid.NewGuid().ToString("N"));
         private readonly TestRegistry _registry = new TestRegistry();
@@ -31,6 +39,9 @@ namespace FennoLin.Tests
             Directory.CreateDirectory(_chromeProfile);
             _registry.Preserve(RegistryHive.CurrentUser, @"Software\Policies\Google\Chrome");
             _registry.Preserve(RegistryHive.CurrentUser, AdIdKey);
+            _registry.Preserve(RegistryHive.CurrentUser, InternetSettings);
+            _registry.Preserve(RegistryHive.CurrentUser, @"Software\FennoLinTests");
+            _registry.Preserve(RegistryHive.LocalMachine, UacKey);
         }
 
         public void Dispose()
@@ -116,6 +127,145 @@ namespace FennoLin.Tests
             Assert.Equal(1, Convert.ToInt32(Value(AdIdKey, "Enabled")));
             rescue.Undo(rescue.List().First().Id);
             Assert.Equal(0, Convert.ToInt32(Value(AdIdKey, "Enabled")));
+        }
+    
+        private static void Proxy(int enable, string server)
+        {
+            using (var k = Registry.CurrentUser.CreateSubKey(InternetSettings))
+            {
+                k.SetValue("ProxyEnable", enable, RegistryValueKind.DWord);
+                k.SetValue("ProxyServer", server);
+            }
+        }
+
+        [Fact]
+        public void NetworkSettingsFindARedirectedHostAndARemoteProxyAndFixThemUndoably()
+        {
+            var hosts = Path.Combine(_root, "hosts");
+            File.WriteAllLines(hosts, new[] { "127.0.0.1 localhost", "6.6.6.6 www.google.com", "0.0.0.0 ads.example.net" });
+            Proxy(1, "proxy.example.net:8080");
+            var check = new NetworkSettingsCheck
+            {
+                HostsPath = hosts, DomainOrMdmJoined = () => false,
+                RootReader = () => new List<Tuple<string, string, string, bool>>(),
+                DnsReader = () => new List<Tuple<string, string[], string[], string, bool>> { Tuple.Create("eth0", new[] { "192.168.1.1" }, new[] { "192.168.1.1" }, (string)null, false) }
+            };
+            var findings = check.Scan();
+            Assert.Equal(new[] { "Proxy", "Hosts file" }, findings.Select(f => f.Area));
+            Assert.All(findings, f => Assert.Equal(TrustLevel.Suspicious, f.Trust));
+            Assert.Equal("6.6.6.6 www.google.com", findings[1].Detail);
+
+            var rescue = new RescueCenter(Path.Combine(_root, "rescue"));
+            Assert.True(check.FixChecked(findings[1], rescue).Done);
+            Assert.True(check.FixChecked(findings[0], rescue).Done);
+            Assert.Empty(check.Scan());
+            Assert.Equal(2, File.ReadAllLines(hosts).Length);
+            foreach (var entry in rescue.List()) rescue.Undo(entry.Id);
+            Assert.Equal(2, check.Scan().Count);
+        }
+
+        [Fact]
+        public void SettingsSnapshotsKeepTheLastFiveAndRestoreHostsProxyAndHomepage()
+        {
+            var hosts = Path.Combine(_root, "hosts");
+            File.WriteAllText(hosts, "127.0.0.1 localhost\n");
+            Proxy(0, "");
+            var clock = new DateTime(2026, 1, 1);
+            var service = new SettingsSnapshotService { File = Path.Combine(_root, "snapshots.json"), HostsPath = hosts, Now = () => clock = clock.AddMinutes(1), ReadDns = () => new Dictionary<string, string[]>() };
+            var trusted = service.Take("install", true);
+            trusted.Browsers.Add(new BrowserSettings { Browser = "Chrome", Homepage = "https://start.example.org/" });
+            File.WriteAllText(service.File, Newtonsoft.Json.JsonConvert.SerializeObject(new[] { trusted }));
+            for (int i = 0; i < 4; i++) service.Take("scan", false);
+            Assert.Equal(5, service.Load().Count);
+            Assert.Equal("https://start.example.org/", service.PlanBrowser("Chrome", "homepage", Hijacker).RestoreTo);
+            service.Take("scan", false);
+            Assert.Null(service.LastTrusted());
+            File.WriteAllText(service.File, Newtonsoft.Json.JsonConvert.SerializeObject(new[] { trusted }));
+
+            File.WriteAllText(hosts, "6.6.6.6 www.google.com\n");
+            Proxy(1, "proxy.example.net:8080");
+            var rescue = new RescueCenter(Path.Combine(_root, "rescue"));
+            Assert.True(service.RestoreHosts(rescue));
+            Assert.True(service.RestoreProxy(rescue));
+            Assert.Equal("127.0.0.1 localhost\n", File.ReadAllText(hosts));
+            Assert.Equal(0, Convert.ToInt32(Value(InternetSettings, "ProxyEnable")));
+            Assert.Equal(2, rescue.List().Count);
+        }
+    
+        [Fact]
+        public void AFootprintIsFoundFromItsDefinitionAndRemovedUndoably()
+        {
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\FennoLinTests\EvilBar")) k.SetValue("ToolbarHook", "evil.dll");
+            var parsed = FootprintDefinitions.Parse("[{\"name\":\"EvilBar\",\"category\":\"adware\",\"elements\":[{\"kind\":\"regkey\",\"value\":\"HKCU\\\\Software\\\\FennoLinTests\\\\EvilBar\",\"value_name\":\"ToolbarHook\"}]}," +
+                "{\"name\":\"Missing\",\"category\":\"adware\",\"elements\":[{\"kind\":\"regkey\",\"value\":\"HKCU\\\\Software\\\\FennoLinTests\\\\NotThere\",\"value_name\":\"ToolbarHook\"}]}]");
+            Assert.Equal(2, parsed.Footprints.Count);
+            Assert.Empty(parsed.Rejected);
+            var engine = new FootprintEngine { Footprints = () => parsed.Footprints, IsPulled = name => false };
+            var found = Assert.Single(engine.Scan(new FootprintInputs()));
+            Assert.Equal("EvilBar", found.ThreatName);
+
+            var rescue = new RescueCenter(Path.Combine(_root, "rescue"));
+            Assert.True(new FootprintRemover().Remove(found, rescue).Done);
+            Assert.Null(Value(@"Software\FennoLinTests\EvilBar", "ToolbarHook"));
+            Assert.Empty(engine.Scan(new FootprintInputs()));
+            rescue.Undo(Assert.Single(rescue.List()).Id);
+            Assert.Single(engine.Scan(new FootprintInputs()));
+        }
+
+        [Theory]
+        [InlineData("{\"name\":\"X\",\"category\":\"adware\",\"elements\":[{\"kind\":\"regkey\",\"value\":\"HKCR\\\\Software\\\\X\"}]}")]
+        [InlineData("{\"name\":\"X\",\"category\":\"adware\",\"elements\":[{\"kind\":\"regkey\",\"value\":\"HKCU\\\\Software\"}]}")]
+        [InlineData("{\"name\":\"X\",\"category\":\"adware\",\"enabled\":\"true\",\"elements\":[{\"kind\":\"folder\",\"value\":\"%APPDATA%\\\\EvilBar\"}]}")]
+        [InlineData("{\"name\":\"X\",\"category\":\"adware\",\"elements\":[{\"kind\":\"teleport\",\"value\":\"x\"}]}")]
+        public void FootprintDefinitionsThatAreTooBroadOrMalformedAreRejected(string json)
+        {
+            var parsed = FootprintDefinitions.Parse("[" + json + "]");
+            Assert.Empty(parsed.Footprints);
+            Assert.Single(parsed.Rejected);
+        }
+
+        [Fact]
+        public void SecurityHolesAreRatedAndUacIsFixedUndoably()
+        {
+            using (var k = Registry.LocalMachine.CreateSubKey(UacKey)) k.SetValue("EnableLUA", 0, RegistryValueKind.DWord);
+            var items = SecurityCheckService.EvaluateSecurityHoles(new SecurityCheckService.SecurityHolesState { EnableLUA = 0, AUOptions = 1, fDenyTSConnections = 0, GuestDisabled = true }, DateTime.Now);
+            var uac = items.Single(i => i.Id == "User Account Control (UAC)");
+            Assert.Equal(SecuritySeverity.Critical, uac.Severity);
+            Assert.Equal(SecuritySeverity.Warning, items.Single(i => i.Id == "Windows Update").Severity);
+            Assert.True(SecurityFixService.CanFix(uac));
+            Assert.Equal(SecuritySeverity.Ok, SecurityCheckService.EvaluateSecurityHoles(new SecurityCheckService.SecurityHolesState { EnableLUA = 1, ConsentPromptBehaviorAdmin = 5 }, DateTime.Now)
+                .Single(i => i.Id == "User Account Control (UAC)").Severity);
+
+            var rescue = new RescueCenter(Path.Combine(_root, "rescue"));
+            var result = new SecurityFixService { Rescue = rescue }.Fix(uac);
+            Assert.True(result.Fixed);
+            Assert.True(result.NeedsRestart);
+            using (var k = Registry.LocalMachine.OpenSubKey(UacKey)) Assert.Equal(1, Convert.ToInt32(k.GetValue("EnableLUA")));
+            rescue.Undo(Assert.Single(rescue.List()).Id);
+            using (var k = Registry.LocalMachine.OpenSubKey(UacKey)) Assert.Equal(0, Convert.ToInt32(k.GetValue("EnableLUA")));
+        }
+
+        [Fact]
+        public void NotificationSpamIsRatedFromTheShippedListsAndRemovedWhileTheBrowserIsClosed()
+        {
+            Preferences(new JObject { ["profile"] = new JObject { ["content_settings"] = new JObject { ["exceptions"] = new JObject { ["notifications"] = new JObject
+            {
+                ["https://win-prize24.xyz:443,*"] = new JObject { ["setting"] = 1 },
+                ["https://api.github.com:443,*"] = new JObject { ["setting"] = 1 },
+                ["https://blocked.example.com:443,*"] = new JObject { ["setting"] = 2 }
+            } } } } });
+            var running = true;
+            var spam = new NotificationSpam { BrowserRunning = b => running };
+            var sites = spam.Read(_roots.Local, _roots.Roaming, false);
+            Assert.Equal(new[] { "win-prize24.xyz:Spam", "api.github.com:Looks fine" }, sites.Select(s => s.Domain + ":" + s.Rating));
+
+            var rescue = new RescueCenter(Path.Combine(_root, "rescue"));
+            string message;
+            Assert.False(spam.Remove(sites[0], rescue, out message));
+            running = false;
+            Assert.True(spam.Remove(sites[0], rescue, out message));
+            Assert.Equal(new[] { "api.github.com" }, spam.Read(_roots.Local, _roots.Roaming, false).Select(s => s.Domain));
+            Assert.Equal("Unknown", spam.Rate("example.org"));
         }
     }
 }
