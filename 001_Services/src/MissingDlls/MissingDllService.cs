@@ -370,30 +370,9 @@ namespace Services.MissingDlls
                 Tuple.Create("Application", "*[System[((EventID=1000 and Provider[@Name='Application Error']) or Provider[@Name='SideBySide']) and TimeCreated[timediff(@SystemTime) <= " + ms + "]]]"),
                 Tuple.Create("System",      "*[System[Provider[@Name='Application Popup'] and EventID=26 and TimeCreated[timediff(@SystemTime) <= " + ms + "]]]"),
             })
-                try
-                {
-                    // ReverseDirection reads the newest entries first, so the 2000-record cap
-                    // below keeps the most recent ones from each log.
-                    var q = new EventLogQuery(src.Item1, PathType.LogName, src.Item2) { ReverseDirection = true };
-                    using (var rd = new EventLogReader(q))
-                    {
-                        EventRecord ev;
-                        int n = 0;
-                        while ((ev = rd.ReadEvent()) != null && n++ < 2000)
-                            using (ev)
-                            {
-                                string msg = null;
-                                // If FormatDescription fails or returns null, the joined property
-                                // values are used as the text the regexes search.
-                                try { msg = ev.FormatDescription(); } catch (Exception) { }
-                                var props = ev.Properties.Select(p => p.Value?.ToString() ?? "").ToList();
-                                if (msg == null) msg = string.Join(" ", props);
-                                // A record without a creation time gets DateTime.MinValue.
-                                var hit = ParseEvent(ev.Id, ev.ProviderName, props, msg, ev.TimeCreated ?? DateTime.MinValue);
-                                if (hit != null) list.Add(hit);
-                            }
-                    }
-                }
+                // The reading stands in its own method, so a machine without the event log reader
+                // ends in this catch like any other failed read.
+                try { ReadLog(src.Item1, src.Item2, list); }
                 catch (Exception) { }
             // The grouping key is the lower-cased path (or program name) plus the DLL, e.g.
             // "c:\app\a.exe|msvcp140.dll"; events with no DLL group under a key ending in "|".
@@ -402,6 +381,32 @@ namespace Services.MissingDlls
                 .Select(g => new LoggedFailure { Program = g.First().Program, ProgramPath = g.First().ProgramPath,
                     Dll = g.First().Dll, Count = g.Count(), Last = g.Max(x => x.Last) })
                 .ToList();
+        }
+
+        private static void ReadLog(string log, string query, List<LoggedFailure> list)
+        {
+            // ReverseDirection reads the newest entries first, so the 2000-record cap
+            // below keeps the most recent ones from each log.
+            var q = new EventLogQuery(log, PathType.LogName, query) { ReverseDirection = true };
+            using (var rd = new EventLogReader(q))
+            {
+                EventRecord ev;
+                int n = 0;
+                while ((ev = rd.ReadEvent()) != null && n++ < 2000)
+                    using (ev)
+                    {
+                        string msg = null;
+                        // If FormatDescription fails or returns null, the joined property
+                        // values are used as the text the regexes search.
+                        try { msg = ev.FormatDescription(); } catch (Exception) { }
+                        var props = new List<string>();
+                        foreach (var p in ev.Properties) props.Add(p.Value?.ToString() ?? "");
+                        if (msg == null) msg = string.Join(" ", props);
+                        // A record without a creation time gets DateTime.MinValue.
+                        var hit = ParseEvent(ev.Id, ev.ProviderName, props, msg, ev.TimeCreated ?? DateTime.MinValue);
+                        if (hit != null) list.Add(hit);
+                    }
+            }
         }
 
         /// <summary>
