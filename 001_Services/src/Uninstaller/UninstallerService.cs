@@ -470,8 +470,8 @@ namespace Services.Uninstaller
                         }
                     }
 
-                    var classes = root.Item1 == RegistryHive.LocalMachine ? root.Item3 + @"\Classes\CLSID" : (root.Item3 == "Software" || root.Item3.EndsWith(@"\Software") ? root.Item3 + @"\Classes\CLSID" : null);
-                    using (var clsids = classes == null ? null : baseKey.OpenSubKey(classes, false))
+                    var classes = root.Item3 + @"\Classes\CLSID";
+                    using (var clsids = baseKey.OpenSubKey(classes, false))
                     {
                         foreach (var clsid in clsids?.GetSubKeyNames() ?? new string[0])
                         {
