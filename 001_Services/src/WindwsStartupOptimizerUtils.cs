@@ -3,8 +3,9 @@
  * style registry key, and the files of one Startup folder, each as a StartupItem. A registry item
  * keeps the key path as Path, the value name as Name and the command line as File; a folder item
  * keeps the folder as Path, the file name as Name and the full file path as File, so a repair can
- * delete the value (Path, Name) or the file (Path\Name). Quick() opens a scope in which the calling
- * thread reads at the lowest scheduling priority, so a background report does not slow the user.
+ * delete the value (Path, Name) or the file (Path\Name); IsEnabled is the entry's StartupApproved
+ * state. Quick() opens a scope in which the calling thread reads at the lowest scheduling
+ * priority, so a background report does not slow the user.
  */
 using System;
 using System.Collections.Generic;
@@ -124,8 +125,10 @@ namespace Services
                 version = info.FileVersion ?? "N/A";
                 publisher = info.CompanyName ?? "N/A";
             }
-            return new StartupItem(true, itemType, name, version, publisher, file, path,
+            var item = new StartupItem(true, itemType, name, version, publisher, file, path,
                 ie.getfileInformation(target), type, ie.getFileMD5Hash(target));
+            item.IsEnabled = Services.StartupManager.StartupSwitches.IsApproved(item);
+            return item;
         }
     }
 }

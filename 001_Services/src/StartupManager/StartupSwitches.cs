@@ -48,6 +48,16 @@ namespace Services.StartupManager
             return new StartupCandidate { Name = i.Name, RunKey = i.Type == StartupItemTypes.StartupRegistryItem ? i.Path : null, IsStartupFolder = i.Type == StartupItemTypes.StartupFileItem };
         }
 
+        /// <summary>
+        /// Whether the item starts with Windows: true unless its StartupApproved value reads as off.
+        /// </summary>
+        public static bool IsApproved(StartupItem item)
+        {
+            var loc = UnusedStartupRules.ApprovedLocation(Candidate(item));
+            object value;
+            return loc == null || !new RealRegistry().TryGet(loc.Item1, loc.Item2, loc.Item3, out value, out _) || !UnusedStartupRules.IsOffValue(value);
+        }
+
         public static void Toggle(RescueCenter rc, StartupItem item, bool on, System.Action change)
         {
             // Items without an approval value, or calls without a RescueCenter, just run the
