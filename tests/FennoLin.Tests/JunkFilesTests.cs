@@ -279,7 +279,7 @@ namespace FennoLin.Tests
         {
             var repo = _container.Resolve<ICleanHistroyRepository>();
             repo.ScanId = "scan-1";
-            var now = DateTime.Now;
+            var now = DateTime.Today.AddHours(15.5);                        // an afternoon clean keeps its hour
             repo.InsertCleanItems(new List<Services.Reporsitories.ScanCleanHistoryItem>
             {
                 new Services.Reporsitories.ScanCleanHistoryItem { Name = "/x/new.tmp", Type = Services.Reporsitories.ScanCleanHistoryItemType.File, TimeStamp = now, Category = "c", RootCategory = "r" },
@@ -290,7 +290,7 @@ namespace FennoLin.Tests
             var read = repo.GetCleanHistory();
             var fresh = read.Single(h => h.Name == "/x/new.tmp");
             Assert.Equal("scan-1", fresh.ScanId);
-            Assert.Equal(now.ToString("dd-MM-yyyy hh:mm:ss"), fresh.TimeStamp.ToString("dd-MM-yyyy hh:mm:ss"));
+            Assert.Equal(now, fresh.TimeStamp);
             Assert.Equal("scan-0", read.Single(h => h.Name == "/x/old.tmp").ScanId);
             Assert.Equal(1, repo.ClearOldData());
             Assert.Equal(new[] { "/x/new.tmp" }, repo.GetCleanHistory().Select(h => h.Name));

@@ -155,9 +155,9 @@ namespace Services.Reporsitories
                 {
                     cmd.Parameters["@Name"].Value = item.Name;
                     cmd.Parameters["@Type"].Value = (int)item.Type;
-                    // Uses the same dd-MM-yyyy hh:mm:ss pattern that GetCleanHistory parses with
+                    // Uses the same dd-MM-yyyy HH:mm:ss pattern (24-hour) that GetCleanHistory parses with
                     // ParseExact; changing one requires changing the other.
-                    cmd.Parameters["@Timestamp"].Value = item.TimeStamp.ToString("dd-MM-yyyy hh:mm:ss");
+                    cmd.Parameters["@Timestamp"].Value = item.TimeStamp.ToString("dd-MM-yyyy HH:mm:ss");
                     // Falls back from the item's own ScanId to the repository's ScanId property
                     // and then to the literal UNKNOWN, so the NOT NULL column always gets text.
                     var scanId = "UNKNOWN";
@@ -202,7 +202,7 @@ namespace Services.Reporsitories
 						Name = reader["Name"].ToString(),
 						ScanId = reader["ScanId"].ToString(),
 						Type = (ScanCleanHistoryItemType)Int32.Parse(reader["Type"].ToString()),
-						TimeStamp = DateTime.ParseExact(reader["TimeStamp"].ToString(), "dd-MM-yyyy hh:mm:ss", CultureInfo.InvariantCulture)
+						TimeStamp = DateTime.ParseExact(reader["TimeStamp"].ToString(), "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture)
 					};
 
                     // Category fields are read only while UseV2 holds, that is, once the columns
