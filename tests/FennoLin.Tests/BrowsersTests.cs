@@ -267,5 +267,33 @@ namespace FennoLin.Tests
             Assert.Equal(new[] { "api.github.com" }, spam.Read(_roots.Local, _roots.Roaming, false).Select(s => s.Domain));
             Assert.Equal("Unknown", spam.Rate("example.org"));
         }
+    
+        [Fact]
+        public void SecurityExtrasWatchRemoteToolsExtensionChangesAndRestarts()
+        {
+            var watch = new RemoteAccessWatch { StateFile = Path.Combine(_root, "remote-access.json"), DomainJoined = () => false };
+            watch.TakeBaseline(new[] { "TeamViewer" });
+            Assert.Null(watch.ShouldAlert("/opt/tv/TeamViewer.exe"));
+            Assert.Equal("AnyDesk", watch.ShouldAlert("/opt/ad/AnyDesk.exe").Name);
+            watch.IInstalledIt(RemoteAccessWatch.Match("anydesk.exe"));
+            Assert.Null(watch.ShouldAlert("/opt/ad/AnyDesk.exe"));
+            Assert.Equal("Quick Assist", watch.ShouldAlert("quickassist.exe").Name);
+
+            var change = ExtensionChangeWatch.Compare(new ExtensionSnapshot { Owner = "Maker", Permissions = { "storage" } },
+                                                      new ExtensionSnapshot { Owner = "Buyer", Permissions = { "storage", "<all_urls>" } });
+            Assert.True(change.OwnerChanged);
+            Assert.Equal(new[] { "<all_urls>" }, change.NewBroadPermissions);
+            Assert.Null(ExtensionChangeWatch.Compare(new ExtensionSnapshot { Permissions = { "tabs" } }, new ExtensionSnapshot { Permissions = { "tabs" } }));
+
+            var clock = new DateTime(2026, 1, 1, 9, 0, 0);
+            var guard = new SelfProtection { StateFolder = Path.Combine(_root, "selfprotection"), Now = () => clock };
+            Assert.Equal(new[] { false, false, true, false }, Enumerable.Range(0, 4).Select(i => { clock = clock.AddMinutes(3); return guard.RecordRestart(); }));
+            Assert.True(guard.ShouldRestartTray(false));
+            guard.MarkUserClosedTray();
+            Assert.False(guard.ShouldRestartTray(false));
+            Assert.True(guard.ShouldRestartService(false));
+            guard.MarkUninstalling();
+            Assert.False(guard.ShouldRestartService(false));
+        }
     }
 }
