@@ -2,7 +2,7 @@
  * The definitions API of the update hosts. Everything else these clients fetch is a static file
  * under DataFolder: fennolin/updates.ini and the package it names (program update),
  * definitions/latest.json and definitions/delta/<version>.pkg (definitions). The API answers from
- * those files and what the request says:
+ * those files and what the request says (the published version is the highest delta there):
  *   GET /api/definitions/delta?from=N  204 when N is the published version or newer, 200 with
  *       definitions/delta/<N+1>.pkg when that one step reaches it, else 409 (take the full one);
  *   GET /api/definitions/full          200 with definitions/full.pkg, 404 without one.
@@ -41,13 +41,15 @@ namespace StandInServer
             });
         }
 
-        /// <summary>The version in definitions/latest.json, 0 when there is none.</summary>
+        /// <summary>The highest version among definitions/delta/<version>.pkg, 0 when there is none.</summary>
         private static int PublishedVersion(Server server)
         {
-            string latest = Path.Combine(server.DataFolder, "definitions", "latest.json");
-            if (!File.Exists(latest)) return 0;
-            var m = Regex.Match(File.ReadAllText(latest), "\"version\"\\s*:\\s*(\\d+)");
-            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+            string deltas = Path.Combine(server.DataFolder, "definitions", "delta");
+            if (!Directory.Exists(deltas)) return 0;
+            int published = 0, v;
+            foreach (string file in Directory.GetFiles(deltas, "*.pkg"))
+                if (int.TryParse(Path.GetFileNameWithoutExtension(file), out v) && v > published) published = v;
+            return published;
         }
 
         private static void Send(HttpListenerResponse response, string path)

@@ -55,7 +55,7 @@ namespace Services.Definitions
             = new Dictionary<string, HashSet<string>>();
         public static string File = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "SpyZooka", "Definitions", "lists.json");
+            "DraleRel", "Definitions", "lists.json");
         public static void Invalidate()
         {
             // Every memoised list is cleared too, so the next getter rebuilds from a freshly read

@@ -1,0 +1,125 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Autofac;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Services.AppUpdate;
+using Services.Interfaces;
+using Services.Reporsitories;
+using Services.Utils;
+using SydeFen;
+using Xunit;
+
+namespace FennoLin.Tests
+{
+    /// <summary>
+    /// The definitions update as the program's container wires it, against the stand-in's
+    /// definitions API, on a definitions database that the test makes at version 4.
+    /// </summary>
+    [Collection("registry")]
+    public class DefinitionsUpdateTests : IDisposable
+    {
+        private readonly StandInServer.Server _server = new StandInServer.Server();
+        private readonly TestRegistry _registry = new TestRegistry();
+        private readonly string _db = new FileSpywareDefinitionRepository(null).DatabasePath;
+        private readonly string[] _files;
+        private readonly byte[][] _kept;
+        private readonly bool _hadHealthFolder = Directory.Exists(Path.GetDirectoryName(DefinitionsHealth.File));
+        private readonly string[] _oldBases = { DeltaDefinitionUpdater.BaseUrls[0], DeltaDefinitionUpdater.StaticBaseUrls[0] };
+
+        public DefinitionsUpdateTests()
+        {
+            var repairMarker = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SpyZooka", "sd-repair-v1.done");
+            var state = new DeltaDefinitionUpdater().StateFile;
+            _files = new[] { _db, _db + ".prev", _db + ".new", state, DefinitionsHealth.File, repairMarker };
+            _kept = _files.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
+            foreach (var f in _files.Take(3)) File.Delete(f);
+
+            _registry.Preserve(RegistryHive.CurrentUser, @"Software\DraleRel\DevOverrides");
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\DraleRel\DevOverrides"))
+                key.SetValue("ServerBase", _server.Base);
+            // The definitions hosts are read once per process, when the updater is first used.
+            DeltaDefinitionUpdater.BaseUrls = Services.Definitions.Constants.ApiServerBases();
+            DeltaDefinitionUpdater.StaticBaseUrls = Services.Definitions.Constants.DefinitionsStaticBases();
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            _registry.Dispose();
+            DeltaDefinitionUpdater.BaseUrls = new[] { _oldBases[0] };
+            DeltaDefinitionUpdater.StaticBaseUrls = new[] { _oldBases[1] };
+            SQLiteConnection.ClearAllPools();
+            for (int i = 0; i < _files.Length; i++)
+                if (_kept[i] != null) File.WriteAllBytes(_files[i], _kept[i]);
+                else File.Delete(_files[i]);
+            try { Directory.Delete(_server.DataFolder, true); } catch (Exception) { }
+            if (!_hadHealthFolder) try { Directory.Delete(Path.GetDirectoryName(DefinitionsHealth.File)); } catch (Exception) { }
+        }
+
+        /// <summary>A package as the definitions server signs it, here with a key this build does not trust.</summary>
+        private static byte[] Package(int from, int to)
+        {
+            var json = new JObject
+            {
+                ["kind"] = "delta", ["fromVersion"] = from, ["toVersion"] = to,
+                ["added"] = new JArray(new JObject { ["hash"] = new string('a', 32), ["name"] = "Test.Spy", ["category"] = "Spyware" })
+            };
+            var gz = new MemoryStream();
+            using (var z = new GZipStream(gz, CompressionMode.Compress))
+            {
+                byte[] text = Encoding.UTF8.GetBytes(json.ToString());
+                z.Write(text, 0, text.Length);
+            }
+            byte[] payload = gz.ToArray();
+            using (var rsa = new RSACryptoServiceProvider(2048))
+            {
+                var envelope = new JObject
+                {
+                    ["payload"] = Convert.ToBase64String(payload),
+                    ["signature"] = Convert.ToBase64String(rsa.SignData(payload, CryptoConfig.MapNameToOID("SHA256")))
+                };
+                return Encoding.UTF8.GetBytes(envelope.ToString());
+            }
+        }
+
+        [Fact]
+        public void AnUntrustedDeltaIsRefusedAndACurrentDatabaseIsRecordedAsCurrent()
+        {
+            DeltaDefinitionUpdater.CreateEmptyDatabase(_db);
+            using (var con = new SQLiteConnection("Data Source=" + _db + "; Version=3;"))
+            {
+                con.Open();
+                using (var cmd = new SQLiteCommand("INSERT INTO [Versions] ([Id], [Version]) VALUES (1, 4)", con)) cmd.ExecuteNonQuery();
+            }
+            string deltas = Path.Combine(_server.DataFolder, "definitions", "delta");
+            Directory.CreateDirectory(deltas);
+            File.WriteAllBytes(Path.Combine(deltas, "5.pkg"), Package(4, 5));
+
+            var bootstrapper = new Bootstrapper();
+            bootstrapper.Run();
+            var service = bootstrapper.Container.Resolve<IDatabaseUpdateService>();
+
+            // No latest.json: the API is asked for a delta from the installed version; its
+            // signature does not verify, so nothing is applied and no unsigned fallback runs.
+            Assert.False(service.UpdateDatabase(false).Result);
+            Assert.Contains(_server.Received, r => r.Path == "/definitions/latest.json");
+            Assert.Contains(_server.Received, r => r.Path == "/api/definitions/delta" && r.Query == "?from=4");
+            Assert.Equal(4, new FileSpywareDefinitionRepository(null, _db).GetDefinitionsVersion());
+            Assert.Equal("Refused", new DeltaDefinitionUpdater().LoadState().LastResult);
+
+            // Published 4: the server answers 204 and the database is recorded as current.
+            File.Delete(Path.Combine(deltas, "5.pkg"));
+            File.WriteAllBytes(Path.Combine(deltas, "4.pkg"), Package(3, 4));
+            Assert.True(service.UpdateDatabase(false).Result);
+            Assert.Equal("UpToDate", new DeltaDefinitionUpdater().LoadState().LastResult);
+            Assert.Equal(4, DefinitionsHealth.Load().Version);
+            Assert.True(DateTime.UtcNow - DefinitionsHealth.Load().LastCurrentUtc < TimeSpan.FromMinutes(1));
+        }
+    }
+}
