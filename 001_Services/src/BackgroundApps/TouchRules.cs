@@ -47,8 +47,8 @@ namespace Services.BackgroundApps
         private static readonly HashSet<string> Own =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
-                "SpyZooka", "SpyZookaUpdater", "SpyZookaUninstaller", "SpyZookaUsage",
-                "SpyZookaService", "SydeFen",
+                "DraleRel", "DraleRelUpdater", "DraleRelUninstaller", "DraleRelUsage",
+                "DraleRelService", "SydeFen",
             };
 
         // Process names that belong to Windows.
@@ -200,7 +200,7 @@ namespace Services.BackgroundApps
             if (Own.Contains(Name(processName, exePath))) return true;
             // Besides the own-process names, any exe path with a folder of that name counts as our
             // own.
-            return (exePath ?? "").IndexOf("\\SpyZooka\\", StringComparison.OrdinalIgnoreCase) >= 0;
+            return (exePath ?? "").IndexOf("\\DraleRel\\", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>
