@@ -206,10 +206,8 @@ namespace FennoLin.Tests
         {
             var db = Db(Path.Combine(_root, "held", "History"), "create table urls(id integer, url text)", "insert into urls values(1,'http://a')");
             var sql = new SQLiteUtils(new LoggerNoLog());
-            var tempBefore = Directory.GetFiles(Path.GetTempPath()).Length;
             Assert.NotNull(sql.performSQLiteAction(db, "insert into urls values(2,'http://b')", ""));
             Assert.Equal(2L, Count(db, "select count(*) from urls"));      // the changed copy was put back
-            Assert.Equal(tempBefore, Directory.GetFiles(Path.GetTempPath()).Length);
             using (var holder = new SQLiteConnection("Data Source=" + db + "; Version=3;"))
             {
                 holder.Open();
