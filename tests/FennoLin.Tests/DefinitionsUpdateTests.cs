@@ -89,6 +89,40 @@ namespace FennoLin.Tests
         }
 
         [Fact]
+        public void ADeltaAppliesOnceOnTopOfTheVersionBelowIt()
+        {
+            string db = Path.Combine(Path.GetTempPath(), "defs-" + Guid.NewGuid().ToString("N") + ".db");
+            try
+            {
+                DeltaDefinitionUpdater.CreateEmptyDatabase(db);
+                using (var con = new SQLiteConnection("Data Source=" + db + "; Version=3;"))
+                {
+                    con.Open();
+                    using (var cmd = new SQLiteCommand("INSERT INTO [Versions] ([Id], [Version]) VALUES (1, 4)", con)) cmd.ExecuteNonQuery();
+                }
+                var repo = new FileSpywareDefinitionRepository(null, db);
+                string hash = new string('b', 32);
+                var added = new[] { new FileSpywareDefinitionRepository.PackageRow { Hash = hash, Name = "Test.Spy", Category = "Spyware" } };
+                var none = new string[0];
+                var noRows = new FileSpywareDefinitionRepository.PackageRow[0];
+
+                Assert.True(repo.ApplyPackage(false, 5, added, none, noRows, none));
+                Assert.Equal(5, repo.GetDefinitionsVersion());
+                Assert.Equal("Test.Spy", repo.GetByFileContentHash(hash)?.Name);
+                // The same version again, or an older one, is never applied twice.
+                Assert.False(repo.ApplyPackage(false, 5, noRows, new[] { hash }, noRows, none));
+                Assert.Equal("Test.Spy", repo.GetByFileContentHash(hash)?.Name);
+                Assert.True(repo.ApplyPackage(false, 6, noRows, new[] { hash }, noRows, none));
+                Assert.True(string.IsNullOrEmpty(repo.GetByFileContentHash(hash)?.Name));
+            }
+            finally
+            {
+                SQLiteConnection.ClearAllPools();
+                File.Delete(db);
+            }
+        }
+
+        [Fact]
         public void AnUntrustedDeltaIsRefusedAndACurrentDatabaseIsRecordedAsCurrent()
         {
             DeltaDefinitionUpdater.CreateEmptyDatabase(_db);

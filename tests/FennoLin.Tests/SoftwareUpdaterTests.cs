@@ -25,7 +25,7 @@ namespace FennoLin.Tests
             + "case \"$*\" in\n"
             + "  \"upgrade --id Contoso.Tool --exact --source winget \"*) echo 2.0.1 > \"$(dirname \"$0\")/installed\";;\n"
             + "  upgrade*) printf '" + Header + "Contoso Tool Contoso.Tool  %s     2.0.1      winget\\n"
-            + "Build Thing  Fab.Build     3.1       3.1.0.77   winget\\n2 upgrades available.\\n' \"$v\";;\n"
+            + "Build Thing  Fab.Build     3.1       3.1.0.77   winget\\nGoogle ChromeGoogle.Chrome 120.0     121.0      winget\\n3 upgrades available.\\n' \"$v\";;\n"
             + "  list*) printf '" + Header + "Contoso Tool Contoso.Tool  %s                winget\\n' \"$v\";;\n"
             + "  *) exit 1;;\n"
             + "esac\n";
@@ -53,7 +53,11 @@ namespace FennoLin.Tests
 
             var scan = service.ScanAsync().Result;
             Assert.Equal(SoftwareScanState.Found, scan.State);
-            var update = Assert.Single(scan.Updates);
+            var update = Assert.Single(scan.Updates, u => u.State == SoftwareUpdateState.Updatable);
+            // Chrome updates itself: it is listed with its own trigger, not updated through winget.
+            var chrome = Assert.Single(scan.Updates, u => u.Id == "Google.Chrome");
+            Assert.Equal(SoftwareUpdateState.SelfUpdating, chrome.State);
+            Assert.Equal("chrome", chrome.SelfUpdate.Key);
             Assert.Equal("Contoso.Tool", update.Id);
             Assert.Equal("1.2.0", update.Version);
             // 3.1 -> 3.1.0.77 only adds a build number: the same release, shown as up to date.
