@@ -46,6 +46,8 @@ namespace SydeFen
         };
 
         Thread worker = null;
+        /// <summary>The protection hosts that run inside this service; started in OnStart, disposed in OnStop.</summary>
+        internal List<IDisposable> protectionHosts = new List<IDisposable>();
         UninstallerService uninstallerService = null;
         /// <summary>
         /// Baseline of known programs. It is taken in OnStart and grows on each pass. An app leaves
@@ -117,6 +119,22 @@ namespace SydeFen
                 ex.Data.Add("Initializing Service", "");
                 CrashReporter.ReportIgnoreSettings(ex, ErrorLevel.Warning);
             }
+
+            // Spyware blocker, ransomware shield, secrets guard and network monitor: each checks
+            // the licence itself on every pass, so Pro-only parts stay off without one.
+            try
+            {
+                Func<bool> isPro = () => { try { return new SubscriptionUtils().getRegistrationStatus("", false) == RegistrationResponseTypes.VALID_CODE; } catch (Exception) { return false; } };
+                Func<string> appPath = () => Path.Combine(Services.Utils.RegistryUtils.GetFennoLinInstallPath(), Constants.FennoLinAppFileName);
+                ILog hostLog = Logger;
+                var blocker = new Services.Blocker.BlockerHost(isPro, appPath, hostLog);
+                var ransomware = new Services.Ransomware.RansomwareHost(isPro, appPath, hostLog);
+                var secrets = new Services.SecretsGuard.SecretsGuardHost(isPro, appPath, hostLog);
+                var netmon = new Services.NetworkMonitor.NetMonHost(isPro, appPath, hostLog);
+                protectionHosts.AddRange(new IDisposable[] { blocker, ransomware, secrets, netmon });
+                blocker.Start(); ransomware.Start(); secrets.Start(); netmon.Start();
+            }
+            catch (Exception ex) { CrashReporter.ReportIgnoreSettings(ex, ErrorLevel.Warning); }
 
             worker = new Thread(() =>
             {
@@ -345,6 +363,7 @@ namespace SydeFen
             // If the abort lands inside the loop's try, the catch sees ThreadAbortException. The
             // runtime rethrows it at the end of that catch, so the thread still ends.
             worker.Abort();
+            foreach (var host in protectionHosts) { try { host.Dispose(); } catch (Exception) { } }
         }
 
         /// <summary>

@@ -424,6 +424,7 @@ namespace Services.NetworkMonitor
                         t.UndoCommand(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
                             "netsh.exe"), "advfirewall firewall delete rule name=\"" + rule + "\"",
                             "unblock " + Path.GetFileName(path));
+                        t.Commit();
                     }
                 }
                 catch (Exception ex)

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading;
 using Services.Interfaces;
 using Services.Startup;
+using Services.Utils;
 
 namespace Services.Ransomware {
     /// <summary>

@@ -537,7 +537,7 @@ namespace Services.Utils
             {
                 // Only events from one specific tripwire source whose result is Stopped are used;
                 // all other shield events are ignored.
-                if (e == null || e.Source != "SpyZooka tripwire" || e.Result != "Stopped" || IsMonitoringName(e.Program)) continue;
+                if (e == null || e.Source != "DraleRel tripwire" || e.Result != "Stopped" || IsMonitoringName(e.Program)) continue;
                 d.Counts.Add(new HistoryCount(e.WhenUtc, Ransomware, 1));
                 // The summary shows only the file name of the target, not its folder.
                 d.Events.Add(new HistoryEvent
