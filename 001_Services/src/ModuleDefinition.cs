@@ -17,6 +17,7 @@ using Services.Interfaces.Uninstaller;
 using Services.Interfaces.Utils;
 using Services.Localization;
 using Services.Modes;
+using Services.Reminders.Impl;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
 using Services.Settings;
@@ -56,6 +57,7 @@ namespace Services
             builder.RegisterType<ModesService>().AsSelf().SingleInstance();
             builder.RegisterType<RulesEngine>().As<IRulesEngine>().SingleInstance();
             builder.RegisterType<AppScannerService>().As<IAppScannerService>().SingleInstance();
+            builder.RegisterType<ReminderService>().As<IReminderService>().SingleInstance();
         }
     }
 }

@@ -403,7 +403,7 @@ namespace SydeFen
                 string[] userSIDs = registry.GetSubKeyNames();
                 foreach (string userSID in userSIDs)
                 {
-                    using (RegistryKey zkwcSettings = registry.OpenSubKey($@"{userSID}\Software\FennoLin", false))
+                    using (RegistryKey zkwcSettings = registry.OpenSubKey($@"{userSID}\Software\SpyZooka", false))
                     {
                         if (zkwcSettings != null)
                         {
@@ -420,8 +420,8 @@ namespace SydeFen
         }
 
         /// <summary>
-        /// Finds the FennoLin key of the console user. It matches each hive's Volatile Environment
-        /// USERDOMAIN\USERNAME against the WMI user name.
+        /// Finds the settings key (Software\SpyZooka) of the console user. It matches each hive's
+        /// Volatile Environment USERDOMAIN\USERNAME against the WMI user name.
         /// </summary>
         public string GetCurrentLoggedUserFennoLinRegistry()
         {
@@ -443,7 +443,7 @@ namespace SydeFen
                             {
                                 if (userDomain + "\\" + userName == currentLoggedInUser)
                                 {
-                                    using (RegistryKey zkwcSettings = registry.OpenSubKey($@"{userSID}\Software\FennoLin", false))
+                                    using (RegistryKey zkwcSettings = registry.OpenSubKey($@"{userSID}\Software\SpyZooka", false))
                                     {
                                         if (zkwcSettings != null)
                                         {
@@ -458,8 +458,8 @@ namespace SydeFen
                         }
                     }
                     // Fallback when no hive matches: the last hive in enumeration order that has
-                    // an FennoLin key.
-                    using (RegistryKey zkwcSettings = registry.OpenSubKey($@"{userSID}\Software\FennoLin", false))
+                    // a settings key.
+                    using (RegistryKey zkwcSettings = registry.OpenSubKey($@"{userSID}\Software\SpyZooka", false))
                     {
                         if (zkwcSettings != null)
                         {

@@ -31,7 +31,8 @@ namespace FennoLin.Tests
                 _oldInstallPath = key.GetValue("InstallPath") as string;
                 key.SetValue("InstallPath", _install);
             }
-            using (var user = _registry.Create(RegistryHive.Users, UserSid + @"\Software\FennoLin"))
+            // Where Windows keeps that user's HKEY_CURRENT_USER\Software\SpyZooka, which ApplicationSettings writes.
+            using (var user = _registry.Create(RegistryHive.Users, UserSid + @"\Software\SpyZooka"))
             {
                 user.SetValue("IsLogReportsEnabled", "1");
                 user.SetValue("IsUninsatllAppPopupEnabled", "1");
@@ -57,9 +58,12 @@ namespace FennoLin.Tests
             public void Halt() => OnStop();
         }
 
-        [Fact]
-        public void UnderMonoServiceAnUninstalledProgramsLeftoversAreHandedToThePopup()
+        [Theory]
+        [InlineData("1")]
+        [InlineData("0")]
+        public void UnderMonoServiceAnUninstalledProgramsLeftoversAreHandedToThePopupUnlessTheUserTurnedItOff(string popupEnabled)
         {
+            using (var user = _registry.Create(RegistryHive.Users, UserSid + @"\Software\SpyZooka")) user.SetValue("IsUninsatllAppPopupEnabled", popupEnabled);
             var appDir = Path.Combine(_install, "..", Path.GetFileName(_install) + "-app", "Leftover Test Program");
             Directory.CreateDirectory(appDir);
             File.WriteAllText(Path.Combine(appDir, "settings.ini"), "x=1");
@@ -90,7 +94,13 @@ namespace FennoLin.Tests
 
                 var leftovers = Path.Combine(_install, "leftovers");
                 var deadline = DateTime.UtcNow.AddSeconds(45);
-                while (!File.Exists(leftovers) && DateTime.UtcNow < deadline) Thread.Sleep(500);
+                while (!File.Exists(leftovers) && !(File.Exists(Log) && File.ReadAllText(Log).Contains("Removed from Installed > Leftover Test Program")) && DateTime.UtcNow < deadline) Thread.Sleep(500);
+                if (popupEnabled == "0")
+                {
+                    Assert.Contains("ShouldShow: False", File.ReadAllText(Log));
+                    Assert.False(File.Exists(leftovers));
+                    return;
+                }
                 Assert.True(File.Exists(leftovers), "no leftovers file");
                 Thread.Sleep(500);
 

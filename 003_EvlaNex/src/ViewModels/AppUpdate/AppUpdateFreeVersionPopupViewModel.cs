@@ -1,0 +1,56 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Input;
+using Prism.Commands;
+using Prism.Mvvm;
+using Services.Definitions;
+using Services.Utils;
+
+namespace FennoLin.ViewModels.AppUpdate
+{
+    /// <summary>
+    /// The free version's update popup: Update hands the update to the main application, telling it
+    /// which notification the user came from (UrlSource, notification1 or notification2).
+    /// </summary>
+    public class AppUpdateFreeVersionPopupViewModel : BindableBase
+    {
+        string urlSource;
+
+        public AppUpdateFreeVersionPopupViewModel()
+        {
+            UpdateCommand = new DelegateCommand(ExecuteUpdate);
+        }
+
+        public string UrlSource
+        {
+            set
+            {
+                SetProperty(ref urlSource, value);
+            }
+            get
+            {
+                return urlSource;
+            }
+        }
+
+        public ICommand UpdateCommand { get; private set; }
+
+        void ExecuteUpdate()
+        {
+            var processStartInfo = new ProcessStartInfo(FileUtils.GetPathOfFileInSameDirectory(Constants.FennoLinAppFileName), "/checkforupdates --popup " + UrlSource);
+
+            try
+            {
+                Process.Start(processStartInfo);
+            }
+            catch (Win32Exception)
+            {
+                //This means that privilege could not be elevated
+            }
+
+            Application.Current.Shutdown();
+        }
+    }
+}

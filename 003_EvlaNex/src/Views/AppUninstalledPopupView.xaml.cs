@@ -1,0 +1,24 @@
+using System.Windows;
+using EvlaNex.ViewModels;
+using FennoLin.Utils;
+
+namespace EvlaNex.Views
+{
+    /// <summary>
+    /// Shows the uninstalled program and its leftovers; placed in the desktop's bottom-right corner once loaded.
+    /// </summary>
+    public partial class AppUninstalledPopupView : Window
+    {
+        internal AppUninstalledPopupView(AppUinstalledPopupViewModel viewModel)
+        {
+            InitializeComponent();
+            DataContext = viewModel;
+            Loaded += (sender, e) => this.SetPositionToDesktopBottomRightCorner();
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
