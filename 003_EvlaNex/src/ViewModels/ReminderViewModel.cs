@@ -1,14 +1,10 @@
 using System;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
 using Prism.Commands;
 using Prism.Mvvm;
 using Services;
-using Services.Definitions;
 using Services.Interfaces;
-using Services.Utils;
 
 namespace EvlaNex.ViewModels
 {
@@ -40,18 +36,7 @@ namespace EvlaNex.ViewModels
 
         void ExecuteScanNow()
         {
-            var processStartInfo = new ProcessStartInfo(FileUtils.GetPathOfFileInSameDirectory(Constants.FennoLinAppFileName), "/startscan");
-
-            try
-            {
-                Process.Start(processStartInfo);
-            }
-            catch (Win32Exception)
-            {
-                //This means that privilege could not be elevated
-            }
-
-            Application.Current.Shutdown();
+            MainProgram.StartAndShutdown("/startscan");
         }
 
         void ExecuteDisableReminders()

@@ -1,12 +1,8 @@
 using System;
-using System.ComponentModel;
-using System.Diagnostics;
-using System.Windows;
 using System.Windows.Input;
 using Prism.Commands;
 using Prism.Mvvm;
-using Services.Definitions;
-using Services.Utils;
+using EvlaNex;
 
 namespace FennoLin.ViewModels.AppUpdate
 {
@@ -39,18 +35,7 @@ namespace FennoLin.ViewModels.AppUpdate
 
         void ExecuteUpdate()
         {
-            var processStartInfo = new ProcessStartInfo(FileUtils.GetPathOfFileInSameDirectory(Constants.FennoLinAppFileName), "/checkforupdates --popup " + UrlSource);
-
-            try
-            {
-                Process.Start(processStartInfo);
-            }
-            catch (Win32Exception)
-            {
-                //This means that privilege could not be elevated
-            }
-
-            Application.Current.Shutdown();
+            MainProgram.StartAndShutdown("/checkforupdates --popup " + UrlSource);
         }
     }
 }
