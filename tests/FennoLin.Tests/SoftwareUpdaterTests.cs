@@ -107,5 +107,23 @@ namespace FennoLin.Tests
             Assert.Equal(WingetTableKind.OtherLanguage, german.Kind);
             Assert.DoesNotContain(german.Updates, u => u.Id == "W.Tool");
         }
+
+        [Fact]
+        public void WindowsUpdatesLeaveOutDriversDefinitionsAndOptionalOnesAndPutSecurityFirst()
+        {
+            var scan = WindowsUpdates.Classify(new[]
+            {
+                new WindowsUpdateItem { UpdateId = "1", Title = "Feature pack", Released = new DateTime(2024, 1, 1) },
+                new WindowsUpdateItem { UpdateId = "2", Title = "Cumulative update", MsrcSeverity = "Important", Released = new DateTime(2024, 3, 1) },
+                new WindowsUpdateItem { UpdateId = "2", Title = "Cumulative update again", MsrcSeverity = "Important" },
+                new WindowsUpdateItem { UpdateId = "3", Title = "Driver", Type = 2 },
+                new WindowsUpdateItem { UpdateId = "4", Title = "Defender definitions", CategoryIds = { WindowsUpdates.DefinitionUpdates } },
+                new WindowsUpdateItem { UpdateId = "5", Title = "Preview", BrowseOnly = true },
+                new WindowsUpdateItem { UpdateId = "6", Title = "Installed, needs restart", RebootRequired = true },
+            }, DateTime.UtcNow);
+            Assert.Equal(new[] { "Cumulative update", "Feature pack" }, scan.Waiting.Select(w => w.Title).ToArray());
+            Assert.Equal(1, scan.SecurityCount);
+            Assert.Equal(1, scan.PendingRestart);
+        }
     }
 }
