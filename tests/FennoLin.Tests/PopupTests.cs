@@ -168,6 +168,8 @@ namespace FennoLin.Tests
             reminders.EnableTunupAnalyzeReminder(0);
             Assert.Equal("1", Setting("AutoTuneupDaysInterval"));
             reminders.DisablePopupReminders();
+            // Free mode: without a stored code no licence server is asked.
+            Registry.CurrentUser.CreateSubKey(Settings).DeleteValue("ActivationCode", false);
             reminders.UpdateRemindersByProductRegistrationStatus();
         }
     }
