@@ -121,5 +121,17 @@ namespace FennoLin.Tests
                 Assert.False(File.Exists(Path.Combine(FileUtils.GetUpdateFolder(), "TestSetup.exe")));
             }
         }
+
+        [Theory]
+        [InlineData("5.6.0.0", "5.7.0.0", false, false, true, UpdateAction.Upgrade)]
+        [InlineData("5.6.0.0", "5.6.0.0", true, true, true, UpdateAction.None)]
+        [InlineData("5.6.0.0", "5.7.0.0", false, false, false, UpdateAction.None)]
+        [InlineData("5.6.0.0", "5.5.0.0", true, false, true, UpdateAction.None)]
+        [InlineData("5.6.0.0", "5.5.0.0", true, true, true, UpdateAction.Rollback)]
+        [InlineData("5.6.0.0", "5.3.9.0", true, true, true, UpdateAction.None)]
+        public void AnOfferUpgradesOrRollsBackOnlyByItsRules(string installed, string offered, bool force, bool silent, bool valid, UpdateAction action)
+        {
+            Assert.Equal(action, UpdateDecision.Decide(new Version(installed), new Version(offered), force, silent, valid));
+        }
     }
 }

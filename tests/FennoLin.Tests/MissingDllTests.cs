@@ -61,5 +61,16 @@ namespace FennoLin.Tests
         {
             Assert.Equal(fix, MissingDllService.FixFor(dll, @"C:\Apps\a.exe"));
         }
+
+        [Theory]
+        [InlineData("https://aka.ms/vs/17/release/vc_redist.x64.exe", true)]
+        [InlineData("https://Download.Microsoft.COM/download/x/vcredist_x86.exe", true)]
+        [InlineData("http://download.microsoft.com/download/x/vcredist_x86.exe", false)]
+        [InlineData("https://download.microsoft.com.example.net/vcredist_x86.exe", false)]
+        [InlineData("https://notmicrosoft.com/vcredist_x86.exe", false)]
+        public void RuntimesAreFetchedOnlyFromMicrosoft(string url, bool allowed)
+        {
+            Assert.Equal(allowed, RuntimeInstaller.IsMicrosoftUrl(url));
+        }
     }
 }
