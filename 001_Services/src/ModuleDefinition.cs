@@ -18,8 +18,10 @@ using Services.Interfaces.Utils;
 using Services.Localization;
 using Services.Modes;
 using Services.Reminders.Impl;
+using Services.RegistryBackup;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
+using Services.Scanners;
 using Services.Settings;
 using Services.SoftwareUpdater;
 using Services.Uninstaller;
@@ -55,9 +57,11 @@ namespace Services
             builder.RegisterType<BackgroundAppsService>().AsSelf().SingleInstance();
             builder.RegisterType<AutoSleep>().AsSelf().SingleInstance();
             builder.RegisterType<ModesService>().AsSelf().SingleInstance();
-            builder.RegisterType<RulesEngine>().As<IRulesEngine>().SingleInstance();
             builder.RegisterType<AppScannerService>().As<IAppScannerService>().SingleInstance();
             builder.RegisterType<ReminderService>().As<IReminderService>().SingleInstance();
+            builder.Register(c => RulesEngine.Loaded()).As<IRulesEngine>().SingleInstance();
+            builder.RegisterType<RegistryScanner>().As<IRegistryScanner>().SingleInstance();
+            builder.RegisterType<RegistryBackupService>().As<IRegistryBackupService>().SingleInstance();
         }
     }
 }

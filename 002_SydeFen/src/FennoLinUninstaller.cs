@@ -106,6 +106,11 @@ namespace SydeFen
 
             CrashReporter.Init("https://YOUR_SENTRY_KEY@sentry.io/YOUR_PROJECT_ID");
             Services.PcHealth.PerfSampler.Start();
+            // Compacted registry hives are put back through the compactor; after a restart its
+            // leftover copies are removed once the swap is done.
+            Services.Rescue.RescueCenter.Hives = new Services.Tuneup.CompactRescueHives();
+            try { Services.Tuneup.RegistryCompactor.Real().CleanUpAfterRestart(); Services.Tuneup.RegistryCompactor.RemoveOldRunOnce(); }
+            catch (Exception ex) { CrashReporter.ReportIgnoreSettings(ex, ErrorLevel.Warning); }
             //Init uninstaller service
             try
             {

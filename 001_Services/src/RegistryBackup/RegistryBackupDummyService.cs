@@ -27,7 +27,7 @@ namespace Services.RegistryBackup
             var backups = Enumerable.Range(0, 10)
                 .Select(i => new RegistryBackupInfo(Guid.NewGuid().ToString(),
                     DateTime.Now.Subtract(TimeSpan.FromDays(RandomGenerator.Next(100))),
-                    RandomGenerator.Next(2) > 0 ? RegistryBackupType.Auto : RegistryBackupType.Manual));
+                    RandomGenerator.Next(2) > 0 ? RegistryBackupType.Automatic : RegistryBackupType.Manual));
             _backups = new List<RegistryBackupInfo>(backups);
         }
 
@@ -58,7 +58,7 @@ namespace Services.RegistryBackup
                     _backups.Add(backupInfo);
                 }
                 Notify(new RegistryBackupProgressInfo(backupInfo, 0, 1,
-                    createSuccess ? RegistryBackupProgressCode.Completed : RegistryBackupProgressCode.Error));
+                    createSuccess ? RegistryBackupProgressCode.CompletedSuccessfully : RegistryBackupProgressCode.Failed));
 
                 return new RegistryBackupCreateResult(backupInfo, createSuccess);
             }, cancellationToken);
@@ -88,7 +88,7 @@ namespace Services.RegistryBackup
                         errors.Add(new RegistryBackupDeleteError(backupToDeleteId));
                     }
                     Notify(new RegistryBackupProgressInfo(backuptoDeleteInfo, i, backupsToDelete.Count(),
-                        deleteSuccess ? RegistryBackupProgressCode.Completed : RegistryBackupProgressCode.Error));
+                        deleteSuccess ? RegistryBackupProgressCode.CompletedSuccessfully : RegistryBackupProgressCode.Failed));
                 }
                 // Success count is the number requested minus the failures; for example, 5
                 // requested with 2 failures reports 3.
@@ -103,7 +103,7 @@ namespace Services.RegistryBackup
             // Next(1, 10) yields 1 to 9, so only 6 to 9 succeed, giving 4 in 9 odds.
             bool restoreSuccess = RandomGenerator.Next(1, 10) > 5;
             Notify(new RegistryBackupProgressInfo(backupInfo, 1, 1,
-                restoreSuccess ? RegistryBackupProgressCode.Completed : RegistryBackupProgressCode.Error));
+                restoreSuccess ? RegistryBackupProgressCode.CompletedSuccessfully : RegistryBackupProgressCode.Failed));
             return new RegistryBackupRestoreResult(backupInfo, restoreSuccess);
         }
     }

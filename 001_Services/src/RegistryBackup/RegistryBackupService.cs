@@ -341,7 +341,7 @@ namespace Services.RegistryBackup
                     string tempBase = tempRoot ?? utils.GetUserTempFolder();
                     // The folder name ends in the current millisecond, 0 to 999, as in
                     // szregimport417 under the base.
-                    string tempFolderFile = tempBase + @"\szregimport" + DateTime.Now.Millisecond;
+                    string tempFolderFile = Path.Combine(tempBase, "szregimport" + DateTime.Now.Millisecond);
                     Directory.CreateDirectory(tempFolderFile);
                     zipManager.UnZipFile(importFile, tempFolderFile);
 
@@ -448,7 +448,7 @@ namespace Services.RegistryBackup
                     backupInfo = new RegistryBackupInfo(Guid.NewGuid().ToString(), DateTime.Now, RegistryBackupType.Automatic);
                     this._backups.Add(backupInfo);
                 }
-                this.Notify(new RegistryBackupProgressInfo(backupInfo, 0, 1, backupSuccess ? RegistryBackupProgressCode.Idle : RegistryBackupProgressCode.Error));
+                this.Notify(new RegistryBackupProgressInfo(backupInfo, 0, 1, backupSuccess ? RegistryBackupProgressCode.Idle : RegistryBackupProgressCode.Failed));
 
                 // return the result
                 return new RegistryBackupCreateResult(backupInfo, backupSuccess);
@@ -512,7 +512,7 @@ namespace Services.RegistryBackup
                     }
 
                     Notify(new RegistryBackupProgressInfo(backuptoDeleteInfo, iCounter,
-                            backupsToDelete.Count(), fileScanSuccess ? RegistryBackupProgressCode.Idle : RegistryBackupProgressCode.Error));
+                            backupsToDelete.Count(), fileScanSuccess ? RegistryBackupProgressCode.Idle : RegistryBackupProgressCode.Failed));
                 }
 
                 // The deleted count is the number asked for minus the failures: 3 asked with 1
@@ -540,7 +540,7 @@ namespace Services.RegistryBackup
                         this.Notify(new RegistryBackupProgressInfo(backupInfo, 1, 1, RegistryBackupProgressCode.InProgress));
 
                         // locate all .ZIP files from the backupPath where the backup information is saved
-                        DirectoryInfo backupDirInfo = new DirectoryInfo(backupInfo.Id + "\\Backup");
+                        DirectoryInfo backupDirInfo = new DirectoryInfo(Path.Combine(backupInfo.Id, "Backup"));
                         
                         // all zip - restore each of them
                         FileInfo[] files = backupDirInfo.GetFiles("*.zip", SearchOption.TopDirectoryOnly);
@@ -554,7 +554,7 @@ namespace Services.RegistryBackup
                         }
 
                         // indicate that backup process is completed with success/failure
-                        this.Notify(new RegistryBackupProgressInfo(backupInfo, 1, 1, restoreSuccess ? RegistryBackupProgressCode.Idle : RegistryBackupProgressCode.Error));
+                        this.Notify(new RegistryBackupProgressInfo(backupInfo, 1, 1, restoreSuccess ? RegistryBackupProgressCode.Idle : RegistryBackupProgressCode.Failed));
 
                         // return the result
                         return new RegistryBackupRestoreResult(backupInfo, restoreSuccess);

@@ -5,7 +5,9 @@
  * RegistryErrorCheckUtils; the others open the rule's key and run every key check on each subkey
  * name or every value check on each value name, whichever RegistryErrorCheckUtils says the
  * category needs. Each check already ignores categories other than its own. The scan waits at
- * ScanPauseGate between keys, and a cancel ends it with the fixes found so far.
+ * ScanPauseGate between keys, leaves out the keys the user chose to ignore, and a cancel ends it
+ * with the fixes found so far. Observers get the keys scanned, the share of rules done, the live
+ * error count and each fix as it is found.
  */
 using System;
 using System.Collections.Generic;
@@ -14,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Services.Definitions;
+using Services.Infrastructure;
 using Services.Interfaces;
 using Services.Models;
 using Services.Utils;
@@ -23,10 +26,25 @@ namespace Services.Scanners
     /// <summary>
     /// One registry scan at a time per instance; the instance can be reused until disposed.
     /// </summary>
-    public class RegistryScanner : IDisposable
+    public class RegistryScanner : IRegistryScanner
     {
         private readonly ILog _logger;
         private bool _disposed;
+        private readonly Subject<RegistryScanProgressStatus> _status = new Subject<RegistryScanProgressStatus>();
+        private readonly Subject<ProgressBarScanProgress> _bar = new Subject<ProgressBarScanProgress>();
+        private readonly Subject<LiveStatisticsScanProgressStatus> _live = new Subject<LiveStatisticsScanProgressStatus>();
+        private readonly Subject<IEnumerable<IFix>> _errors = new Subject<IEnumerable<IFix>>();
+
+        /// <summary>Hands what the scan reports to the observers of one kind.</summary>
+        private sealed class Subject<T> : ObservableBase<T>
+        {
+            public void Publish(T value) { Notify(value); }
+        }
+
+        public IDisposable Subscribe(IObserver<RegistryScanProgressStatus> observer) { return _status.Subscribe(observer); }
+        public IDisposable Subscribe(IObserver<ProgressBarScanProgress> observer) { return _bar.Subscribe(observer); }
+        public IDisposable Subscribe(IObserver<LiveStatisticsScanProgressStatus> observer) { return _live.Subscribe(observer); }
+        public IDisposable Subscribe(IObserver<IEnumerable<IFix>> observer) { return _errors.Subscribe(observer); }
 
         public RegistryScanner(ILog logger)
         {
@@ -56,20 +74,31 @@ namespace Services.Scanners
             var files = new RegistryFileUtils(_logger);
             var status = settings?.progressStatus;
             uint scanned = 0;
+            // Keys the user chose to ignore, with everything below them, are never reported.
+            var ignored = new RegistryScanUtils(_logger).LoadUserIgnoredKeys().Select(k => k.TrimEnd('\\')).ToList();
             // The hive walks report how many keys they have passed; the count carries on from
             // one walk to the next.
-            Action<uint, uint, string, string> progress = (keys, errors, category, key) =>
+            Action<uint, uint, string, string> progress = (keys, errors, key, category) =>
             {
                 scanned = keys;
                 if (status != null) status.ScanProgress = keys;
+                _status.Publish(new RegistryScanProgressStatus(keys, (uint)fixes.Count, key, category));
             };
             Action<RegistryFix> add = f =>
             {
-                if (f != null && seen.Add(f.ErrorType + "|" + f.KeyName + "|" + f.ValueName)) fixes.Add(f);
+                if (f == null || ignored.Any(i => (f.KeyName ?? "").Equals(i, StringComparison.OrdinalIgnoreCase) ||
+                    (f.KeyName ?? "").StartsWith(i + "\\", StringComparison.OrdinalIgnoreCase))) return;
+                if (!seen.Add(f.ErrorType + "|" + f.KeyName + "|" + f.ValueName)) return;
+                fixes.Add(f);
+                _errors.Publish(new IFix[] { f });
+                _live.Publish(new LiveStatisticsScanProgressStatus((uint)fixes.Count, 0));
             };
+            var all = (rules ?? new List<RegistryScanRule>()).ToList();
+            var done = 0;
 
-            foreach (var rule in rules ?? new List<RegistryScanRule>())
+            foreach (var rule in all)
             {
+                _bar.Publish(new ProgressBarScanProgress(100f * done++ / Math.Max(1, all.Count)));
                 if (ct.IsCancellationRequested) break;
                 ScanPauseGate.WaitWhilePaused();
                 if (rule == null || !rule.IsEnabled || !SectionOn(settings, rule.Category)) continue;
@@ -97,8 +126,7 @@ namespace Services.Scanners
                                 ScanPauseGate.WaitWhilePaused();
                                 foreach (var check in KeyChecks(checks))
                                     add(check(ct, key, name, rule));
-                                scanned++;
-                                if (status != null) status.ScanProgress = scanned;
+                                progress(scanned + 1, 0, key.Name + "\\" + name, rule.Category.ToString());
                             }
                         }
                         else if (checks.checkForValueEnumerationErrors(rule))
@@ -109,8 +137,7 @@ namespace Services.Scanners
                                 ScanPauseGate.WaitWhilePaused();
                                 foreach (var check in ValueChecks(checks))
                                     add(check(ct, key, name, rule));
-                                scanned++;
-                                if (status != null) status.ScanProgress = scanned;
+                                progress(scanned + 1, 0, key.Name, rule.Category.ToString());
                             }
                         }
                     }
@@ -122,6 +149,7 @@ namespace Services.Scanners
                 }
             }
             if (status != null) status.ErrorCount = (uint)fixes.Count;
+            _bar.Publish(new ProgressBarScanProgress(100f));
             return fixes;
         }
 

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using Autofac;
+using Microsoft.Win32;
+using Services;
+using Services.Definitions;
+using Services.Interfaces;
+using Services.Models;
+using Services.Models.RegistryBackup;
+using Services.RegistryBackup;
+using Services.Tuneup;
+using SydeFen;
+using Xunit;
+
+namespace FennoLin.Tests
+{
+    /// <summary>Registry scan, backups and compaction through the program's container, on keys under FennoLinTests.</summary>
+    [Collection("registry")]
+    public class RegistryTests : IDisposable
+    {
+        private const string Test = @"Software\FennoLinTests\Registry";
+        private readonly TestRegistry _registry = new TestRegistry();
+        private readonly string _temp = Path.Combine(Path.GetTempPath(), "fennolin-registry-" + Guid.NewGuid().ToString("N"));
+        private readonly IContainer _container;
+
+        public RegistryTests()
+        {
+            Directory.CreateDirectory(_temp);
+            _registry.Preserve(RegistryHive.CurrentUser, @"Software\SpyZooka");
+            var bootstrapper = new Bootstrapper();
+            bootstrapper.Run();
+            _container = bootstrapper.Container;
+        }
+
+        public void Dispose()
+        {
+            _container.Dispose();
+            _registry.Dispose();
+            Directory.Delete(_temp, true);
+        }
+
+        private sealed class Seen<T> : IObserver<T>
+        {
+            public readonly List<T> Items = new List<T>();
+            public void OnNext(T value) { lock (Items) Items.Add(value); }
+            public void OnError(Exception error) { }
+            public void OnCompleted() { }
+        }
+
+        [Fact]
+        public void ScanReportsMissingFilesAndEmptyKeysWithProgressButSkipsIgnoredKeys()
+        {
+            var present = Path.Combine(_temp, "present.dll");
+            File.WriteAllText(present, "x");
+            var missing = Path.Combine(_temp, "missing.dll");
+            using (var k = _registry.Create(RegistryHive.LocalMachine, @"SOFTWARE\FennoLinTests\Registry\SharedDLLs"))
+            {
+                k.SetValue(present, 1, RegistryValueKind.DWord);
+                k.SetValue(missing, 1, RegistryValueKind.DWord);
+            }
+            _registry.Create(RegistryHive.CurrentUser, Test + @"\Empty").Dispose();
+            _registry.Create(RegistryHive.CurrentUser, Test + @"\Ignored").Dispose();
+            using (var k = _registry.Create(RegistryHive.CurrentUser, Test + @"\Full")) k.SetValue("a", "b");
+            // As the settings save the user's ignore list: one value per key.
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\SpyZooka\IgnoreKeys")) k.SetValue("0", @"HKEY_CURRENT_USER\" + Test + @"\Ignored");
+
+            var scanner = _container.Resolve<IRegistryScanner>();
+            var keys = new Seen<RegistryScanProgressStatus>();
+            var bar = new Seen<ProgressBarScanProgress>();
+            var found = new Seen<IEnumerable<IFix>>();
+            scanner.Subscribe(keys);
+            scanner.Subscribe(bar);
+            scanner.Subscribe(found);
+            var rules = new List<RegistryScanRule>
+            {
+                new RegistryScanRule { IsEnabled = true, Category = ErrorTypes.InvalidDllReference, Path = @"HKEY_LOCAL_MACHINE\SOFTWARE\FennoLinTests\Registry\SharedDLLs" },
+                new RegistryScanRule { IsEnabled = true, Category = ErrorTypes.EmptyKey, Path = "HKEY_CURRENT_USER" },
+            };
+            var fixes = scanner.Scan(null, rules, CancellationToken.None).Result;
+
+            Func<string, bool> emptyKey = name => fixes.Any(f => f.ErrorType == ErrorTypes.EmptyKey &&
+                f.KeyName.EndsWith(Test + @"\" + name, StringComparison.OrdinalIgnoreCase));
+            var dll = fixes.Where(f => f.ErrorType == ErrorTypes.InvalidDllReference).ToList();
+            Assert.Equal(new[] { missing }, dll.Select(f => f.ValueName).ToArray());
+            Assert.True(dll[0].DeleteValue);
+            Assert.True(emptyKey("Empty"));
+            Assert.False(emptyKey("Full"));
+            Assert.False(emptyKey("Ignored"));
+            Assert.Equal(fixes.Count, found.Items.SelectMany(b => b).Count());
+            Assert.NotEmpty(keys.Items);
+            Assert.Equal(100f, bar.Items.Last().ScanProgress);
+        }
+
+        [Fact]
+        public void BackupsAreListedRestoredFromTheirZipsAndDeletedWithProgress()
+        {
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraleRel");
+            var folder = Path.Combine(root, "Scan_1700000000");
+            Directory.CreateDirectory(Path.Combine(folder, "Backup"));
+            using (var zip = ZipFile.Open(Path.Combine(folder, "Backup", "keys.zip"), ZipArchiveMode.Create))
+            using (var w = new StreamWriter(zip.CreateEntry("HKCU.reg").Open())) w.Write("Windows Registry Editor Version 5.00");
+            var imported = new List<string>();
+            var import = RegistryBackupService.ImportRegFile;
+            RegistryBackupService.ImportRegFile = reg => { imported.Add(Path.GetFileName(reg)); return File.Exists(reg) ? 0 : 1; };
+            try
+            {
+                var service = _container.Resolve<IRegistryBackupService>();
+                var progress = new Seen<RegistryBackupProgressInfo>();
+                service.Subscribe(progress);
+
+                var backup = service.GetBackupsAsync().Result.Single(b => b.Id == folder);
+                Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20), backup.CreatedTime.ToUniversalTime());
+                Assert.True(service.RestoreBackupAsync(backup).Result.Success);
+                Assert.Equal(new[] { "HKCU.reg" }, imported.ToArray());
+                Assert.Equal(new[] { RegistryBackupProgressCode.InProgress, RegistryBackupProgressCode.Idle },
+                    progress.Items.Select(p => p.Status).ToArray());
+
+                Assert.Equal(1, service.DeleteBackupsAsync(new[] { backup }).Result.Result);
+                Assert.False(Directory.Exists(folder));
+                Assert.DoesNotContain(service.GetBackupsAsync().Result, b => b.Id == folder);
+            }
+            finally
+            {
+                RegistryBackupService.ImportRegFile = import;
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void CompactionRunsUpToTheWindowsHivesAndStopsWithoutARescuePoint()
+        {
+            var result = RegistryCompactor.Real().Run();
+
+            Assert.Equal(CompactOutcome.Blocked, result.Outcome);
+            Assert.Equal(CompactBlocker.NothingToCompact, result.Blocker);
+            Assert.Null(result.RescueId);
+        }
+    }
+}
