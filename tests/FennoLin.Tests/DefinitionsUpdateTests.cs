@@ -30,7 +30,7 @@ namespace FennoLin.Tests
         private readonly string[] _files;
         private readonly byte[][] _kept;
         private readonly bool _hadHealthFolder = Directory.Exists(Path.GetDirectoryName(DefinitionsHealth.File));
-        private readonly string[] _oldBases = { DeltaDefinitionUpdater.BaseUrls[0], DeltaDefinitionUpdater.StaticBaseUrls[0] };
+        private readonly string[][] _oldBases = { DeltaDefinitionUpdater.BaseUrls, DeltaDefinitionUpdater.StaticBaseUrls };
 
         public DefinitionsUpdateTests()
         {
@@ -52,8 +52,8 @@ namespace FennoLin.Tests
         {
             _server.Dispose();
             _registry.Dispose();
-            DeltaDefinitionUpdater.BaseUrls = new[] { _oldBases[0] };
-            DeltaDefinitionUpdater.StaticBaseUrls = new[] { _oldBases[1] };
+            DeltaDefinitionUpdater.BaseUrls = _oldBases[0];
+            DeltaDefinitionUpdater.StaticBaseUrls = _oldBases[1];
             SQLiteConnection.ClearAllPools();
             for (int i = 0; i < _files.Length; i++)
                 if (_kept[i] != null) File.WriteAllBytes(_files[i], _kept[i]);
