@@ -104,7 +104,9 @@ namespace SydeFen
             var bootstrapper = new Bootstrapper();
             bootstrapper.Run();
 
-            CrashReporter.Init("https://YOUR_SENTRY_KEY@sentry.io/YOUR_PROJECT_ID");
+            string crashDsn = Constants.CrashReportDsn("https://YOUR_SENTRY_KEY@sentry.io/YOUR_PROJECT_ID");
+            CrashReporter.Init(crashDsn);
+            Telemetry.Init(crashDsn, "SydeFen");
             Services.PcHealth.PerfSampler.Start();
             // Compacted registry hives are put back through the compactor; after a restart its
             // leftover copies are removed once the swap is done.

@@ -22,7 +22,7 @@ namespace SharpRaven
             var uri = new Uri(dsn);
             PublicKey = uri.UserInfo.Split(':')[0];
             ProjectID = uri.AbsolutePath.Trim('/');
-            SentryUri = new Uri(uri.GetLeftPart(UriPartial.Authority) + "/api/" + ProjectID + "/store/");
+            SentryUri = new Uri(uri.Scheme + "://" + uri.Authority + "/api/" + ProjectID + "/store/");
         }
 
         public string PublicKey { get; }

@@ -70,6 +70,18 @@ namespace Services.Definitions
             return (string[])OldLicenseBases.Clone();
         }
 
+        /// <summary>
+        /// The crash-report DSN: the product's own, or with the developer override one on that
+        /// server (project 1, key "local").
+        /// </summary>
+        public static string CrashReportDsn(string productDsn)
+        {
+            string dev = DevOverrides.ServerBase;
+            if (dev == null) return productDsn;
+            Uri uri = new Uri(dev);
+            return uri.Scheme + "://local@" + uri.Authority + "/1";
+        }
+
         /// <summary>RestUtil base of the definition database API.</summary>
         public static string FENNOLIN_API { get { return ApiServerBases()[0] + "/api"; } }
         public const string FENNOLIN_API_CURRENT_VERSION = "database/version";
