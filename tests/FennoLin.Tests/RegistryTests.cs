@@ -7,11 +7,13 @@ using System.Threading;
 using Autofac;
 using Microsoft.Win32;
 using Services;
+using Services.Admin;
 using Services.Definitions;
 using Services.Interfaces;
 using Services.Models;
 using Services.Models.RegistryBackup;
 using Services.RegistryBackup;
+using Services.Rescue;
 using Services.Tuneup;
 using SydeFen;
 using Xunit;
@@ -93,6 +95,43 @@ namespace FennoLin.Tests
             Assert.Equal(fixes.Count, found.Items.SelectMany(b => b).Count());
             Assert.NotEmpty(keys.Items);
             Assert.Equal(100f, bar.Items.Last().ScanProgress);
+        }
+
+        [Fact]
+        public void FixDeletesOnlyWhatTheScanFoundAndRecordsARescuePointThatPutsItBack()
+        {
+            const string Dlls = @"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDLLs";
+            var present = Path.Combine(_temp, "present.dll");
+            File.WriteAllText(present, "x");
+            var missing = Path.Combine(_temp, "missing.dll");
+            _registry.Preserve(RegistryHive.LocalMachine, Dlls);
+            using (var k = _registry.Create(RegistryHive.LocalMachine, Dlls))
+            {
+                k.SetValue(present, 1, RegistryValueKind.DWord);
+                k.SetValue(missing, 1, RegistryValueKind.DWord);
+            }
+            var make = MachineRegistry.MakeRescue;
+            MachineRegistry.MakeRescue = () => new RescueCenter(Path.Combine(_temp, "rescue"));
+            MachineRegistry.Reset();
+            try
+            {
+                Func<string, object> value = n => { using (var k = Registry.LocalMachine.OpenSubKey(Dlls)) return k.GetValue(n); };
+                Assert.Null(MachineRegistry.Fix("InvalidDllReference", @"HKEY_LOCAL_MACHINE\" + Dlls, missing));
+                Assert.Null(value(missing));
+                Assert.StartsWith("not an issue", MachineRegistry.Fix("InvalidDllReference", @"HKEY_LOCAL_MACHINE\" + Dlls, present));
+                Assert.NotNull(value(present));
+
+                var rescue = MachineRegistry.MakeRescue();
+                var point = rescue.List().Single();
+                Assert.Equal("Engine.Rescue.RegistryFixes", point.TitleKey);
+                Assert.Empty(rescue.Undo(point.Id));
+                Assert.Equal(1, value(missing));
+            }
+            finally
+            {
+                MachineRegistry.MakeRescue = make;
+                MachineRegistry.Reset();
+            }
         }
 
         [Fact]

@@ -265,7 +265,10 @@ namespace Services.Admin
             }
         }
 
-        /// <summary>Deletes one reported registry problem: a whole key (empty value) or a value under one.</summary>
+        /// <summary>
+        /// Deletes one reported registry problem: a whole key (empty value) or a value under one,
+        /// each recorded first as a rescue point that puts it back.
+        /// </summary>
         public static string Fix(string category, string key, string value)
         {
             ErrorTypes type;
@@ -279,13 +282,60 @@ namespace Services.Admin
             if (!IsMachineKey(key)) return "not a machine-wide key";
             if (!IsCurrentIssue(type, key, value)) return "not an issue the service's own scan found";
             // An empty value deletes the whole key; otherwise only the named value under it.
-            var ok = string.IsNullOrEmpty(value) ? DeleteKey(key) : DeleteValue(key, value);
+            string why;
+            var ok = WithRescuePoint(key, value, out why);
             // The entry is dropped from the cache whether or not the delete worked, so repeating
             // the same request is refused until a later scan finds it again.
             lock (_gate) { _issues?.Remove(Id(type, key, value)); }
             // Null means success; any other return is a reason string.
-            return ok ? null : "couldn't delete (owned by Windows, or Windows refused)";
+            return ok ? null : why ?? "couldn't delete (owned by Windows, or Windows refused)";
         }
+
+        /// <summary>
+        /// The delete inside a rescue point: a value is backed up as it is, a key is exported and
+        /// imported again on undo. Without a backup nothing is deleted. HKEY_CLASSES_ROOT stands
+        /// for the machine's SOFTWARE\Classes.
+        /// </summary>
+        private static bool WithRescuePoint(string key, string value, out string why)
+        {
+            why = null;
+            var canon = Canon(key);
+            var sub = canon.Substring(canon.IndexOf('\\') + 1);
+            if (canon.StartsWith(@"HKEY_CLASSES_ROOT\", StringComparison.Ordinal)) sub = @"SOFTWARE\Classes\" + sub;
+            var rc = MakeRescue();
+            if (rc == null) { why = "no rescue point: left in place"; return false; }
+            using (var tx = rc.Begin("Registry fixes", Services.Rescue.RescueTitle.Of("Engine.Rescue.RegistryFixes")))
+            {
+                tx.How(Services.Rescue.RescueTitle.Of("Engine.Rescue.RegistryFixesHow"));
+                bool ok;
+                if (string.IsNullOrEmpty(value))
+                {
+                    var file = Path.Combine(tx.Folder, "key.reg");
+                    if (!ExportKey("HKLM", sub, file)) { why = "no backup of the key could be made: left in place"; return false; }
+                    tx.UndoCommand("reg.exe", "import \"" + file + "\" /reg:64", "Registry key " + key);
+                    ok = DeleteKey(key);
+                }
+                else
+                {
+                    tx.BackupRegistryValue("HKLM", sub, value);
+                    ok = DeleteValue(key, value);
+                    tx.Wrote();
+                }
+                // A delete that didn't happen leaves nothing to undo.
+                if (ok) tx.Commit();
+                return ok;
+            }
+        }
+
+        /// <summary>Where the rescue points go.</summary>
+        public static Func<Services.Rescue.RescueCenter> MakeRescue = () => new Services.Rescue.RescueCenter(null);
+        /// <summary>
+        /// Writes the key (root HKLM, 64-bit view) to a .reg file with reg.exe; true when a
+        /// non-empty file was written.
+        /// </summary>
+        public static Func<string, string, string, bool> ExportKey = (root, sub, file) =>
+            new GenericFileScanUtils(new LoggerNoLog()).ExecuteRegistry("reg.exe", "export \"" + root + @"\" + sub + "\" \"" + file + "\" /y /reg:64",
+                System.Diagnostics.ProcessWindowStyle.Hidden) == 0 && File.Exists(file) && new FileInfo(file).Length > 0;
 
         /// <summary>
         /// Now and the delegates below are replaceable.
