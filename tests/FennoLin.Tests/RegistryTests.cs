@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Autofac;
@@ -135,37 +134,46 @@ namespace FennoLin.Tests
         }
 
         [Fact]
-        public void BackupsAreListedRestoredFromTheirZipsAndDeletedWithProgress()
+        public void BackupsAreCreatedListedRestoredAndDeletedWithProgress()
         {
-            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraleRel");
-            var folder = Path.Combine(root, "Scan_1700000000");
-            Directory.CreateDirectory(Path.Combine(folder, "Backup"));
-            using (var zip = ZipFile.Open(Path.Combine(folder, "Backup", "keys.zip"), ZipArchiveMode.Create))
-            using (var w = new StreamWriter(zip.CreateEntry("HKCU.reg").Open())) w.Write("Windows Registry Editor Version 5.00");
+            var service = _container.Resolve<IRegistryBackupService>();
+            var progress = new Seen<RegistryBackupProgressInfo>();
+            service.Subscribe(progress);
+            var before = service.GetBackupsAsync().Result.Count;
+            // Without reg.exe here the export fails and nothing is left behind.
+            Assert.False(service.CreateBackupAsync(CancellationToken.None).Result.Success);
+            Assert.Equal(before, service.GetBackupsAsync().Result.Count);
+
             var imported = new List<string>();
+            var export = RegistryBackupService.ExportRegKey;
             var import = RegistryBackupService.ImportRegFile;
-            RegistryBackupService.ImportRegFile = reg => { imported.Add(Path.GetFileName(reg)); return File.Exists(reg) ? 0 : 1; };
+            RegistryBackupService.ExportRegKey = (key, reg) => { File.WriteAllText(reg, "[" + key + "]"); return 0; };
+            RegistryBackupService.ImportRegFile = reg => { imported.Add(File.ReadAllText(reg)); return 0; };
+            string folder = null;
             try
             {
-                var service = _container.Resolve<IRegistryBackupService>();
-                var progress = new Seen<RegistryBackupProgressInfo>();
-                service.Subscribe(progress);
-
+                var created = service.CreateBackupAsync(CancellationToken.None).Result;
+                Assert.True(created.Success);
+                folder = created.Result.Id;
+                Assert.Equal(new[] { "registry.zip" }, Directory.GetFiles(Path.Combine(folder, "Backup")).Select(Path.GetFileName).ToArray());
                 var backup = service.GetBackupsAsync().Result.Single(b => b.Id == folder);
-                Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20), backup.CreatedTime.ToUniversalTime());
+                Assert.True((DateTime.UtcNow - backup.CreatedTime).Duration() < TimeSpan.FromMinutes(1));
+
+                progress.Items.Clear();
                 Assert.True(service.RestoreBackupAsync(backup).Result.Success);
-                Assert.Equal(new[] { "HKCU.reg" }, imported.ToArray());
+                Assert.Equal(new[] { "[HKEY_CURRENT_USER]", @"[HKEY_LOCAL_MACHINE\SOFTWARE]" }, imported.OrderBy(x => x).ToArray());
                 Assert.Equal(new[] { RegistryBackupProgressCode.InProgress, RegistryBackupProgressCode.Idle },
                     progress.Items.Select(p => p.Status).ToArray());
 
                 Assert.Equal(1, service.DeleteBackupsAsync(new[] { backup }).Result.Result);
                 Assert.False(Directory.Exists(folder));
-                Assert.DoesNotContain(service.GetBackupsAsync().Result, b => b.Id == folder);
+                Assert.Equal(before, service.GetBackupsAsync().Result.Count);
             }
             finally
             {
+                RegistryBackupService.ExportRegKey = export;
                 RegistryBackupService.ImportRegFile = import;
-                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                if (folder != null && Directory.Exists(folder)) Directory.Delete(folder, true);
             }
         }
 

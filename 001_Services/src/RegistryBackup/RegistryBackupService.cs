@@ -1,6 +1,7 @@
 /*
  * Finds the registry backup folders that cleanings leave under the app's local data folder,
- * restores them, and deletes them. Each folder is named Scan_ followed by a Unix-seconds number
+ * makes new ones from exports of the user's and the machine's software keys, restores them, and
+ * deletes them. Each folder is named Scan_ followed by a Unix-seconds number
  * and keeps its exports in a Backup subfolder. The instance side keeps a list of
  * RegistryBackupInfo whose Id is the folder's full path, rebuilds it from disk through
  * refreshBackupInformation, and reports progress to observers through Notify. The static side
@@ -302,6 +303,18 @@ namespace Services.RegistryBackup
                 .ExecuteRegistry("reg", RegImportArguments(reg),
                     System.Diagnostics.ProcessWindowStyle.Hidden);
 
+        /// <summary>The keys a backup made by CreateBackupAsync exports.</summary>
+        public static readonly string[] BackedUpKeys = { "HKEY_CURRENT_USER", @"HKEY_LOCAL_MACHINE\SOFTWARE" };
+
+        /// <summary>
+        /// Writes a key with all below it to a .reg file with reg export; 0 is success. Public and
+        /// assignable like ImportRegFile.
+        /// </summary>
+        public static Func<string, string, int> ExportRegKey = (key, reg) =>
+            new GenericFileScanUtils(new Services.Infrastructure.LoggerNoLog())
+                .ExecuteRegistry("reg", "export \"" + key + "\" \"" + reg + "\" /y",
+                    System.Diagnostics.ProcessWindowStyle.Hidden);
+
         /// <summary>
         /// Quotes the path so that a path with spaces reaches the import as one argument: C:\My
         /// Backups\a.reg becomes import "C:\My Backups\a.reg".
@@ -423,30 +436,52 @@ namespace Services.RegistryBackup
 
         public Task<RegistryBackupCreateResult> CreateBackupAsync(CancellationToken cancellationToken)
         {
-            // Description:
-            //  Registry backups are really managed by the backup/export functions of
-            //  the individual tabs which export registry keys relating to the protection
-            //  results collected on those pages - hence there is no creation procedure
-            //  for this
-
-            return Task.Run<RegistryBackupCreateResult>(async ()=>
+            // A backup made here is a Scan_<Unix seconds> folder like the ones cleanings leave:
+            // its Backup subfolder holds one zip of the exported keys, so it is listed, restored,
+            // offered as a rescue entry and deleted like those. The cleaning lock keeps it out of
+            // the rescue list until it is complete.
+            return Task.Run<RegistryBackupCreateResult>(() =>
             {
                 RegistryBackupInfo backupInfo = null;
 
                 // indicate that backup process is starting
                 this.Notify(new RegistryBackupProgressInfo(backupInfo, 1, 1, RegistryBackupProgressCode.InProgress));
-                // A cancelled token ends the task as cancelled here, before any entry is added or
-                // a final notice is sent.
-                await Task.Delay(1000, cancellationToken);
 
-                // the outcome is simulated - a random half of the attempts add a new entry
-                bool backupSuccess = RandomGenerator.Next(2) > 0;
-                if (backupSuccess)
+                GenericFileScanUtils fileScanUtils = new GenericFileScanUtils(this._logger);
+                string root = Path.Combine(fileScanUtils.GetUserLocalAppDataFolder(), "DraleRel");
+                long seconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                // Two backups in one second take the next free number.
+                while (Directory.Exists(Path.Combine(root, "Scan_" + seconds))) seconds++;
+                string folder = Path.Combine(root, "Scan_" + seconds);
+                string backup = Path.Combine(folder, "Backup");
+                bool backupSuccess = false;
+                try
                 {
-                    // The new entry's Id is a GUID, not a folder path, and the next refresh that
-                    // finds the base folder rebuilds the list without it.
-                    backupInfo = new RegistryBackupInfo(Guid.NewGuid().ToString(), DateTime.Now, RegistryBackupType.Automatic);
+                    Directory.CreateDirectory(backup);
+                    using (HoldWhileCleaning(folder))
+                    {
+                        var exports = new List<string>();
+                        foreach (string key in BackedUpKeys)
+                        {
+                            cancellationToken.ThrowIfCancellationRequested();
+                            string reg = Path.Combine(backup, key.Replace('\\', '_') + ".reg");
+                            if (ExportRegKey(key, reg) != 0 || !File.Exists(reg)) throw new IOException("the export of " + key + " failed");
+                            exports.Add(reg);
+                        }
+                        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(backup, "registry.zip"), System.IO.Compression.ZipArchiveMode.Create))
+                            foreach (string reg in exports) System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, reg, Path.GetFileName(reg));
+                        foreach (string reg in exports) File.Delete(reg);
+                    }
+                    backupInfo = new RegistryBackupInfo(folder, getBackupCreationTime(folder), RegistryBackupType.Automatic);
                     this._backups.Add(backupInfo);
+                    backupSuccess = true;
+                }
+                catch (Exception ex)
+                {
+                    // Nothing half-made is left behind; a cancel ends the task as cancelled.
+                    _logger.Error("[CreateBackupAsync] " + ex.Message);
+                    try { if (Directory.Exists(folder)) Directory.Delete(folder, true); } catch (Exception) { }
+                    if (ex is OperationCanceledException) throw;
                 }
                 this.Notify(new RegistryBackupProgressInfo(backupInfo, 0, 1, backupSuccess ? RegistryBackupProgressCode.Idle : RegistryBackupProgressCode.Failed));
 
