@@ -270,6 +270,29 @@ namespace FennoLin.Tests
             }
         }
 
+        [Theory]
+        [InlineData(244, null, true, "region")]     // United States: collected unless refused
+        [InlineData(94, null, false, "region")]     // Germany: only after an opt-in
+        [InlineData(null, null, false, "region")]   // unknown region: as an opt-in region
+        [InlineData(244, false, false, "installer")]
+        [InlineData(94, true, true, "installer")]
+        public void ConsentComesFromTheInstallerElseFromTheRegion(int? geoId, bool? installer, bool enabled, string from)
+        {
+            UsageStats.UseForTests(File("consent.json"), () => DateTime.UtcNow, answer: null);
+            UsageStats.GeoId = () => geoId;
+            UsageStats.InstallerChoice = () => installer == null ? null : Tuple.Create(installer.Value, "token-1");
+            try
+            {
+                UsageStats.SettleChoice(false);
+                Assert.Equal(installer != null, UsageStats.Answered);
+                UsageStats.SettleChoice(true);
+                Assert.Equal(enabled, UsageStats.Enabled);
+                Assert.Equal(from, UsageStats.Load().ChoiceFrom);
+                Assert.Equal(enabled, UsageStats.Record(UsageStats.Events.CleanClicked));
+            }
+            finally { UsageStats.ResetForTests(); }
+        }
+
         [Fact]
         public void AFreeUserGetsTheServersOfferOnceWithItsTextsAndCountdownAndCheckoutIsNeverPaid()
         {
