@@ -146,6 +146,7 @@ namespace Services.Reputation
             // the JSON.
             FalsePositiveReport r = new FalsePositiveReport
             {
+                ReportId = Guid.NewGuid().ToString("N"),
                 Detection = Trim(d.Name, 255),
                 Source = d.Source,
                 CreatedUtc = UtcNow(),
