@@ -10,11 +10,13 @@ using Autofac;
 using Services.Admin;
 using Services.Antispyware;
 using Services.AppUpdate;
+using Services.Downloads;
 using Services.Interfaces.Antispyware;
 using Services.Models;
 using Services.Models.Antispyware;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
+using Services.QuickCheck;
 using Services.Reputation;
 using Services.Utils;
 using SydeFen;
@@ -258,6 +260,80 @@ namespace FennoLin.Tests
             finally { DataTrust.ProcessIsAdminOrSystem = admin; QuarantineService.Default.AsSystem = () => DataTrust.ProcessIsSystem(); }
             Assert.Equal("remove-me-please", File.ReadAllText(path));
             Assert.Null(QuarantineService.Default.Find(path));
+        }
+
+        [Fact]
+        public void ANewDownloadIsRatedAndKnownSpywareOrABundlerIsFlagged()
+        {
+            Fill("download-spyware-body");
+            string downloads = Path.Combine(_temp, "Downloads");
+            Directory.CreateDirectory(downloads);
+            var flagged = new BlockingCollection<DownloadResult>();
+            // As the program makes it: what the definitions database knows is known spyware.
+            using (var check = new DownloadCheck { KnownSpyware = p => _repository.LookupFile(p)?.Name, Notify = flagged.Add })
+            {
+                check.Start(new[] { downloads });
+                Action<string, string> download = (name, content) =>
+                {
+                    File.WriteAllText(Path.Combine(_temp, name), content);
+                    File.Move(Path.Combine(_temp, name), Path.Combine(downloads, name));
+                };
+                download("notes.txt", "download-spyware-body");
+                download("clean-setup.exe", "an ordinary installer");
+                download("free-setup.exe", "MZ...payload...OpenCandy...offers");
+                download("SPYWARE.EXE", "download-spyware-body");
+
+                var results = new List<DownloadResult>();
+                DownloadResult r;
+                while (results.Count < 2 && flagged.TryTake(out r, TimeSpan.FromSeconds(20))) results.Add(r);
+                Assert.False(flagged.TryTake(out r, TimeSpan.FromSeconds(2)));
+                var bundler = results.Single(x => x.Verdict == DownloadVerdict.Bundler);
+                Assert.EndsWith("free-setup.exe", bundler.Path);
+                Assert.Equal("OpenCandy", bundler.Detail);
+                var spyware = results.Single(x => x.Verdict == DownloadVerdict.Spyware);
+                Assert.Equal("Spy.download-spyware-body", spyware.Detail);
+                // The clean installer is not signed as far as this machine can tell: unknown, not flagged.
+                Assert.Equal(DownloadVerdict.Unknown, check.Check(Path.Combine(downloads, "clean-setup.exe")).Verdict);
+
+                Assert.True(check.Delete(spyware.Path, spyware.Detail));
+                Assert.False(File.Exists(spyware.Path));
+                var kept = QuarantineService.Default.Find(spyware.Path);
+                _quarantined.Add(kept.Id);
+                Assert.Equal("downloadcheck", kept.RemovedBy);
+            }
+        }
+
+        [Fact]
+        public void TheQuickCheckFindsSpywareThatStartsWithWindowsAndCleansTheTickedFinding()
+        {
+            Fill("quick-check-spyware");
+            string spy = Make("quick/agent.exe", "quick-check-spyware");
+            Make("quick/other.txt", "keeps the folder");
+            using (var registry = new TestRegistry())
+            {
+                registry.Preserve(Microsoft.Win32.RegistryHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run");
+                using (var run = registry.Create(Microsoft.Win32.RegistryHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run"))
+                    run.SetValue("FLQuickAgent", "\"" + spy + "\" -tray");
+                var quick = new QuickCheckService { KnownSpyware = p => _repository.LookupFile(p)?.Name };
+
+                var findings = quick.Scan();
+                var finding = findings.Single(f => f.Path == spy);
+                Assert.Equal("Spy.quick-check-spyware", finding.Threat);
+                Assert.Equal("FLQuickAgent", finding.Name);
+
+                var rescue = new Services.Rescue.RescueCenter(Path.Combine(_temp, "rescue"));
+                // Findings come ticked; only the ticked ones are cleaned.
+                Assert.True(finding.Checked);
+                foreach (var f in findings) f.Checked = f == finding;
+                Assert.True(quick.CleanChecked(findings, rescue).Single().Result.Done);
+                Assert.False(File.Exists(spy));
+                using (var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) Assert.Null(run.GetValue("FLQuickAgent"));
+                var kept = QuarantineService.Default.Find(spy);
+                _quarantined.Add(kept.Id);
+                Assert.Equal("quickcheck", kept.RemovedBy);
+                Assert.Single(rescue.List());
+                Assert.DoesNotContain(quick.Scan(), f => f.Path == spy);
+            }
         }
     }
 }
