@@ -80,6 +80,19 @@ namespace FennoLin.Tests
         }
 
         [Fact]
+        public void TheCodeStoredForTheMachineIsReadWhenTheUserHasNone()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\SpyZooka")) key.DeleteValue("ActivationCode", false);
+            Assert.Null(Services.Admin.LicenseKeyWriter.Handle("ActivationCode", _code, null));
+            Assert.Equal("bad data", Services.Admin.LicenseKeyWriter.Handle("ActivationCode", "<script>", null));
+            var subscription = new SubscriptionUtils();
+            Assert.Equal(_code, subscription.getActivationCode());
+            Assert.Equal(RegistrationResponseTypes.INVALID_CODE, subscription.getRegistrationStatus("", true));
+            Assert.Null(Services.Admin.LicenseKeyWriter.Handle("ActivationCode", null, "delete"));
+            Assert.Equal(RegistrationResponseTypes.NO_LICENSE_PROVIDED, subscription.getRegistrationStatus("", true));
+        }
+
+        [Fact]
         public void TheDailyAndWeeklyRechecksRunWhenDueAndRecordTheAnswer()
         {
             string daily = LicenseRecheck.DailyStateFile, weekly = LicenseRecheck.ServiceStateFile;
