@@ -121,6 +121,11 @@ namespace FennoLin.Tests
             }
             finally { DefinitionsHealth.File = health; }
 
+            Assert.Equal(0.34, ScanProgress.Within(6, 15, null), 3);
+            Assert.InRange(ScanProgress.Within(30, 15, null), 0.91, 0.92);
+            Assert.Equal(0.95, ScanProgress.Within(0, 15, 1.0));
+            Assert.Equal(Services.Localization.Loc.T("Tuneup.Hub.Repair.Never"), TuneupStatus.Repair(null, now));
+            Assert.Contains("3", TuneupStatus.Repair(now.AddDays(-3), now));
             Assert.Equal(new[] { "done", "skipped", "active", "pending" }, ScanRowOrder.TopDown(new[] { "done", "skipped", "running", "done" }, null));
             Assert.Equal(new[] { "done", "waiting", "active" }, ScanRowOrder.TopDown(new[] { "done", "waiting", "running" }, new[] { false, true, false }));
             Assert.Equal("ABCD •••• •••• MNOP", SubscriptionView.Mask("abcd-efgh-ijkl-mnop").ToUpperInvariant());
