@@ -57,7 +57,7 @@ namespace FennoLin.Tests
             if (_oldDb != null) File.WriteAllBytes(_repository.DatabasePath, _oldDb); else File.Delete(_repository.DatabasePath);
             foreach (var id in _quarantined) QuarantineService.Default.Delete(id);
             PulledDetections.Set(null);
-            if (!_hadDataRoot) Directory.Delete(DataTrust.DataRoot(), true);
+            if (!_hadDataRoot && Directory.Exists(DataTrust.DataRoot())) Directory.Delete(DataTrust.DataRoot(), true);
             _owned.Dispose();
             Directory.Delete(_temp, true);
         }
@@ -125,8 +125,12 @@ namespace FennoLin.Tests
 
             // An MD5 row that carries a SHA-256 matches only a file with that SHA-256 too.
             string other = Make("d.exe", "delta");
-            Assert.True(_repository.ApplyPackage(false, 8, new[] { Row(Md5(Encoding.UTF8.GetBytes("delta")), "Spy.delta", null, new string('0', 64)) }, null, null, null));
+            // A row listed with a suspicious-since date is a new detection, not confirmed yet.
+            var fresh = new FileSpywareDefinitionRepository.PackageRow(Md5(Encoding.UTF8.GetBytes("epsilon")), "Spy.epsilon", null, null, "2026-12-01");
+            Assert.True(_repository.ApplyPackage(false, 8, new[] { Row(Md5(Encoding.UTF8.GetBytes("delta")), "Spy.delta", null, new string('0', 64)), fresh }, null, null, null));
             Assert.Null(_repository.LookupFile(other));
+            Assert.True(_repository.LookupFile(Make("e.exe", "epsilon")).IsSuspiciousNew);
+            Assert.False(_repository.LookupFile(Path.Combine(_temp, "a.exe")).IsSuspiciousNew);
 
             // Packages apply whole and once: an old version, or one bad hash, changes nothing.
             Assert.False(_repository.ApplyPackage(false, 8, null, new[] { a.Md5 }, null, null));

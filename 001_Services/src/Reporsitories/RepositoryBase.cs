@@ -157,7 +157,7 @@ namespace Services.Reporsitories
                 bool isMalformed = ex.Message.Contains(MALFORMED_EXCEPTION_MESSAGE);
             }
             // Every error is traced, whatever its type.
-            _logger.Trace("[HandleSQLException]", ex);
+            _logger?.Trace("[HandleSQLException]", ex);
         }
         
         public int GetVersion()
