@@ -64,6 +64,45 @@ namespace FennoLin.Tests
         }
 
         [Fact]
+        public void TheOldBuildsCleanHistoryAndScanLogsJoinTheTimeline()
+        {
+            string dir = Path.Combine(_temp, "DraleRel");
+            Directory.CreateDirectory(Path.Combine(dir, "ScanLogs"));
+            var when = new DateTime(2025, 5, 6, 10, 0, 0, DateTimeKind.Local);
+            File.WriteAllLines(Path.Combine(dir, "ScanLogs", "scan.log"), new[] {
+                "Report generated on " + when.ToString("M/d/yyyy H:mm:ss", System.Globalization.CultureInfo.InvariantCulture), "Version 5.3.7",
+                "Type: Temporary Files", "Folder Name: C:\\Temp", "Files Number: 37", "Files Size: 4096",
+                "Type: Tracking Cookies", "Type: Adware", "Spyware Name: Bad.Toolbar", "Total error(s) count: 3" });
+            using (var cn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(dir, "FennoLin.CH.db") + ";Version=3;"))
+            {
+                cn.Open();
+                using (var cmd = cn.CreateCommand())
+                {
+                    cmd.CommandText = "CREATE TABLE CleanHistory (Name TEXT, Type INTEGER, Timestamp TEXT, ScanId TEXT, Category TEXT);"
+                        + "INSERT INTO CleanHistory VALUES ('a.tmp', 0, @t, 's1', 'Temporary Files'), ('b.tmp', 0, @t, 's1', 'Temporary Files'),"
+                        + " ('HKCU\\Run\\x', 1, @t, 's1', 'Run keys'), ('c.tmp', 0, '01-01-2024 09:00:00', 's2', 'Temporary Files')";
+                    cmd.Parameters.AddWithValue("@t", when.AddMinutes(5).ToString("dd-MM-yyyy HH:mm:ss"));
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+
+            var old = OldHistory.Read(_temp);
+            Assert.Equal(2, old.Count);   // the cleanup 5 minutes after the report joins it; the 2024 one stands alone
+            var scan = old[0];
+            Assert.True(scan.Cleaned);
+            Assert.Equal("5.3.7", scan.Version);
+            Assert.Equal(4096, scan.BytesFound);
+            var cats = scan.Cats.ToDictionary(c => c.Key);
+            Assert.Equal(37, cats["junk"].Found);
+            Assert.Equal(2, cats["junk"].Cleaned);
+            Assert.Equal(1, cats["registry"].Cleaned);
+            Assert.Equal(1, cats["spyware"].Found);
+            Assert.Contains("Bad.Toolbar", cats["spyware"].Items);
+            Assert.Equal(2, HistoryBuilder.Build(new HistoryBuilder.Sources { Old = old }).Events.Count);
+        }
+
+        [Fact]
         public void AFinishedScanIsRecordedAndTheAllTimeCountersAddUp()
         {
             string activity = ActivityLog.File;
