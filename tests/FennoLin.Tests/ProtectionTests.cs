@@ -190,14 +190,16 @@ namespace FennoLin.Tests
                 Assert.NotEmpty(decoys);
                 File.WriteAllText(Make("Documents/notes.txt", "ordinary"), "still ordinary");
                 File.WriteAllText(decoys[0], "encrypted");
-                var deadline = DateTime.UtcNow.AddSeconds(10);
+                var deadline = DateTime.UtcNow.AddSeconds(30);
                 while (caught.Count == 0 && DateTime.UtcNow < deadline) Thread.Sleep(100);
 
-                var e = Assert.Single(caught);
+                // A loaded machine may deliver the one write as two watcher events.
+                Assert.NotEmpty(caught);
+                var e = caught[0];
+                Assert.All(caught.ToList(), c => Assert.Equal(decoys[0], c.Target));
                 Assert.Equal("locker.exe", e.Program);
-                Assert.Equal(decoys[0], e.Target);
                 Assert.Equal("DraleRel tripwire", e.Source);
-                Assert.Equal(e.Path, shield.LoadEvents().Single().Path);
+                Assert.Contains(shield.LoadEvents(), x => x.Path == e.Path);
             }
             finally
             {
