@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Services;
+using Services.Admin;
 using Services.Definitions;
 using Services.Infrastructure;
 using Services.Interfaces;
@@ -48,6 +49,7 @@ namespace SydeFen
         Thread worker = null;
         /// <summary>The protection hosts that run inside this service; started in OnStart, disposed in OnStop.</summary>
         internal List<IDisposable> protectionHosts = new List<IDisposable>();
+        internal AdminServiceHost adminHost = null;
         UninstallerService uninstallerService = null;
         /// <summary>
         /// Baseline of known programs. It is taken in OnStart and grows on each pass. An app leaves
@@ -112,6 +114,9 @@ namespace SydeFen
             // leftover copies are removed once the swap is done.
             Services.Rescue.RescueCenter.Hives = new Services.Tuneup.CompactRescueHives();
             try { Services.Tuneup.RegistryCompactor.Real().CleanUpAfterRestart(); Services.Tuneup.RegistryCompactor.RemoveOldRunOnce(); }
+            catch (Exception ex) { CrashReporter.ReportIgnoreSettings(ex, ErrorLevel.Warning); }
+            // The machine-level admin part: request pipe, protection files, six-hourly checks.
+            try { adminHost = new AdminServiceHost(Services.Utils.RegistryUtils.GetFennoLinInstallPath(), s => Logger.Info(s)); adminHost.Start(); }
             catch (Exception ex) { CrashReporter.ReportIgnoreSettings(ex, ErrorLevel.Warning); }
             //Init uninstaller service
             try
@@ -371,6 +376,7 @@ namespace SydeFen
             // runtime rethrows it at the end of that catch, so the thread still ends.
             worker.Abort();
             foreach (var host in protectionHosts) { try { host.Dispose(); } catch (Exception) { } }
+            adminHost?.Dispose();
         }
 
         /// <summary>

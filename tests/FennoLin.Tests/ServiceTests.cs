@@ -55,7 +55,7 @@ namespace FennoLin.Tests
         private class StartedService : FennoLinUninstaller
         {
             public void Start() => OnStart(new string[0]);
-            public void Halt() => OnStop();
+            public void Halt() { OnStop(); Services.Admin.AdminChannel.InService = false; }
         }
 
         [Theory]

@@ -157,7 +157,7 @@ namespace Services.Admin
                 // Identification lets the server see who the client is but not act with the
                 // client's token. Connect throws on timeout, and the catch below turns that into
                 // null.
-                using (var pipe = new NamedPipeClientStream(".", "SpyZooka.Admin.1", PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Identification))
+                using (var pipe = new NamedPipeClientStream(".", AdminWire.PipeName, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Identification))
                 {
                     //Bounded, so a service that isn't answering doesn't hold up the caller.
                     pipe.Connect(ConnectTimeoutMs);
@@ -298,7 +298,7 @@ namespace Services.Admin
             {
                 scm = OpenSCManager(null, null, SC_MANAGER_CONNECT);
                 if (scm == IntPtr.Zero) return null;
-                svc = OpenService(scm, "SpyZookaService", SERVICE_QUERY_CONFIG | SERVICE_QUERY_STATUS);
+                svc = OpenService(scm, ServiceSelfConfig.ServiceName, SERVICE_QUERY_CONFIG | SERVICE_QUERY_STATUS);
                 if (svc == IntPtr.Zero) return null;
 
                 //SERVICE_STATUS_PROCESS: dwProcessId is the eighth dword.
@@ -382,7 +382,7 @@ namespace Services.Admin
         {
             // Any exception while building the path gives null, and IsOurServer then refuses every
             // server.
-            try { return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly()?.Location ?? ""), "SpyZookaUninstaller.exe"); }
+            try { return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly()?.Location ?? ""), ServiceSelfConfig.BinaryName); }
             catch (Exception) { return null; }
         };
 

@@ -24,12 +24,12 @@ namespace Services.Admin
     public static class AdminPolicy
     {
         //What we run, relative to the install folder.
-        public const string AppExe = "SpyZooka.exe";
+        public const string AppExe = Definitions.Constants.FennoLinAppFileName;
         /// <summary>
         /// Both names are bare file names: IsAllowedAction and IsAllowedCaller compare them without
         /// case against the file name of a path whose folder must equal the install folder.
         /// </summary>
-        public const string UpdaterExe = "SpyZookaUpdater.exe";
+        public const string UpdaterExe = "EvlaNex.exe";
 
         ///<summary>Task name -> allowed executable and allowed arguments.</summary>
         public static readonly IReadOnlyList<TaskRule> Tasks = new List<TaskRule>

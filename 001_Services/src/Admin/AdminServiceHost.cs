@@ -1,6 +1,7 @@
 /*
  * Hosts the machine-level admin service. Start builds the command handler around a Task Scheduler
- * backend, starts the request pipe server with it, secures the protection files, and arms a timer.
+ * backend, starts the request pipe server with it, sets aside what doesn't belong in the data folder,
+ * secures the protection files, and arms a timer (and a one-minute tick of the checkout watch).
  * Each tick re-secures the files, makes sure the service is on automatic start with recovery, and
  * runs TaskRepair against the handler's tasks and store. Start must run before the first tick,
  * because the checks read Handler.
@@ -11,7 +12,7 @@ using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Services.Definitions;
-using Services.Protector;
+using Services.Utils;
 
 namespace Services.Admin
 {
@@ -27,6 +28,9 @@ namespace Services.Admin
     private readonly Action<string> _log;
     private AdminPipeServer _server;
     private Timer _timer;
+    private Timer _checkoutTimer;
+    /// <summary>The service's watch for paid checkouts that the app hands over (WatchCheckout).</summary>
+    public CheckoutWatcher Checkout { get; private set; }
     public AdminCommandHandler Handler { get; private set; }
 
     public AdminServiceHost(string installFolder, Action<string> log)
@@ -47,13 +51,17 @@ namespace Services.Admin
         InstallFolder = _installFolder,
         Log = _log
       };
+      Checkout = new CheckoutWatcher { Log = _log };
+      Handler.WatchCheckout = Checkout.Add;
       AdminPipeServer.InstallFolderForCheck = _installFolder;
       _server = new AdminPipeServer(Handler, _log);
       _server.Start();
+      try { DataFolderRepair.Run(_log); } catch (Exception ex) { _log("[Admin] data folder: " + ex.Message); }
       SecureProtectionFiles();
       // first check a minute in, then every six hours
       _timer = new Timer(_ => { StartupChecks(); },
         null, TimeSpan.FromSeconds(60), TimeSpan.FromHours(6));
+      _checkoutTimer = new Timer(_ => Checkout.Tick(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
     }
 
     private void SecureProtectionFiles()
@@ -89,6 +97,7 @@ namespace Services.Admin
       // The timer is disposed first so that no further ticks are queued. Before Start, both fields
       // are null and nothing happens.
       try { _timer?.Dispose(); } catch (Exception) { }
+      try { _checkoutTimer?.Dispose(); } catch (Exception) { }
       try { _server?.Dispose(); } catch (Exception) { }
     }
   }

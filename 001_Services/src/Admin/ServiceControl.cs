@@ -14,7 +14,7 @@ namespace Services.Admin
     /// </summary>
     public class ServiceControl : IServiceControl
     {
-        private const string Name = "DraleRelService";
+        private const string Name = ServiceSelfConfig.ServiceName;
 
         public Func<string, int> Sc { get; set; } = ServiceSelfConfig.RunSc;
 
@@ -28,7 +28,7 @@ namespace Services.Admin
         public int Create(string binaryPath) => Sc.Invoke(
             "create " + Name + " binPath= \"\\\"" + binaryPath + "\\\"\"" +
             " type= own start= auto" + " obj= LocalSystem" +
-            " DisplayName= \"DraleRel Uninstaller\"");
+            " DisplayName= \"" + ServiceSelfConfig.DisplayName + "\"");
 
         public int SetBinaryPath(string binaryPath) =>
             Sc.Invoke("config " + Name + " binPath= \"\\\"" + binaryPath + "\\\"\"");

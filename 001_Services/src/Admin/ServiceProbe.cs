@@ -24,7 +24,7 @@ namespace Services.Admin
         /// Settable, so the probe can look at a differently named service; every call opens the
         /// controller or key afresh under the current name.
         /// </summary>
-        public string ServiceName { get; set; } = "DraleRelService";
+        public string ServiceName { get; set; } = ServiceSelfConfig.ServiceName;
 
         /// <returns>The SCM state, or null when there is no such service.</returns>
         public string Status()

@@ -21,6 +21,9 @@ namespace Services.Admin
 		NotElevated,
 
 		/// <summary>The caller cancelled; the service was not changed.</summary>
-		Cancelled
+		Cancelled,
+
+		/// <summary>The service is set up but did not reach Running in time.</summary>
+		StartFailed
 	}
 }

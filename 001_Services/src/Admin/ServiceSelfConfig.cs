@@ -18,9 +18,9 @@ namespace Services.Admin
   /// </summary>
   public static class ServiceSelfConfig
   {
-    public const string ServiceName = "DraleRelService";
-    public const string DisplayName = "DraleRel Uninstaller";
-    public const string BinaryName = "DraleRelUninstaller.exe";
+    public const string ServiceName = "FennoLinUninstaller";
+    public const string DisplayName = "FennoLin Uninstaller Service";
+    public const string BinaryName = "SydeFen.exe";
 
     // restart 5 s / 5 s / 30 s; a day without failures clears the count
     public const string RecoveryArgs =
