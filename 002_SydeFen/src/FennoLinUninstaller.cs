@@ -145,6 +145,10 @@ namespace SydeFen
                 var netmon = new Services.NetworkMonitor.NetMonHost(isPro, appPath, hostLog);
                 protectionHosts.AddRange(new IDisposable[] { blocker, ransomware, secrets, netmon });
                 blocker.Start(); ransomware.Start(); secrets.Start(); netmon.Start();
+                // The admin pipe's licence re-check and Pro-feature requests go to the hosts that own them.
+                if (adminHost != null) adminHost.Handler.RecheckLicense = blocker.RequestCheck;
+                ProFeaturesViaService.Register(ProFeaturesViaService.NetMon, netmon.Handle);
+                ProFeaturesViaService.Register(ProFeaturesViaService.Secrets, secrets.Handle);
             }
             catch (Exception ex) { CrashReporter.ReportIgnoreSettings(ex, ErrorLevel.Warning); }
 

@@ -77,6 +77,11 @@ namespace FennoLin.Tests
                 Assert.Equal("pong", host.Handler.Handle(new AdminRequest { Command = AdminCommands.Ping }, Caller()).Message);
                 Assert.Equal(_install, host.Handler.InstallFolder);
                 Assert.NotNull(host.Handler.WatchCheckout);
+                Assert.NotNull(host.Handler.RecheckLicense);
+                // Pro-feature requests reach the hosts that own them, and stay behind the licence there.
+                var secrets = host.Handler.Handle(new AdminRequest { Command = AdminCommands.ProFeature, Name = "secrets", Option = "allow", Value = "x" }, Caller());
+                Assert.Equal("Pro only", secrets.Message);
+                Assert.Equal("Outgoing Firewall is off", host.Handler.Handle(new AdminRequest { Command = AdminCommands.ProFeature, Name = "netmon", Option = "block", Value = "/x.exe" }, Caller()).Message);
                 // Inside the service a job is done here, never sent to itself.
                 var ran = false;
                 Assert.Equal(AdminChannel.Outcome.DoneInProcess, AdminChannel.RunEx("test", new AdminRequest { Command = "Ping" }, () => ran = true));
