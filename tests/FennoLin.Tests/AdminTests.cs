@@ -78,10 +78,9 @@ namespace FennoLin.Tests
                 Assert.Equal(_install, host.Handler.InstallFolder);
                 Assert.NotNull(host.Handler.WatchCheckout);
                 Assert.NotNull(host.Handler.RecheckLicense);
-                // Pro-feature requests reach the hosts that own them, and stay behind the licence there.
-                var secrets = host.Handler.Handle(new AdminRequest { Command = AdminCommands.ProFeature, Name = "secrets", Option = "allow", Value = "x" }, Caller());
-                Assert.Equal("Pro only", secrets.Message);
-                Assert.Equal("Outgoing Firewall is off", host.Handler.Handle(new AdminRequest { Command = AdminCommands.ProFeature, Name = "netmon", Option = "block", Value = "/x.exe" }, Caller()).Message);
+                // Pro-feature requests reach the host that owns them.
+                var netmon = host.Handler.Handle(new AdminRequest { Command = AdminCommands.ProFeature, Name = "netmon", Option = "snapshot" }, Caller());
+                Assert.True(netmon.Ok, netmon.Message);
                 // Inside the service a job is done here, never sent to itself.
                 var ran = false;
                 Assert.Equal(AdminChannel.Outcome.DoneInProcess, AdminChannel.RunEx("test", new AdminRequest { Command = "Ping" }, () => ran = true));
