@@ -334,14 +334,14 @@ namespace Services.Admin
         /// <summary>DraleRel's own executable.</summary>
         private static string Exe()
         {
-            // The entry assembly is used only when its file is DraleRel.exe; otherwise FileUtils
-            // gives the DraleRel.exe beside this assembly.
+            // The entry assembly is used only when it is the main program (FennoLin.exe); otherwise
+            // FileUtils gives the main program beside this assembly.
             var entry = System.Reflection.Assembly.GetEntryAssembly()?.Location;
             if (!string.IsNullOrEmpty(entry) &&
-                string.Equals(Path.GetFileName(entry), "DraleRel.exe", StringComparison.OrdinalIgnoreCase)) {
+                string.Equals(Path.GetFileName(entry), Services.Definitions.Constants.FennoLinAppFileName, StringComparison.OrdinalIgnoreCase)) {
                 return entry;
             }
-            return FileUtils.GetPathOfFileInSameDirectory("DraleRel.exe");
+            return FileUtils.GetPathOfFileInSameDirectory(Services.Definitions.Constants.FennoLinAppFileName);
         }
 
         /// <summary>
