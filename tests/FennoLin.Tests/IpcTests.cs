@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using Autofac;
 using Services.Interfaces.IPC;
@@ -23,15 +22,11 @@ namespace FennoLin.Tests
             server.MessageRecieved += (s, e) => received.Add(e);
             server.StartIpcServer();
 
-            // The other process's side; a message sent before the pipe is up is lost, so it is sent again.
+            // The other process's side: its Connect waits until the server's pipe is up.
             var client = new IpcService();
-            IpcMessageRecievedEventArgs message = null;
-            var clock = Stopwatch.StartNew();
-            while (message == null && clock.Elapsed < TimeSpan.FromSeconds(20))
-            {
-                Task.Run(() => client.SendIpcEvent(new IpcMessageData()));
-                received.TryTake(out message, 1000);
-            }
+            Task.Run(() => client.SendIpcEvent(new IpcMessageData()));
+            IpcMessageRecievedEventArgs message;
+            received.TryTake(out message, TimeSpan.FromSeconds(20));
             server.StopIpcServer();
 
             Assert.NotNull(message);
