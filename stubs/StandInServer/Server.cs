@@ -43,6 +43,7 @@ namespace StandInServer
         private readonly List<Tuple<string, string, Action<Received, HttpListenerResponse>>> _routes =
             new List<Tuple<string, string, Action<Received, HttpListenerResponse>>>();
         private readonly ConcurrentQueue<Received> _received = new ConcurrentQueue<Received>();
+        private readonly bool _ownFolder;
 
         public Server(int port = 0, string dataFolder = null)
         {
@@ -54,6 +55,7 @@ namespace StandInServer
                 probe.Stop();
             }
             Base = "http://127.0.0.1:" + port;
+            _ownFolder = dataFolder == null;
             DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "standin-" + port);
             Directory.CreateDirectory(DataFolder);
             foreach (var type in typeof(Server).Assembly.GetTypes().Where(t => typeof(IEndpoints).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
@@ -150,6 +152,8 @@ namespace StandInServer
         public void Dispose()
         {
             try { _listener.Close(); } catch (Exception) { }
+            // A folder the server made for itself goes with it.
+            if (_ownFolder) try { Directory.Delete(DataFolder, true); } catch (Exception) { }
         }
 
         public static void Main(string[] args)
