@@ -79,8 +79,9 @@ namespace FennoLin.Tests
         }
 
         /// <summary>
-        /// Sections whose items are StartupItems (startup entries, IE add-ons) stop at StartupItem's WPF
-        /// icon under Mono and read as empty there; these entries come from the other sections.
+        /// Sections whose items are StartupItems (startup entries, IE add-ons, userinit, IE restrictions)
+        /// read as empty under Mono: their labels take the file size from kernel32's FindFirstFile
+        /// (RegistryFileUtils.CustomFileSize). These entries come from the other sections.
         /// </summary>
         [Fact]
         public void TheReportReadsRatesAndExportsEachSectionAndFixingChangesWhatTheItemsSay()
@@ -150,10 +151,41 @@ namespace FennoLin.Tests
             Assert.Empty(util.ReadSection(new KeyValuePair<string, Func<IEnumerable<SystemItem>>>("null", () => null)));
         }
 
-        /// <summary>
-        /// Listing and removing add-ons hand out StartupItems, whose WPF icon Mono can't load; the per-user
-        /// switch is tested here.
-        /// </summary>
+        [Fact]
+        public void IeAddOnsAreListedByKindAndOneIsRemoved()
+        {
+            // An add-on whose file has no version is left out of the lists, so these point at a versioned DLL.
+            string dll = typeof(StartupOptimizerIEUtils).Assembly.Location;
+            const string bho = "{F0000000-0000-0000-0000-00000000000B}", bar = "{F0000000-0000-0000-0000-00000000000C}", ext = "{F0000000-0000-0000-0000-00000000000E}";
+            const string wow = @"SOFTWARE\Wow6432Node\Microsoft\", helpers = wow + @"Windows\CurrentVersion\explorer\Browser Helper Objects",
+                toolbar = wow + @"Internet Explorer\Toolbar", extensions = wow + @"Internet Explorer\Extensions";
+            foreach (var path in new[] { helpers, toolbar, extensions })
+                _registry.Preserve(RegistryHive.LocalMachine, path);
+            Set(RegistryHive.LocalMachine, helpers + "\\" + bho, "", "");
+            Set(RegistryHive.LocalMachine, toolbar, bar, "");
+            Set(RegistryHive.LocalMachine, extensions + @"\FennoLinExt", "ClsidExtension", ext);
+            Set(RegistryHive.LocalMachine, extensions + @"\FennoLinExt", "ButtonText", "FennoLin &Button");
+            foreach (var clsid in new[] { @"Wow6432Node\CLSID\" + bho, @"Wow6432Node\CLSID\" + bar, @"CLSID\" + ext })
+            {
+                _registry.Create(RegistryHive.ClassesRoot, clsid).Dispose();
+                Set(RegistryHive.ClassesRoot, clsid, "", "FennoLin " + clsid.Substring(clsid.Length - 2, 1));
+                Set(RegistryHive.ClassesRoot, clsid + @"\InprocServer32", "", dll);
+            }
+
+            var ie = new StartupOptimizerIEUtils(_logger);
+            var helper = ie.getEnabledIEBHOItems("HKEY_LOCAL_MACHINE\\" + helpers).Single();
+            var bars = ie.getEnabledIEToolbarItems();
+            var exts = ie.getEnabledIEExtensionItems("HKEY_LOCAL_MACHINE\\" + extensions);
+            Assert.Equal(new[] { "FennoLin B", dll }, new[] { helper.Name, helper.File });
+            Assert.Equal(new[] { "FennoLin C", dll, bar }, new[] { bars.Single().Name, bars.Single().File, bars.Single().Path });
+            Assert.Equal(new[] { "FennoLin Button", dll }, new[] { exts.Single().Name, exts.Single().File });
+
+            Assert.True(ie.removeIEAddon(bars.Single()));
+            Assert.Empty(ie.getEnabledIEToolbarItems());
+            Assert.Null(Get(RegistryHive.LocalMachine, toolbar, bar));
+        }
+
+        /// <summary>Listing and removing add-ons are tested above; here the per-user switch.</summary>
         [Fact]
         public void AnIeAddOnIsDisabledAndEnabledForTheUser()
         {
