@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Services.Definitions;
 using Services.Infrastructure;
@@ -77,6 +79,29 @@ namespace FennoLin.Tests
             // A valid answer that the server never gave is not applied.
             subscription.ApplyBackgroundOnlineCheckResult(RegistrationResponseTypes.VALID_CODE);
             Assert.NotEqual(RegistrationResponseTypes.VALID_CODE, subscription.getRegistrationStatus("", false));
+        }
+
+        [Fact]
+        public void AValidAnswerFromThisMachineIsNotTakenWhenTheOverrideGoesMidCheck()
+        {
+            // Another server takes the stand-in's address, says valid and deletes the override before it answers.
+            _server.Dispose();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(_server.Base + "/");
+                listener.Start();
+                var answering = Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    using (var key = Registry.CurrentUser.CreateSubKey(@"Software\DraleRel\DevOverrides")) key.DeleteValue("ServerBase", false);
+                    StandInServer.Server.Reply(context.Response, "{\"result\":\"valid\"}");
+                    context.Response.Close();
+                });
+                var subscription = new SubscriptionUtils();
+                subscription.ApplyBackgroundOnlineCheckResult(subscription.DoOnlineCheck());
+                Assert.True(answering.Wait(5000), "the check never reached this machine");
+                Assert.NotEqual(RegistrationResponseTypes.VALID_CODE, subscription.getRegistrationStatus("", false));
+            }
         }
 
         [Fact]

@@ -60,8 +60,14 @@ namespace Services.Definitions
         /// </summary>
         public static string[] LicenseServerBases()
         {
-            string[] fresh = NewServerOnlyBases();
-            return DevOverrides.ServerBase != null ? fresh : fresh.Concat(OldLicenseBases).ToArray();
+            string dev = DevOverrides.ServerBase;
+            return dev != null ? new[] { dev + "/" } : ProductLicenseBases();
+        }
+
+        /// <summary>The product's own licence bases: LicenseServerBases with no override set.</summary>
+        public static string[] ProductLicenseBases()
+        {
+            return ProductBases.Select(b => b + "/").Concat(OldLicenseBases).ToArray();
         }
 
         /// <summary>The old licence server's bases, as LicenseServerBases lists them.</summary>

@@ -279,7 +279,8 @@ namespace Services.Utils
                 RegistrationResponseTypes? answer = ParseAnswer(body, out extras, out email);
                 if (answer == null) continue;
                 LicenseServers.Answered(b);
-                if (answer == RegistrationResponseTypes.VALID_CODE && (DevOverrides.ServerBase != null || LicenseRequest.SendOverride != null))
+                // Rests on the base that answered: an override removed mid-check does not make this machine's answer count.
+                if (answer == RegistrationResponseTypes.VALID_CODE && (!Constants.ProductLicenseBases().Contains(b) || LicenseRequest.SendOverride != null))
                 {
                     Log("[License] " + b + CheckScript + " said valid, which is not taken: not the product's licence server");
                     return RegistrationResponseTypes.SERVER_ERROR;
