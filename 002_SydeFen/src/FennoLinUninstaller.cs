@@ -287,14 +287,12 @@ namespace SydeFen
                                         }
                                         Logger.Debug($"[Uninstall Monitor] > Stop Deleting Leftovers");
                                     }
+                                    else if (leftovers.Count == 0)
+                                    {
+                                        Logger.Debug($"[Uninstall Monitor] > No Leftovers. Move on");
+                                    }
                                     else
                                     {
-                                        if (leftovers.Count == 0)
-                                        {
-                                            Logger.Debug($"[Uninstall Monitor] > No Leftovers. Move on");
-                                            continue;
-                                        }
-
                                         // Same FileErrorItem mapping as the delete path, wrapped
                                         // with the app's name, size and version for the prompt.
                                         string leftoverModelJson = JsonConvert.SerializeObject(new

@@ -82,13 +82,8 @@ namespace FennoLin.Tests
                 app.SetValue("InstallLocation", Path.GetFullPath(appDir));
             }
 
-            var exe = typeof(FennoLinUninstaller).Assembly.Location;
-            var lockFile = Path.Combine(_install, "service.lock");
-            var service = Process.Start(new ProcessStartInfo("mono-service", $"--debug -l:{lockFile} {exe}") { UseShellExecute = false });
-            try
+            UnderMonoService(() =>
             {
-                // OnStart takes the baseline; the program is uninstalled after that.
-                Thread.Sleep(4000);
                 _registry.Delete(RegistryHive.LocalMachine, blacklistedKey);
                 _registry.Delete(RegistryHive.LocalMachine, uninstallKey);
 
@@ -112,8 +107,53 @@ namespace FennoLin.Tests
                 Assert.Contains("[Uninstall Monitor] > Opening Popup", log);
                 // A blacklisted name is never taken as uninstalled.
                 Assert.DoesNotContain("Uninstalled > Microsoft Test Runtime", log);
+            }, Path.GetDirectoryName(appDir));
+        }
 
-                // kill, as the README says, stops the service (OnStop) and its process.
+        [Fact]
+        public void AProgramWithNoLeftoversLeavesTheBaselineSoTheNextUninstalledOneIsScanned()
+        {
+            var appDir = Path.Combine(_install + "-app", "Second Test Program");
+            Directory.CreateDirectory(appDir);
+            File.WriteAllText(Path.Combine(appDir, "data.ini"), "x=1");
+            // The baseline lists HKLM's programs before HKCU's, so the one with no install location is taken first.
+            var noLocationKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\FLServiceTestNoLocation";
+            var secondKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\FLServiceTestSecond";
+            using (var app = _registry.Create(RegistryHive.LocalMachine, noLocationKey)) app.SetValue("DisplayName", "Nowhere Test Program");
+            using (var app = _registry.Create(RegistryHive.CurrentUser, secondKey))
+            {
+                app.SetValue("DisplayName", "Second Test Program");
+                app.SetValue("InstallLocation", Path.GetFullPath(appDir));
+            }
+
+            UnderMonoService(() =>
+            {
+                _registry.Delete(RegistryHive.LocalMachine, noLocationKey);
+                _registry.Delete(RegistryHive.CurrentUser, secondKey);
+                var leftovers = Path.Combine(_install, "leftovers");
+                var deadline = DateTime.UtcNow.AddSeconds(60);
+                while (!File.Exists(leftovers) && DateTime.UtcNow < deadline) Thread.Sleep(500);
+                Assert.True(File.Exists(leftovers), "no leftovers file");
+                Thread.Sleep(500);
+                var json = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(leftovers))));
+                Assert.Equal("Second Test Program", (string)json["Name"]);
+                Assert.Contains("[Uninstall Monitor] > No Leftovers. Move on", File.ReadAllText(Log));
+            }, _install + "-app");
+        }
+
+        /// <summary>
+        /// Runs the service under mono-service; the body starts once OnStart has taken the
+        /// baseline. kill, as the README says, then stops the service (OnStop) and its process.
+        /// </summary>
+        private void UnderMonoService(Action body, string appFolder)
+        {
+            var exe = typeof(FennoLinUninstaller).Assembly.Location;
+            var lockFile = Path.Combine(_install, "service.lock");
+            var service = Process.Start(new ProcessStartInfo("mono-service", $"--debug -l:{lockFile} {exe}") { UseShellExecute = false });
+            try
+            {
+                Thread.Sleep(4000);
+                body();
                 Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
                 Assert.True(service.WaitForExit(10000), "the service did not stop");
             }
@@ -125,7 +165,7 @@ namespace FennoLin.Tests
                     if (pid != null) Process.Start("kill", pid).WaitForExit();
                 }
                 service.WaitForExit(10000);
-                Directory.Delete(Path.GetDirectoryName(appDir), true);
+                Directory.Delete(appFolder, true);
             }
         }
 
