@@ -24,7 +24,6 @@ namespace EvlaNex
         SmartScanResult,
         UpdateFreeVersion,
         OneTimeOffer,
-        AutoDriveShredReminder,
     }
 
     internal static class StartSwitches
@@ -45,14 +44,18 @@ namespace EvlaNex
             { "--smartscan", Popup.SmartScanResult },
             { "--autoupdate", Popup.UpdateFreeVersion },
             { "--fouroffers", Popup.OneTimeOffer },
-            { "--autodriveshredreminder", Popup.AutoDriveShredReminder },
         };
 
-        /// <summary>The popup that the first argument names; None when there is none or it is unknown.</summary>
+        /// <summary>
+        /// The popup that the first known switch names; None when there is none. Arguments before it
+        /// are skipped: the service's unquoted program path arrives split at its spaces.
+        /// </summary>
         public static Popup Parse(string[] args)
         {
             Popup popup;
-            return args != null && args.Length > 0 && Popups.TryGetValue(args[0], out popup) ? popup : Popup.None;
+            foreach (var arg in args ?? new string[0])
+                if (Popups.TryGetValue(arg, out popup)) return popup;
+            return Popup.None;
         }
 
         /// <summary>

@@ -58,13 +58,14 @@ namespace FennoLin.Tests
 
         [Theory]
         [InlineData(new[] { "--appuninstalled" }, "AppUninstalled")]
+        [InlineData(new[] { "Files", @"(x86)\FennoLin\EvlaNex.exe", "--appuninstalled" }, "AppUninstalled")]
         [InlineData(new[] { "--serviceinstalled", "--services", "W10=" }, "ServiceInstalled")]
         [InlineData(new[] { "--showexpiredreminder" }, "SubscriptionExpired")]
         [InlineData(new[] { "--autoupdate" }, "UpdateFreeVersion")]
         [InlineData(new[] { "--AppUninstalled" }, "None")]
         [InlineData(new[] { "--analyzetuneup" }, "None")]
         [InlineData(new string[0], "None")]
-        public void TheFirstSwitchNamesThePopupAndAnythingElseNone(string[] args, string popup)
+        public void TheFirstKnownSwitchNamesThePopupAndAnythingElseNone(string[] args, string popup)
         {
             Assert.Equal(popup, StartSwitches.Parse(args).ToString());
         }
