@@ -17,7 +17,7 @@ using Services.Reporsitories;
 
 namespace Services.Blocker
 {
-    // Runs inside DraleRelService. Owns one SpywareBlockerService, stops or starts it to
+    // Runs inside FennoLinUninstaller. Owns one SpywareBlockerService, stops or starts it to
     // match the account's license and the feature switches.
     public class BlockerHost : IDisposable
     {
@@ -516,7 +516,7 @@ namespace Services.Blocker
         /// <summary>
         /// Service name used both for the status read and by TurnOn to start the service.
         /// </summary>
-        public const string ServiceName = "DraleRelService";
+        public const string ServiceName = "FennoLinUninstaller";
 
         // ProgramData, not AppData: AppData is per user, so the service's and the
         // user's AppData are two different folders.

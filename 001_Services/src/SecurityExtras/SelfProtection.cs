@@ -27,7 +27,7 @@ namespace Services.SecurityExtras
     /// </summary>
     public class SelfProtection
     {
-        public const string ServiceName = "DraleRelService";
+        public const string ServiceName = "FennoLinUninstaller";
 
         /// <summary>
         /// Security descriptor applied to the service: SYSTEM and the local

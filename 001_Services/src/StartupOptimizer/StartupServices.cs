@@ -54,7 +54,7 @@ namespace Services.StartupOptimizer
         /// List() compares service names with this case-insensitively to set IsOurs, and
         /// SetStartsWithWindows refuses any item marked that way.
         /// </summary>
-        public const string OwnServiceName = "DraleRelService";
+        public const string OwnServiceName = "FennoLinUninstaller";
 
         private const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
 
