@@ -54,9 +54,9 @@ namespace FennoLin.Tests
         [Theory]
         [InlineData(@"C:\Users\a\AppData\Local\Temp\setup.exe", TrustLevel.Suspicious, "Unsigned, runs from a Temp folder")]
         [InlineData(@"C:\Users\a\AppData\Roaming\Helper\helper.exe", TrustLevel.Suspicious, "Unsigned, runs from AppData")]
-        [InlineData(@"C:\Users\a\AppData\Roaming\Discord\update.exe", TrustLevel.Unknown, "Unsigned")]
+        [InlineData(@"C:\Users\a\AppData\Roaming\Discord\update.exe", TrustLevel.Caution, "Unsigned")]
         [InlineData(@"C:\Tools\xkcdvbnm.exe", TrustLevel.Suspicious, "Unsigned, random-looking name")]
-        [InlineData(@"C:\Program Files\Editor\editor.exe", TrustLevel.Unknown, "Unsigned")]
+        [InlineData(@"C:\Program Files\Editor\editor.exe", TrustLevel.Caution, "Unsigned")]
         public void AnUnsignedFileIsSuspiciousOnlyForWhereItRunsOrItsName(string path, TrustLevel level, string reason)
         {
             var r = TrustRatingService.CheckHeuristics(path);

@@ -3,5 +3,5 @@
  */
 namespace Services.TrustRating
 {
-    public enum TrustLevel { Checking, System, Safe, Unknown, Suspicious, Setting }
+    public enum TrustLevel { Checking, System, Safe, Unknown, Suspicious, Setting, Caution }
 }

@@ -354,11 +354,11 @@ namespace Services.TrustRating
             // at plain "unsigned".
             if (SystemProcessNames.Contains(name.ToLowerInvariant()) && !lower.Contains(@"\windows\"))
                 reasons.Add("system process name outside Windows folder");
-            // Each reason found turns Unknown into Suspicious; for example "C:\Temp\svchost.exe"
+            // Each reason found turns Caution into Suspicious; for example "C:\Temp\svchost.exe"
             // collects three reasons and reads "Unsigned, runs from a Temp folder, runs from the
             // root of a drive, system process name outside Windows folder"... only when every test
             // matches.
-            return new TrustResult { Level = reasons.Count > 0 ? TrustLevel.Suspicious : TrustLevel.Unknown, Publisher = "Unsigned", Reason = reasons.Count > 0 ? "Unsigned, " + string.Join(", ", reasons) : "Unsigned" };
+            return new TrustResult { Level = reasons.Count > 0 ? TrustLevel.Suspicious : TrustLevel.Caution, Publisher = "Unsigned", Reason = reasons.Count > 0 ? "Unsigned, " + string.Join(", ", reasons) : "Unsigned" };
         }
 
         // Runs of 5+ consonants ("wrtgefgs", "xkjqzrp") are implausible
