@@ -69,8 +69,6 @@ namespace EvlaNex
                     return new UpdateFreeVersionPopupView(container.Resolve<AppUpdateFreeVersionPopupViewModel>(), container.Resolve<IPopupSourceService>());
                 case Popup.OneTimeOffer:
                     return new OneTimeOfferPopupView();
-                case Popup.AutoDriveShredReminder:
-                    return new AutoDriveShredReminderView(container.Resolve<AutoDriveShredReminderViewModel>());
             }
             return null;
         }

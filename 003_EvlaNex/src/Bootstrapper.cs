@@ -25,7 +25,6 @@ namespace EvlaNex
 
             builder.RegisterType<AppUinstalledPopupViewModel>();
             builder.RegisterType<AutoScanReminderViewModel>();
-            builder.RegisterType<AutoDriveShredReminderViewModel>();
             builder.RegisterType<AppUpdateFreeVersionPopupViewModel>();
         }
     }
