@@ -14,7 +14,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -196,7 +195,7 @@ namespace Services.FileSubmission
             int status = -1;
             foreach (var b in Constants.ApiServerBases())
             {
-                status = Post(b.TrimEnd('/') + UploadPath, zip);
+                status = Reputation.FalsePositiveReporter.DefaultSend(b.TrimEnd('/') + UploadPath, zip, "application/zip", 60000);
                 if (status >= 200 && status < 300)
                 {
                     r.Status = "sent";
@@ -303,52 +302,6 @@ namespace Services.FileSubmission
             File.WriteAllText(tmp, JsonConvert.SerializeObject(value));
             if (File.Exists(path)) File.Delete(path);
             File.Move(tmp, path);
-        }
-
-        /// <summary>
-        /// One POST of the archive. Returns the HTTP status, or -1 when no status came back. Only
-        /// https, or plain http to this machine, is used.
-        /// </summary>
-        private static int Post(string url, byte[] body)
-        {
-            if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("http://127.0.0.1", StringComparison.OrdinalIgnoreCase))
-            {
-                return -1;
-            }
-            try
-            {
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-                req.Method = "POST";
-                req.ContentType = "application/zip";
-                req.Timeout = 60000;
-                req.ReadWriteTimeout = 60000;
-                req.ContentLength = body.Length;
-                try
-                {
-                    req.UserAgent = Constants.UserAgent;
-                }
-                catch (Exception)
-                {
-                }
-                using (Stream s = req.GetRequestStream())
-                {
-                    s.Write(body, 0, body.Length);
-                }
-                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-                {
-                    return (int)resp.StatusCode;
-                }
-            }
-            catch (WebException ex)
-            {
-                var resp = ex.Response as HttpWebResponse;
-                return resp != null ? (int)resp.StatusCode : -1;
-            }
-            catch (Exception)
-            {
-                return -1;
-            }
         }
 
         /// <summary>

@@ -562,6 +562,12 @@ namespace Services.Reputation
 
         public static int DefaultSend(string url, byte[] body)
         {
+            return DefaultSend(url, body, "application/json", 15000);
+        }
+
+        /// <summary>One POST of the body as the content type; the HTTP status, or -1 when none came back.</summary>
+        public static int DefaultSend(string url, byte[] body, string contentType, int timeoutMs)
+        {
             if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("http://127.0.0.1", StringComparison.OrdinalIgnoreCase))
             {
                 return -1;
@@ -574,11 +580,11 @@ namespace Services.Reputation
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
                 r.Method = "POST";
-                r.ContentType = "application/json";
-                // The connection and stream reads each time out after 15 seconds. A timeout
-                // arrives as a WebException with no response and becomes -1.
-                r.Timeout = 15000;
-                r.ReadWriteTimeout = 15000;
+                r.ContentType = contentType;
+                // The connection and stream reads each time out after timeoutMs (the report: 15
+                // seconds). A timeout arrives as a WebException with no response and becomes -1.
+                r.Timeout = timeoutMs;
+                r.ReadWriteTimeout = timeoutMs;
                 r.ContentLength = body.Length;
                 try
                 {
