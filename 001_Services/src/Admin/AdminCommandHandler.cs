@@ -395,7 +395,9 @@ namespace Services.Admin
                     // Within one minute of the last run, the cached report text is returned
                     // instead of running the repair again.
                     if (_lastReport != null && Now() - _lastEnsure < TimeSpan.FromMinutes(1))
-                        return AdminResponse.Success(_lastReport.ToString());
+                        return _lastReport.SchedulerOff
+                            ? AdminResponse.Failed(_lastReport.ToString())
+                            : AdminResponse.Success(_lastReport.ToString());
                     _lastReport = new TaskRepair(Tasks, Store, InstallFolder).Run();
                     // The time is taken after the run, so the minute counts from when the repair
                     // finished.
