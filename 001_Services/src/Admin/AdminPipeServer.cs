@@ -148,6 +148,8 @@ namespace Services.Admin
                     Thread.Sleep(Math.Min(30000, 1000 * fails));
                 }
             }
+            // An instance prepared before the stop was seen is released, so the name is freed.
+            try { spare?.Dispose(); } catch (Exception) { }
         }
 
         // The first instance is created natively, so it can claim the name with FILE_FLAG_FIRST_PIPE_INSTANCE
