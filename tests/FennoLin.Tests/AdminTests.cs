@@ -271,6 +271,12 @@ namespace FennoLin.Tests
             finally { CallerCheck.VerifySignature = verify; CallerCheck.SignerOf = signerOf; }
         }
 
+        [Fact]
+        public void OurPublisherIsKnownByTheOrganisationInTheSubject()
+        {
+            Assert.True(CallerCheck.IsPublisher(new CallerCheck.Signer { Name = "Build Signing", Subject = "CN=Build Signing, O=\"" + CallerCheck.Publisher + "\", C=US" }));
+        }
+
         [Theory]
         [InlineData(@"blocker\settings.json", "{\"Enabled\":true}", "{\"Enabled\":false}", "Spyware Blocker off")]
         [InlineData(@"blocker\settings.json", "{\"Enabled\":false}", "{\"Enabled\":true}", null)]

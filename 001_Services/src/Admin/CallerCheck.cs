@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Services.AppUpdate;
 using Services.TrustRating;
 
@@ -65,9 +66,9 @@ namespace Services.Admin
             // Ordinal comparisons: a signer whose name differs only in case is not treated as
             // ours.
             if (string.Equals(c.Name, Publisher, StringComparison.Ordinal)) return true;
-            // Subject parts are split on commas and trimmed, so a part such as O=Name or O="Name"
+            // Subject parts are split on commas outside quotes and trimmed, so a part such as O=Name or O="Name"
             // is compared after the O= prefix and any surrounding quotes are removed.
-            foreach (var part in (c.Subject ?? "").Split(','))
+            foreach (var part in Regex.Split(c.Subject ?? "", ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"))
             {
                 var p = part.Trim();
                 if (p.StartsWith("O=", StringComparison.Ordinal) &&
@@ -118,7 +119,8 @@ namespace Services.Admin
             {
                 // CreateFromSignedFile reads the certificate of the file's signer; any failure,
                 // including on an unsigned file, returns null, which Check reports as NotSigned.
-                using (var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(p)))
+                using (var signed = X509Certificate.CreateFromSignedFile(p))
+                using (var cert = new X509Certificate2(signed))
                 {
                     return new Signer
                     {
