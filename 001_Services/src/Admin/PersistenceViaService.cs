@@ -364,7 +364,7 @@ namespace Services.Admin
                 if (kind == "policy" && !IsMachineWide(net))
                     return false;
                 if (kind == "cert" && !IsMachineWide(net))
-                    return true;
+                    return false;
                 // IsServiceKind answers false for every finding, so a network row that reaches
                 // this line needs admin whatever serviceUp says.
                 return !serviceUp || !IsServiceKind(net);
