@@ -291,6 +291,16 @@ namespace FennoLin.Tests
             Assert.Null(ProtectionChanges.CheckWrite(file, after, true));
         }
 
+        [Fact]
+        public void AProtectionFileThatCanNotBeReadRefusesTheWrite()
+        {
+            var path = Path.Combine(DataFiles.Root(), @"blocker\blocked.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "[\"a.exe\"]");
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.StartsWith(ProtectionChanges.NeedsAdminPrefix, ProtectionChanges.CheckWrite(@"blocker\blocked.json", "[]", false));
+        }
+
         [Theory]
         [InlineData(new[] { "--admin-approve" }, false, 5)]
         [InlineData(new[] { "--admin-approve" }, true, 0)]

@@ -211,14 +211,16 @@ namespace Services.Admin
             if (!ProtectionFiles.Contains(rel) &&
                 !AdminOnlyWrites.Contains(rel)) return null; // nothing here is protected at all
 
-            // When the file is absent or can't be read, oldText stays null and Weakens reads the
-            // current state as the defaults or an empty list, so any entry in a new allowed.json
-            // is refused.
+            // When the file is absent, oldText stays null and Weakens reads the current state as
+            // the defaults or an empty list, so any entry in a new allowed.json is refused. A file
+            // that exists but can't be read is refused outright.
             string oldText = null;
             try {
                 var p = System.IO.Path.Combine(DataFiles.Root(), rel);
                 if (System.IO.File.Exists(p)) oldText = System.IO.File.ReadAllText(p);
-            } catch (Exception) { }
+            } catch (Exception) {
+                return NeedsAdminPrefix + "unreadable " + rel;
+            }
 
             var what = Weakens(rel, oldText, newText);
             return what == null ? null : NeedsAdminPrefix + what;
@@ -517,8 +519,6 @@ namespace Services.Admin
 
                 var full = Path.GetFullPath(path);
                 Directory.CreateDirectory(Path.GetDirectoryName(full));
-                // An existing file is removed first because File.Move won't overwrite.
-                if (File.Exists(full)) File.Delete(full);
 
                 // The text goes to a new dot-prefixed file in the target's folder, so the move
                 // stays in that folder; CreateNew fails rather than reuse an existing file.
@@ -535,7 +535,22 @@ namespace Services.Admin
                     File.SetAccessControl(temp, security);
                 } catch (Exception) { }
 
-                File.Move(temp, full);
+                // An existing file is set aside first because File.Move won't overwrite, and is
+                // put back if the move fails.
+                string backup = null;
+                if (File.Exists(full)) {
+                    backup = Path.Combine(Path.GetDirectoryName(full), "." + Guid.NewGuid().ToString("N") + ".bak");
+                    File.Move(full, backup);
+                }
+                try {
+                    File.Move(temp, full);
+                } catch (Exception) {
+                    if (backup != null) File.Move(backup, full);
+                    throw;
+                }
+                try {
+                    if (backup != null) File.Delete(backup);
+                } catch (Exception) { }
                 exitCode = 0;
             } catch (Exception) {
                 // Any failure from reading the text to the move gives 4.
