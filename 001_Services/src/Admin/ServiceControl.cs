@@ -50,7 +50,8 @@ namespace Services.Admin
                 if (sc.Status != ServiceControllerStatus.Running &&
                     sc.Status != ServiceControllerStatus.StartPending)
                 {
-                    sc.Start();
+                    try { sc.Start(); }
+                    catch (InvalidOperationException) { return false; }
                 }
                 // WaitForStatus throws when the wait runs out; that is swallowed, and the status
                 // re-read after Refresh decides the result, since the controller otherwise keeps
