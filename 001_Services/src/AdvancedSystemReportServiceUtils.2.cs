@@ -383,6 +383,7 @@ namespace Services
                             }
   
                     }
+                    successCount++;
                 }
             }
             catch (Exception) { }
@@ -544,8 +545,8 @@ namespace Services
         }
 
         /// <summary>
-        /// Turns raw startup entries into SystemItems for one type. Types without a case here, such
-        /// as WinLogonUserInitItems, get an empty description and so produce no items at all.
+        /// Turns raw startup entries into SystemItems for one type. Types without a case here get
+        /// an empty description and so produce no items at all.
         /// </summary>
         public List<SystemItem> getFormattedSystemItemList(List<StartupItem> _startupList, SystemItemType itemType)
         {
@@ -614,6 +615,11 @@ namespace Services
                         case SystemItemType.IERestrictionItems:
                             {
                                 description = getFriendlyRegistryStartupItem("Microsoft\\Internet Explorer\\Restrictions present", _item.Name, _item.Path, _item.File);
+                                break;
+                            }
+                        case SystemItemType.WinLogonUserInitItems:
+                            {
+                                description = getFriendlyRegistryStartupItem("Winlogon\\Userinit", _item.Name, _item.Path, _item.File);
                                 break;
                             }
                         default:
@@ -1005,7 +1011,7 @@ namespace Services
 
 
         /// <summary>
-        /// Reports control.ini unless the "don''t load" entry for inetcpl.cpl reads exactly "no". A
+        /// Reports control.ini unless the "don't load" entry for inetcpl.cpl reads exactly "no". A
         /// missing file gives null.
         /// </summary>
         public SystemItem getControlINISetting()
@@ -1024,9 +1030,9 @@ namespace Services
                 {
                     IniFile sysini = new IniFile(ini_path);
 
-                    if (sysini.KeyExists("don''t load"))
+                    if (sysini.KeyExists("inetcpl.cpl", "don't load"))
                     {
-                        inet_val = sysini.Read("inetcpl.cpl", "don''t load");
+                        inet_val = sysini.Read("inetcpl.cpl", "don't load");
                     }
 
                     // When the key is absent, inet_val stays empty and is not "no", so an existing
@@ -1329,10 +1335,10 @@ namespace Services
 
                                 if (key2 != null)
                                 {
-                                    // The value names looked up here are the subkey names of the
-                                    // domain, not the value names of key2. Only the first name is
-                                    // ever examined, because both branches leave the loop.
-                                    foreach (string temp_entry in entrylist)
+                                    // The value names looked up here are the value names of key2.
+                                    // Only the first name is ever examined, because both branches
+                                    // leave the loop.
+                                    foreach (string temp_entry in key2.GetValueNames())
                                     {
                                         object zone = key2.GetValue(temp_entry);
                                         // Only a DWORD value of exactly 2 counts, which is the
@@ -1349,11 +1355,11 @@ namespace Services
                                         if (rootkey.Contains("HKEY_LOCAL_MACHINE"))
                                         {
 
-                                            found_list.Add(new SystemItem("HKLM,IE Trusted Zone: " + trustdomain, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains", temp_entry, "", SystemItemType.IETrustedDomain));
+                                            found_list.Add(new SystemItem("HKLM,IE Trusted Zone: " + trustdomain, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains", trustdomain, "", SystemItemType.IETrustedDomain));
                                         }
                                         else
                                         {
-                                            found_list.Add(new SystemItem("HKCU,IE Trusted Zone: " + trustdomain, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains", temp_entry, "", SystemItemType.IETrustedDomain));
+                                            found_list.Add(new SystemItem("HKCU,IE Trusted Zone: " + trustdomain, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains", trustdomain, "", SystemItemType.IETrustedDomain));
 
                                         }
                                         break;
@@ -1425,11 +1431,11 @@ namespace Services
                             {
                                 if (rootkey.Contains("HKEY_LOCAL_MACHINE"))
                                 {
-                                    found_list.Add(new SystemItem("HKLM,IE Trusted Zone: " + name, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Ranges\\", entry, zone.ToString(), SystemItemType.IETrustedZone));
+                                    found_list.Add(new SystemItem("HKLM,IE Trusted Zone: " + name, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Ranges\\" + iprange, entry, zone.ToString(), SystemItemType.IETrustedZone));
                                 }
                                 else
                                 {
-                                    found_list.Add(new SystemItem("HKCU,IE Trusted Zone: " + name, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Ranges\\", entry, zone.ToString(), SystemItemType.IETrustedZone));
+                                    found_list.Add(new SystemItem("HKCU,IE Trusted Zone: " + name, rootkey + "\\" + "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Ranges\\" + iprange, entry, zone.ToString(), SystemItemType.IETrustedZone));
                                 }
                                 break;
                             }
@@ -1466,14 +1472,11 @@ namespace Services
 
                 foreach (string entry in protocoldefaults)
                 {
-                    // Only the first five entries of ProtocolName are compared, so "SHELL" and its
-                    // expected zone 0 are never checked here. The test asks whether the known name
-                    // contains the entry, not the reverse. For example, an entry "http" matches
-                    // both "HTTP" and "HTTPS", and in that case the same value can be reported
-                    // twice.
-                    for (int i = 0; i < 5; i++)
+                    // Every entry of ProtocolName is compared, and the entry must equal the known
+                    // name, ignoring case, so each value matches at most one protocol.
+                    for (int i = 0; i < ProtocolName.Length; i++)
                     {
-                        if (ProtocolName[i].ToUpper().Contains(entry.ToUpper()))
+                        if (ProtocolName[i].ToUpper() == entry.ToUpper())
                         {
                             object zone = key.GetValue(entry);
                             // A finding needs a value that differs from the expected zone in
@@ -1651,10 +1654,9 @@ namespace Services
                             Microsoft.Win32.RegistryKey clsidRegistryKey = repairutil.OpenSubKeyByString("HKEY_LOCAL_MACHINE\\Software\\Classes\\CLSID\\" + foundclsid + "\\InprocServer32", false);
                             if (clsidRegistryKey != null)
                             {
-                                // A key that exists but has no default value leaves this null.
-                                // Calling ToString on it throws, and the outer catch then ends the
-                                // scan.
-                                foundinprocServer32 = clsidRegistryKey.GetValue("");
+                                // A key that exists but has no default value is shown as
+                                // "(no File)".
+                                foundinprocServer32 = clsidRegistryKey.GetValue("") ?? "(no File)";
                             }
 
                             if (clsidRegistryKey == null)
@@ -1662,7 +1664,7 @@ namespace Services
                                 clsidRegistryKey = repairutil.OpenSubKeyByString("HKEY_LOCAL_MACHINE\\Software\\Classes\\Wow6432Node\\CLSID\\" + foundclsid + "\\InprocServer32", false);
                                 if (clsidRegistryKey != null)
                                 {
-                                    foundinprocServer32 = clsidRegistryKey.GetValue("");
+                                    foundinprocServer32 = clsidRegistryKey.GetValue("") ?? "(no File)";
                                 }
 
                             }
@@ -1734,7 +1736,7 @@ namespace Services
                             Microsoft.Win32.RegistryKey clsidRegistryKey = repairutil.OpenSubKeyByString("HKEY_LOCAL_MACHINE\\Software\\Classes\\CLSID\\" + foundclsid + "\\InprocServer32", false);
                             if (clsidRegistryKey != null)
                             {
-                                foundinprocServer32 = clsidRegistryKey.GetValue("");
+                                foundinprocServer32 = clsidRegistryKey.GetValue("") ?? "(no File)";
                             }
 
                             if (clsidRegistryKey == null)
@@ -1742,7 +1744,7 @@ namespace Services
                                 clsidRegistryKey = repairutil.OpenSubKeyByString("HKEY_LOCAL_MACHINE\\Software\\Classes\\Wow6432Node\\CLSID\\" + foundclsid + "\\InprocServer32", false);
                                 if (clsidRegistryKey != null)
                                 {
-                                    foundinprocServer32 = clsidRegistryKey.GetValue("");
+                                    foundinprocServer32 = clsidRegistryKey.GetValue("") ?? "(no File)";
                                 }
 
                             }
@@ -1882,9 +1884,9 @@ namespace Services
                             subkeyItem = key.OpenSubKey(subkey);
                             if (subkeyItem != null)
                             {
-                                foundInprocServer32 = subkeyItem.GetValue("DLLName");
-                                // If DLLName is absent, the value is null and ToString throws,
-                                // which ends the whole scan through the outer catch.
+                                foundInprocServer32 = subkeyItem.GetValue("DLLName") ?? "";
+                                // If DLLName is absent, an empty string is used and shown as
+                                // "(no file)".
                                 if (foundInprocServer32.ToString() == "")
                                 {
                                     foundInprocServer32 = "(no file)";
@@ -1940,10 +1942,10 @@ namespace Services
                                 object o2 = key2.GetValue("");
                                 if (o2 != null)
                                 {
-                                    // The Key stored for repair is the native
-                                    // ShellServiceObjectDelayLoad path, even though the values
-                                    // were read from the Wow6432Node list.
-                                    found_list.Add(new SystemItem("ShellServiceObjectDelayLoad: " + o.ToString() + " - " + o2.ToString(), "HKEY_LOCAL_MACHINE\\Software\\Microsoft\\Windows\\CurrentVersion\\ShellServiceObjectDelayLoad", value, o2.ToString(), SystemItemType.ShellServiceObject));
+                                    // The Key stored for repair is the Wow6432Node
+                                    // ShellServiceObjectDelayLoad path, where the values were
+                                    // read.
+                                    found_list.Add(new SystemItem("ShellServiceObjectDelayLoad: " + o.ToString() + " - " + o2.ToString(), "HKEY_LOCAL_MACHINE\\Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\ShellServiceObjectDelayLoad", value, o2.ToString(), SystemItemType.ShellServiceObject));
                                 }
 
                             }
