@@ -264,6 +264,12 @@ namespace FennoLin.Tests
             finally { DataTrust.ProcessIsAdminOrSystem = admin; QuarantineService.Default.AsSystem = () => DataTrust.ProcessIsSystem(); }
             Assert.Equal("remove-me-please", File.ReadAllText(path));
             Assert.Null(QuarantineService.Default.Find(path));
+
+            // A detection listed without its definition is removed all the same.
+            string bare = Make("bad/bare.exe", "remove-me-please");
+            Assert.True(_bootstrapper.Container.Resolve<IFileSpywareFixer>().FixAsync(new FileSpywareErrorItem { Path = bare }).Result);
+            Assert.False(File.Exists(bare));
+            _quarantined.Add(QuarantineService.Default.Find(bare).Id);
         }
 
         [Fact]

@@ -64,7 +64,8 @@ namespace Services.Antispyware
                         }
                         // any other result: try local removal
                     }
-                    _ProcessUtils.KillProcessByFilePath(spyware.FileSpyware.Path, _logger);
+                    if (spyware.FileSpyware != null)
+                        _ProcessUtils.KillProcessByFilePath(spyware.FileSpyware.Path, _logger);
                     try
                     {
                         // The confirmation callback is passed in, not run here; whether it runs is
