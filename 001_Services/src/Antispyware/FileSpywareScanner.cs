@@ -97,7 +97,7 @@ namespace Services.Antispyware
             List<string> dirList = (_settings.TargetPaths
                 .Concat(_settings.Deep ? DeepExtraFolders() : System.Linq.Enumerable.Empty<string>())
                 .Where(p => !string.IsNullOrEmpty(p))
-                .Select(p => p.TrimEnd('\\', '/'))
+                .Select(p => { string t = p.TrimEnd('\\', '/'); return t.EndsWith(":") ? t + "\\" : t; })
                 .GroupBy(p => p, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.First())
             ).ToList();
@@ -219,6 +219,7 @@ namespace Services.Antispyware
                 // more than 4: 8 cores give 4 and 2 cores give 2.
                 _fsEnum.Parallelism = Math.Max(1, Math.Min(Environment.ProcessorCount, 4));
                 ParallelOptions po = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(Environment.ProcessorCount, 4)), CancellationToken = scanCancellationToken };
+                try
                 {
                     Parallel.ForEach(_fsEnum, po,
                         (fileSysInfo, state) =>
@@ -236,6 +237,7 @@ namespace Services.Antispyware
                         HandleFileInfo((FileInfo)fileSysInfo, spywareList, false);
                     });
                 }
+                catch (OperationCanceledException) { }
             }
             return spywareList;
         }
