@@ -352,7 +352,12 @@ namespace FennoLin.Tests
             Make(cache, "one.tmp", 11);
             Make(Path.Combine(cache, "deep"), "two.tmp", 22);
             Make(cache, "keep.cfg", 5);
-            var data = "{\"folders\":[{\"path\":\"%USR_LOCAL%" + Path.DirectorySeparatorChar + "FLTestApp" + Path.DirectorySeparatorChar + "Cache\",\"file_extension\":[\"*.tmp\"]}],\"recent_files\":[]}";
+            // A template that ends with the wildcard takes each folder below it once.
+            var wild = Path.Combine(_local, "FLTestWild", "Sub");
+            Make(wild, "w.tmp", 7);
+            Make(Path.Combine(wild, "deep"), "x.tmp", 9);
+            var data = "{\"folders\":[{\"path\":\"%USR_LOCAL%" + Path.DirectorySeparatorChar + "FLTestApp" + Path.DirectorySeparatorChar + "Cache\",\"file_extension\":[\"*.tmp\"]},"
+                + "{\"path\":\"%USR_LOCAL%" + Path.DirectorySeparatorChar + "FLTestWild" + Path.DirectorySeparatorChar + "*\",\"file_extension\":[\"*.tmp\"]}],\"recent_files\":[]}";
             using (var c = new SQLiteConnection("Data Source=" + db + "; Version=3;"))
             {
                 c.Open();
@@ -377,8 +382,8 @@ namespace FennoLin.Tests
                 scanner.AppScanProgressUpdated += (s, e) => events.Add(e);
                 scanner.ScanApplications(new List<Services.Models.AppCleaner.AppInfo> { app }, CancellationToken.None).Wait();
                 var junk = events.Where(e => e.Errors != null).SelectMany(e => e.Errors).Cast<FileFix>().ToList();
-                Assert.Equal(new[] { "one.tmp", "two.tmp" }, junk.Select(f => f.FileName).OrderBy(n => n));
-                Assert.Equal(33UL, (ulong)junk.Sum(f => (long)f.nFileSize));
+                Assert.Equal(new[] { "one.tmp", "two.tmp", "w.tmp", "x.tmp" }, junk.Select(f => f.FileName).OrderBy(n => n));
+                Assert.Equal(49UL, (ulong)junk.Sum(f => (long)f.nFileSize));
                 Assert.Contains(events, e => e.Application == "FL Test App");
             }
             finally

@@ -88,9 +88,9 @@ namespace Services.AppScanner
                     RaiseAppScanProgressUpdated(AppScanProgressEventTpye.JunkFileErrors, errors: ScanJunkFiles(appsToScan[i].AppName, appsToScan[i].ScanData.Folders, scanCancellationToken));
                     RaiseAppScanProgressUpdated(AppScanProgressEventTpye.ProgresMessage, 0, appsToScan[i].AppName, "Registry Issues");
                     RaiseAppScanProgressUpdated(AppScanProgressEventTpye.ProgresMessage, 0, appsToScan[i].AppName, "Database Issues");
-                    // Progress is taken before the app counts as done: with four apps it reports
-                    // 0, 25, 50 and 75.
-                    RaiseAppScanProgressUpdated(AppScanProgressEventTpye.ScanProgress, progress: (float)i / appsToScan.Count() * 100);
+                    // Progress is taken after the app counts as done: with four apps it reports
+                    // 25, 50, 75 and 100.
+                    RaiseAppScanProgressUpdated(AppScanProgressEventTpye.ScanProgress, progress: (float)(i + 1) / appsToScan.Count() * 100);
                 }
             });
         }
@@ -184,14 +184,15 @@ namespace Services.AppScanner
                     // first character gives "Cache", which becomes the case-insensitive regex
                     // ^Cache$, tested against each returned subfolder's name. Only the text around
                     // the first '*' is used.
-                    string rpattern = pattern.Substring(1, pattern.Length - 1);
+                    string rpattern = pattern.Length > 0 ? pattern.Substring(1, pattern.Length - 1) : "*";
                     // Escape turns '?' into \?, and the replace turns it back into a
-                    // single-character wildcard. A '*' cannot appear here because the split
-                    // removed it.
+                    // single-character wildcard. A '*' appears here only when the template ends
+                    // with the wildcard, and then it matches any subfolder name; only the direct
+                    // subfolders are taken then, since each is walked with its own subfolders.
                     var like = new System.Text.RegularExpressions.Regex(
                         "^" + System.Text.RegularExpressions.Regex.Escape(rpattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                    paths.AddRange(FileWalk.Folders(dirPath, ct, DateTime.UtcNow.AddSeconds(60), 12).Skip(1)
+                    paths.AddRange(FileWalk.Folders(dirPath, ct, DateTime.UtcNow.AddSeconds(60), pattern.Length > 0 ? 12 : 1).Skip(1)
                         .Where(d => like.IsMatch(d.Name)).Select(d => d.FullName));
                 }
             }
