@@ -124,7 +124,7 @@ namespace Services.AppUpdate
                 return new List<DatabaseUpdateItem>();
             }
 
-            return response.Data;
+            return response.Data ?? new List<DatabaseUpdateItem>();
         }
         
 	    public event EventHandler<DatabaseUpdateProgressEventArgs> DatabaseUpdateProgressUpdated;
@@ -143,6 +143,7 @@ namespace Services.AppUpdate
 		    RegistryKey rootkey = rru.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\DraleRel", true);        	
 
 		    if (rootkey != null)
+		    using (rootkey)
 		    {
 			    try
 			    {			    
@@ -163,6 +164,7 @@ namespace Services.AppUpdate
             RegistryKey rootkey = rru.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\DraleRel", true);        	
 
             if (rootkey != null)
+            using (rootkey)
             {
                 try
                 {
@@ -263,9 +265,13 @@ namespace Services.AppUpdate
             }
 
 			SetIsProgressInUpdate(true, isAutoUpdate ? AutoUpdateRunningRegistryKey : ManualUpdateRunningRegistryKey);
+			if (isAutoUpdate)
+				RegistryUtils.SetRegistrySettingValue(AutoUpdateRunningRegistryKey + "From", DateTime.Now.Ticks.ToString());
             
             // Initialize the result
             bool result = true;
+            try
+            {
 
             await Task.Run(() => {
 
@@ -282,7 +288,7 @@ namespace Services.AppUpdate
                     List<DatabaseUpdateItem> optimizeradditions = GetDatabaseUpdateItemsPerVersion(ver, false, true).Result;
                     List<DatabaseUpdateItem> optimizerremovals = GetDatabaseUpdateItemsPerVersion(ver, true, true).Result;
 
-                    var stepProgressChunk = progressStep / (additions.Count + removals.Count + optimizeradditions.Count + optimizerremovals.Count);
+                    var stepProgressChunk = progressStep / Math.Max(1, additions.Count + removals.Count + optimizeradditions.Count + optimizerremovals.Count);
 
 					//add spyware names
                     OnDatabaseUpdateProgressUpdated(progressTotal, string.Format("Updating version {0} of {1}: saving spyware names...", ver - CurrentDbVersion, latestVersion - CurrentDbVersion));
@@ -308,7 +314,6 @@ namespace Services.AppUpdate
                     _logger.Info("[DatabaseUpdateService.cs] inserting hashes, complete: " + DateTime.Now.ToString("h:mm:ss.fff tt"));
 
                     _logger.Info(string.Format("[DatabaseUpdateService.cs] hashes inserted: {0}", affectedRows));
-                    result = true;
                     if (affectedRows != additions.Count)
                     {
                         //inserts are dubious, reporting failure
@@ -384,7 +389,11 @@ namespace Services.AppUpdate
             // Poll for an update again once we're done
             await UpdatesAvailable();
 
+            }
+            finally
+            {
 			SetIsProgressInUpdate(false, isAutoUpdate ? AutoUpdateRunningRegistryKey : ManualUpdateRunningRegistryKey);
+            }
 
             return result;
         }
