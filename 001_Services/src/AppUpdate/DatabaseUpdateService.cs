@@ -176,9 +176,9 @@ namespace Services.AppUpdate
         private bool GetIsProgressInUpdate(string keyName)
         {
             var repUtils = new RegistryRepairUtils(_logger);
-            var subKey = repUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\SpyZooka", true);
-            if(subKey != null)
-                try { return (subKey.GetValue(keyName, 0).ToString() == "1") ? true : false; } catch (Exception ex) when (DefinitionsHealth.FailedFilter(ex)) { }
+            using (var subKey = repUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\SpyZooka", true))
+                if(subKey != null)
+                    try { return (subKey.GetValue(keyName, 0).ToString() == "1") ? true : false; } catch (Exception ex) when (DefinitionsHealth.FailedFilter(ex)) { }
             return false;
         }
 
@@ -190,9 +190,9 @@ namespace Services.AppUpdate
         private bool SetIsProgressInUpdate(bool value, string keyName)
         {
             var repUtils = new RegistryRepairUtils(_logger);
-            var subKey = repUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\SpyZooka", true);
-            if (subKey != null)
-                try { subKey.SetValue(keyName, value == true ? "1" : "0", RegistryValueKind.String); } catch (Exception ex) when (DefinitionsHealth.FailedFilter(ex)) { }
+            using (var subKey = repUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\SpyZooka", true))
+                if (subKey != null)
+                    try { subKey.SetValue(keyName, value == true ? "1" : "0", RegistryValueKind.String); } catch (Exception ex) when (DefinitionsHealth.FailedFilter(ex)) { }
 
             return false;
         }
@@ -481,9 +481,11 @@ namespace Services.AppUpdate
 
             // The running flag is raised only once real work is about to start, and it is cleared
             // after the loop and the availability re-check.
-            SetIsProgressInUpdate(true, isAutoUpdate ? AutoUpdateRunningRegistryKey : ManualUpdateRunningRegistryKey);
+            if (isAutoUpdate) AutoUpdateRunning = true; else SetIsProgressInUpdate(true, ManualUpdateRunningRegistryKey);
             result = true;
             var latestVersionX = latestVersion;
+            try
+            {
             await Task.Run(() =>
             {
                 // Splits the 100-point budget evenly across versions, then across each version's
@@ -504,7 +506,7 @@ namespace Services.AppUpdate
                     var optimizerAdditions = GetDatabaseUpdateItemsPerVersion(version, false, true).Result;
                     var optimizerRemovals = GetDatabaseUpdateItemsPerVersion(version, true, true).Result;
 
-                    var recordDiff = (diff / (additions.Count + removals.Count + optimizerAdditions.Count + optimizerRemovals.Count));
+                    var recordDiff = (diff / Math.Max(1, additions.Count + removals.Count + optimizerAdditions.Count + optimizerRemovals.Count));
                     OnDatabaseUpdateProgressUpdated(progress, $"Updating version {version - CurrentDbVersion} of {latestVersionX - CurrentDbVersion}: saving spyware names...");
                     _logger.Info($"[DatabaseUpdateService.cs] additions.count = {additions.Count}");
                     _logger.Info($"[DatabaseUpdateService.cs] inserting names, start:    {DateTime.Now.ToString("h:mm:ss.fff tt")}");
@@ -571,7 +573,11 @@ namespace Services.AppUpdate
             // Re-runs the availability check to refresh State, and health if current, after the
             // loop. Its return value is ignored.
             await UpdatesAvailable();
-            SetIsProgressInUpdate(false, isAutoUpdate ? AutoUpdateRunningRegistryKey : ManualUpdateRunningRegistryKey);
+            }
+            finally
+            {
+                SetIsProgressInUpdate(false, isAutoUpdate ? AutoUpdateRunningRegistryKey : ManualUpdateRunningRegistryKey);
+            }
 
             return result;
         }
