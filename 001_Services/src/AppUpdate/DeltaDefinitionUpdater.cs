@@ -1002,7 +1002,8 @@ namespace Services.AppUpdate
 			}
 			catch (WebException ex) when (ex.Response is HttpWebResponse httpResp)
 			{
-				return Tuple.Create((int)httpResp.StatusCode, new byte[0]);
+				using (httpResp)
+					return Tuple.Create((int)httpResp.StatusCode, new byte[0]);
 			}
 		}
 
