@@ -513,7 +513,7 @@ namespace Services.BackgroundApps
 				Tuple<DateTime, TimeSpan> last;
 				_lastCpu.TryGetValue(p.Id, out last);
 				_lastCpu[p.Id] = Tuple.Create(now, t);
-				if (last == null) return 0; // first sample: no baseline yet
+				if (last == null || p.StartTime.ToUniversalTime() > last.Item1) return 0; // first sample of this process: no baseline yet
 				double wall = (now - last.Item1).TotalMilliseconds;
 				if (wall <= 0) return 0;
 				// Known is true only with an earlier baseline and a positive elapsed time.
@@ -639,7 +639,7 @@ namespace Services.BackgroundApps
 			var procs = new List<Process>();
 			foreach (int pid in targets)
 			{
-				try { procs.Add(Process.GetProcessById(pid)); } catch { }
+				try { if (string.Equals(ProcessMonitorService.GetProcessPath(pid), app.ExePath, StringComparison.OrdinalIgnoreCase)) procs.Add(Process.GetProcessById(pid)); } catch { }
 			}
 			int closed = 0;
 			foreach (var p in procs)
@@ -650,8 +650,8 @@ namespace Services.BackgroundApps
 					// window the pid owns.
 					bool asked = p.CloseMainWindow() || CloseHiddenWindows(p.Id);
 					// The process waits 5 seconds only if it was asked to close. It is killed only
-					// if it has not exited and does not respond.
-					if (!p.WaitForExit(asked ? 5000 : 0) && !p.Responding) p.Kill();
+					// if it has not exited and has no main window or does not respond.
+					if (!p.WaitForExit(asked ? 5000 : 0) && (p.MainWindowHandle == IntPtr.Zero || !p.Responding)) p.Kill();
 					// A process counts as closed only if it has exited within 2 more seconds.
 					if (p.WaitForExit(2000)) closed++;
 				}
