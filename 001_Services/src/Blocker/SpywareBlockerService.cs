@@ -295,7 +295,13 @@ namespace Services.Blocker
 
                     // The pending file exists before ShowAlert runs. The wait is queued so Handle
                     // returns its decision without blocking on the person.
-                    Store.WriteRequest(req);
+                    try { Store.WriteRequest(req); }
+                    catch
+                    {
+                        // Without a pending file no answer can come; settle it now.
+                        ThreadPool.QueueUserWorkItem(_ => NoAnswer(req, false));
+                        break;
+                    }
                     try { ShowAlert(req); } catch { }
                     ThreadPool.QueueUserWorkItem(_ => WaitForAnswer(req));
                     break;
