@@ -176,7 +176,7 @@ namespace Services.BrowserExtensions
 
         /// <summary>
         /// Reads a Chromium profile's installed extensions: each one lives in a directory named by its ID,
-        /// with one subfolder per installed version. The last version folder by name is read; an ID folder
+        /// with one subfolder per installed version. The highest version folder is read; an ID folder
         /// without versions or without a manifest is skipped. The profile's Preferences and Secure Preferences
         /// supply each extension's state: whether it's enabled, when it was installed, and where it came from.
         /// </summary>
@@ -210,9 +210,9 @@ namespace Services.BrowserExtensions
             try
             {
                 string id = Path.GetFileName(extId);
-                // The version folder is picked by comparing full paths as strings and taking the
-                // one that sorts last.
-                string versionDir = Directory.GetDirectories(extId).OrderByDescending(d => d).FirstOrDefault();
+                // The version folder is picked by comparing folder names as numeric versions and
+                // taking the highest, with full paths as strings breaking ties.
+                string versionDir = Directory.GetDirectories(extId).OrderByDescending(d => FolderVersion(d)).ThenByDescending(d => d).FirstOrDefault();
                 if (versionDir == null) continue;                                         // an empty ID folder - nothing to read
                 string manifestFile = Path.Combine(versionDir, "manifest.json");
                 if (!File.Exists(manifestFile)) continue;
@@ -285,6 +285,13 @@ namespace Services.BrowserExtensions
             // A reasons number of 0 means enabled and 4 means disabled; a value of any other type,
             // such as a string, is treated as enabled.
             return reasons.Type != JTokenType.Integer || (long)reasons == 0;
+        }
+
+        private static Version FolderVersion(string dir)
+        {
+            string name = Path.GetFileName(dir) ?? "";
+            int cut = name.IndexOf('_');
+            return Version.TryParse(cut >= 0 ? name.Substring(0, cut) : name, out Version v) ? v : new Version(0, 0);
         }
 
         static string ReadShared(string file)
