@@ -344,10 +344,12 @@ namespace Services.Browsers
             string se = System.IO.Path.Combine(prof, "search.json.mozlz4");
             if (System.IO.File.Exists(se))
             {
-                // The search file is read without sharing flags and a parse failure is not caught.
-                // An IO or access error here reaches the handler in Fix.
+                // The search file is read without sharing flags, and a corrupt file is skipped as
+                // in ScanFirefox. An IO or access error here reaches the handler in Fix.
                 var bytes = System.IO.File.ReadAllBytes(se);
-                var j = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(MozLz4.Decompress(bytes)));
+                Newtonsoft.Json.Linq.JObject j;
+                try { j = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(MozLz4.Decompress(bytes))); }
+                catch (System.Exception) { return; }
                 if (RemoveHijackerEngines(j, IsHijacker))
                 {
                     tx?.BackupFile(se);
