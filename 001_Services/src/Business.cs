@@ -275,6 +275,12 @@ namespace Services
             this.live_OtherExplorerMRUs_Cleaned = 0;
             this.live_FileSpyware_Cleaned = 0;
 
+            this.live_FirefoxDBTrackingCookies_Cleaned = 0;
+            this.live_ChromeTrackingCookies_Cleaned = 0;
+            this.live_OperaTrackingCookies_Cleaned = 0;
+            this.live_IETrackingCookies_Cleaned = 0;
+            this.live_EdgeTrackingCookies_Cleaned = 0;
+
             this.WindowsBloatWareFileSizeScanned = 0;
             this.WindowsBloatWareFileSizeCleaned = 0;
             this.FileErrorsCleaned = 0;
@@ -552,7 +558,7 @@ namespace Services
         /// <returns>Result.</returns>
         public bool IncrementCleanedItemCounter(string error, int new_count)
         {
-            bool result = false;
+            bool result = true;
 
             try
             {
@@ -579,6 +585,7 @@ namespace Services
             }
             catch (Exception ex)
             {
+                result = false;
             }
 
 
@@ -593,7 +600,7 @@ namespace Services
         /// <returns>Result.</returns>
         public bool IncrementIgnoredItemCounter(string error, int new_count)
         {
-            bool result = false;
+            bool result = true;
 
             try
             {
@@ -620,6 +627,7 @@ namespace Services
             }
             catch (Exception ex)
             {
+                result = false;
             }
 
             return result;
@@ -647,6 +655,7 @@ namespace Services
                  this.live_InvalidSoundReference +
                  this.live_InvalidStartupReference +
                  this.live_InvalidFileReference +
+                 this.live_InvalidShortcut +
                  this.live_EmptyKey +
                  this.live_InvalidFileExtension +
              this.live_GenericActiveXCOMError);
@@ -1048,6 +1057,7 @@ namespace Services
                 if (key != null)
                 {
                     key.SetValue("InstallPath", (object)installPath, RegistryValueKind.String);
+                    result = true;
                 }
 
             }
