@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Services.Browsers;
@@ -341,12 +342,12 @@ namespace Services.Cleaning
                 using (var svc = new System.ServiceProcess.ServiceController("DPS"))
                 {
                     var wasRunning = svc.Status != System.ServiceProcess.ServiceControllerStatus.Stopped;
-                    if (wasRunning) { svc.Stop(); svc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); }
                     var allGone = true;
                     // The finally restarts the service only if it had been running before, and a
                     // failed start is ignored, so the result reflects the deletions alone.
                     try
                     {
+                        if (wasRunning) { svc.Stop(); svc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); }
                         // Only top-level files with these five extensions are deleted; other files
                         // and subfolders stay. One failed delete makes the result false, but the
                         // loop goes on with the rest.
@@ -719,7 +720,9 @@ namespace Services.Cleaning
         static void CleanText(CleanTarget t, RescueTransaction tx, CleanReport report)
         {
             if (string.IsNullOrEmpty(t.File) || t.Edit == null || !File.Exists(t.File)) return;
-            var text = File.ReadAllText(t.File);
+            Encoding enc; string text;
+            try { using (var r = new StreamReader(t.File, new UTF8Encoding(false, true), true)) { text = r.ReadToEnd(); enc = r.CurrentEncoding; } }
+            catch (DecoderFallbackException) { enc = Encoding.Default; text = File.ReadAllText(t.File, enc); }
             var now = t.Edit(text);
             // A null result or unchanged text means nothing to do, so no backup is made and the
             // file is not rewritten.
@@ -727,7 +730,7 @@ namespace Services.Cleaning
             if (t.Item.Undo) tx?.BackupFile(t.File);
             // The whole file is rewritten; the count follows the same at-least-one rule as
             // CleanSql.
-            File.WriteAllText(t.File, now);
+            File.WriteAllText(t.File, now, enc);
             report.Removed += Math.Max(1, t.Count);
         }
 
