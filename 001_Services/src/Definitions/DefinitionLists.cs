@@ -168,6 +168,7 @@ namespace Services.Definitions
                 // A set built once is returned as the same instance to every caller until the file
                 // changes.
                 if (_merged.TryGetValue(key, out h)) return h;
+                j = _json;
                 h = build(j);
                 _merged[key] = h;
                 return h;
