@@ -60,7 +60,7 @@ namespace Services.DriveShredder
                         FreeBytes = d.AvailableFreeSpace,
                         FileSystem = d.DriveFormat,
                         Kind = kind,
-                        IsFlash = IsFlash(kind, hw.MediaType),
+                        IsFlash = IsFlash(kind, hw.MediaType) || (kind == ShredDriveKind.ExternalDrive && IsSsdDisk(hw.MediaType, hw.BusType, hw.SeekPenalty, hw.Model)),
                         IsSsd = kind == ShredDriveKind.InternalSsd || (kind == ShredDriveKind.ExternalDrive && IsSsdDisk(hw.MediaType, hw.BusType, hw.SeekPenalty, hw.Model)),
                         EntireBlocked = EntireBlockedReason(root, windowsRoot, appRoot)
                     });
