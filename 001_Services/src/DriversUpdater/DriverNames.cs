@@ -324,7 +324,8 @@ namespace Services.DriversUpdater
             {
                 using (var searcher = new ManagementObjectSearcher(
                     "SELECT HardWareID, DriverVersion, DriverProviderName, DriverDate FROM Win32_PnPSignedDriver"))
-                    foreach (ManagementObject row in searcher.Get())
+                using (ManagementObjectCollection rows = searcher.Get())
+                    foreach (ManagementObject row in rows)
                         using (row)
                         {
                             string hw = row["HardWareID"] as string;
