@@ -188,9 +188,10 @@ namespace Services.DriversUpdater
             try
             {
                 // Download returns only the drivers that failed, each with a message. A null
-                // dictionary means none failed, a null message becomes "couldn't download", and
+                // dictionary means none failed, a null message means that driver downloaded, and
                 // keys that weren't chosen are ignored. Drivers with no entry go on to install.
-                var dlErrors = Client.Download(chosen) ?? new Dictionary<OptionalDriver, string>();
+                var dlErrors = (Client.Download(chosen) ?? new Dictionary<OptionalDriver, string>())
+                    .Where(kv => kv.Value != null).ToDictionary(kv => kv.Key, kv => kv.Value);
                 foreach (var kv in dlErrors)
                     if (outcomes.ContainsKey(kv.Key)) { outcomes[kv.Key].Outcome = DriverInstallOutcome.Failed; outcomes[kv.Key].Error = kv.Value ?? "couldn't download"; }
                 ready = chosen.Where(d => !dlErrors.ContainsKey(d)).ToList();
