@@ -148,16 +148,15 @@ namespace Services
 					// Cancelling throws OperationCanceledException, which the outer catch
 					// swallows, so the count deleted so far is returned as a normal result.
 					cancellationToken.ThrowIfCancellationRequested();
-					// The read-only flag is cleared before the ignore check, so an excluded
-					// read-only file still loses that attribute.
-					if (file.IsReadOnly)
-					{
-						file.IsReadOnly = false;
-					}
 					try
 					{
 						if (!ignoredFiles.Contains(file.FullName.ToLower()))
 						{
+							// The read-only flag is cleared only for files that are not excluded.
+							if (file.IsReadOnly)
+							{
+								file.IsReadOnly = false;
+							}
 							_fileShredUtils.ShredFile(file.FullName, _applicationSettings.FileDeleteOption, _cleanHistroyRepository, fileErrorItem);
 
 							DeleteFolderIfEmpty(file.FullName);
@@ -177,9 +176,9 @@ namespace Services
 						ioEx.Data.Add("VARS[deletedFiles]", deletedFiles);
 						_logger.Trace("[DeleteFilesFromFileErrorItem]  Exception=" + ioEx.Message, ioEx);
 
-						// Locking is detected by matching the English exception text. Under a
-						// localized message the file is counted as neither locked nor deleted.
-						if(ioEx.Message.Contains("another process"))
+						// Locking is detected from the Win32 sharing and lock violation codes in
+						// the exception HResult, which do not depend on the message language.
+						if((ioEx.HResult & 0xFFFF) == 32 || (ioEx.HResult & 0xFFFF) == 33)
 						{
 							//Mark as locked
 							fileErrorItem.LockedOnClean = true;
@@ -190,6 +189,10 @@ namespace Services
 						}
 
 					}
+					catch (UnauthorizedAccessException uaEx)
+					{
+						_logger.Trace("[DeleteFilesFromFileErrorItem]  Exception=" + uaEx.Message, uaEx);
+					}
 
 				}
 
@@ -197,27 +200,26 @@ namespace Services
 				{
 					_logger.Trace("[FileErrorRepairUtils.cs] Including subfolders...");
 
-					// With AllDirectories, a subfolder that is skipped here still has its own
-					// children enumerated and cleaned, unless those children are listed in the
-					// ignore set too.
+					// With AllDirectories, every nested subfolder is visited; one that is skipped
+					// here also has its own children skipped below.
 					foreach (DirectoryInfo d2 in d.EnumerateDirectories("*", SearchOption.AllDirectories))
 					{
 						cancellationToken.ThrowIfCancellationRequested();
-						// Only the exact subfolder path is excluded; its files are compared one by
-						// one in the inner loop.
-						if (!ignoredFiles.Contains(d2.FullName.ToLower()))
+						// A subfolder is excluded when it or any folder above it is in the ignore
+						// set; its files are compared one by one in the inner loop.
+						if (!ignoredFiles.Contains(d2.FullName.ToLower()) && !ignoredFiles.Any(i => !string.IsNullOrEmpty(i) && d2.FullName.ToLower().StartsWith(i.TrimEnd('\\') + "\\", StringComparison.Ordinal)))
 						{
 							foreach (FileInfo file in d2.EnumerateFiles(fileErrorItem.FileName))
 							{
 								cancellationToken.ThrowIfCancellationRequested();
-								if (file.IsReadOnly)
-								{
-									file.IsReadOnly = false;
-								}
 								try
 								{
 									if (!ignoredFiles.Contains(file.FullName.ToLower()))
 									{
+										if (file.IsReadOnly)
+										{
+											file.IsReadOnly = false;
+										}
 										_fileShredUtils.ShredFile(file.FullName, _applicationSettings.FileDeleteOption, _cleanHistroyRepository, fileErrorItem);
 										DeleteFolderIfEmpty(file.FullName);
 										deletedFiles++;
@@ -234,7 +236,7 @@ namespace Services
 									ioEx.Data.Add("VARS[deletedFiles]", deletedFiles);
 									_logger.Trace("[DeleteFilesFromFileErrorItem - Sub]  Exception=" + ioEx.Message, ioEx);
 
-									if (ioEx.Message.Contains("another process"))
+									if ((ioEx.HResult & 0xFFFF) == 32 || (ioEx.HResult & 0xFFFF) == 33)
 									{
 										//Mark as locked
 										fileErrorItem.LockedOnClean = true;
@@ -243,6 +245,10 @@ namespace Services
 										fileErrorItem.LockedFiles.Add(file);
 
 									}
+								}
+								catch (UnauthorizedAccessException uaEx)
+								{
+									_logger.Trace("[DeleteFilesFromFileErrorItem - Sub]  Exception=" + uaEx.Message, uaEx);
 								}
 							}
 						}
