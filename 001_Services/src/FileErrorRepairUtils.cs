@@ -347,12 +347,16 @@ namespace Services
                     // Counted before the ignore check, so a file on the ignore list adds to seen
                     // without being deleted and ends up in CleanFailedFiles.
                     seen++;
-                    if (file.IsReadOnly)
+                    try
                     {
-                        // Read-only is cleared before the delete is tried, and it is not restored
-                        // if the file is then kept.
-                        file.IsReadOnly = false;
+                        if (file.IsReadOnly)
+                        {
+                            // Read-only is cleared before the delete is tried, and it is not restored
+                            // if the file is then kept.
+                            file.IsReadOnly = false;
+                        }
                     }
+                    catch (Exception) { }
 
                     try
                     {
@@ -371,8 +375,10 @@ namespace Services
                             if (RecordIfNotDeleted(fileErrorItem, file.FullName))
                                 continue;
                             // Called with the file path, which is no longer a directory, so this
-                            // removes the file's parent folder when no files remain under it.
-                            this.DeleteFolderIfEmpty(file.FullName);
+                            // removes the file's parent folder when no files remain under it,
+                            // unless that parent is the scanned folder itself.
+                            if (!string.Equals(file.DirectoryName, directoryInfo.FullName.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                                this.DeleteFolderIfEmpty(file.FullName);
                             deletedFiles++;
                             bytesCleared += sizeBeforeDelete;
                             // The item is updated after every file, so its figures stay current
@@ -424,10 +430,14 @@ namespace Services
                                 if (SkipOnClean(fileErrorItem, file))
                                     continue;
                                 seen++;
-                                if (file.IsReadOnly)
+                                try
                                 {
-                                    file.IsReadOnly = false;
+                                    if (file.IsReadOnly)
+                                    {
+                                        file.IsReadOnly = false;
+                                    }
                                 }
+                                catch (Exception) { }
 
                                 try
                                 {

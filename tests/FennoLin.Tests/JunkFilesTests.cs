@@ -148,6 +148,12 @@ namespace FennoLin.Tests
             var history = _container.Resolve<ICleanHistroyRepository>().GetCleanHistory();
             Assert.Contains(history, h => h.Name == gone && h.Category == "Temporary Files" && h.RootCategory == "Windows");
             Assert.Contains(history, h => h.Name == sub);
+
+            // A scanned folder that the clean leaves empty stays.
+            var alone = Path.Combine(_local, "Alone");
+            Make(alone, "a.tmp", 10);
+            Assert.Equal(1U, repair.DeleteFilesFromFileErrorItem(new FileErrorItem { ErrorId = (int)ErrorTypes.WindowsTemporaryFiles, FolderName = alone, FileName = "*.tmp", Category = "Temporary Files", RootCategory = "Windows" }, CancellationToken.None));
+            Assert.True(Directory.Exists(alone));
         }
 
         private static string Db(string path, params string[] sql)
