@@ -125,8 +125,17 @@ namespace Services.FileRecovery
                 throw new UnauthorizedAccessException("Can't open the drive for reading (admin rights needed). Error "
                     + Marshal.GetLastWin32Error());
             // Reads go through a 64 KiB buffer over the handle.
-            _volume = new FileStream(_handle, FileAccess.Read, 1 << 16);
-            ReadBootSector();
+            try
+            {
+                _volume = new FileStream(_handle, FileAccess.Read, 1 << 16);
+                ReadBootSector();
+            }
+            catch
+            {
+                _volume?.Dispose();
+                _handle.Dispose();
+                throw;
+            }
         }
 
         private void ReadBootSector()
@@ -149,11 +158,11 @@ namespace Services.FileRecovery
             // Record 0 describes the file table itself, so its data runs say where every other
             // record lives. It is read directly from _mftCluster because _mftRuns isn't known yet.
             var mft = ReadBytes(_mftCluster * BytesPerCluster, RecordSize);
-            ApplyFixups(mft, BytesPerSector);
+            if (!ApplyFixups(mft, BytesPerSector)) throw new InvalidDataException("Couldn't read the file table");
             _mftRuns = FindDataRuns(mft) ?? throw new InvalidDataException("Couldn't read the file table");
 
             // The cluster bitmap (record 6) tells whether each cluster is still in use.
-            var bitmapRec = ReadMftRecord(6);
+            var bitmapRec = ReadMftRecord(6) ?? throw new InvalidDataException("Couldn't read the file table");
             var bRuns = FindDataRuns(bitmapRec);
             // The bitmap is trimmed to its real size, so clusters past its end count as free in
             // ClusterInUse.
@@ -183,9 +192,9 @@ namespace Services.FileRecovery
             {
                 foreach (var run in runs)
                 {
-                    // Example: with 4096-byte clusters a 2-cluster run adds 8192 bytes. For size
-                    // 5000 the loop stops after that run and the array is cut to 5000 bytes.
-                    long len = run.Clusters * BytesPerCluster;
+                    // Example: with 4096-byte clusters a 2-cluster run adds up to 8192 bytes, but
+                    // never more than is left of size. For size 5000 the loop stops after 5000 bytes.
+                    long len = Math.Min(run.Clusters * BytesPerCluster, size - ms.Length);
                     if (run.Sparse) ms.Write(new byte[len], 0, (int)len);
                     else ms.Write(ReadBytes(run.Lcn * BytesPerCluster, (int)len), 0, (int)len);
                     if (ms.Length >= size) break;
@@ -214,8 +223,7 @@ namespace Services.FileRecovery
                 if (offsetInMft < runBytes)
                 {
                     var rec = ReadBytes(run.Lcn * BytesPerCluster + offsetInMft, RecordSize);
-                    ApplyFixups(rec, BytesPerSector);
-                    return rec;
+                    return ApplyFixups(rec, BytesPerSector) ? rec : null;
                 }
                 offsetInMft -= runBytes;
             }
@@ -486,7 +494,9 @@ namespace Services.FileRecovery
                 try { rec = ReadMftRecord(i); } catch (Exception) { continue; }
                 if (rec == null || Encoding.ASCII.GetString(rec, 0, 4) != "FILE") continue;
 
-                var f = ParseFile(rec, i, out long parent);
+                DeletedFile f;
+                long parent;
+                try { f = ParseFile(rec, i, out parent); } catch (Exception) { continue; }
                 if (f == null) continue;
                 namesByRecord[i] = Tuple.Create(f.Name, parent);
 
@@ -544,12 +554,13 @@ namespace Services.FileRecovery
             if (!IsSafeTarget(DriveRoot, targetFolder))
                 throw new InvalidOperationException("Recover to a different drive, so the deleted data isn't overwritten.");
             Directory.CreateDirectory(targetFolder);
-            string outPath = Path.Combine(targetFolder, f.Name);
+            string name = Path.GetFileName(f.Name);
+            string outPath = Path.Combine(targetFolder, name);
             int n = 2;
             // Names already taken get " (2)", " (3)" and so on before the extension, so "a.txt"
             // becomes "a (2).txt" and no existing file is overwritten.
             while (File.Exists(outPath))
-                outPath = Path.Combine(targetFolder, Path.GetFileNameWithoutExtension(f.Name) + " (" + n++ + ")" + Path.GetExtension(f.Name));
+                outPath = Path.Combine(targetFolder, Path.GetFileNameWithoutExtension(name) + " (" + n++ + ")" + Path.GetExtension(name));
 
             // Non-resident contents are read from the clusters as stored, with sparse runs as
             // zeros, and trimmed to Size.
