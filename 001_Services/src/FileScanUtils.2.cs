@@ -44,7 +44,7 @@ namespace Services
                     if (fileCount > 0 && folderSize > 0)
                     {
                         _logger.Trace("Found " + rule.Category.ToString() + " " + rule.Extensions.ToString() + " Path=" + path.getCustomPath(rule.Path) + " Count=" + fileCount.ToString() + " Size=" + folderSize.ToString());
-                        return new FileFix(ErrorTypes.WindowsTemporaryFiles, rule.Extensions, path.getCustomPath(rule.Path), "Temporary Files", "", fileCount, (uint)folderSize, rule.AllowSubFoldersScan);
+                        return new FileFix(ErrorTypes.WindowsTemporaryFiles, rule.Extensions, path.getCustomPath(rule.Path), "Temporary Files", "", fileCount, folderSize, rule.AllowSubFoldersScan);
                     }
                     return null;
                 }
@@ -120,10 +120,12 @@ namespace Services
 
                 // Validate access permission
                 WindowsIdentity winUserIdentity = WindowsIdentity.GetCurrent();
+                string winUserName = winUserIdentity.Name;
+                winUserIdentity.Dispose();
 
                 if (Directory.Exists(path.getCustomPath(rule.Path)))
                 {
-                    if (genSU.HasAccess(path.getCustomPath(rule.Path), winUserIdentity.Name))
+                    if (genSU.HasAccess(path.getCustomPath(rule.Path), winUserName))
                     {
                         foreach (string extension in extensions )
                         {
