@@ -197,7 +197,9 @@ namespace Services
                 var fileFixList = new List<FileFix>();
                 // The current Windows account name is used below to ask whether that account may
                 // read the folder before anything is counted.
-                var identity = WindowsIdentity.GetCurrent();
+                string identityName;
+                using (var identity = WindowsIdentity.GetCurrent())
+                    identityName = identity.Name;
 
                 // Machine-wide rules are measured over the service, row by row; all rows or none,
                 // otherwise fall back to the local scan.
@@ -242,7 +244,7 @@ namespace Services
                 {
                     // An account without access produces only an error log and an empty list, so a
                     // protected folder never raises an exception here.
-                    if (fileScanUtils.HasAccess(customPath.getCustomPath(rule.Path), identity.Name) == true)
+                    if (fileScanUtils.HasAccess(customPath.getCustomPath(rule.Path), identityName) == true)
                     {
                         foreach (var row in rows)
                         {
