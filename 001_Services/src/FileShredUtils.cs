@@ -49,7 +49,7 @@ namespace Services
 
 		/// <summary>
 		/// Writes fname once with randChar from offset 0 up to its current length. Errors are
-		/// swallowed and the method always returns false.
+		/// passed to the caller; otherwise the method returns false.
 		/// </summary>
 		public bool wipeFileWithChar(string fname, byte randChar)
 		{
@@ -59,14 +59,18 @@ namespace Services
 				using (FileStream f = new FileStream(fname, FileMode.OpenOrCreate, FileAccess.ReadWrite))
 				{
 					long fLen = f.Length;
-					byte[] _data = CreateSpecialByteArray(fLen, randChar);
-					f.Write(_data, 0, (int)fLen);
+					byte[] _data = CreateSpecialByteArray(Math.Min(fLen, 1024 * 1024), randChar);
+					for (long pos = 0; pos < fLen; pos += _data.Length)
+					{
+						f.Write(_data, 0, (int)Math.Min(_data.Length, fLen - pos));
+					}
 					f.Close();
 				}
 			}
 
 			catch (Exception)
 			{
+				throw;
 				
 			}
 
@@ -178,8 +182,7 @@ namespace Services
 					case ShredType.RecycleBin:
 						// A recycle-bin delete returns before the history insert, so these files
 						// are never logged.
-						DeleteFileToRecycleBin(filePath);
-						return true;
+						return DeleteFileToRecycleBin(filePath);
 
 
 				}
@@ -242,10 +245,9 @@ namespace Services
 					fFlags = FileOperationFlags.FOF_ALLOWUNDO | flagsSilent
 				};
 
-				// The return code is not checked, so this reports true even when the shell did not
-				// delete anything.
+				// A nonzero return code means the shell did not delete the file.
 				int ret =  SHFileOperation(ref _struct);
-				return true;
+				return ret == 0;
 			}
 
 			catch (Exception)
@@ -299,9 +301,9 @@ namespace Services
 			{
 				try
 				{
-					// Blank lines are kept. An empty entry is contained in every path, so it would
+					// Blank lines are skipped. An empty entry is contained in every path, so it would
 					// block all shredding.
-					return File.ReadAllLines(_ignoredItemsFilename).ToList();
+					return File.ReadAllLines(_ignoredItemsFilename).Where(l => l.Trim().Length > 0).ToList();
 				}
 				catch (Exception)
 				{
