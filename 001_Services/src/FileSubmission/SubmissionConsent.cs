@@ -171,6 +171,8 @@ namespace Services.FileSubmission
             if (settings == AutoSendChoice.Always)
             {
                 Close();
+                // If the question could not be removed, wait for a later tick rather than send twice.
+                if (File.Exists(QuestionFile)) return "waiting";
                 Send(q.Items);
                 return "settings-always";
             }
