@@ -527,8 +527,9 @@ namespace Services
                                     {
                                         try
                                         {
-                                            folderSize += file.Length;
+                                            var length = file.Length;
                                             File.Delete(file.FullName);
+                                            folderSize += length;
                                             deleted++;
                                         }
                                         catch (Exception exc)
@@ -541,8 +542,9 @@ namespace Services
                                 {
                                     try
                                     {
-                                        folderSize += file.Length;
+                                        var length = file.Length;
                                         File.Delete(file.FullName);
+                                        folderSize += length;
                                         deleted++;
                                     }
                                     catch (Exception exc)
@@ -707,8 +709,9 @@ namespace Services
                                     //Try file delete
                                     try
                                     {
-                                        folderSize += file.Length;
+                                        var length = file.Length;
                                         File.Delete(file.FullName);
+                                        folderSize += length;
                                         deleted++;
                                     }
                                     catch (Exception exc)
@@ -996,10 +999,11 @@ namespace Services
                             if (!myProcess.Responding)
                                 _logger.Error("[ExecuteRegistry] Status = Not Responding");
                             // ReadToEnd blocks until the process closes each stream, so standard
-                            // output is read fully before standard error. The loop then waits in
-                            // 2-second steps until the process exits.
+                            // error is read in the background while standard output is read. The
+                            // loop then waits in 2-second steps until the process exits.
+                            var stderrTask = myProcess.StandardError.ReadToEndAsync();
                             stdout = myProcess.StandardOutput.ReadToEnd();
-                            stderr = myProcess.StandardError.ReadToEnd();
+                            stderr = stderrTask.Result;
                         }
                     } while (!myProcess.WaitForExit(2000));
                     retVal = myProcess.ExitCode;
