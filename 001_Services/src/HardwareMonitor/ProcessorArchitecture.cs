@@ -8,7 +8,7 @@ namespace Services.HardwareMonitor
     {
         X86 = 0,        // PROCESSOR_ARCHITECTURE_INTEL
         X64 = 9,        // PROCESSOR_ARCHITECTURE_AMD64
-        Arm = -1,
+        Arm = 5,        // PROCESSOR_ARCHITECTURE_ARM
         Itanium = 6,    // PROCESSOR_ARCHITECTURE_IA64
         Unknown = 0xFFFF // PROCESSOR_ARCHITECTURE_UNKNOWN
     }
