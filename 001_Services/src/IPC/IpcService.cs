@@ -25,8 +25,7 @@ namespace Services.IPC
         /// </summary>
         public IpcService()
         {
-            // Created once; after StopIpcServer cancels it, a restarted server would stop again at
-            // its first read.
+            // Replaced by StartIpcServer when a previous StopIpcServer has cancelled it.
             _ctsIcpServer = new CancellationTokenSource();
         }
 
@@ -35,6 +34,12 @@ namespace Services.IPC
         /// </summary>
         public void StartIpcServer()
         {
+            if (_ctsIcpServer.IsCancellationRequested)
+            {
+                _ctsIcpServer = new CancellationTokenSource();
+            }
+            var token = _ctsIcpServer.Token;
+
             //Start a new IPC server
             Task.Factory.StartNew(() =>
             {
@@ -43,38 +48,46 @@ namespace Services.IPC
                {
                    // Each pass serves one client and one message; the server stream is disposed
                    // afterwards and a fresh one is created for the next sender.
-                   using (var ipcNamedPipeServerStream = new NamedPipeServerStream(PIPE_NAME))
+                   using (var ipcNamedPipeServerStream = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                    {
-                       ipcNamedPipeServerStream.WaitForConnection();
+                       ipcNamedPipeServerStream.WaitForConnectionAsync(token).GetAwaiter().GetResult();
 
                        using (var sr = new StreamReader(ipcNamedPipeServerStream))
                        {
-                           string msg;
-                           var token = _ctsIcpServer.Token;
+                           string msg = null;
                            while (true)
                            {
-                               // Cancellation is checked only here, between reads, so stopping
-                               // takes effect once a client has connected.
+                               // Cancellation is checked here, between reads, as well as while
+                               // waiting for a connection.
                                token.ThrowIfCancellationRequested();
 
-                               if (!ipcNamedPipeServerStream.IsConnected) continue;
+                               if (!ipcNamedPipeServerStream.IsConnected) break;
 
-                               // ReadLine returns null at end of stream; null and empty lines are
-                               // skipped and reading goes on until a non-empty line arrives.
+                               // ReadLine returns null at end of stream; empty lines are skipped and
+                               // reading ends at the first non-empty line or at end of stream.
                                msg = sr.ReadLine();
-                               if (!string.IsNullOrEmpty(msg))
+                               if (msg == null || msg.Length > 0)
                                {
                                    break;
                                }
                            }
 
+                           if (string.IsNullOrEmpty(msg)) continue;
+
                            // Only the first non-empty line is used, so each message must be a
                            // single line of JSON.
-                           var recievedMessage = JsonConvert.DeserializeObject<IpcMessageData>(msg);
+                           try
+                           {
+                               var recievedMessage = JsonConvert.DeserializeObject<IpcMessageData>(msg);
 
-                           // Handlers run on the background listener thread, not on the thread
-                           // that called StartIpcServer.
-                           RaiseMessageRecieved(recievedMessage);
+                               // Handlers run on the background listener thread, not on the thread
+                               // that called StartIpcServer.
+                               RaiseMessageRecieved(recievedMessage);
+                           }
+                           catch (Exception)
+                           {
+                               //Keep listening for the next message
+                           }
                        }
                    }
                }
