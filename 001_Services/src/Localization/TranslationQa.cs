@@ -344,7 +344,7 @@ namespace Services.Localization
         public static string ScriptOf(int cp)
         {
             if (cp < 0x80) return cp >= 'a' && cp <= 'z' || cp >= 'A' && cp <= 'Z' ? "Latn" : null;
-            if (cp <= 0x24F || cp >= 0x1E00 && cp <= 0x1EFF || cp >= 0x250 && cp <= 0x2AF) return "Latn"; // ä ø ő ţ, ś ź č, ư ạ ề, ɛ ə
+            if (cp <= 0x24F || cp >= 0x1E00 && cp <= 0x1EFF || cp >= 0x250 && cp <= 0x2AF) return char.IsLetter((char)cp) ? "Latn" : null; // ä ø ő ţ, ś ź č, ư ạ ề, ɛ ə
             if (cp >= 0x2B0 && cp <= 0x36F) return null; // modifier marks, combining marks
             if (cp >= 0x370 && cp <= 0x3FF) return "Grek";
             if (cp >= 0x400 && cp <= 0x52F) return "Cyrl";
