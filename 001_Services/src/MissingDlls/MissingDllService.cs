@@ -448,6 +448,7 @@ namespace Services.MissingDlls
                     // the next scan.
                     try { missing = MissingImports(exe, out bits); }
                     catch (Exception) { continue; }
+                    if (missing.Count == 0 && !PathProbe.Blocked(exe) && ReadImports(exe) == null) continue;
                     cache[key] = new CacheEntry { Missing = missing, Bitness = bits };
                     dirty = true;
                 }
