@@ -56,6 +56,8 @@ namespace Services.NetworkMonitor
         /// without taking it.
         /// </summary>
         private readonly object _gate = new object();
+        private static readonly object StateLock = new object();
+        private bool _disposed;
         private readonly Func<bool> _isPro;
         private readonly Func<string> _appPath;
         private readonly ILog _log;
@@ -90,6 +92,11 @@ namespace Services.NetworkMonitor
         {
             lock (_gate)
             {
+                if (_disposed)
+                {
+                    return;
+                }
+
                 try
                 {
                     // Errors are logged and never thrown, so one failed check does not stop later
@@ -216,30 +223,33 @@ namespace Services.NetworkMonitor
                 }
 
                 TrustResult trust = TrustRatingService.GetTrustRating(path);
-                NetMonState state = LoadState();
-                // Logged separately so the log explains why no prompt appeared.
-                bool asked = BlockerAsked(path);
-                if (asked)
+                lock (StateLock)
                 {
-                    _log?.Info("[Network Monitor] not asking about " + path + ": the Spyware Blocker already asked");
-                }
+                    NetMonState state = LoadState();
+                    // Logged separately so the log explains why no prompt appeared.
+                    bool asked = BlockerAsked(path);
+                    if (asked)
+                    {
+                        _log?.Info("[Network Monitor] not asking about " + path + ": the Spyware Blocker already asked");
+                    }
 
-                if (!NetMonRules.ShouldAlert(path, trust != null ? trust.Level : TrustLevel.Unknown,
-                        NetMonSettings.Load().Alerts, state, FirewallBlock.IsBlocked(path),
-                        DateTime.UtcNow, asked))
-                {
-                    return;
-                }
+                    if (!NetMonRules.ShouldAlert(path, trust != null ? trust.Level : TrustLevel.Unknown,
+                            NetMonSettings.Load().Alerts, state, FirewallBlock.IsBlocked(path),
+                            DateTime.UtcNow, asked))
+                    {
+                        return;
+                    }
 
-                // With Protection notifications off, nothing is recorded in Alerted, so the path
-                // can be asked about later.
-                if (!NotifySettings.Load().Protection)
-                {
-                    return;
-                }
+                    // With Protection notifications off, nothing is recorded in Alerted, so the path
+                    // can be asked about later.
+                    if (!NotifySettings.Load().Protection)
+                    {
+                        return;
+                    }
 
-                state.Alerted[path] = DateTime.UtcNow;
-                SaveState(state);
+                    state.Alerted[path] = DateTime.UtcNow;
+                    SaveState(state);
+                }
                 _log?.Info("[Network Monitor] asking about " + path + " (" +
                            (trust != null ? trust.Level.ToString() : "?") + ")");
                 try
@@ -400,11 +410,14 @@ namespace Services.NetworkMonitor
                     return Tuple.Create(false, "could not add the firewall rule");
                 }
 
-                NetMonState st = LoadState();
-                // Blocking removes the path from Allowed, so a program is never both blocked and
-                // allowed in saved state.
-                st.Allowed.RemoveAll(a => string.Equals(a, path, StringComparison.OrdinalIgnoreCase));
-                SaveState(st);
+                lock (StateLock)
+                {
+                    NetMonState st = LoadState();
+                    // Blocking removes the path from Allowed, so a program is never both blocked and
+                    // allowed in saved state.
+                    st.Allowed.RemoveAll(a => string.Equals(a, path, StringComparison.OrdinalIgnoreCase));
+                    SaveState(st);
+                }
                 try
                 {
                     AlertReports.Answer("firewall", path, "block");
@@ -446,15 +459,18 @@ namespace Services.NetworkMonitor
 
             if (action == "allow")
             {
-                NetMonState st = LoadState();
-                // Adds the path at most once, ignoring case. Allowing does not remove an existing
-                // firewall block.
-                if (!st.Allowed.Contains(path, StringComparer.OrdinalIgnoreCase))
+                lock (StateLock)
                 {
-                    st.Allowed.Add(path);
-                }
+                    NetMonState st = LoadState();
+                    // Adds the path at most once, ignoring case. Allowing does not remove an existing
+                    // firewall block.
+                    if (!st.Allowed.Contains(path, StringComparer.OrdinalIgnoreCase))
+                    {
+                        st.Allowed.Add(path);
+                    }
 
-                SaveState(st);
+                    SaveState(st);
+                }
                 try
                 {
                     AlertReports.Answer("firewall", path, "allow");
@@ -507,6 +523,7 @@ namespace Services.NetworkMonitor
                 }
 
                 _etw = null;
+                _disposed = true;
             }
         }
     }
