@@ -599,8 +599,10 @@ namespace Services.NetworkSettings
                         _dnsExit = Run("netsh.exe", $"interface ip set dns name=\"{f.Adapter}\" source=dhcp");
                         if (_dnsExit != 0) return false;
                         if (previous.Length > 0)
-                            tx?.UndoCommand("netsh.exe",
-                                $"interface ip set dns name=\"{f.Adapter}\" source=static addr={previous[0]} register=primary",
+                            tx?.UndoCommand("cmd.exe",
+                                "/s /c \"" + string.Join(" && ", previous.Select((a, i) => i == 0
+                                    ? $"netsh interface ip set dns name=\"{f.Adapter}\" source=static addr={a} register=primary"
+                                    : $"netsh interface ip add dns name=\"{f.Adapter}\" addr={a} index={i + 1}")) + "\"",
                                 "DNS on " + f.Adapter + " back to " + string.Join(", ", previous));
                         return true;
 
