@@ -48,10 +48,13 @@ namespace Services
         {
             try
             {
-                var s = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                var os = s.Get().Cast<ManagementObject>().Select(o => o.GetPropertyValue("Caption")).FirstOrDefault() as string;
-                // The bitness is that of the operating system, not of this process.
-                return os + " " + (Environment.Is64BitOperatingSystem ? 64 : 32) + " Bit";
+                using (var s = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (var results = s.Get())
+                {
+                    var os = results.Cast<ManagementObject>().Select(o => o.GetPropertyValue("Caption")).FirstOrDefault() as string;
+                    // The bitness is that of the operating system, not of this process.
+                    return os + " " + (Environment.Is64BitOperatingSystem ? 64 : 32) + " Bit";
+                }
             }
             catch (Exception)
             {
@@ -205,7 +208,7 @@ namespace Services
             {
                 DisplayName = "Program Files",
                 RegistrySettingsKey = "IsProgramFilesEnabled",
-                Paths = new string[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86) }
+                Paths = new string[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) }
             });
             items.Add(new SpywareOptionInfo()
             {
@@ -370,9 +373,11 @@ namespace Services
             try
             {
                 // A missing key, or a value that is not a string, yields "".
-                RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key) ?? "";
+                }
             }
             catch (Exception)
             {
