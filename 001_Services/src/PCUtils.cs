@@ -216,18 +216,19 @@ namespace Services {
             try {
                 //We do this method as a fall back so it is more accurate for a 32bit
                 //OS on a 64-bit HDD
-                ManagementObjectSearcher mgmtObject =
-                    new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+                using(ManagementObjectSearcher mgmtObject =
+                    new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using(ManagementObjectCollection osCollection = mgmtObject.Get()) {
+                    // Only the first Win32_OperatingSystem row's Caption is used, and the bitness
+                    // comes from Environment rather than WMI. A missing Caption becomes null through
+                    // the as-cast, which concatenates as empty text, leaving only the bitness suffix.
+                    string os = (osCollection
+                                        .Cast<ManagementObject>()
+                                        .Select(o => o.GetPropertyValue("Caption"))
+                                        .FirstOrDefault() as string) + " " + (Environment.Is64BitOperatingSystem ? 64 : 32) + " Bit";
 
-                // Only the first Win32_OperatingSystem row's Caption is used, and the bitness
-                // comes from Environment rather than WMI. A missing Caption becomes null through
-                // the as-cast, which concatenates as empty text, leaving only the bitness suffix.
-                string os = (mgmtObject.Get()
-                                    .Cast<ManagementObject>()
-                                    .Select(o => o.GetPropertyValue("Caption"))
-                                    .FirstOrDefault() as string) + " " + (Environment.Is64BitOperatingSystem ? 64 : 32) + " Bit";
-
-                return os;
+                    return os;
+                }
             } catch(Exception) {
                 // In the fallback, the registry-based friendly name is used; if it is empty, the
                 // Environment.OSVersion text is used instead. The same bitness suffix is always
@@ -446,9 +447,10 @@ namespace Services {
         /// </summary>
         private static string HKLM_GetString(string path, string key) {
             try {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if(rk == null) return "";
-                return (string) rk.GetValue(key);
+                using(RegistryKey rk = Registry.LocalMachine.OpenSubKey(path)) {
+                    if(rk == null) return "";
+                    return (string) rk.GetValue(key) ?? "";
+                }
             } catch(Exception) {
                 return "";
             }
