@@ -72,5 +72,17 @@ namespace FennoLin.Tests
             using (var run = Registry.CurrentUser.OpenSubKey(Run)) Assert.Equal("\"" + runner + "\" /background", run.GetValue("FLTestRun"));
             using (var svc = Registry.LocalMachine.OpenSubKey(Service)) Assert.Equal(2, svc.GetValue("Start"));
         }
+
+        [Fact]
+        public void RemovingOneAppInitDllKeepsTheOthersInTheList()
+        {
+            const string Windows = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows";
+            using (var k = _registry.Create(RegistryHive.LocalMachine, Windows)) k.SetValue("AppInit_DLLs", @"C:\x\a.dll,C:\x\b.dll");
+
+            var scanner = new PersistenceScanner();
+            var a = scanner.Scan().Single(i => i.Category == "AppInit / AppCert DLLs" && i.Command == @"C:\x\a.dll");
+            Assert.True(scanner.RemoveChecked(a, new RescueCenter(Path.Combine(_temp, "rescue"))).Done);
+            using (var k = Registry.LocalMachine.OpenSubKey(Windows)) Assert.Equal(@"C:\x\b.dll", k.GetValue("AppInit_DLLs"));
+        }
     }
 }

@@ -757,6 +757,10 @@ namespace Services.Persistence
             ? new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked" }
             : new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked" };
 
+        /// <summary>The AppInit_DLLs list without the given DLL, joined with commas.</summary>
+        static string AppInitRest(string list, string dll) =>
+            string.Join(",", list.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Where(x => !string.Equals(x, dll, StringComparison.OrdinalIgnoreCase)));
+
         /// <summary>Whether the item is still active; null when that can't be told.</summary>
         internal bool? StillThere(PersistenceItem i)
         {
@@ -773,6 +777,7 @@ namespace Services.Persistence
                     // These can't be deleted or a machine stops working — they're repaired instead.
                     if (i.Category == "Winlogon" && i.RegValue == "Shell") return !ex || !string.Equals(Convert.ToString(v), "explorer.exe", StringComparison.OrdinalIgnoreCase);
                     if (i.Category == "Winlogon" && i.RegValue == "Userinit") return !ex || Convert.ToString(v).IndexOf("userinit.exe", StringComparison.OrdinalIgnoreCase) < 0 || Convert.ToString(v).Split(',').Count(s => s.Trim().Length > 0) != 1;
+                    if (i.Category == "AppInit / AppCert DLLs" && i.RegValue == "AppInit_DLLs") return ex && v is string l && l.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(i.Command, StringComparer.OrdinalIgnoreCase);
                     return ex;
                 }
                 // schtasks exits with 0 when the task exists.
@@ -827,10 +832,13 @@ namespace Services.Persistence
                 {
                     // The old value is backed up before any change. Shell is reset to explorer.exe
                     // and Userinit to the lowercased System32 userinit.exe path plus a trailing
-                    // comma, the form StillThere accepts. Every other value is deleted.
+                    // comma, the form StillThere accepts. An AppInit_DLLs list drops only this
+                    // row's DLL and is deleted once empty. Every other value is deleted.
                     t?.BackupRegistryValue(i.RegRoot, i.RegKey, i.RegValue);
                     if (i.Category == "Winlogon" && i.RegValue == "Shell") Registry.Set(i.RegRoot, i.RegKey, "Shell", "explorer.exe", RegistryValueKind.String);
                     else if (i.Category == "Winlogon" && i.RegValue == "Userinit") Registry.Set(i.RegRoot, i.RegKey, "Userinit", Path.Combine(Sys32, "userinit.exe") + ",", RegistryValueKind.String);
+                    else if (i.Category == "AppInit / AppCert DLLs" && i.RegValue == "AppInit_DLLs" && Registry.TryGet(i.RegRoot, i.RegKey, i.RegValue, out var cur, out _) && cur is string list && AppInitRest(list, i.Command).Length > 0)
+                        Registry.Set(i.RegRoot, i.RegKey, i.RegValue, AppInitRest(list, i.Command), RegistryValueKind.String);
                     else Registry.Delete(i.RegRoot, i.RegKey, i.RegValue);
                     t?.Wrote(); return true;
                 }
