@@ -666,6 +666,9 @@ namespace Services.Ransomware
             lock (_gate) Events.Insert(0, e);
             try { Alert(e); }
             catch (Exception) { }
+            // The cooldown starts before the decoys are rewritten, so the watcher events caused by
+            // recreating them do not trigger another strike.
+            lock (_gate) _lastStrike = Now();
             // Deleted or renamed decoys are recreated in every watched folder, since PlaceDecoys
             // writes only missing ones.
             foreach (var w in _watchers) PlaceDecoys(w.Path);
@@ -710,8 +713,11 @@ namespace Services.Ransomware
                     ulong before;
                     // A pid not seen before reads as 0, so its first delta is its whole lifetime
                     // write count; PrimeIo records a baseline to avoid that.
-                    _io.TryGetValue(pid, out before);
-                    _io[pid] = c.WriteOps;
+                    lock (_io)
+                    {
+                        _io.TryGetValue(pid, out before);
+                        _io[pid] = c.WriteOps;
+                    }
                     // Example: before 100 and now 160 give a delta of 60; Math.Min keeps the delta
                     // at 0 when the counter is lower than the stored value, as when an id is
                     // reused.
