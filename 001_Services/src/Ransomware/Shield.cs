@@ -72,9 +72,8 @@ namespace Services.Ransomware
                 // When the built-in product is active, its own offline advice is used whatever
                 // ActiveName holds.
                 if (DefenderActive) return Loc.T("Engine.Ransomware.DefenderOffline");
-                // An empty ActiveName still takes the named branch; only null falls back to the
-                // generic advice.
-                return ActiveName != null
+                // A null or empty ActiveName falls back to the generic advice.
+                return !string.IsNullOrEmpty(ActiveName)
                     ? Loc.F("Engine.Ransomware.OtherOffline", ActiveName)
                     : Loc.T("Engine.Ransomware.OtherOfflineGeneric");
             }
