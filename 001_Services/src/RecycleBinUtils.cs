@@ -153,10 +153,12 @@ namespace Services
         {
             // A null root path with these three flags OR'd together empties the bins on every
             // drive silently. The return value is the shell's HRESULT.
-            return SHEmptyRecycleBin(IntPtr.Zero, null,
+            int result = SHEmptyRecycleBin(IntPtr.Zero, null,
               BinFlags.SHERB_NOCONFIRMATION |
               BinFlags.SHERB_NOPROGRESSUI |
               BinFlags.SHERB_NOSOUND);
+            _binFiles = null;
+            return result;
         }
         
         /// <summary>
