@@ -32,9 +32,12 @@ namespace Services.RegistryBackup
         public async Task<IReadOnlyCollection<RegistryBackupInfo>> GetBackupsAsync()
         {
             await Task.Delay(700);
-            // Returns the live list, so later creates and deletes show through any collection a
-            // caller kept.
-            return _backups;
+            // Returns a copy of the list, so later creates and deletes do not show through a
+            // collection a caller kept.
+            lock (_backups)
+            {
+                return _backups.ToList();
+            }
         }
 
         public Task<RegistryBackupCreateResult> CreateBackupAsync(CancellationToken cancellationToken)
@@ -52,7 +55,7 @@ namespace Services.RegistryBackup
                 if (result)
                 {
                     backupInfo = new RegistryBackupInfo(Guid.NewGuid().ToString(), DateTime.Now, RegistryBackupType.Manual);
-                    _backups.Add(backupInfo);
+                    lock (_backups) { _backups.Add(backupInfo); }
                 }
 
                 // On failure backupInfo is still null, so both the notification and the result
@@ -73,7 +76,8 @@ namespace Services.RegistryBackup
                     var backupToDeleteId = backupsToDelete.ElementAt(i).Id;
                     // Single throws when an id is not in the list, so deleting a backup twice
                     // faults the task.
-                    var backuptoDeleteInfo = _backups.Single(b => b.Id == backupToDeleteId);
+                    RegistryBackupInfo backuptoDeleteInfo;
+                    lock (_backups) { backuptoDeleteInfo = _backups.Single(b => b.Id == backupToDeleteId); }
                     this.Notify(new RegistryBackupProgressInfo(
                         backuptoDeleteInfo,
                         1,
@@ -85,7 +89,7 @@ namespace Services.RegistryBackup
                     var result = RandomGenerator.Next(2) > 0;
                     if (result)
                     {
-                        _backups.Remove(backuptoDeleteInfo);
+                        lock (_backups) { _backups.Remove(backuptoDeleteInfo); }
                     }
                     else
                     {
