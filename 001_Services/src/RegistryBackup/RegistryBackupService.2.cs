@@ -88,6 +88,8 @@ namespace Services.RegistryBackup
 
                     // Create a new folder
                     Directory.CreateDirectory(backupTempDirectory);
+                    try
+                    {
 
                     // Unzip the backup file
                     zipUtility.UnZipFile(importFile, backupTempDirectory);
@@ -119,9 +121,13 @@ namespace Services.RegistryBackup
                             result = false;
                         }
                     }
-                    //Done now delete the directory
-                    genericFileScanUtils.DeleteAllFilesFromFolder(backupTempDirectory, "*.*", true, false, true);
-                    Directory.Delete(backupTempDirectory, true);
+                    }
+                    finally
+                    {
+                        //Done now delete the directory
+                        genericFileScanUtils.DeleteAllFilesFromFolder(backupTempDirectory, "*.*", true, false, true);
+                        Directory.Delete(backupTempDirectory, true);
+                    }
                 }
                 return result;
             }
