@@ -392,9 +392,11 @@ namespace Services
                 //Error Check: Invalid ProgId
                 if (rule.Category == ErrorTypes.InvalidProgId && rule.IsEnabled)
                 {
-                    // The subkey is opened and its name is read in one expression, so a missing
+                    // The subkey is opened and its name is read right away, so a missing
                     // subkey throws here and reaches the catch.
-                    StringBuilder pathBuilder = new StringBuilder(registryKey.OpenSubKey(key).ToString());
+                    StringBuilder pathBuilder;
+                    using (RegistryKey subKey = registryKey.OpenSubKey(key))
+                        pathBuilder = new StringBuilder(subKey.ToString());
                     pathBuilder.Replace("HKEY_CLASSES_ROOT\\", "");
 
                     // IsRegistryEntryKeyValid is asked about the ProgID entry of the relative
@@ -707,12 +709,13 @@ namespace Services
                     // the name of the value to test.
                     StringBuilder pathBuilder = new StringBuilder(theValue.ToString());
                     pathBuilder.Replace("HKEY_LOCAL_MACHINE\\", "");
-                    // Each flag starts true and is re-evaluated only when its value exists, so a
-                    // missing value never counts against the entry.
+                    // Each flag is re-evaluated only when its value exists. The UninstallString
+                    // flag starts true, so a missing uninstall command never counts against the
+                    // entry; the other three start false, so a missing value never counts for it.
                     bool isUninstallStringValid = true;
-                    bool isDisplayIconValid = true;
-                    bool isInstallSourceValid = true;
-                    bool isInstallLocationValid = true;
+                    bool isDisplayIconValid = false;
+                    bool isInstallSourceValid = false;
+                    bool isInstallLocationValid = false;
 
                     if (theValue.GetValue("UninstallString") != null)
                     {
@@ -731,10 +734,9 @@ namespace Services
                         isInstallLocationValid = registryScanUtils.IsRegistryEntryFileValid("HKEY_LOCAL_MACHINE\\", pathBuilder.ToString(), "InstallLocation");
                     }
 
-                    // The entry is reported only when all four checks fail, which requires all
-                    // four values to be present. For example, a key with just an UninstallString
-                    // pointing at a deleted file leaves the other three flags true, so no fix is
-                    // made.
+                    // The entry is reported only when all four flags are false. For example, a key
+                    // with just an UninstallString pointing at a deleted file leaves the other
+                    // three flags false, so a fix is made.
                     if (!isUninstallStringValid && !isDisplayIconValid && !isInstallSourceValid && !isInstallLocationValid)
                     {
                         _logger.Trace("Found [" + rule.Category.ToString() + "] HKEY_LOCAL_MACHINE\\" + key + "\\" + pathBuilder.ToString());
@@ -976,7 +978,8 @@ namespace Services
                     {
                         // A ShellEx subkey alone is enough to keep the association. Registry names
                         // are case-insensitive, so any letter case matches.
-                        if (theValue.OpenSubKey("ShellEx") != null)
+                        using (RegistryKey shellEx = theValue.OpenSubKey("ShellEx"))
+                        if (shellEx != null)
                         {
                             isValid = true;
                         }
@@ -986,7 +989,7 @@ namespace Services
                     {
                         // OpenWithList, like UserChoice below, counts as valid with at least one
                         // value of any kind; the contents are not checked.
-                        RegistryKey theValue2 = theValue.OpenSubKey("OpenWithList");
+                        using (RegistryKey theValue2 = theValue.OpenSubKey("OpenWithList"))
 
                         if (theValue2 != null)
                         {
@@ -999,7 +1002,7 @@ namespace Services
 
                     if (!isValid)
                     {
-                        RegistryKey theValue2 = theValue.OpenSubKey("OpenWithProgids");
+                        using (RegistryKey theValue2 = theValue.OpenSubKey("OpenWithProgids"))
 
                         if (theValue2 != null)
                         {
@@ -1021,7 +1024,7 @@ namespace Services
 
                     if (!isValid)
                     {
-                        RegistryKey theValue2 = theValue.OpenSubKey("UserChoice");
+                        using (RegistryKey theValue2 = theValue.OpenSubKey("UserChoice"))
 
                         if (theValue2 != null)
                         {
@@ -1036,7 +1039,8 @@ namespace Services
                     {
                         // A PersistentHandler subkey, or a non-null Content Type value below, also
                         // keeps the key.
-                        if (theValue.OpenSubKey("PersistentHandler") != null)
+                        using (RegistryKey persistentHandler = theValue.OpenSubKey("PersistentHandler"))
+                        if (persistentHandler != null)
                         {
                             isValid = true;
                         }
@@ -1074,6 +1078,8 @@ namespace Services
                             }
                         }
                     }
+
+                    theValue.Close();
 
                     if (!isValid)
                     {
