@@ -97,8 +97,12 @@ namespace Services
 
                 var strbuf = new StringBuilder(fPath);
 
+                bool isUncPath = fPath.StartsWith(@"\\");
+
                 //Remove all double /
                 strbuf.Replace(@"\\", @"\");
+                if (isUncPath)
+                    strbuf.Insert(0, @"\");
                 
                 //Replace NULL characters
                 strbuf.Replace('\0'.ToString(), ""); 
