@@ -171,9 +171,9 @@ namespace Services.Reporsitories
                 {
                     cmd.Parameters["@Name"].Value = item.Name;
                     cmd.Parameters["@Type"].Value = (int)item.Type;
-                    // Uses the 12-hour "hh" with no AM/PM, and must stay the same as the
+                    // Uses the 24-hour "HH" with the invariant culture, and must stay the same as the
                     // ParseExact format in GetCleanHistory.
-                    cmd.Parameters["@Timestamp"].Value = item.TimeStamp.ToString("dd-MM-yyyy hh:mm:ss");
+                    cmd.Parameters["@Timestamp"].Value = item.TimeStamp.ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                     // Falls back from the item's ScanId to the repository's ScanId, then to
                     // "UNKNOWN", because the column is NOT NULL.
                     string scanId = "UNKNOWN";
@@ -188,8 +188,8 @@ namespace Services.Reporsitories
                     cmd.Parameters["@ScanId"].Value = scanId;
                     if (UseV2)
                     {
-                        cmd.Parameters["@Category"].Value = item.Category;
-                        cmd.Parameters["@RootCategory"].Value = item.RootCategory;
+                        cmd.Parameters["@Category"].Value = item.Category ?? string.Empty;
+                        cmd.Parameters["@RootCategory"].Value = item.RootCategory ?? string.Empty;
                     }
 
                     result += cmd.ExecuteNonQuery();
@@ -221,7 +221,7 @@ namespace Services.Reporsitories
                         Name = reader["Name"].ToString(),
                         ScanId = reader["ScanId"].ToString(),
                         Type = (ScanCleanHistoryItemType)int.Parse(reader["Type"].ToString()),
-                        TimeStamp = DateTime.ParseExact(reader["TimeStamp"].ToString(), "dd-MM-yyyy hh:mm:ss", CultureInfo.InvariantCulture),
+                        TimeStamp = DateTime.ParseExact(reader["TimeStamp"].ToString(), "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture),
                     };
                     if (UseV2)
                     {
