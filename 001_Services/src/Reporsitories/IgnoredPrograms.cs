@@ -70,6 +70,19 @@ namespace Services.Reporsitories
             }
         }
 
+        // Like Load, but a file that cannot be read raises instead of reading as empty; text that
+        // doesn't parse still reads as empty, so the next save replaces it.
+        private static List<IgnoredProgram> LoadOrThrow()
+        {
+            lock (_lock)
+            {
+                if (!File.Exists(FilePath)) return new List<IgnoredProgram>();
+                var text = File.ReadAllText(FilePath);
+                try { return JsonConvert.DeserializeObject<List<IgnoredProgram>>(text) ?? new List<IgnoredProgram>(); }
+                catch (JsonException) { return new List<IgnoredProgram>(); }
+            }
+        }
+
         private static void Save(List<IgnoredProgram> list)
         {
             lock (_lock)
@@ -96,7 +109,7 @@ namespace Services.Reporsitories
 
         public static void Add(string id, string name, bool neverUpdate, string skipVersion = null)
         {
-            var list = Load();
+            var list = LoadOrThrow();
             // Dropping matches first keeps at most one entry per program, so adding again replaces
             // the earlier choice, for example turning a skip into never.
             list.RemoveAll(p => Same(p, id, name));
