@@ -609,7 +609,10 @@ namespace Services.Reputation
             {
                 // Error statuses such as 404 or 503 arrive as a WebException carrying a response.
                 // Returning the real code lets Classify tell Rejected from Queued.
-                return (int)bad.StatusCode;
+                using (bad)
+                {
+                    return (int)bad.StatusCode;
+                }
             }
             catch (Exception)
             {
