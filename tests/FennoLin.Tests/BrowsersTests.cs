@@ -190,6 +190,13 @@ namespace FennoLin.Tests
             Assert.Equal("127.0.0.1 localhost\n", File.ReadAllText(hosts));
             Assert.Equal(0, Convert.ToInt32(Value(InternetSettings, "ProxyEnable")));
             Assert.Equal(2, rescue.List().Count);
+
+            // The homepage is written as it is, even with characters that a pattern would read.
+            var prefs = Path.Combine(_root, "prefs.js");
+            File.WriteAllText(prefs, "user_pref(\"browser.startup.homepage\", \"https://hijack.example/\");\n");
+            service.BrowserRunning = exe => false;
+            Assert.True(service.RestoreFirefoxHomepage(prefs, "https://start.example.org/?q=$0", null));
+            Assert.Contains("\"https://start.example.org/?q=$0\"", File.ReadAllText(prefs));
         }
     
         [Fact]

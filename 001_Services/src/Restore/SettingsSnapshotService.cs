@@ -100,7 +100,10 @@ namespace Services.Restore {
                 return null;
             }
             var s = Capture(origin, trusted);
-            var all = Load();
+            List<Snapshot> all;
+            try { all = System.IO.File.Exists(File) ? JsonConvert.DeserializeObject<List<Snapshot>>(System.IO.File.ReadAllText(File)) ?? new List<Snapshot>() : new List<Snapshot>(); }
+            catch (JsonException) { all = new List<Snapshot>(); }
+            catch (Exception) { return s; }
             all.Add(s);
             Save(all);
             return s;
@@ -259,7 +262,7 @@ namespace Services.Restore {
                 string pref = "user_pref(\"browser.startup.homepage\", \"" + homepage.Replace("\"", "") + "\");";
                 // Every existing homepage line is replaced from the pref name up to the end of its
                 // line; when there is none, the pref is appended on a line of its own.
-                t = Regex.IsMatch(t, @"user_pref\(""browser\.startup\.homepage"",") ? Regex.Replace(t, @"user_pref\(""browser\.startup\.homepage"",[^\n]*", pref) : t + "\n" + pref + "\n";
+                t = Regex.IsMatch(t, @"user_pref\(""browser\.startup\.homepage"",") ? Regex.Replace(t, @"user_pref\(""browser\.startup\.homepage"",[^\n]*", m => pref) : t + "\n" + pref + "\n";
                 System.IO.File.WriteAllText(prefsJs, t);
                 return true;
             }
