@@ -263,6 +263,10 @@ namespace Services
                 _logger.Trace("[performSQLiteAction] could not create temporary file, using sqlite file directly...");
                 // The original is the fallback for both kinds of query when copying throws; for a
                 // SELECT, this is what makes the in-use branch below reachable.
+                if (!select && !string.IsNullOrEmpty(tempFile))
+                {
+                    try { File.Delete(tempFile); } catch (Exception) { /* best effort */ }
+                }
                 tempFile = dbPath;
             }
 
@@ -338,6 +342,9 @@ namespace Services
                             }
                             return null;
                         }
+                        // a SELECT on a scan copy failed: no valid result
+                        _logger.Error("[scan] " + DbDisplayName(dbPath) + " not checked (" + e.GetType().Name + ": " + e.Message + ")");
+                        return null;
                     }
                     finally
                     {
@@ -377,6 +384,10 @@ namespace Services
                 e.Data["PARAMS[column]"] = column;
                 e.Data["VAR[tempFile]"] = tempFile;
                 _logger.Trace("[performSQLiteAction] Error exception=" + e.Message, e);
+                if (!select && !string.IsNullOrEmpty(tempFile) && tempFile != dbPath)
+                {
+                    try { File.Delete(tempFile); } catch (Exception) { /* best effort */ }
+                }
                 return null;
             }
         }
@@ -550,7 +561,7 @@ namespace Services
                 // Runs the delete through performSQLiteAction, which applies a non-SELECT query to
                 // a temp copy and copies it back over the original.
                 var isCookies = performSQLiteAction(dbPath, querry, column);
-                return true;
+                return isCookies != null;
             }
             catch (Exception e)
             {
