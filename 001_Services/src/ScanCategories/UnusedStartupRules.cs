@@ -59,7 +59,7 @@ namespace Services.ScanCategories
             // The trailing backslash makes this a folder match: with the Windows folder at
             // C:\Windows, C:\Windows\ is a prefix of C:\Windows\System32\a.exe but not of
             // C:\WindowsApps\b.exe.
-            if (exePath.StartsWith(winRoot, StringComparison.OrdinalIgnoreCase)) return true;
+            if (exePath.Trim().Trim('"').StartsWith(winRoot, StringComparison.OrdinalIgnoreCase)) return true;
 
             // Publisher and signer get the same tests, and either one alone is enough to exclude;
             // Find calls this with a null signer first, and Check calls it again once the signer
