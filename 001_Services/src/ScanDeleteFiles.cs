@@ -112,6 +112,7 @@ namespace Services
                     var buffer = CreateSpecialByteArray(fileLen, randChar);
                     stream.Write(buffer, 0, (int)fileLen);
                     stream.Close();
+                    retVal = true;
                 }
             }
             catch (Exception)
@@ -167,7 +168,10 @@ namespace Services
                     value = (byte)~value;
                 }
 
-                wipeFileWithChar(filePath, value);
+                if (!wipeFileWithChar(filePath, value))
+                {
+                    throw new IOException("Overwrite pass failed: " + filePath);
+                }
 
                 if (count % 3 == 0 && count != 0)
                 {
