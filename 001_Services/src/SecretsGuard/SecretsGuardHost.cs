@@ -275,7 +275,8 @@ namespace Services.SecretsGuard
                 // A program whose file is gone is rated unknown without a lookup.
                 var trust = File.Exists(exe) ? TrustRatingService.GetTrustRating(exe) : new TrustResult { Level = TrustLevel.Unknown };
                 // State is reloaded for each read so an allow saved by Handle applies at once.
-                SecretsState state = Load();
+                SecretsState state;
+                lock (_stateGate) { state = Load(); }
                 if (!SecretsRules.ShouldAlert(target, decoy, exe, trust?.Level ?? TrustLevel.Unknown, _avFolders, state.Allowed))
                 {
                     // Remembered so further reads by the same program under this pid skip the
