@@ -204,7 +204,7 @@ namespace Services.SecretsGuard
                 .Select(d => Path.Combine(profile, d)).Where(Directory.Exists).ToList();
             foreach (var f in SafeFiles(profile, 0, 0, ct))
             {
-                if (n++ > maxFiles)
+                if (n++ >= maxFiles)
                     yield break;
                 yield return f;
             }
@@ -212,7 +212,7 @@ namespace Services.SecretsGuard
             {
                 foreach (var f in SafeFiles(root, 0, root.EndsWith("Downloads", StringComparison.OrdinalIgnoreCase) ? 1 : 4, ct))
                 {
-                    if (n++ > maxFiles)
+                    if (n++ >= maxFiles)
                         yield break;
                     yield return f;
                 }
