@@ -102,7 +102,7 @@ namespace Services.SecurityExtras {
 			LoadSeed();
 			// "ads.spam.net" matches a SpamDomains entry "spam.net" through the "." + suffix
 			// check, while "notspam.net" does not.
-			if (SpamDomains.Contains(d) || SpamDomains.Any(s => d.EndsWith("." + s))) return "Spam";
+			if (SpamDomains.Contains(d) || SpamDomains.Any(s => d.EndsWith("." + s, StringComparison.OrdinalIgnoreCase))) return "Spam";
 			if (InSet(Services.Definitions.DefinitionLists.NotificationSpamDomains(_seedSpam), d)) return "Spam";
 			if (InSet(Services.Definitions.DefinitionLists.NotificationSafeDomains(_seedSafe), d)) return "Looks fine";
 			var name = d.Split('.')[0];
