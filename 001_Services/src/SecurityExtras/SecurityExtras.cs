@@ -233,7 +233,13 @@ namespace Services.SecurityExtras
         /// nor the in-use timestamps, so there is nothing to read there and we should say so rather than show an empty list.
         /// </summary>
         public static bool Supported => Environment.OSVersion.Version.Major >= 10
-            || Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Store + "webcam") != null;
+            || HasWebcamStore();
+
+        private static bool HasWebcamStore()
+        {
+            using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Store + "webcam"))
+                return k != null;
+        }
 
         /// <summary>
         /// Non-packaged apps are recorded with '#' in place of '\': the path
@@ -565,10 +571,11 @@ namespace Services.SecurityExtras
                 // Counted before duplicates are removed, as above.
                 a.SavedPasswords = a.PasswordSites.Count;
                 a.PasswordSites = a.PasswordSites.Distinct().OrderBy(x => x).ToList();
-                // The success flag is not checked, so a failed read leaves SignedInSites at 0.
-                QueryCopy(Path.Combine(p, "cookies.sqlite"),
+                // A failed read of an existing file marks -1; a missing file leaves the default 0.
+                if (!QueryCopy(Path.Combine(p, "cookies.sqlite"),
                     "SELECT COUNT(DISTINCT host) FROM moz_cookies WHERE " + LoginCookie("name"),
-                    r => a.SignedInSites = r.GetInt32(0));
+                    r => a.SignedInSites = r.GetInt32(0))
+                    && File.Exists(Path.Combine(p, "cookies.sqlite"))) a.SignedInSites = -1;
                 bad.Add(a);
             }
 
