@@ -226,7 +226,7 @@ namespace Services.SecurityExtras
             // No window and no shell, so exe must name an executable directly.
             var psi = new ProcessStartInfo(exe, args) { CreateNoWindow = true, UseShellExecute = false };
             // Waits at most 30 seconds for the process.
-            using (var p = Process.Start(psi)) { p.WaitForExit(30000); return p.ExitCode; }
+            using (var p = Process.Start(psi)) { if (!p.WaitForExit(30000)) { return -1; } return p.ExitCode; }
         };
 
         /// <summary>
