@@ -26,6 +26,7 @@ namespace Services.Settings
         
         public ApplicationSettings(ILog logger)
         {
+            _logger = logger;
             // The lists are created before any registry access, so they are never null even when
             // the settings key cannot be opened.
             IgnoredRegistryKeys = new List<string>();
@@ -33,18 +34,22 @@ namespace Services.Settings
             IgnoredKeys = new List<string>();
             IgnoredKeys.Clear();
 
-            // Both root keys are created up front, so later OpenSubKey calls for this path find a
-            // key even on first run. The migration's CopyTo depends on the destination already
-            // existing.
-            if (Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\SpyZooka") == null)
+            // Both root keys are created up front where access allows, so later OpenSubKey calls
+            // for this path find a key even on first run. The migration's CopyTo depends on the
+            // destination already existing.
+            if (!SubKeyExists(Microsoft.Win32.Registry.CurrentUser, "Software\\SpyZooka"))
             {
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\SpyZooka");
+                Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\SpyZooka")?.Dispose();
             }
 
-            if (Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\SpyZooka") == null)
+            try
             {
-                Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\SpyZooka");
+                if (!SubKeyExists(Microsoft.Win32.Registry.LocalMachine, "Software\\SpyZooka"))
+                {
+                    Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\SpyZooka")?.Dispose();
+                }
             }
+            catch (Exception) { }
 
             // Legacy migration runs only while this registry setting reads true. It must run
             // before the settings are read below, so migrated values are picked up in the same
@@ -52,13 +57,17 @@ namespace Services.Settings
             if (RegistryUtils.GetRegistrySettingValue("ShowUpgradeNotification", true, false))
             {
                 //For current user hkcu
-                if (Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Belvarex") != null)
+                if (SubKeyExists(Microsoft.Win32.Registry.CurrentUser, "Software\\Belvarex"))
                 {
                     
                     // Copies the legacy per-user key into the new key before deleting it. If the
                     // order were reversed, the legacy values would be lost. The destination is
                     // opened writable because CopyTo writes into it.
-                    Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Belvarex").CopyTo(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\SpyZooka", true));
+                    using (var legacyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Belvarex"))
+                    using (var newKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\SpyZooka", true))
+                    {
+                        legacyKey.CopyTo(newKey);
+                    }
                     Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("Software\\Belvarex");
 
                     //remove shredder and uninstaller context menu
@@ -96,6 +105,7 @@ namespace Services.Settings
             // cannot be opened, every property keeps its type default: false, 0, null, or
             // DateTime.MinValue.
             var key = regrepairtool.OpenSubKeyByString(@"HKEY_CURRENT_USER\Software\SpyZooka", true);
+            using (key)
             if (key != null)
             {
                 var autoScan = key.GetValue("EnableScheduling", 0);
@@ -218,6 +228,7 @@ namespace Services.Settings
                 //ignore keys
                 Microsoft.Win32.RegistryKey ignoredKey = key.OpenSubKey("IgnoreKeys");
 
+                using (ignoredKey)
                 if (ignoredKey != null)
                 {
                     var valuesArray = ignoredKey.GetValueNames();
@@ -529,6 +540,7 @@ namespace Services.Settings
         {
             var regrepairtool = new RegistryRepairUtils(_logger);
             var key = regrepairtool.OpenSubKeyByString(@"HKEY_CURRENT_USER\Software\SpyZooka", true);
+            using (key)
             if (key != null)
             {
                 try
@@ -555,10 +567,11 @@ namespace Services.Settings
                     }
                     catch (Exception) { }
 
-                    key.CreateSubKey("IgnoreKeys");
+                    key.CreateSubKey("IgnoreKeys")?.Dispose();
                     Microsoft.Win32.RegistryKey ignoredKey = key.OpenSubKey("IgnoreKeys", true);
 
                     int k = 0;
+                    using (ignoredKey)
                     if (ignoredKey != null)
                     {
                         foreach (var item in IgnoredKeys)
@@ -606,6 +619,7 @@ namespace Services.Settings
         {
             var regrepairtool = new RegistryRepairUtils(_logger);
             var key = regrepairtool.OpenSubKeyByString(@"HKEY_CURRENT_USER\Software\SpyZooka", true);
+            using (key)
             if (key != null)
             {
                 try
@@ -647,6 +661,7 @@ namespace Services.Settings
         {
             var regrepairtool = new RegistryRepairUtils(_logger);
             var key = regrepairtool.OpenSubKeyByString(@"HKEY_CURRENT_USER\Software\SpyZooka", true);
+            using (key)
             if (key != null)
             {
                 #region Auto Scan
@@ -729,6 +744,14 @@ namespace Services.Settings
                 key.SetValue("SmartScanCleanUnit", SmartScanCleanUnit.ToString(), RegistryValueKind.String);
             }
             return Task.Run(() => System.Threading.Thread.Sleep(500));
+        }
+
+        private static bool SubKeyExists(RegistryKey root, string name)
+        {
+            using (var subKey = root.OpenSubKey(name))
+            {
+                return subKey != null;
+            }
         }
 
         /// <summary>
