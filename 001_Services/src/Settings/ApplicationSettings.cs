@@ -44,6 +44,7 @@ namespace Services.Settings
         /// </summary>
         public ApplicationSettings(ILog logger)
         {
+            _logger = logger;
             // The lists are created before any registry call, so callers never see null lists,
             // even when every later step fails or the key can't be opened.
             IgnoredRegistryKeys = new List<string>();
@@ -280,6 +281,7 @@ namespace Services.Settings
                             }
                         }
                     }
+                    ignoreKeysKey.Dispose();
                 }
 
                 // Scan notifications default to enabled when the value is absent, while
@@ -453,6 +455,7 @@ namespace Services.Settings
                 CID = _registerKey.GetValue("CID", null) as string;
                 UID = _registerKey.GetValue("UID", null) as string;
 
+                _registerKey.Dispose();
             }
         }
 
@@ -667,7 +670,7 @@ namespace Services.Settings
                     {
                         //no key found nothing to worry about
                     }
-                    _registerKey.CreateSubKey("IgnoreKeys");
+                    _registerKey.CreateSubKey("IgnoreKeys")?.Dispose();
 
                     // The key returned by CreateSubKey is not used; the subkey is reopened
                     // writable here, and if that returns null no items are written.
@@ -697,6 +700,7 @@ namespace Services.Settings
                                 //no key found nothing to worry about
                             }
                         }
+                        ignoreKeysKey.Dispose();
                     }
 
                     _registerKey.SetValue("EnableNotifyUpdates", IsUpdateNotificationEnabled ? "1" : "0", Microsoft.Win32.RegistryValueKind.String);
@@ -712,6 +716,7 @@ namespace Services.Settings
                 {
                     //no key found nothing to worry about
                 }
+                _registerKey.Dispose();
             }
             return Task.CompletedTask;
         }
@@ -760,6 +765,7 @@ namespace Services.Settings
                 {
                     //no key found nothing to worry about
                 }
+                _registerKey.Dispose();
             }
             // The returned task only sleeps half a second on the thread pool. The registry writes
             // are already done when it starts, so awaiting it adds a delay and nothing else.
@@ -851,6 +857,7 @@ namespace Services.Settings
                 // reads it with double.TryParse, which also uses the current culture.
                 _registerKey.SetValue("SmartScanCleanSize", SmartScanCleanSize.ToString(), Microsoft.Win32.RegistryValueKind.String);
                 _registerKey.SetValue("SmartScanCleanUnit", SmartScanCleanUnit.ToString(), Microsoft.Win32.RegistryValueKind.String);
+                _registerKey.Dispose();
             }
 
             // As in SaveFreeVersionSettings, the task is only a half-second delay after the
