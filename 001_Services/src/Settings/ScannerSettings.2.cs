@@ -187,7 +187,7 @@ namespace Services.Settings
                 var registryRepairUtils = new RegistryRepairUtils(_logger);
                 // The key is opened with the second argument set to true so that the SetValue call
                 // further down can write missing defaults into it.
-                var regkey = registryRepairUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\DraleRel", true);
+                using (var regkey = registryRepairUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\DraleRel", true))
                 if (regkey != null)
                 {
                         var value = regkey.GetValue(settingName);
@@ -381,8 +381,8 @@ namespace Services.Settings
                 using (var srcSub = src.OpenSubKey(sub, false))
                 {
                     // CreateSubKey opens the subkey if it already exists, so repeated copies merge
-                    // into the existing tree. The handle it returns is never disposed.
-                    var dstSub = dst.CreateSubKey(sub);
+                    // into the existing tree. The handle it returns is disposed after the copy.
+                    using (var dstSub = dst.CreateSubKey(sub))
                     CopyTo(srcSub, dstSub);
                 }
             }
