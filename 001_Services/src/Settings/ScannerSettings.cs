@@ -286,7 +286,7 @@ namespace Services.Settings
                 // Opened for writing because a missing recommended flag is written back below. If
                 // the key does not exist, the recommended value is returned and nothing is
                 // created.
-                RegistryKey subKey = regUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\DraleRel", true);
+                using (RegistryKey subKey = regUtils.OpenSubKeyByString("HKEY_CURRENT_USER\\Software\\DraleRel", true))
                 if (subKey != null)
                 {
                     object value = subKey.GetValue(settingName);
