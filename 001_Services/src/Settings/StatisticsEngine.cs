@@ -167,8 +167,9 @@ namespace Services.Settings
                 ErrorsToDate = errorsToDate;
                 ErrorsClearedToDate = clearedErrorsToDate;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger?.Error("[RefreshCounters] exception=" + ex.Message);
             }
         }
 
