@@ -12,7 +12,7 @@ namespace Services.Settings
         {
             foreach (string name in src.GetValueNames())
             {
-                dst.SetValue(name, src.GetValue(name), src.GetValueKind(name));
+                dst.SetValue(name, src.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames), src.GetValueKind(name));
             }
 
             foreach (string name in src.GetSubKeyNames())
@@ -21,8 +21,10 @@ namespace Services.Settings
                 {
                     // CreateSubKey opens an existing subkey instead of failing, so the copy merges
                     // into dst.
-                    var newSubKey = dst.CreateSubKey(name);
-                    CopyTo(subKey, newSubKey);
+                    using (var newSubKey = dst.CreateSubKey(name))
+                    {
+                        CopyTo(subKey, newSubKey);
+                    }
                 }
             }
         }
