@@ -51,12 +51,13 @@ namespace Services.Startup
                 // recorded 1200 and a current 500, reading starts from 0.
                 if (offset > info.Length) offset = 0; // the file got recreated (e.g. by a reinstall) — take all of it
                 string text;
+                long end;
                 using (var fs = new FileStream(ProblemsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     // The offset is in bytes. For example, with a recorded 800 and a current
                     // length of 1200, bytes 800 to 1199 are read.
                     fs.Seek(offset, SeekOrigin.Begin);
-                    using (var reader = new StreamReader(fs)) text = reader.ReadToEnd();
+                    using (var reader = new StreamReader(fs)) { text = reader.ReadToEnd(); end = fs.Position; }
                 }
                 try
                 {
@@ -64,7 +65,7 @@ namespace Services.Startup
                     // The length is recorded before trimming. Even whitespace-only new text is
                     // therefore marked as taken, and if recording fails nothing is returned, so
                     // the same text is not offered on every call.
-                    File.WriteAllText(SentFile, info.Length.ToString());
+                    File.WriteAllText(SentFile, end.ToString());
                 }
                 catch (Exception) { return null; } // couldn't record it — don't offer it again and again
                 text = text.Trim();
