@@ -226,7 +226,10 @@ namespace Services.TrustRating
         private static string FileUrl(string url)
         {
             var v = url.Trim();
-            v = v.Substring(5).TrimStart('/');
+            v = v.Substring(5);
+            var unc = v.StartsWith("//") && !v.StartsWith("///");
+            v = v.TrimStart('/');
+            if (unc && !(v.Length > 1 && v[1] == ':')) v = "//" + v;
             return Unescape(v).Replace('/', '\\');
         }
 
@@ -367,7 +370,9 @@ namespace Services.TrustRating
                 else if (ShellHosts.Contains(name, StringComparer.OrdinalIgnoreCase))
                 {
                     // cmd /c|/k runs one command: take what that command launches as well.
-                    var tail = AfterSwitch(rest, "/c") ?? AfterSwitch(rest, "/k");
+                    var ic = rest.IndexOf("/c ", StringComparison.OrdinalIgnoreCase);
+                    var ik = rest.IndexOf("/k ", StringComparison.OrdinalIgnoreCase);
+                    var tail = ik >= 0 && (ic < 0 || ik < ic) ? AfterSwitch(rest, "/k") : AfterSwitch(rest, "/c");
                     if (tail != null)
                     {
                         // Recursion handles nested shells: depths 0, 1 and 2 are expanded, and a
