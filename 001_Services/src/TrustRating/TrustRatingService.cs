@@ -558,14 +558,15 @@ namespace Services.TrustRating
             return RateCommandLine(value);
         }
 
-        /// <summary>Sort order for "most suspicious first": Suspicious &lt; Unknown &lt; Checking &lt; Safe.</summary>
+        /// <summary>Sort order for "most suspicious first": Suspicious &lt; Unknown = Caution &lt; Checking &lt; Safe.</summary>
         public static int SortKey(TrustLevel l)
         {
-            // Levels not listed here, such as Caution or System, all get 4 and sort after Safe.
+            // Levels not listed here, such as System, all get 4 and sort after Safe.
             switch (l)
             {
                 case TrustLevel.Suspicious: return 0;
                 case TrustLevel.Unknown: return 1;
+                case TrustLevel.Caution: return 1;
                 case TrustLevel.Checking: return 2;
                 case TrustLevel.Safe: return 3;
                 default: return 4;
