@@ -206,8 +206,9 @@ namespace Services.Utils
             }
             catch (Exception) { }
             // Deleted only after the ping body has been built from the state loaded above.
+            string linkId = LinkInstallId();
             UsageStats.DeleteStore();
-            string page = AppLink.Build(UninstalledUrl("", Constants.AppVersion, pro, SafeLanguage()), "uninstall", pro);
+            string page = AppLink.Build(UninstalledUrl(linkId, Constants.AppVersion, pro, SafeLanguage()), "uninstall", pro);
             if (openBrowser)
             {
                 try { Process.Start(new ProcessStartInfo(page) { UseShellExecute = true }); } catch (Exception) { }
