@@ -7,6 +7,7 @@
  * through captured variables, and both timeouts and cancellation report false.
  */
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Services.Utils
@@ -128,21 +129,39 @@ namespace Services.Utils
             public Worker()
             {
                 // Loop: wait for a job, run it with exceptions swallowed, signal done, and stop
-                // once poisoned.
+                // once poisoned. Between jobs the thread holds the worker only weakly, so a worker
+                // no longer referenced (its owner ended or it was replaced) is finalized, which
+                // wakes the loop to stop.
+                var go = _go;
+                var self = new WeakReference<Worker>(this);
                 var t = new Thread(() =>
                 {
-                    do
+                    while (true)
                     {
-                        _go.WaitOne();
-                        try { _job?.Invoke(); } catch (Exception) { }
-                        _done.Set();
-                    } while (!Poisoned);
+                        go.WaitOne();
+                        if (!Step(self)) break;
+                    }
+                    go.Dispose();
                 });
                 // A background thread, so a worker stuck in a call does not keep the process
                 // alive.
                 t.IsBackground = true;
                 t.Name = "Bounded helper";
                 t.Start();
+            }
+
+            ~Worker()
+            {
+                try { _go.Set(); } catch (Exception) { }
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private static bool Step(WeakReference<Worker> self)
+            {
+                if (!self.TryGetTarget(out var w)) return false;
+                try { w._job?.Invoke(); } catch (Exception) { }
+                w._done.Set();
+                return !w.Poisoned;
             }
 
             public bool Run(Action job, TimeSpan max, CancellationToken ct)
