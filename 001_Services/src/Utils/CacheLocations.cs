@@ -589,14 +589,14 @@ namespace Services.Utils
                 // Browsers with no detected profiles produce no rules at all.
                 if (BrowserCatalog.GeckoProfiles(b, roots).Count == 0) continue;
                 var data = BrowserCatalog.DataDirs(b, roots).FirstOrDefault() ?? "";
-                // The cache rule uses the local profile root when one exists and falls back to the
-                // roaming data folder otherwise.
-                var local = BrowserCatalog.GeckoLocalRoot(b, roots) ?? data;
+                // The cache rule uses the local profile root and is left out when there is none.
+                var local = BrowserCatalog.GeckoLocalRoot(b, roots);
                 // One recursive rule over the whole Profiles tree, not one per profile, covers the
                 // caches of every profile.
-                rules.Add(ForBrowser(new FileScanRule { IsEnabled = true, AllowSubFoldersScan = true,
-                          Path = Path.Combine(local, "Profiles"), Extensions = "*.*",
-                          Category = ErrorTypes.FirefoxInternetCache, Label = b.Name + " Internet Cache" }, b));
+                if (local != null)
+                    rules.Add(ForBrowser(new FileScanRule { IsEnabled = true, AllowSubFoldersScan = true,
+                              Path = Path.Combine(local, "Profiles"), Extensions = "*.*",
+                              Category = ErrorTypes.FirefoxInternetCache, Label = b.Name + " Internet Cache" }, b));
                 // For these rules Extensions holds a single file name found in data\Profiles, so
                 // each one targets one database file.
                 rules.Add(ForBrowser(new FileScanRule { IsEnabled = true, Path = Path.Combine(data, "Profiles"),
