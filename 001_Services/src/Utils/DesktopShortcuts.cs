@@ -50,7 +50,13 @@ namespace Services.Utils {
                             continue;
                         // Comparing full paths while ignoring case lets relative or differently
                         // cased targets match the same executable.
-                        if (!string.Equals(Path.GetFullPath(target), Path.GetFullPath(appExe),
+                        string full;
+                        try {
+                            full = Path.GetFullPath(target);
+                        } catch (Exception) {
+                            continue;
+                        }
+                        if (!string.Equals(full, Path.GetFullPath(appExe),
                                 StringComparison.OrdinalIgnoreCase))
                             continue;
                         found.Add(new Shortcut { Path = lnk, Target = target, AllUsers = dir.Item2 });
