@@ -29,7 +29,10 @@ namespace Services.Utils
             {
                 // EnumerateFiles is lazy, so MoveNext stops at the first match instead of listing
                 // the folder; a missing folder, denied access or bad pattern gives false.
-                return Directory.EnumerateFiles(dir, pattern).GetEnumerator().MoveNext();
+                using (IEnumerator<string> e = Directory.EnumerateFiles(dir, pattern).GetEnumerator())
+                {
+                    return e.MoveNext();
+                }
             }
             catch (Exception)
             {
