@@ -88,7 +88,7 @@ namespace Services.Utils
         /// Next and the two "today" queries read this first, and answer no at once when it returns
         /// false.
         /// </summary>
-        public static Func<bool> FlagOn = () => { try { return FeatureFlags.IsOn(Feature); } catch (Exception) { return true; } };
+        public static Func<bool> FlagOn = () => { try { return FeatureFlags.IsOn(Feature); } catch (Exception) { return false; } };
         /// <summary>
         /// True only when no developer server override is set and the license servers are flagged
         /// old; if the check itself throws it also counts as old, so Next does not ask.
