@@ -37,6 +37,10 @@ namespace Services.Utils
         private static readonly ConcurrentDictionary<string, bool> _alive =
             new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>One gate per network root, so only one probe of a root runs at a time.</summary>
+        private static readonly ConcurrentDictionary<string, object> _probeGates =
+            new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>How many checks each dead root turned away this scan.</summary>
         private static readonly ConcurrentDictionary<string, int> _skipped =
             new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -182,19 +186,23 @@ namespace Services.Utils
             // The first caller for a root runs the probe, and the stored result answers every
             // later call until Reset.
             if (_alive.TryGetValue(root, out var known)) return known;
-            bool ok = false;
-            try
+            lock (_probeGates.GetOrAdd(root, r => new object()))
             {
-                // Both must hold: the probe finishes within the limit and reports the root
-                // directory as existing. A missing share and a silent server are therefore both
-                // recorded as dead.
-                ok = Bounded.Run(() => ProbeRoot(root), ProbeLimit(), System.Threading.CancellationToken.None,
-                                 out var answered, "path:" + root) && answered;
+                if (_alive.TryGetValue(root, out known)) return known;
+                bool ok = false;
+                try
+                {
+                    // Both must hold: the probe finishes within the limit and reports the root
+                    // directory as existing. A missing share and a silent server are therefore both
+                    // recorded as dead.
+                    ok = Bounded.Run(() => ProbeRoot(root), ProbeLimit(), System.Threading.CancellationToken.None,
+                                     out var answered, "path:" + root) && answered;
+                }
+                catch (Exception) { ok = false; }
+                ok = _alive.GetOrAdd(root, ok);
+                if (!ok) Log("[PathProbe] " + ScanWatchdog.Scrub(root) + " didn't respond (or isn't there): paths on it are skipped for the rest of the scan");
+                return ok;
             }
-            catch (Exception) { ok = false; }
-            _alive[root] = ok;
-            if (!ok) Log("[PathProbe] " + ScanWatchdog.Scrub(root) + " didn't respond (or isn't there): paths on it are skipped for the rest of the scan");
-            return ok;
         }
 
         private static void CountSkip(string root)
