@@ -122,7 +122,7 @@ namespace Services.Utils
             else if (!fresh)
             {
                 // Counts whole days, rounded down: definitions 9.6 days old report 9.
-                int days = (int)Math.Floor((inputs.NowUtc - lastCurrent.Value).TotalDays);
+                int days = (int)Math.Floor((inputs.NowUtc - (lastCurrent ?? def.LastFailureUtc.Value)).TotalDays);
                 problems.Add(new Problem
                 {
                     Text = Loc.P("Home.Status.Issue.DefinitionsOld", days),
