@@ -168,6 +168,8 @@ namespace Services.Utils
             // Only report once a restart has happened after the files were last scheduled.
             if (!HasRestartedSince(state.ScheduledAtUtc))
             {
+                // The RunOnce value was consumed by this logon, so register it again for the restart.
+                RegisterRunOnce(logger);
                 return null;
             }
 
