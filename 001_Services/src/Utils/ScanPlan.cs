@@ -149,8 +149,8 @@ namespace Services.Utils
             // wait on one semaphore and release another.
             SemaphoreSlim s = _slots;
             if (s == null) { return new Done(null); }
-            // When cancelled no slot was taken, so the handle releases nothing.
-            try { s.Wait(t); } catch (OperationCanceledException) { return new Done(null); }
+            // When cancelled no slot was taken, so the wait throws and no handle is handed out.
+            s.Wait(t);
             return new Done(s);
         }
 
