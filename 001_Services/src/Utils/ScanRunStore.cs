@@ -51,8 +51,8 @@ namespace Services.Utils {
 					return JsonConvert.DeserializeObject<List<ScanRun>>(System.IO.File.ReadAllText(File))
 					       ?? new List<ScanRun>();
 				} catch (Exception) {
-					// Any read or parse failure yields an empty history, so the next Save starts
-					// over and replaces the file.
+					// Any read or parse failure yields an empty history; the next Save starts over
+					// and replaces the file only when the text could not be parsed.
 					return new List<ScanRun>();
 				}
 			}
@@ -79,7 +79,18 @@ namespace Services.Utils {
 			run.NotRemoved = run.NotRemoved?.Where(x => !Services.SecurityExtras.Stalkerware.IsMonitoring(x.Name)).ToList();
 
 			lock (Gate) {
-				var all = Load();
+				List<ScanRun> all;
+				try {
+					all = System.IO.File.Exists(File)
+						? JsonConvert.DeserializeObject<List<ScanRun>>(System.IO.File.ReadAllText(File)) ?? new List<ScanRun>()
+						: new List<ScanRun>();
+				} catch (JsonException) {
+					// Unparseable text is replaced by the runs saved from here on.
+					all = new List<ScanRun>();
+				} catch (Exception) {
+					// The file could not be read just now; keep it as it is rather than overwrite it.
+					return;
+				}
 				// Saving a run whose Id is already stored replaces that entry rather than adding a
 				// second one.
 				all.RemoveAll(r => r.Id == run.Id);
