@@ -45,8 +45,8 @@ namespace Services.Utils
             // settings resolve to.
             step("Ransomware Shield decoys", () => { var s = new RansomwareShield(); s.StopTripwire(); s.RemoveDecoys(s.EffectiveFolders(s.LoadSettings())); });
             // Undoes every Ransomware Shield entry that is not yet undone; an Undo that throws
-            // ends this step for the entries after it.
-            step("Ransomware Shield folder protection", () => { var r = new RescueCenter(); foreach (var e in r.List().Where(e => e.Category == "Ransomware Shield" && !e.Undone)) r.Undo(e.Id); });
+            // is logged and the entries after it are still undone.
+            step("Ransomware Shield folder protection", () => { var r = new RescueCenter(); foreach (var e in r.List().Where(e => e.Category == "Ransomware Shield" && !e.Undone)) { try { r.Undo(e.Id); } catch (Exception ex) { log.Add("Ransomware Shield folder protection " + e.Id + ": " + ex.Message); } } });
             step("Game/Battery Mode", () => new ModesService().RestoreLeftovers());
             step("wake sleeping apps", () => new AutoSleep().WakeAll());
             // The count line is added inside the step, so it appears before that step's ok line.
