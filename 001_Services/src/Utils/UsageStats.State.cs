@@ -973,8 +973,8 @@ namespace Services.Utils
             {
                 // A non-2xx answer arrives as a WebException carrying the response, which gives
                 // back its status; with no response the result is 0.
-                var r = ex.Response as HttpWebResponse;
-                return r != null ? (int)r.StatusCode : 0;
+                using (var r = ex.Response as HttpWebResponse)
+                    return r != null ? (int)r.StatusCode : 0;
             }
             catch (Exception) { return 0; }
         }
