@@ -181,9 +181,12 @@ namespace Services.WindowsRepair
                 {
                     // "Y" answers chkdsk's schedule-on-restart prompt, so
                     // this service stays UI-free.
-                    Run("cmd.exe", "/c echo Y| chkdsk " + drive + " /f",
+                    var fix = Run("cmd.exe", "/c echo Y| chkdsk " + drive + " /f",
                         TimeSpan.FromMinutes(2), ct);
-                    set(3, RepairStepState.Fixed, "Problems found. A disk repair will run the next time you restart your PC.");
+                    if (fix.ExitCode == -1)
+                        set(3, RepairStepState.Failed, "Problems found, but the disk repair could not be scheduled.");
+                    else
+                        set(3, RepairStepState.Fixed, "Problems found. A disk repair will run the next time you restart your PC.");
                 }
                 else set(3, RepairStepState.NothingToFix,
                     "No disk errors found.");
@@ -440,7 +443,7 @@ namespace Services.WindowsRepair
                 {
                     EventRecord rec; int n = 0;
                     // Stops when the log is exhausted or once max records have been counted.
-                    while ((rec = reader.ReadEvent()) != null && n++ < max)
+                    while (n++ < max && (rec = reader.ReadEvent()) != null)
                     using (rec)
                     {
                         // Properties are flattened to strings with nulls as empty text, so
