@@ -52,7 +52,8 @@ namespace EvlaNex.Views
         private async void OnMouseLeave(object sender, MouseEventArgs e)
         {
             await Task.Delay(10000);
-            storyboard.Begin();
+            if (!IsMouseOver)
+                storyboard.Begin();
         }
 
         private void OnMouseEnter(object sender, MouseEventArgs e)
@@ -65,7 +66,8 @@ namespace EvlaNex.Views
             this.SetPositionToDesktopBottomRightCorner();
             // The popup stays opaque for ten seconds after loading before the fade begins.
             await Task.Delay(10000);
-            storyboard.Begin();
+            if (!IsMouseOver)
+                storyboard.Begin();
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
