@@ -367,6 +367,7 @@ namespace Services
                             windowsServicesUtils.Uninstall(itemToFix.Key);
                             break;
                     }
+                    repairedItems++;
                 }
             }
             catch (Exception)
@@ -584,6 +585,9 @@ namespace Services
                             break;
                         case SystemItemType.IERestrictionItems:
                             itemText = getFriendlyRegistryStartupItem(@"Microsoft\Internet Explorer\Restrictions present", _startupItem.Name, _startupItem.Path, _startupItem.File);
+                            break;
+                        case SystemItemType.WinLogonUserInitItems:
+                            itemText = getFriendlyRegistryStartupItem(@"Winlogon\Userinit", _startupItem.Name, _startupItem.Path, _startupItem.File);
                             break;
                         default:
                             itemText = "";
@@ -1261,8 +1265,8 @@ namespace Services
                 {
                     trusted = false;
 
-                    // For each domain, its subkeys are opened in turn, and on each one the values
-                    // named like the domain's own subkeys are read in order.
+                    // For each domain, its subkeys are opened in turn, and on each one its values
+                    // are read in order.
                     RegistryKey key_sub = registryRepairUtils.OpenSubKeyByString(rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains\" + subkey, false);
                     if (key_sub != null)
                     {
@@ -1272,7 +1276,7 @@ namespace Services
                             RegistryKey key_sub_sub = registryRepairUtils.OpenSubKeyByString(rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains\" + subkey + @"\" + keyname, false);
                             if (key_sub_sub != null)
                             {
-                                foreach (string protocolname in keynames)
+                                foreach (string protocolname in key_sub_sub.GetValueNames())
                                 {
                                     Object objvalue = key_sub_sub.GetValue(protocolname);
                                     // Only the first lookup on each subkey counts. A missing value
@@ -1289,13 +1293,12 @@ namespace Services
                                     if (rootkey.Contains("HKEY_LOCAL_MACHINE"))
                                     {
                                         // The item's Key is the Domains key and its Value is the
-                                        // name whose value was 2. The repair deletes that name as
-                                        // a subkey.
-                                        systemItems.Add(new SystemItem("HKLM,IE Trusted Zone: " + subkey, rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains", protocolname, "", SystemItemType.IETrustedDomain));
+                                        // domain. The repair deletes that domain as a subkey.
+                                        systemItems.Add(new SystemItem("HKLM,IE Trusted Zone: " + subkey, rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains", subkey, "", SystemItemType.IETrustedDomain));
                                     }
                                     else
                                     {
-                                        systemItems.Add(new SystemItem("HKCU,IE Trusted Zone: " + subkey, rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains", protocolname, "", SystemItemType.IETrustedDomain));
+                                        systemItems.Add(new SystemItem("HKCU,IE Trusted Zone: " + subkey, rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains", subkey, "", SystemItemType.IETrustedDomain));
                                     }
                                     break;
                                 }
@@ -1364,11 +1367,11 @@ namespace Services
                                 {
                                     if (rootkey.Contains("HKEY_LOCAL_MACHINE"))
                                     {
-                                        systemItems.Add(new SystemItem("HKLM,IE Trusted Zone: " + objdesc.ToString(), rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Ranges\", protocolname, objvalue.ToString(), SystemItemType.IETrustedZone));
+                                        systemItems.Add(new SystemItem("HKLM,IE Trusted Zone: " + objdesc.ToString(), rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Ranges\" + subname, protocolname, objvalue.ToString(), SystemItemType.IETrustedZone));
                                     }
                                     else
                                     {
-                                        systemItems.Add(new SystemItem("HKCU,IE Trusted Zone: " + objdesc.ToString(), rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Ranges\", protocolname, objvalue.ToString(), SystemItemType.IETrustedZone));
+                                        systemItems.Add(new SystemItem("HKCU,IE Trusted Zone: " + objdesc.ToString(), rootkey + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Ranges\" + subname, protocolname, objvalue.ToString(), SystemItemType.IETrustedZone));
                                     }
                                     break;
                                 }
@@ -1397,9 +1400,9 @@ namespace Services
         /// <summary>
         /// Compares each ProtocolDefaults value in the given hive with the expected zone in
         /// Protocols, using Zones to turn zone numbers into names. The three tables are aligned by
-        /// index. A value name matches row i when ProtocolName[i] contains it, compared without
-        /// regard to case, and only rows 0 to 4 are compared. For example, "ftp" = 1 matches row 3
-        /// with expected 3. Since 1 differs and lies in 1–3, the label reads "ftp is in  Intranet
+        /// index. A value name matches row i when it equals ProtocolName[i], compared without
+        /// regard to case. For example, "ftp" = 1 matches row 3 with
+        /// expected 3. Since 1 differs and lies in 1–3, the label reads "ftp is in  Intranet
         /// zone, should be in Internet zone."
         /// </summary>
         public List<SystemItem> getIEDefaultProtocols(string rootkey)
@@ -1422,9 +1425,9 @@ namespace Services
                 // When the key exists, the value names read from it are the only ones checked.
                 foreach (string protocolname in protocolsSubKeys)
                 {
-                    for (int i = 0; i < 5; i++)
+                    for (int i = 0; i < ProtocolName.Length; i++)
                     {
-                        if (ProtocolName[i].ToUpper().Contains(protocolname.ToUpper()) == true)
+                        if (ProtocolName[i].ToUpper() == protocolname.ToUpper())
                         {
                             Object objvalue = keyProtocols.GetValue(protocolname);
                             if(objvalue == null)
@@ -1610,20 +1613,20 @@ namespace Services
                                     }
                                 }
                             }
-                            // objfile keeps "(no File)" only when neither InprocServer32 key
-                            // exists.
+                            // objfile is "(no File)" when neither InprocServer32 key exists or
+                            // the key has no default value.
                             Object objfile = "(no File)";
                             RegistryKey keyclsid = registryRepairUtils.OpenSubKeyByString(@"HKEY_LOCAL_MACHINE\Software\Classes\CLSID\" + objclsid + @"\InprocServer32", false);
                             if (keyclsid != null)
                             {
-                                objfile = keyclsid.GetValue("");
+                                objfile = keyclsid.GetValue("") ?? "(no File)";
                             }
                             if (keyclsid == null)
                             {
                                 keyclsid = registryRepairUtils.OpenSubKeyByString(@"HKEY_LOCAL_MACHINE\Software\Classes\Wow6432Node\CLSID\" + objclsid + @"\InprocServer32", false);
                                 if (keyclsid != null)
                                 {
-                                    objfile = keyclsid.GetValue("");
+                                    objfile = keyclsid.GetValue("") ?? "(no File)";
                                 }
                             }
                             systemItems.Add(new SystemItem("Protocol handler: " + subname + " - " + objclsid + " - " + objfile, @"HKEY_LOCAL_MACHINE\Software\Classes\Protocols\Handler", subname, objfile.ToString(), SystemItemType.ProtocolHandler));
@@ -1685,14 +1688,14 @@ namespace Services
                             RegistryKey keyclsid = registryRepairUtils.OpenSubKeyByString(@"HKEY_LOCAL_MACHINE\Software\Classes\CLSID\" + objclsid + @"\InprocServer32", false);
                             if (keyclsid != null)
                             {
-                                objfile = keyclsid.GetValue("");
+                                objfile = keyclsid.GetValue("") ?? "(no File)";
                             }
                             if (keyclsid == null)
                             {
                                 keyclsid = registryRepairUtils.OpenSubKeyByString(@"HKEY_LOCAL_MACHINE\Software\Classes\Wow6432Node\CLSID\" + objclsid + @"\InprocServer32", false);
                                 if (keyclsid != null)
                                 {
-                                    objfile = keyclsid.GetValue("");
+                                    objfile = keyclsid.GetValue("") ?? "(no File)";
                                 }
                             }
                             systemItems.Add(new SystemItem("Protocol filter: " + subname + " -" + objclsid + " - " + objfile, @"HKEY_LOCAL_MACHINE\Software\Classes\Protocols\Filter", subname, objfile.ToString(), SystemItemType.ProtocolFilter));
@@ -1824,7 +1827,7 @@ namespace Services
                                     // The DLLName text is shown in the label. It is replaced by
                                     // "(no file)" when empty, and " (file missing)" is appended
                                     // when the file helper cannot find the file.
-                                    objkeyvalue = keyclsid.GetValue("DLLName");
+                                    objkeyvalue = keyclsid.GetValue("DLLName") ?? "";
                                     if (objkeyvalue.ToString() == "")
                                     {
                                         objkeyvalue = "(no file)";
@@ -1876,12 +1879,10 @@ namespace Services
                                     Object objclsid = keyclsid.GetValue("");
                                     if (objclsid != null)
                                     {
-                                        // The Key recorded depends on which branch resolved the
-                                        // CLSID. A native hit records the non-Wow6432Node
-                                        // delay-load key, a Wow6432Node hit records the
-                                        // Wow6432Node one, and the repair deletes valuename from
-                                        // that recorded key.
-                                        systemItems.Add(new SystemItem("ShellServiceObjectDelayLoad: " + objvalue + " - " + objclsid, @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\ShellServiceObjectDelayLoad", valuename, objclsid.ToString(), SystemItemType.ShellServiceObject));
+                                        // Either branch records the Wow6432Node delay-load key
+                                        // that the values were read from, and the repair deletes
+                                        // valuename from that recorded key.
+                                        systemItems.Add(new SystemItem("ShellServiceObjectDelayLoad: " + objvalue + " - " + objclsid, @"HKEY_LOCAL_MACHINE\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\ShellServiceObjectDelayLoad", valuename, objclsid.ToString(), SystemItemType.ShellServiceObject));
                                     }
                                 }
                                 if (keyclsid == null)

@@ -27,6 +27,7 @@ namespace FennoLin.Tests
         private const string MenuExt = @"Software\Microsoft\Internet Explorer\MenuExt";
         private const string Service = @"SYSTEM\CurrentControlSet\Services\FennoLinTestSvc";
         private const string ExtSettings = @"Software\Microsoft\Windows\CurrentVersion\Ext\Settings";
+        private const string ZoneMap = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap";
 
         private readonly TestRegistry _registry = new TestRegistry();
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "fennolin-report-" + Guid.NewGuid().ToString("N"));
@@ -38,7 +39,7 @@ namespace FennoLin.Tests
             Directory.CreateDirectory(_folder);
             _program = Path.Combine(_folder, "updater.exe");
             File.WriteAllText(_program, "not a real program");
-            foreach (var path in new[] { IeMain, SystemPolicies, MenuExt, ExtSettings })
+            foreach (var path in new[] { IeMain, SystemPolicies, MenuExt, ExtSettings, ZoneMap })
                 _registry.Preserve(RegistryHive.CurrentUser, path);
             _registry.Preserve(RegistryHive.LocalMachine, Service);
             var bootstrapper = new Bootstrapper();
@@ -89,6 +90,9 @@ namespace FennoLin.Tests
             Set(RegistryHive.CurrentUser, IeMain, "Start Page", "http://search.conduit.com/home");
             Set(RegistryHive.CurrentUser, SystemPolicies, "DisableRegistryTools", 1, RegistryValueKind.DWord);
             Set(RegistryHive.CurrentUser, MenuExt + @"\FennoLin Menu", "", "res://fennolin-test");
+            Set(RegistryHive.CurrentUser, ZoneMap + @"\ProtocolDefaults", "http", 3, RegistryValueKind.DWord);
+            Set(RegistryHive.CurrentUser, ZoneMap + @"\Ranges\Range1", ":Range", "10.1.2.3");
+            Set(RegistryHive.CurrentUser, ZoneMap + @"\Ranges\Range1", "http", 2, RegistryValueKind.DWord);
             MakeService(_program);
 
             var sections = new List<List<SystemItem>>();
@@ -100,7 +104,8 @@ namespace FennoLin.Tests
             var tools = Find(items, SystemItemType.DisabledRegistryTools, "DisableRegistryTools");
             var menu = Find(items, SystemItemType.IEExtraMenuItem, "FennoLin Menu");
             var service = Find(items, SystemItemType.WindowsService, "FennoLin Test Service");
-            Assert.All(new[] { page, tools, menu, service }, i => Assert.NotNull(i));
+            var range = Find(items, SystemItemType.IETrustedZone, "http");
+            Assert.All(new[] { page, tools, menu, service, range }, i => Assert.NotNull(i));
             Assert.Equal(_program, service.Content);
 
             // Each item is rated by what it is: a hijacker URL, a setting, a program nobody knows.
@@ -115,10 +120,11 @@ namespace FennoLin.Tests
             Assert.Null(SystemReportItems.TargetFileOf(tools));
 
             // The service can't be deleted here (no Service Control Manager); the repairs after it still run.
-            new AdvancedSystemReportServiceUtils(_logger).fixSelectedReportItems(new[] { service, page, tools, menu });
+            Assert.Equal(5, new AdvancedSystemReportServiceUtils(_logger).fixSelectedReportItems(new[] { service, page, tools, menu, range }));
 
             Assert.Equal("", Get(RegistryHive.CurrentUser, IeMain, "Start Page"));
             Assert.Equal(0, Get(RegistryHive.CurrentUser, SystemPolicies, "DisableRegistryTools"));
+            Assert.Null(Get(RegistryHive.CurrentUser, ZoneMap + @"\Ranges\Range1", "http"));
             var after = SystemReportItems.Read(_logger, false);
             Assert.Null(Find(after, SystemItemType.DisabledRegistryTools, "DisableRegistryTools"));
             Assert.Null(Find(after, SystemItemType.IEExtraMenuItem, "FennoLin Menu"));
