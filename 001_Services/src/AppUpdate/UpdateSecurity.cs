@@ -211,7 +211,7 @@ namespace Services.AppUpdate
     {
       // The certificate is disposed after reading; any failure gives null, which fails the OV
       // identity.
-      try { using (X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) return IssuerKeyIdOf(cert); }
+      try { using (X509Certificate signed = X509Certificate.CreateFromSignedFile(path)) using (X509Certificate2 cert = new X509Certificate2(signed)) return IssuerKeyIdOf(cert); }
       catch (Exception) { return null; }
     };
 
@@ -410,13 +410,13 @@ namespace Services.AppUpdate
     private static string ReadSignerSubject(string path)
     {
       // Any failure, such as a file without an embedded signature, yields null.
-      try { using (X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) return cert.Subject; }
+      try { using (X509Certificate signed = X509Certificate.CreateFromSignedFile(path)) using (X509Certificate2 cert = new X509Certificate2(signed)) return cert.Subject; }
       catch (Exception) { return null; }
     }
 
     private static string ReadSignerIssuer(string path)
     {
-      try { using (X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) return cert.Issuer; }
+      try { using (X509Certificate signed = X509Certificate.CreateFromSignedFile(path)) using (X509Certificate2 cert = new X509Certificate2(signed)) return cert.Issuer; }
       catch (Exception) { return null; }
     }
 
@@ -426,7 +426,8 @@ namespace Services.AppUpdate
       {
         // OIDs from every enhanced key usage extension are flattened into one array; a failure
         // yields an empty array, which fails the OV check.
-        using (X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)))
+        using (X509Certificate signed = X509Certificate.CreateFromSignedFile(path))
+        using (X509Certificate2 cert = new X509Certificate2(signed))
           return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
             cert.Extensions.OfType<X509EnhancedKeyUsageExtension>().SelectMany(e => e.EnhancedKeyUsages.Cast<System.Security.Cryptography.Oid>()),
             o => o.Value));

@@ -295,7 +295,8 @@ namespace Services.TrustRating
                 // CreateFromSignedFile reads the signer certificate from the signature, and
                 // SimpleName of the subject (false selects subject, not issuer) gives the display
                 // name; any failure yields null.
-                using (var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(file)))
+                using (var signed = X509Certificate.CreateFromSignedFile(file))
+                using (var cert = new X509Certificate2(signed))
                     return cert.GetNameInfo(X509NameType.SimpleName, false);
             }
             catch (Exception)
