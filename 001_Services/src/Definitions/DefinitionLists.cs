@@ -307,6 +307,7 @@ namespace Services.Definitions
             lock (_gate)
             {
                 if (_selfUpdating != null) return _selfUpdating;
+                j = _json;
                 List<SelfUpdatingProgram> merged;
                 try
                 {
