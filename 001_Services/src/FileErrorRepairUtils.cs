@@ -349,10 +349,10 @@ namespace Services
                     seen++;
                     try
                     {
-                        if (file.IsReadOnly)
+                        if (file.IsReadOnly && !ignoredFilesSettings.Contains(file.FullName.ToLower()))
                         {
                             // Read-only is cleared before the delete is tried, and it is not restored
-                            // if the file is then kept.
+                            // if the file is then kept; a file on the ignore list keeps it.
                             file.IsReadOnly = false;
                         }
                     }
@@ -396,9 +396,9 @@ namespace Services
                         AddFileErrorItemDataToException(fileErrorItem, e);
                         e.Data.Add("VARS[deletedFiles]", deletedFiles);
                         _logger.Trace($"[DeleteFilesFromFileErrorItem]  Exception={e.Message}", e);
-                        // The lock is recognised from the exception text, so this depends on the
-                        // message wording; other IO errors leave the file to be counted as failed.
-                        if (e.Message.Contains("another process"))
+                        // The lock is recognised from the sharing and lock violation codes in the
+                        // HResult; other IO errors leave the file to be counted as failed.
+                        if ((e.HResult & 0xFFFF) == 32 || (e.HResult & 0xFFFF) == 33)
                         {
                             fileErrorItem.LockedOnClean = true;
                             // Added without the duplicate check that RecordIfNotDeleted makes.
@@ -408,8 +408,8 @@ namespace Services
                 }
 
                 // AllDirectories flattens the tree, so each subfolder is checked against the
-                // ignore list and exclusions on its own full path, and a folder under a skipped
-                // one is still visited.
+                // ignore list and exclusions on its own full path, and a folder under an ignored
+                // one is skipped with it.
                 if (fileErrorItem.IncludeSubFolders)
                 {
                     _logger.Trace("[FileErrorRepairUtils.cs] Including subfolders...");
@@ -418,7 +418,7 @@ namespace Services
                         Utils.ScanPauseGate.WaitWhilePaused();
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        if (!ignoredFilesSettings.Contains(subdir.FullName.ToLower()) && !Utils.ScanExclusions.IsExcluded(subdir.FullName))
+                        if (!ignoredFilesSettings.Contains(subdir.FullName.ToLower()) && !ignoredFilesSettings.Any(i => !string.IsNullOrEmpty(i) && subdir.FullName.ToLower().StartsWith(i.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.Ordinal)) && !Utils.ScanExclusions.IsExcluded(subdir.FullName))
                         {
                             // Same per-file steps as the top-level loop: skip checks, seen count,
                             // read-only cleared, ignore list, shred, verify, parent cleanup.
@@ -432,7 +432,7 @@ namespace Services
                                 seen++;
                                 try
                                 {
-                                    if (file.IsReadOnly)
+                                    if (file.IsReadOnly && !ignoredFilesSettings.Contains(file.FullName.ToLower()))
                                     {
                                         file.IsReadOnly = false;
                                     }
@@ -467,7 +467,7 @@ namespace Services
                                     AddFileErrorItemDataToException(fileErrorItem, e);
                                     e.Data.Add("VARS[deletedFiles]", deletedFiles);
                                     _logger.Trace($"[DeleteFilesFromFileErrorItem - Sub]  Exception={e.Message}", e);
-                                    if (e.Message.Contains("another process"))
+                                    if ((e.HResult & 0xFFFF) == 32 || (e.HResult & 0xFFFF) == 33)
                                     {
                                         fileErrorItem.LockedOnClean = true;
                                         fileErrorItem.LockedFiles.Add(file);
@@ -572,7 +572,7 @@ namespace Services
                 e.Data.Add("PARAMS[combineFileAndFolder]", combineFileAndFolder);
                 AddFileErrorItemDataToException(_item, e);
                 _logger.Trace($"[genericDeleteFile]  Exception={e.Message}", e);
-                if (e.Message.Contains("another process"))
+                if ((e.HResult & 0xFFFF) == 32 || (e.HResult & 0xFFFF) == 33)
                 {
                     _item.LockedOnClean = true;
                 }
@@ -747,9 +747,8 @@ namespace Services
                 Infrastructure.CrashReporter.Report(ex, ErrorLevel.Warning);
                 _logger.Trace($"[clearChromeFileURLHistory]  Exception={ex.Message}");
 
-                // A lock sets LockedOnClean, recognised by the message text as in the folder
-                // clean.
-                if (ex.Message.Contains("another process"))
+                // A lock sets LockedOnClean, recognised by the HResult as in the folder clean.
+                if ((ex.HResult & 0xFFFF) == 32 || (ex.HResult & 0xFFFF) == 33)
                 {
                     _item.LockedOnClean = true;
                 }
@@ -798,7 +797,7 @@ namespace Services
                 Infrastructure.CrashReporter.Report(ex, ErrorLevel.Warning);
                 _logger.Trace($"[clearOperaFileURLHistory]  Exception={ex.Message}");
 
-                if (ex.Message.Contains("another process"))
+                if ((ex.HResult & 0xFFFF) == 32 || (ex.HResult & 0xFFFF) == 33)
                 {
                     _item.LockedOnClean = true;
                 }

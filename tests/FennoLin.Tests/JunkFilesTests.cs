@@ -130,7 +130,9 @@ namespace FennoLin.Tests
             var excludedDir = Path.Combine(dir, "excluded");
             var excluded = Make(excludedDir, "d.tmp", 40);
             var sub = Make(Path.Combine(dir, "sub"), "e.tmp", 60);
+            var underIgnored = Make(Path.Combine(dir, "kept", "deep"), "f.tmp", 70);
             Ignore(ignored);
+            Ignore(Path.Combine(dir, "kept"));
             ScanExclusions.SetExtraForTests(new[] { excludedDir });
             var item = new FileErrorItem { ErrorId = (int)ErrorTypes.WindowsTemporaryFiles, FolderName = dir, FileName = "*.tmp", IncludeSubFolders = true, Category = "Temporary Files", RootCategory = "Windows" };
 
@@ -140,7 +142,7 @@ namespace FennoLin.Tests
             Assert.Equal(2U, deleted);
             Assert.False(File.Exists(gone));
             Assert.False(File.Exists(sub));
-            Assert.True(File.Exists(ignored) && File.Exists(fresh) && File.Exists(excluded));
+            Assert.True(File.Exists(ignored) && File.Exists(fresh) && File.Exists(excluded) && File.Exists(underIgnored));
             Assert.Equal(2U, item.CleanedFiles);
             Assert.Equal(160L, item.CleanedBytes);
             Assert.Equal(1L, item.CleanFailedFiles);                        // the ignored one was seen, not deleted
