@@ -392,7 +392,7 @@ namespace Services.MissingDlls
             {
                 EventRecord ev;
                 int n = 0;
-                while ((ev = rd.ReadEvent()) != null && n++ < 2000)
+                while (n++ < 2000 && (ev = rd.ReadEvent()) != null)
                     using (ev)
                     {
                         string msg = null;

@@ -374,7 +374,7 @@ namespace Services.Ransomware
                     EventRecord record;
                     var count = 0;
                     // At most 200 records are processed.
-                    while ((record = reader.ReadEvent()) != null && count++ < 200)
+                    while (count++ < 200 && (record = reader.ReadEvent()) != null)
                     {
                         using (record)
                         {
