@@ -422,7 +422,16 @@ namespace Services.Utils
             {
                 // Reads the whole file and rewrites it in full, so each append costs one full read
                 // and one full write of the log.
-                var all = Load();
+                List<Entry> all;
+                try
+                {
+                    all = System.IO.File.Exists(File)
+                        ? Newtonsoft.Json.JsonConvert.DeserializeObject<List<Entry>>(System.IO.File.ReadAllText(File)) ?? new List<Entry>()
+                        : new List<Entry>();
+                }
+                // Unparseable text is replaced; a file that can't be read just now is kept as it is.
+                catch (Newtonsoft.Json.JsonException) { all = new List<Entry>(); }
+                catch (Exception) { return; }
                 all.Add(new Entry { WhenUtc = DateTime.UtcNow, Kind = kind, Count = count, Bytes = bytes, Text = text });
                 // A year is far longer than the past-month line ever looks; clean the old history up rather than letting the file grow without bound.
                 all = all.Where(e => e.WhenUtc > DateTime.UtcNow.AddMonths(-13)).ToList();
