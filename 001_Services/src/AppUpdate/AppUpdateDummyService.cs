@@ -53,7 +53,7 @@ namespace Services.AppUpdate
     public override IDisposable Subscribe(IObserver<AppUpdateState> observer)
     {
       IDisposable subscription = base.Subscribe(observer);
-      this.Notify(this.State);
+      observer.OnNext(this.State);
       return subscription;
     }
   }

@@ -53,7 +53,7 @@ namespace Services.AppUpdate
         public override IDisposable Subscribe(System.IObserver<DatabaseUpdateState> observer)
         {
             var res = base.Subscribe(observer);
-            Notify(State);
+            observer.OnNext(State);
             return res;
         }
 
@@ -149,7 +149,7 @@ namespace Services.AppUpdate
             var restResponse = await RestUtil.CallApiAsync<List<DatabaseUpdateItem>>(Constants.FENNOLIN_API, qstr, RestSharp.Method.GET);
             if (restResponse.StatusCode != HttpStatusCode.OK)
                 return new List<DatabaseUpdateItem>();
-            return restResponse.Data;
+            return restResponse.Data ?? new List<DatabaseUpdateItem>();
         }
         #endregion
 
