@@ -309,7 +309,7 @@ namespace Services.Utils
                 using (var response = (HttpWebResponse)request.GetResponse())
                     return (int)response.StatusCode < 300;
             }
-            catch (Exception) { return false; }
+            catch (Exception ex) { (ex as WebException)?.Response?.Dispose(); return false; }
         }
 
         /// <summary>

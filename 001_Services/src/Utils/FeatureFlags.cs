@@ -215,7 +215,7 @@ namespace Services.Utils
                     }
                 }
             }
-            catch (Exception) { return null; }
+            catch (Exception ex) { (ex as WebException)?.Response?.Dispose(); return null; }
         }
     }
 }
