@@ -117,10 +117,11 @@ namespace Services.TrustRating
             {
                 var now = DateTime.UtcNow;
                 var cpu = p.TotalProcessorTime;
-                // The first snapshot of a PID has no previous sample, so its CPU share shows 0.
+                // The first snapshot of a PID, or of a process that reused it, has no previous
+                // sample, so its CPU share shows 0.
                 _lastCpu.TryGetValue(p.Id, out var prev);
                 _lastCpu[p.Id] = Tuple.Create(now, cpu);
-                if (prev == null) return 0;
+                if (prev == null || p.StartTime.ToUniversalTime() > prev.Item1) return 0;
                 double elapsed = (now - prev.Item1).TotalMilliseconds;
                 if (elapsed <= 0) return 0;
                 // With 4 processors, 1000 ms between samples and 500 ms of extra CPU time, the
