@@ -424,8 +424,10 @@ namespace Services.Browsers
                 string f = System.IO.Path.Combine(prof, name);
                 if (!System.IO.File.Exists(f)) continue;
                 // Read without sharing flags, unlike the scan path; Fix only gets here when the
-                // browser is not running.
-                var j = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(f));
+                // browser is not running. A corrupt file is skipped as in the scan.
+                Newtonsoft.Json.Linq.JObject j;
+                try { j = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(f)); }
+                catch (Newtonsoft.Json.JsonException) { continue; }
                 if (RemoveChromiumHijack(j, IsHijacker))
                 {
                     tx?.BackupFile(f);
