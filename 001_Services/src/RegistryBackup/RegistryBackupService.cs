@@ -356,7 +356,8 @@ namespace Services.RegistryBackup
                     // szregimport417 under the base.
                     string tempFolderFile = Path.Combine(tempBase, "szregimport" + DateTime.Now.Millisecond);
                     Directory.CreateDirectory(tempFolderFile);
-                    zipManager.UnZipFile(importFile, tempFolderFile);
+                    try { zipManager.UnZipFile(importFile, tempFolderFile); }
+                    catch (Exception) { Directory.Delete(tempFolderFile, true); throw; }
 
                     // temporary folder with entries from file
                     DirectoryInfo RegEntriesFolder = new DirectoryInfo(tempFolderFile);
