@@ -157,7 +157,7 @@ namespace Services.Reporsitories
                     cmd.Parameters["@Type"].Value = (int)item.Type;
                     // Uses the same dd-MM-yyyy HH:mm:ss pattern (24-hour) that GetCleanHistory parses with
                     // ParseExact; changing one requires changing the other.
-                    cmd.Parameters["@Timestamp"].Value = item.TimeStamp.ToString("dd-MM-yyyy HH:mm:ss");
+                    cmd.Parameters["@Timestamp"].Value = item.TimeStamp.ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                     // Falls back from the item's own ScanId to the repository's ScanId property
                     // and then to the literal UNKNOWN, so the NOT NULL column always gets text.
                     var scanId = "UNKNOWN";
@@ -172,8 +172,8 @@ namespace Services.Reporsitories
                     cmd.Parameters["@ScanId"].Value = scanId;
                     if (UseV2)
                     {
-                        cmd.Parameters["@Category"].Value = item.Category;
-                        cmd.Parameters["@RootCategory"].Value = item.RootCategory;
+                        cmd.Parameters["@Category"].Value = item.Category ?? string.Empty;
+                        cmd.Parameters["@RootCategory"].Value = item.RootCategory ?? string.Empty;
                     }
 
                     count += cmd.ExecuteNonQuery();
