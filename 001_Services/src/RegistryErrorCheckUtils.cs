@@ -430,7 +430,9 @@ namespace Services
                 //Error Check: Invalid Interface
                 if (rule.Category == ErrorTypes.InvalidInterface && rule.IsEnabled)
                 {
-                    StringBuilder pathBuilder = new StringBuilder(registryKey.OpenSubKey(key).ToString());
+                    StringBuilder pathBuilder;
+                    using (RegistryKey subKey = registryKey.OpenSubKey(key))
+                        pathBuilder = new StringBuilder(subKey.ToString());
                     pathBuilder.Replace("HKEY_CLASSES_ROOT\\", "");
 
                     // Same pattern as the ProgID check, with the entry name Interface. The fix
@@ -464,7 +466,9 @@ namespace Services
                 //Error Check: Invalid InprocServer
                 if (rule.Category == ErrorTypes.InvalidInprocServer && rule.IsEnabled)
                 {
-                    StringBuilder pathBuilder = new StringBuilder(registryKey.OpenSubKey(key).ToString());
+                    StringBuilder pathBuilder;
+                    using (RegistryKey subKey = registryKey.OpenSubKey(key))
+                        pathBuilder = new StringBuilder(subKey.ToString());
                     pathBuilder.Replace("HKEY_CLASSES_ROOT\\", "");
 
                     // isClassesRootValid starts true, so it can only turn the result when the
@@ -510,7 +514,9 @@ namespace Services
                 //Error Check: Invalid Local Server
                 if (rule.Category == ErrorTypes.InvalidLocalServer && rule.IsEnabled)
                 {
-                    StringBuilder pathBuilder = new StringBuilder(registryKey.OpenSubKey(key).ToString());
+                    StringBuilder pathBuilder;
+                    using (RegistryKey subKey = registryKey.OpenSubKey(key))
+                        pathBuilder = new StringBuilder(subKey.ToString());
                     pathBuilder.Replace("HKEY_CLASSES_ROOT\\", "");
 
                     bool isClassesRootValid = true;
@@ -552,7 +558,9 @@ namespace Services
                 //Error Check: Invalid ProxyStubClsid
                 if (rule.Category == ErrorTypes.InvalidProxyStubClsid && rule.IsEnabled)
                 {
-                    StringBuilder pathBuilder = new StringBuilder(registryKey.OpenSubKey(key).ToString());
+                    StringBuilder pathBuilder;
+                    using (RegistryKey subKey = registryKey.OpenSubKey(key))
+                        pathBuilder = new StringBuilder(subKey.ToString());
                     pathBuilder.Replace("HKEY_CLASSES_ROOT\\", "");
 
                     bool isClassesRootValid = true;
