@@ -418,7 +418,9 @@ namespace Services
                 var liveChecks = 0;
                 var liveFolder = 0;
                 folderSize = 0;
-                var currnetUser = WindowsIdentity.GetCurrent();
+                string currnetUserName;
+                using (var identity = WindowsIdentity.GetCurrent())
+                    currnetUserName = identity.Name;
                 var mappingTable = new CustomPathMappingTable(_logger);
                 var startTicks = Environment.TickCount;
 
@@ -428,7 +430,7 @@ namespace Services
                 {
                     // Access is checked on the mapped path, while Directory.Exists and the ignore
                     // list use Path as given.
-                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUser.Name);
+                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUserName);
                     if (!access)
                     {
                         _logger.Error("[DeleteAllFilesFromFolder] Access denied to path=" + Path);
@@ -620,7 +622,9 @@ namespace Services
         {
             try
             {
-                var currnetUser = WindowsIdentity.GetCurrent();
+                string currnetUserName;
+                using (var identity = WindowsIdentity.GetCurrent())
+                    currnetUserName = identity.Name;
                 var mappingTable = new CustomPathMappingTable(_logger);
                 uint deleted = 0;
                 folderSize = 0;
@@ -635,7 +639,7 @@ namespace Services
                         AddDirectorySecurity(Path, FileSystemRights.Write, AccessControlType.Allow);
                     }
 
-                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUser.Name);
+                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUserName);
                     if (!access)
                     {
                         _logger.Error("[DeleteAllFilesFromFolder] Access denied to path=" + Path);
@@ -807,15 +811,17 @@ namespace Services
         {
             var files2remove = new List<FileFix>();
             var mappingTable = new CustomPathMappingTable(_logger);
-            var currnetUser = WindowsIdentity.GetCurrent();
+            string currnetUserName;
+            using (var identity = WindowsIdentity.GetCurrent())
+                currnetUserName = identity.Name;
             try
             {
                 if (Directory.Exists(Path))
                 {
-                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUser.Name);
+                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUserName);
                     if (!access)
                     {
-                        _logger.Error("[GetAllFilesFromFolder] Access denied to=" + Path + " for " + currnetUser.Name);
+                        _logger.Error("[GetAllFilesFromFolder] Access denied to=" + Path + " for " + currnetUserName);
                         return files2remove;
                     }
 
@@ -946,8 +952,9 @@ namespace Services
             var dSecurity = dInfo.GetAccessControl();
 
             // Add the FileSystemAccessRule to the security settings.
-            dSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().Name,
-                Rights, ControlType));
+            using (var identity = WindowsIdentity.GetCurrent())
+                dSecurity.AddAccessRule(new FileSystemAccessRule(identity.Name,
+                    Rights, ControlType));
 
             // Set the new access settings.
             dInfo.SetAccessControl(dSecurity);
