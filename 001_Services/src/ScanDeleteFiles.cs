@@ -109,8 +109,9 @@ namespace Services
                 using (var stream = new FileStream(fname, FileMode.OpenOrCreate, FileAccess.ReadWrite))
                 {
                     var fileLen = stream.Length;
-                    var buffer = CreateSpecialByteArray(fileLen, randChar);
-                    stream.Write(buffer, 0, (int)fileLen);
+                    var buffer = CreateSpecialByteArray(Math.Min(fileLen, 1024 * 1024), randChar);
+                    for (long pos = 0; pos < fileLen; pos += buffer.Length)
+                        stream.Write(buffer, 0, (int)Math.Min(buffer.Length, fileLen - pos));
                     stream.Close();
                     retVal = true;
                 }
@@ -208,11 +209,11 @@ namespace Services
                 // writes nothing, so the file is only deleted.
                 var overrideCount = ShredTypes.Overwrites(shredType);
 
-                // Recycle Bin moves return true at once and write no clean-history entry.
+                // Recycle Bin moves return whether the shell moved the file and write no
+                // clean-history entry.
                 if (shredType == ShredType.RecycleBin)
                 {
-                    DeleteFileToRecycleBin(filePath);
-                    return true;
+                    return DeleteFileToRecycleBin(filePath);
                 }
 
                 OverrideFile(filePath, overrideCount);
@@ -256,8 +257,7 @@ namespace Services
         }
 
         /// <summary>
-        /// The result only reflects whether SHFileOperation could be called without a .NET
-        /// exception. The shell's own return code and fAnyOperationsAborted are not read.
+        /// True when the shell's return code is zero; fAnyOperationsAborted is not read.
         /// </summary>
         public bool DeleteFileToRecycleBin(string path)
         {
@@ -278,8 +278,7 @@ namespace Services
                     fFlags = FileOperationFlags.FOF_ALLOWUNDO | flags
                 };
 
-                SHFileOperation(ref fs);
-                return true;
+                return SHFileOperation(ref fs) == 0;
             }
             catch (Exception)
             {
