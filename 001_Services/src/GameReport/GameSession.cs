@@ -1,45 +1,40 @@
 /*
- * Plain data records for a game session report: one sample per second of frame rate, load and
- * temperature, and one suspected cause of a stutter with its effect on fps.
+ * Holds the summary of one game's session: its timing, frame-rate figures, peak GPU temperature,
+ * the causes found for lost frames and a frame-rate timeline.
  */
 using System;
+using System.Collections.Generic;
 
-namespace Services.GameReport
-{
-    public class SessionSecond
-    {
-        public DateTime Time { get; set; }
-        public double Fps { get; set; }
-        /// <summary>
-        /// Like GpuTemp and CpuLimit, this starts at -1 rather than 0, so a value never set can be
-        /// told apart from a real zero.
-        /// </summary>
-        public double GpuBusy { get; set; } = -1;
+namespace Services.GameReport {
+    /// <summary>One gaming session for one game.</summary>
+    public class GameSession {
+        public string Id { get; set; }
+        public string Game { get; set; }
+        public string Exe { get; set; }
+        public DateTime StartUtc { get; set; }
+        public DateTime EndUtc { get; set; }
+        public double Minutes { get; set; }
+
+        public double AverageFps { get; set; }
+        public double OnePercentLowFps { get; set; }
         public int Stutters { get; set; }
-        public string TopOtherProgram { get; set; }   // not the game
-        public double TopOtherCpu { get; set; }
-        public string TopDiskProgram { get; set; }
-        public double TopDiskBytes { get; set; }
-        public double GpuTemp { get; set; } = -1;
-        public double GameCpu { get; set; }
-        public double TotalCpu { get; set; }
-        public double CpuLimit { get; set; } = -1;
-        /// <summary>
-        /// Null means throttling is unknown, as distinct from a reported false.
-        /// </summary>
-        public bool? GpuThrottled { get; set; }
-        public double MemoryPercent { get; set; }
-    }
 
-    public class StutterCause
-    {
-        public DateTime At { get; set; }
-        public string Kind { get; set; }
-        public string Program { get; set; }
-        public double Value { get; set; }
-        public double FpsDuring { get; set; }
-        public double FpsTypical { get; set; }
-        public int Minutes { get; set; }
-        public string Fix { get; set; }
+        /// <summary>Total frames of the session. Not a rate.</summary>
+        public long Frames { get; set; }
+
+        public bool GameModeOn { get; set; }
+        /// <summary>
+        /// Starts at -1, the value Sensors.GpuTemperature returns when no reading is available.
+        /// </summary>
+        public double MaxGpuTemp { get; set; } = -1;
+        /// <summary>
+        /// Causes and FpsTimeline start as empty lists, so readers need not check for null unless a
+        /// caller assigns null.
+        /// </summary>
+        public List<StutterCause> Causes { get; set; } = new List<StutterCause>();
+
+        /// <summary>Frame rate over the course of the session.</summary>
+        public List<double> FpsTimeline { get; set; } = new List<double>();
+        public bool Seen { get; set; }
     }
 }
