@@ -465,7 +465,6 @@ namespace Services
                     if (files == null)
                         return deleted;
 
-                    // Bugfix Issue #77
                     List<FileInfo> filesToBeRemoved = new List<FileInfo>();
 
                     // For any pattern other than *.*, the listed files are narrowed to an exact,
@@ -664,7 +663,6 @@ namespace Services
                     if (files == null)
                         return deleted;
 
-                    // Bugfix Issue #77
                     List<FileInfo> filesToBeRemoved = new List<FileInfo>();
 
                     if (Ext != "*.*")
@@ -843,7 +841,6 @@ namespace Services
                     if (files == null)
                         return files2remove;
 
-                    // Bugfix Issue #77
                     List<FileInfo> filesToBeRemoved = new List<FileInfo>();
 
                     if (Ext != "*.*")
