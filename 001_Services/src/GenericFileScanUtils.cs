@@ -418,9 +418,9 @@ namespace Services
                 var liveChecks = 0;
                 var liveFolder = 0;
                 folderSize = 0;
-                string currnetUserName;
+                string currentUserName;
                 using (var identity = WindowsIdentity.GetCurrent())
-                    currnetUserName = identity.Name;
+                    currentUserName = identity.Name;
                 var mappingTable = new CustomPathMappingTable(_logger);
                 var startTicks = Environment.TickCount;
 
@@ -430,7 +430,7 @@ namespace Services
                 {
                     // Access is checked on the mapped path, while Directory.Exists and the ignore
                     // list use Path as given.
-                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUserName);
+                    var access = HasAccess(mappingTable.getCustomPath(Path), currentUserName);
                     if (!access)
                     {
                         _logger.Error("[DeleteAllFilesFromFolder] Access denied to path=" + Path);
@@ -621,9 +621,9 @@ namespace Services
         {
             try
             {
-                string currnetUserName;
+                string currentUserName;
                 using (var identity = WindowsIdentity.GetCurrent())
-                    currnetUserName = identity.Name;
+                    currentUserName = identity.Name;
                 var mappingTable = new CustomPathMappingTable(_logger);
                 uint deleted = 0;
                 folderSize = 0;
@@ -638,7 +638,7 @@ namespace Services
                         AddDirectorySecurity(Path, FileSystemRights.Write, AccessControlType.Allow);
                     }
 
-                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUserName);
+                    var access = HasAccess(mappingTable.getCustomPath(Path), currentUserName);
                     if (!access)
                     {
                         _logger.Error("[DeleteAllFilesFromFolder] Access denied to path=" + Path);
@@ -809,17 +809,17 @@ namespace Services
         {
             var files2remove = new List<FileFix>();
             var mappingTable = new CustomPathMappingTable(_logger);
-            string currnetUserName;
+            string currentUserName;
             using (var identity = WindowsIdentity.GetCurrent())
-                currnetUserName = identity.Name;
+                currentUserName = identity.Name;
             try
             {
                 if (Directory.Exists(Path))
                 {
-                    var access = HasAccess(mappingTable.getCustomPath(Path), currnetUserName);
+                    var access = HasAccess(mappingTable.getCustomPath(Path), currentUserName);
                     if (!access)
                     {
-                        _logger.Error("[GetAllFilesFromFolder] Access denied to=" + Path + " for " + currnetUserName);
+                        _logger.Error("[GetAllFilesFromFolder] Access denied to=" + Path + " for " + currentUserName);
                         return files2remove;
                     }
 

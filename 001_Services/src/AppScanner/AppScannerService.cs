@@ -211,11 +211,11 @@ namespace Services.AppScanner
         /// deadline. A file is dropped if ScanExclusions rejects its path or its lower-cased path
         /// matches the ignore list. A file matched by two extensions is listed twice.
         /// </summary>
-        private List<FileFix> GetApplicationJunkFiles(string appName, string directoryPath, List<string> extenssions, System.Threading.CancellationToken scanCancellationToken)
+        private List<FileFix> GetApplicationJunkFiles(string appName, string directoryPath, List<string> extensions, System.Threading.CancellationToken scanCancellationToken)
         {
             List<FileFix> junkFiles = new List<FileFix>();
 
-            foreach (var ext in extenssions)
+            foreach (var ext in extensions)
             {
                 Services.Utils.ScanPauseGate.WaitWhilePaused();
                 scanCancellationToken.ThrowIfCancellationRequested();
