@@ -398,7 +398,7 @@ namespace Services
                         _logger.Trace($"[DeleteFilesFromFileErrorItem]  Exception={e.Message}", e);
                         // The lock is recognised from the sharing and lock violation codes in the
                         // HResult; other IO errors leave the file to be counted as failed.
-                        if ((e.HResult & 0xFFFF) == 32 || (e.HResult & 0xFFFF) == 33)
+                        if (Utils.RebootRemovalUtils.IsLockError(e))
                         {
                             fileErrorItem.LockedOnClean = true;
                             // Added without the duplicate check that RecordIfNotDeleted makes.
@@ -467,7 +467,7 @@ namespace Services
                                     AddFileErrorItemDataToException(fileErrorItem, e);
                                     e.Data.Add("VARS[deletedFiles]", deletedFiles);
                                     _logger.Trace($"[DeleteFilesFromFileErrorItem - Sub]  Exception={e.Message}", e);
-                                    if ((e.HResult & 0xFFFF) == 32 || (e.HResult & 0xFFFF) == 33)
+                                    if (Utils.RebootRemovalUtils.IsLockError(e))
                                     {
                                         fileErrorItem.LockedOnClean = true;
                                         fileErrorItem.LockedFiles.Add(file);
@@ -572,7 +572,7 @@ namespace Services
                 e.Data.Add("PARAMS[combineFileAndFolder]", combineFileAndFolder);
                 AddFileErrorItemDataToException(_item, e);
                 _logger.Trace($"[genericDeleteFile]  Exception={e.Message}", e);
-                if ((e.HResult & 0xFFFF) == 32 || (e.HResult & 0xFFFF) == 33)
+                if (Utils.RebootRemovalUtils.IsLockError(e))
                 {
                     _item.LockedOnClean = true;
                 }
@@ -748,7 +748,7 @@ namespace Services
                 _logger.Trace($"[clearChromeFileURLHistory]  Exception={ex.Message}");
 
                 // A lock sets LockedOnClean, recognised by the HResult as in the folder clean.
-                if ((ex.HResult & 0xFFFF) == 32 || (ex.HResult & 0xFFFF) == 33)
+                if (Utils.RebootRemovalUtils.IsLockError(ex))
                 {
                     _item.LockedOnClean = true;
                 }
@@ -797,7 +797,7 @@ namespace Services
                 Infrastructure.CrashReporter.Report(ex, ErrorLevel.Warning);
                 _logger.Trace($"[clearOperaFileURLHistory]  Exception={ex.Message}");
 
-                if ((ex.HResult & 0xFFFF) == 32 || (ex.HResult & 0xFFFF) == 33)
+                if (Utils.RebootRemovalUtils.IsLockError(ex))
                 {
                     _item.LockedOnClean = true;
                 }

@@ -79,16 +79,22 @@ namespace Services.Utils
             }
             catch (IOException e)
             {
-                // For Win32 failures the HResult is 0x8007xxxx, so masking gives the plain error
-                // code: 0x80070020 gives 32.
-                int code = e.HResult & 0xFFFF;
-
-                return code == ERROR_SHARING_VIOLATION || code == ERROR_LOCK_VIOLATION;
+                return IsLockError(e);
             }
             catch (Exception)
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// True when the error is a sharing or lock violation. For Win32 failures the HResult is
+        /// 0x8007xxxx, so masking gives the plain error code: 0x80070020 gives 32.
+        /// </summary>
+        public static bool IsLockError(Exception e)
+        {
+            int code = e.HResult & 0xFFFF;
+            return code == ERROR_SHARING_VIOLATION || code == ERROR_LOCK_VIOLATION;
         }
 
         /// <summary>
