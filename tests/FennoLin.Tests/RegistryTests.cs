@@ -149,7 +149,7 @@ namespace FennoLin.Tests
             var import = RegistryBackupService.ImportRegFile;
             RegistryBackupService.ExportRegKey = (key, reg) => { File.WriteAllText(reg, "[" + key + "]"); return 0; };
             RegistryBackupService.ImportRegFile = reg => { imported.Add(File.ReadAllText(reg)); return 0; };
-            string folder = null;
+            string folder = null, second = null;
             try
             {
                 var created = service.CreateBackupAsync(CancellationToken.None).Result;
@@ -165,15 +165,19 @@ namespace FennoLin.Tests
                 Assert.Equal(new[] { RegistryBackupProgressCode.InProgress, RegistryBackupProgressCode.Idle },
                     progress.Items.Select(p => p.Status).ToArray());
 
-                Assert.Equal(1, service.DeleteBackupsAsync(new[] { backup }).Result.Result);
-                Assert.False(Directory.Exists(folder));
+                // The service's own list can be handed back: every backup in it is deleted.
+                second = service.CreateBackupAsync(CancellationToken.None).Result.Result.Id;
+                var ours = new[] { folder, second };
+                Assert.Equal(2, service.DeleteBackupsAsync(service.GetBackupsAsync().Result.Where(b => ours.Contains(b.Id))).Result.Result);
+                Assert.False(Directory.Exists(folder) || Directory.Exists(second));
                 Assert.Equal(before, service.GetBackupsAsync().Result.Count);
             }
             finally
             {
                 RegistryBackupService.ExportRegKey = export;
                 RegistryBackupService.ImportRegFile = import;
-                if (folder != null && Directory.Exists(folder)) Directory.Delete(folder, true);
+                foreach (var made in new[] { folder, second })
+                    if (made != null && Directory.Exists(made)) Directory.Delete(made, true);
             }
         }
 

@@ -202,6 +202,7 @@ namespace Services.RegistryBackup
 
         public Task<RegistryBackupDeleteResult> DeleteBackupsAsync(IEnumerable<RegistryBackupInfo> backupsToDelete)
         {
+            backupsToDelete = backupsToDelete.ToList();
             return Task.Run(async () =>
             {
                 var errors = new List<RegistryBackupDeleteError>();

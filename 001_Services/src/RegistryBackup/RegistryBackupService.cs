@@ -498,12 +498,13 @@ namespace Services.RegistryBackup
 
         /// <summary>
         /// Each Id is treated as a folder path and removed with all its files; a failure records an
-        /// error for that Id and leaves its entry in the list. backupsToDelete is counted and
-        /// indexed on every pass, so a sequence that is not a list or array is enumerated again
-        /// each time. An empty sequence sends no notices and reports 0 deleted.
+        /// error for that Id and leaves its entry in the list. backupsToDelete is copied first, so
+        /// the service's own list from GetBackupsAsync can be passed while entries leave it. An
+        /// empty sequence sends no notices and reports 0 deleted.
         /// </summary>
         public Task<RegistryBackupDeleteResult> DeleteBackupsAsync(IEnumerable<RegistryBackupInfo> backupsToDelete)
         {
+            backupsToDelete = backupsToDelete.ToList();
             return Task.Run(async () =>
             {
                 List<RegistryBackupDeleteError> errors = new List<RegistryBackupDeleteError>();
