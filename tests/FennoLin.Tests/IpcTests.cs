@@ -20,9 +20,11 @@ namespace FennoLin.Tests
             var server = bootstrapper.Container.Resolve<IIpcService>();
             var received = new BlockingCollection<IpcMessageRecievedEventArgs>();
             server.MessageRecieved += (s, e) => received.Add(e);
+            // With no server listening, a send gives up instead of waiting for ever.
+            Assert.True(Task.Run(() => new IpcService().SendIpcEvent(new IpcMessageData())).Wait(TimeSpan.FromSeconds(20)));
             server.StartIpcServer();
 
-            // The other process's side: its Connect waits until the server's pipe is up.
+            // The other process's side: its Connect waits for the server's pipe to come up.
             var client = new IpcService();
             Task.Run(() => client.SendIpcEvent(new IpcMessageData()));
             IpcMessageRecievedEventArgs message;

@@ -117,8 +117,9 @@ namespace Services.IPC
                 // local machine.
                 using (var ipcNamedPipeClientStream = new NamedPipeClientStream(PIPE_NAME))
                 {
-                    // Waits with no timeout until a server pipe instance exists.
-                    ipcNamedPipeClientStream.Connect();
+                    // Waits up to five seconds for a server pipe instance; with none the event is
+                    // dropped.
+                    ipcNamedPipeClientStream.Connect(5000);
 
                     using (var sw = new StreamWriter(ipcNamedPipeClientStream))
                     {
