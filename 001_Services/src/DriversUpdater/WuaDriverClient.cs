@@ -283,15 +283,18 @@ namespace Services.DriversUpdater
         catch (Exception)
         {
         }
-        // For example, code 2 gives Succeeded, 3 gives Failed and 5 gives Aborted, while the
-        // default 4 or any other value gives NotStarted.
+        // For example, code 2 gives Succeeded, 3 gives SucceededWithErrors and 5 gives Aborted,
+        // while 4, also kept when the result can't be read, gives Failed as in Download, and any
+        // other value gives NotStarted.
         result[availableDrivers[i]] = resultCode == 5
           ? DriverInstallOutcome.Aborted
-          : resultCode == 3
+          : resultCode == 4
             ? DriverInstallOutcome.Failed
-            : resultCode != 2
-              ? DriverInstallOutcome.NotStarted
-              : DriverInstallOutcome.Succeeded;
+            : resultCode == 3
+              ? DriverInstallOutcome.SucceededWithErrors
+              : resultCode != 2
+                ? DriverInstallOutcome.NotStarted
+                : DriverInstallOutcome.Succeeded;
       }
 
       return result;
