@@ -155,5 +155,27 @@ namespace FennoLin.Tests
             Assert.Equal(4, DefinitionsHealth.Load().Version);
             Assert.True(DateTime.UtcNow - DefinitionsHealth.Load().LastCurrentUtc < TimeSpan.FromMinutes(1));
         }
+
+        [Fact]
+        public void ALegacyVersionWhoseListsCanNotBeFetchedIsNotRecordedAsInstalled()
+        {
+            DeltaDefinitionUpdater.CreateEmptyDatabase(_db);
+            using (var con = new SQLiteConnection("Data Source=" + _db + "; Version=3;"))
+            {
+                con.Open();
+                using (var cmd = new SQLiteCommand("INSERT INTO [Versions] ([Id], [Version]) VALUES (1, 4)", con)) cmd.ExecuteNonQuery();
+            }
+            var bootstrapper = new Bootstrapper();
+            bootstrapper.Run();
+            var service = (DatabaseUpdateService)bootstrapper.Container.Resolve<IDatabaseUpdateService>();
+            // No signed key and no signed channel: the legacy channel offers 5, whose lists the
+            // stand-in does not serve.
+            service.SignedKeyPresent = () => false;
+            service.SignedChannel = () => null;
+            service.LegacyLatest = () => System.Threading.Tasks.Task.FromResult(5);
+
+            Assert.False(service.UpdateDatabase(false).Result);
+            Assert.Equal(4, new FileSpywareDefinitionRepository(null, _db).GetDefinitionsVersion());
+        }
     }
 }

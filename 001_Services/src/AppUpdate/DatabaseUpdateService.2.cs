@@ -121,7 +121,7 @@ namespace Services.AppUpdate
 			var response = await RestUtil.CallApiAsync<List<DatabaseUpdateItem>>(Constants.FENNOLIN_API, strUrl, Method.GET);
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                return new List<DatabaseUpdateItem>();
+                return null;
             }
 
             return response.Data ?? new List<DatabaseUpdateItem>();
@@ -287,6 +287,13 @@ namespace Services.AppUpdate
                     List<DatabaseUpdateItem> removals = GetDatabaseUpdateItemsPerVersion(ver, true, false).Result;
                     List<DatabaseUpdateItem> optimizeradditions = GetDatabaseUpdateItemsPerVersion(ver, false, true).Result;
                     List<DatabaseUpdateItem> optimizerremovals = GetDatabaseUpdateItemsPerVersion(ver, true, true).Result;
+                    // A failed fetch leaves this version and the later ones unstamped, so they are
+                    // fetched again at the next update.
+                    if (additions == null || removals == null || optimizeradditions == null || optimizerremovals == null)
+                    {
+                        result = false;
+                        break;
+                    }
 
                     var stepProgressChunk = progressStep / Math.Max(1, additions.Count + removals.Count + optimizeradditions.Count + optimizerremovals.Count);
 

@@ -137,7 +137,7 @@ namespace Services.AppUpdate
         /// <summary>
         /// Picks one of four endpoints from the two flags and appends "/" plus the version. For
         /// example, version 42 with both flags true gives the optimizer-removals endpoint followed
-        /// by /42. A non-OK status yields an empty list, so that part has nothing to apply.
+        /// by /42. A non-OK status yields null, so the version is not applied or stamped.
         /// </summary>
         private async Task<List<DatabaseUpdateItem>> GetDatabaseUpdateItemsPerVersion(int version, bool getRemovals, bool getOptimizer)
         {
@@ -148,7 +148,7 @@ namespace Services.AppUpdate
                 qstr = (getRemovals ? Constants.FENNOLIN_API_REMOVALS : Constants.FENNOLIN_API_ADDITIONS) + "/" + version.ToString();
             var restResponse = await RestUtil.CallApiAsync<List<DatabaseUpdateItem>>(Constants.FENNOLIN_API, qstr, RestSharp.Method.GET);
             if (restResponse.StatusCode != HttpStatusCode.OK)
-                return new List<DatabaseUpdateItem>();
+                return null;
             return restResponse.Data ?? new List<DatabaseUpdateItem>();
         }
         #endregion
@@ -439,7 +439,7 @@ namespace Services.AppUpdate
         /// The order is service, repair and schema, signed channel, key gate, then the legacy loop.
         /// On the legacy path, result turns true once work begins and is cleared by any short
         /// insert, any delete returning -1 or any failed version stamp. The loop still runs to the
-        /// last version.
+        /// last version, unless a version's items can't be fetched: it stops before that version.
         /// </summary>
         public async Task<bool> UpdateDatabase(bool isAutoUpdate)
         {
@@ -505,6 +505,13 @@ namespace Services.AppUpdate
 
                     var optimizerAdditions = GetDatabaseUpdateItemsPerVersion(version, false, true).Result;
                     var optimizerRemovals = GetDatabaseUpdateItemsPerVersion(version, true, true).Result;
+                    // A failed fetch leaves this version and the later ones unstamped, so they are
+                    // fetched again at the next update.
+                    if (additions == null || removals == null || optimizerAdditions == null || optimizerRemovals == null)
+                    {
+                        result = false;
+                        break;
+                    }
 
                     var recordDiff = (diff / Math.Max(1, additions.Count + removals.Count + optimizerAdditions.Count + optimizerRemovals.Count));
                     OnDatabaseUpdateProgressUpdated(progress, $"Updating version {version - CurrentDbVersion} of {latestVersionX - CurrentDbVersion}: saving spyware names...");
