@@ -122,8 +122,8 @@ namespace FennoLin.Tests
             }
         }
 
-        [Fact]
-        public void AnUntrustedDeltaIsRefusedAndACurrentDatabaseIsRecordedAsCurrent()
+        /// <summary>The update service as the program's container builds it, on a definitions database at version 4.</summary>
+        private IDatabaseUpdateService ServiceOnVersion4()
         {
             DeltaDefinitionUpdater.CreateEmptyDatabase(_db);
             using (var con = new SQLiteConnection("Data Source=" + _db + "; Version=3;"))
@@ -131,13 +131,18 @@ namespace FennoLin.Tests
                 con.Open();
                 using (var cmd = new SQLiteCommand("INSERT INTO [Versions] ([Id], [Version]) VALUES (1, 4)", con)) cmd.ExecuteNonQuery();
             }
+            var bootstrapper = new Bootstrapper();
+            bootstrapper.Run();
+            return bootstrapper.Container.Resolve<IDatabaseUpdateService>();
+        }
+
+        [Fact]
+        public void AnUntrustedDeltaIsRefusedAndACurrentDatabaseIsRecordedAsCurrent()
+        {
+            var service = ServiceOnVersion4();
             string deltas = Path.Combine(_server.DataFolder, "definitions", "delta");
             Directory.CreateDirectory(deltas);
             File.WriteAllBytes(Path.Combine(deltas, "5.pkg"), Package(4, 5));
-
-            var bootstrapper = new Bootstrapper();
-            bootstrapper.Run();
-            var service = bootstrapper.Container.Resolve<IDatabaseUpdateService>();
 
             // No latest.json: the API is asked for a delta from the installed version; its
             // signature does not verify, so nothing is applied and no unsigned fallback runs.
@@ -159,15 +164,7 @@ namespace FennoLin.Tests
         [Fact]
         public void ALegacyVersionWhoseListsCanNotBeFetchedIsNotRecordedAsInstalled()
         {
-            DeltaDefinitionUpdater.CreateEmptyDatabase(_db);
-            using (var con = new SQLiteConnection("Data Source=" + _db + "; Version=3;"))
-            {
-                con.Open();
-                using (var cmd = new SQLiteCommand("INSERT INTO [Versions] ([Id], [Version]) VALUES (1, 4)", con)) cmd.ExecuteNonQuery();
-            }
-            var bootstrapper = new Bootstrapper();
-            bootstrapper.Run();
-            var service = (DatabaseUpdateService)bootstrapper.Container.Resolve<IDatabaseUpdateService>();
+            var service = (DatabaseUpdateService)ServiceOnVersion4();
             // No signed key and no signed channel: the legacy channel offers 5, whose lists the
             // stand-in does not serve.
             service.SignedKeyPresent = () => false;
