@@ -12,6 +12,7 @@ namespace Services.AppUpdate
         string updateURL = "";
         string updateFileName = "";
         string strVersion = "";
+        string updateMd5 = "";
         public AppUpdateEngine(Services.Interfaces.ILog logger)
         {
             this._logger = logger;
@@ -44,6 +45,12 @@ namespace Services.AppUpdate
                 v = vU.StringToVersion(strVersion);
                 updateURL = hU.getUpdatePackageDownloadLink();
                 updateFileName = hU.getUpdatePackageFileName();
+                updateMd5 = hU.getUpdatePackageMd5();
+                // Only an https link is downloaded.
+                if (!UpdateSecurity.IsHttps(updateURL))
+                {
+                    updateURL = "";
+                }
             }
             return v;
         }
@@ -163,6 +170,12 @@ namespace Services.AppUpdate
         public void InstallUpdate(bool startAfterInstall)
         {
             string installer = GetUpdateFilePath();
+            // The installer runs only when its signature, publisher and md5 check out; a refused
+            // one is deleted.
+            if (UpdateSecurity.Check(installer, updateMd5) != null)
+            {
+                return;
+            }
             if (startAfterInstall)
             {
                 System.Diagnostics.Process.Start(installer);
