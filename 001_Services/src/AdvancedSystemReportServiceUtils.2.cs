@@ -882,14 +882,14 @@ namespace Services
                 {
                     IniFile sysini = new IniFile(ini_path);
 
-                    if (sysini.KeyExists("windows", "run"))
+                    if (sysini.KeyExists("run", "windows"))
                     {
-                        run_val = sysini.Read("windows", "run");
+                        run_val = sysini.Read("run", "windows");
                     }
 
-                    if (sysini.KeyExists("windows", "load"))
+                    if (sysini.KeyExists("load", "windows"))
                     {
-                        load_val = sysini.Read("windows", "load");
+                        load_val = sysini.Read("load", "windows");
                     }
 
                     if (run_val != "")
@@ -1201,23 +1201,22 @@ namespace Services
                 {
                     IniFile sysini = new IniFile(ini_path);
 
-                    if (sysini.KeyExists("START_PAGE_URL"))
+                    if (sysini.KeyExists("START_PAGE_URL", "strings"))
                     {
-                        ie_val = sysini.Read("START_PAGE_URL");
+                        ie_val = sysini.Read("START_PAGE_URL", "strings");
 
                     }
 
-                    // ie_val keeps the previous entry's text when a key is missing. In that case a
-                    // later check compares the earlier value, and an absent first key compares an
-                    // empty string, which is then reported.
+                    // A missing key leaves ie_val empty, which is then reported.
                     if (ie_val != "http://www.microsoft.com/isapi/redir.dll?prd=ie&pver=6&ar=msnhome")
                     {
                         found_list.Add(new SystemItem("IERESET.INF,START_PAGE_URL = " + ie_val, ini_path, "strings", "START_PAGE_URL", SystemItemType.IEWebSetting));
                     }
 
-                    if (sysini.KeyExists("SEARCH_PAGE_URL"))
+                    ie_val = "";
+                    if (sysini.KeyExists("SEARCH_PAGE_URL", "strings"))
                     {
-                        ie_val = sysini.Read("SEARCH_PAGE_URL");
+                        ie_val = sysini.Read("SEARCH_PAGE_URL", "strings");
 
                     }
 
@@ -1226,9 +1225,10 @@ namespace Services
                         found_list.Add(new SystemItem("IERESET.INF,SEARCH_PAGE_URL = " + ie_val, ini_path, "strings", "SEARCH_PAGE_URL", SystemItemType.IEWebSetting));
                     }
 
-                    if (sysini.KeyExists("SAFESITE_VALUE"))
+                    ie_val = "";
+                    if (sysini.KeyExists("SAFESITE_VALUE", "strings"))
                     {
-                        ie_val = sysini.Read("SAFESITE_VALUE");
+                        ie_val = sysini.Read("SAFESITE_VALUE", "strings");
 
                     }
 
@@ -1237,9 +1237,10 @@ namespace Services
                         found_list.Add(new SystemItem("IERESET.INF,SAFESITE_VALUE = " + ie_val, ini_path, "strings", "SAFESITE_VALUE", SystemItemType.IEWebSetting));
                     }
 
-                    if (sysini.KeyExists("MS_START_PAGE_URL"))
+                    ie_val = "";
+                    if (sysini.KeyExists("MS_START_PAGE_URL", "strings"))
                     {
-                        ie_val = sysini.Read("MS_START_PAGE_URL");
+                        ie_val = sysini.Read("MS_START_PAGE_URL", "strings");
 
                     }
 

@@ -1172,13 +1172,13 @@ namespace Services
                     {
                         iesettingItem = ieSettingFileUtils.Read("START_PAGE_URL", "strings");
                     }
-                    // For the first entry, a key missing from the file leaves the text empty,
-                    // which differs from the expected string, so it is reported with an empty
-                    // value.
+                    // A key missing from the file leaves the text empty, which differs from the
+                    // expected string, so it is reported with an empty value.
                     if (iesettingItem != "http://www.microsoft.com/isapi/redir.dll?prd=ie&pver=6&ar=msnhome")
                     {
                         systemItems.Add(new SystemItem("IERESET.INF,START_PAGE_URL = " + iesettingItem, ieSettingFile, "strings", "START_PAGE_URL", SystemItemType.IEWebSetting));
                     }
+                    iesettingItem = "";
                     if (ieSettingFileUtils.KeyExists("SEARCH_PAGE_URL", "strings"))
                     {
                         iesettingItem = ieSettingFileUtils.Read("SEARCH_PAGE_URL", "strings");
@@ -1187,6 +1187,7 @@ namespace Services
                     {
                         systemItems.Add(new SystemItem("IERESET.INF,SEARCH_PAGE_URL = " + iesettingItem, ieSettingFile, "strings", "SEARCH_PAGE_URL", SystemItemType.IEWebSetting));
                     }
+                    iesettingItem = "";
                     if (ieSettingFileUtils.KeyExists("SAFESITE_VALUE", "strings"))
                     {
                         iesettingItem = ieSettingFileUtils.Read("SAFESITE_VALUE", "strings");
@@ -1195,6 +1196,7 @@ namespace Services
                     {
                         systemItems.Add(new SystemItem("IERESET.INF,SAFESITE_VALUE = " + iesettingItem, ieSettingFile, "strings", "SAFESITE_VALUE", SystemItemType.IEWebSetting));
                     }
+                    iesettingItem = "";
                     if (ieSettingFileUtils.KeyExists("MS_START_PAGE_URL", "strings"))
                     {
                         iesettingItem = ieSettingFileUtils.Read("MS_START_PAGE_URL", "strings");
