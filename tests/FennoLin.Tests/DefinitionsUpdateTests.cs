@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.IO.Compression;
@@ -10,6 +11,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Services.AppUpdate;
 using Services.Interfaces;
+using Services.Models.DatabaseUpdate;
 using Services.Reporsitories;
 using Services.Utils;
 using SydeFen;
@@ -162,17 +164,40 @@ namespace FennoLin.Tests
         }
 
         [Fact]
-        public void ALegacyVersionWhoseListsCanNotBeFetchedIsNotRecordedAsInstalled()
+        public void TheLegacyChannelAppliesAServedVersionAndStopsAtOneWhoseListsCanNotBeFetched()
         {
             var service = (DatabaseUpdateService)ServiceOnVersion4();
-            // No signed key and no signed channel: the legacy channel offers 5, whose lists the
-            // stand-in does not serve.
+            var repository = new FileSpywareDefinitionRepository(null, _db);
+            string added = new string('c', 32), removed = new string('d', 32);
+            var old = new List<DatabaseUpdateItem> { new DatabaseUpdateItem { Hash = removed, Name = "Old.Spy" } };
+            repository.InsertNames(old);
+            repository.InsertHashes(old);
+            // No signed key and no signed channel: the legacy channel offers 5. The server writes
+            // hashes in capitals.
             service.SignedKeyPresent = () => false;
             service.SignedChannel = () => null;
+            Serve("additions/5", added.ToUpperInvariant(), "New.Spy");
+            Serve("removals/5", removed.ToUpperInvariant(), "Old.Spy");
+            foreach (var list in new[] { "optimizer/additions/5", "optimizer/removals/5" })
+                _server.Map("GET", "/api/database/" + list, (q, r) => StandInServer.Server.Reply(r, "[]"));
             service.LegacyLatest = () => System.Threading.Tasks.Task.FromResult(5);
 
+            service.UpdateDatabase(false).Wait();
+            Assert.Equal(5, repository.GetDefinitionsVersion());
+            Assert.Equal("New.Spy", repository.GetByFileContentHash(added)?.Name);
+            Assert.True(string.IsNullOrEmpty(repository.GetByFileContentHash(removed)?.Name));
+
+            // The lists of 6 are not served: 6 is not recorded as installed.
+            service.LegacyLatest = () => System.Threading.Tasks.Task.FromResult(6);
             Assert.False(service.UpdateDatabase(false).Result);
-            Assert.Equal(4, new FileSpywareDefinitionRepository(null, _db).GetDefinitionsVersion());
+            Assert.Equal(5, repository.GetDefinitionsVersion());
+        }
+
+        /// <summary>A one-item list of the legacy definitions API.</summary>
+        private void Serve(string list, string hash, string name)
+        {
+            _server.Map("GET", "/api/database/" + list, (q, r) => StandInServer.Server.Reply(r,
+                new JArray(new JObject { ["Id"] = 1, ["Hash"] = hash, ["Name"] = name }).ToString()));
         }
     }
 }

@@ -725,8 +725,8 @@ namespace Services.Reporsitories
 		/// <returns></returns>
 		public int DeleteASFileDefs(string hash)
 		{
-			// The hash is passed as given, without NormalizeHash.
-			return ExecuteNonQueryQuery(DELETE_AS_FILE_DEF, new Dictionary<string, object>() { { "@Hash", hash } });
+			// The hash is matched in the form InsertHashes stored it; one that isn't an MD5 is passed as given.
+			return ExecuteNonQueryQuery(DELETE_AS_FILE_DEF, new Dictionary<string, object>() { { "@Hash", NormalizeHash(hash) ?? hash } });
 		}
 
 		/// <summary>Whether the database file exists and its version can be read.</summary>
