@@ -552,9 +552,9 @@ namespace Services.AppUpdate
                     insertedCount = _startupOptimizerFilesRepository.InsertOptimizerItems(optimizerAdditions);
                     _logger.Info($"[DatabaseUpdateService.cs] inserting Optimizer items, complete: {DateTime.Now.ToString("h:mm:ss.fff tt")}");
                     _logger.Info($"[DatabaseUpdateService.cs] Optimizer items inserted: {insertedCount}");
-                    // Optimizer inserts must match the full list count, with no normalization
-                    // filter like the one used for hashes.
-                    if (insertedCount != optimizerAdditions.Count) result = false;
+                    // Optimizer inserts must match the count of items with a hash that
+                    // NormalizeHash accepts, as for the spyware hashes.
+                    if (insertedCount != optimizerAdditions.Count(a => FileSpywareDefinitionRepository.NormalizeHash(a.Hash) != null)) result = false;
                     // Each optimizer addition earns a whole record share, because it is inserted
                     // once rather than as a name plus a hash.
                     progress += (insertedCount * recordDiff);
