@@ -176,10 +176,10 @@ namespace FennoLin.Tests
             // hashes in capitals.
             service.SignedKeyPresent = () => false;
             service.SignedChannel = () => null;
-            Serve("additions/5", added.ToUpperInvariant(), "New.Spy");
-            Serve("removals/5", removed.ToUpperInvariant(), "Old.Spy");
-            foreach (var list in new[] { "optimizer/additions/5", "optimizer/removals/5" })
-                _server.Map("GET", "/api/database/" + list, (q, r) => StandInServer.Server.Reply(r, "[]"));
+            Serve("additions/5", new { Id = 1, Hash = added.ToUpperInvariant(), Name = "New.Spy" });
+            Serve("removals/5", new { Id = 2, Hash = removed.ToUpperInvariant(), Name = "Old.Spy" });
+            Serve("optimizer/additions/5");
+            Serve("optimizer/removals/5");
             service.LegacyLatest = () => System.Threading.Tasks.Task.FromResult(5);
 
             service.UpdateDatabase(false).Wait();
@@ -193,11 +193,10 @@ namespace FennoLin.Tests
             Assert.Equal(5, repository.GetDefinitionsVersion());
         }
 
-        /// <summary>A one-item list of the legacy definitions API.</summary>
-        private void Serve(string list, string hash, string name)
+        /// <summary>A list of the legacy definitions API, as JSON.</summary>
+        private void Serve(string list, params object[] items)
         {
-            _server.Map("GET", "/api/database/" + list, (q, r) => StandInServer.Server.Reply(r,
-                new JArray(new JObject { ["Id"] = 1, ["Hash"] = hash, ["Name"] = name }).ToString()));
+            _server.Map("GET", "/api/database/" + list, (q, r) => StandInServer.Server.Reply(r, JArray.FromObject(items).ToString()));
         }
     }
 }
